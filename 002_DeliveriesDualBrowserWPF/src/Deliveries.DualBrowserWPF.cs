@@ -1,0 +1,6 @@
+namespace Deliveries.DualBrowserWPF
+{
+    public partial class App : System.Windows.Application
+    {
+    }
+}

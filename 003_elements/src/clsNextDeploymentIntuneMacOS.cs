@@ -1,0 +1,15 @@
+using System.IO.Compression;
+using Zeta.LongPaths;
+
+namespace elements
+{
+    /// <summary>
+    /// Deployment type with no members of its own; all behaviour comes from the base class.
+    /// </summary>
+    public class clsNextDeploymentIntuneMacOS : clsNextDeployment
+    {
+        public clsNextDeploymentIntuneMacOS()
+        {
+        }
+    }
+}

@@ -1,0 +1,28 @@
+using Newtonsoft.Json;
+using Ionic.Zip;
+using System.Security.Principal;
+using Decrypt;
+using Offreg;
+using Deliveries.FastWrapper.ConvertEngine;
+using System.Net.Http;
+using System.Security.Permissions;
+using ZetaLongPaths;
+
+using Newtonsoft.Json.Linq;
+
+
+using System.Net.Http.Headers;
+using System.Web.UI;
+using System.Drawing.Imaging;
+using MarkdownSharp;
+
+namespace elements
+{
+    /// <summary>
+    /// AppMasking package that adds nothing of its own and behaves exactly like its base class.
+    /// </summary>
+    public class clsNextFastPackageAppMasking : clsNextFastPackage
+    {
+       
+    }
+}

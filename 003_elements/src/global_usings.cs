@@ -1,0 +1,13 @@
+global using System;
+global using System.Collections.Generic;
+global using System.Linq;
+global using System.Text;
+global using System.Xml;
+global using System.Drawing;
+global using System.Data;
+global using System.Data.SqlClient;
+global using System.IO;
+global using System.ComponentModel;
+global using System.Runtime.CompilerServices;
+global using System.Net;
+global using Microsoft.CSharp.RuntimeBinder;
