@@ -5,15 +5,13 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Data;
-using MarkdownSharp;
-using ZetaLongPaths;
 using System.Windows.Forms;
 using Ionic.Zip;
 using System.Xml;
 
 namespace elements
 {
-    public class clsNextDeploymentSCCM : clsNextDeployment
+    public partial class clsNextDeploymentSCCM : clsNextDeployment
     {
         /// <summary>
         /// Returns the text between the first occurrence of lsStart and the next occurrence of

@@ -1,7 +1,3 @@
-using Elements.Helpers;
-using ElementsCommon;
-using ElementsConfidence.Base;
-using ElementsConfidence.PackageServices;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

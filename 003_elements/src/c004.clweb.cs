@@ -17,7 +17,6 @@ using Microsoft.Win32;
 using Ionic.Zlib;
 using WelraNex;
 using TracesAndDeliveries;
-using TracesAndDeliveries.Models;
 
 
 

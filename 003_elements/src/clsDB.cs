@@ -46,7 +46,7 @@ namespace elements
         /// <summary>
         /// Class constructor.
         /// </summary>
-        public clsDB(string lsLog4NetConfigFile)
+        public clsDB(string lsLog4NetConfigFile = "")
 		{
             // we need something simple that does not log stuff
             if(lsLog4NetConfigFile != "")

@@ -14,10 +14,7 @@ using System.IO.Compression;
 using System.Runtime.CompilerServices;
 using Newtonsoft.Json.Linq;
 using System.IdentityModel.Tokens.Jwt;
-using static elements.clsIntune;
 using Microsoft.Win32;
-using static elements.LogLib;
-using Deliveries.FastWrapper.ConvertEngine;
 
 
 //usefull links:

@@ -9,7 +9,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Data.SqlClient;
 using System.Data.Common;
-using static elements.clsAzureAPI;
 
 namespace elements
     {

@@ -13,6 +13,11 @@ namespace elements
 {
     public partial class clsMSGraphAPI
     {
+        public static void writeToLogFile(string logMessage, bool notrim = false)
+        {
+            WelraNex.ClueLog.log(logMessage, WelraNex.ClueLogLevel._2_INFO, "%temp%\\msgraph.log", "", notrim);
+        }
+
         public string ApplicationId
         {
             get { return gl_clientIdLibrary; }

@@ -1,6 +1,5 @@
 namespace elements
 {
-    using Deliveries.FastWrapper.ConvertEngine;
     using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;
     using System;

@@ -7,7 +7,6 @@ using System.Data;
 using Deliveries;
 using OfficeOpenXml;
 using System.Security;
-using Deliveries.FastWrapper.ConvertEngine;
 using System.Data.SqlTypes;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Http;
@@ -15,7 +14,6 @@ using System.Net.Http.Headers;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Security.Policy;
-using ZetaLongPaths;
 
 
 

@@ -18,19 +18,16 @@ using Newtonsoft.Json.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
-using TracesretriveX;
 
 using Microsoft.Win32;
 using System.Xml.Serialization;
 
 
-using DeliveriesPlus;
 using System.Linq;
 using System.Web;
 
 
 using ZetaLongPaths;
-using DeliveriesConvert;
 
 using System.Data;
 using Ionic.Zip;

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Text;
-using ZetaLongPaths;
 using System.Data;
 using System.IO.Compression;
 using System.Security.Cryptography;

@@ -3,9 +3,6 @@ using System.Linq;
 using System.Text;
 using System.Data;
 using System.IO;
-using tw.OffReg;
-using tw.OffReg.HiveViewer;
-using tw.Registry;
 using System.Diagnostics;
 using System.Windows.Forms;
 

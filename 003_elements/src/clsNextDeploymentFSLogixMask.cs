@@ -7,7 +7,6 @@ using System.Runtime.Remoting.Messaging;
 using System.Text;
 using System.Web;
 using System.Xml;
-using Zeta.LongPaths;
 
 namespace elements
 {

@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using Zeta.LongPaths;
 
 namespace elements
 {

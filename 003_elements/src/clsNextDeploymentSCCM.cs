@@ -10,7 +10,7 @@ namespace elements
     /// Deployment variant that prepares the SCCM deployment folder: templates, archive tools, the
     /// integrate_in_sccm.ps1 registration script and an optional reboot notice.
     /// </summary>
-    public class clsNextDeploymentSCCM : clsNextDeployment
+    public partial class clsNextDeploymentSCCM : clsNextDeployment
     {
         #region Deployment File
 

@@ -3,7 +3,6 @@ using System.IO;
 using System.Text;
 using System.Windows.Forms;
 using System.Drawing.Imaging;
-using static elements.UI.clsDeploymentPackageData;
 
 namespace elements
 {

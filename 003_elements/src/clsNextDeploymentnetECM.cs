@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Text;
-using static elements.UI.clsDeploymentPackageData;
 
 namespace elements
 {

@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using System.Text;
 using System.Data.SqlTypes;
-using ZetaLongPaths;
 using System.Windows;
 using System.Net.Mail;
 using System.Net.NetworkInformation;

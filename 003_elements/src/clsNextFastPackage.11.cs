@@ -6,7 +6,6 @@ using System.Data.SqlClient;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using Newtonsoft.Json;
-using Deliveries.FastWrapper.ConvertEngine;
 using TracesAndDeliveries;
 using System.IO;
 using System.IO.Compression;
@@ -14,10 +13,6 @@ namespace elements
 {
     public partial class clsNextFastPackage
     {
-        private string csAdditionalFilesPath;
-        public DataTable coConfigurationTable;
-        public string FamilyId { get; set; }
-        public DataTable ShortcutTable { get; set; }
         public virtual string Product { get; set; }
         public virtual string Manufacturer { get; set; }
         public virtual string UninstallKey { get; set; }

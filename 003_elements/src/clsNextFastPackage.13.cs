@@ -20,7 +20,6 @@ using System.Reflection.Emit;
 using System.Windows.Forms.VisualStyles;
 using System.Security.Policy;
 using OffregLib;
-using MarkdownSharp;
 using Newtonsoft.Json.Linq;
 using OfficeOpenXml;
 using OfficeOpenXml.Style;

@@ -12,14 +12,12 @@ using System.Drawing;
 using System.Security.Policy;
 using System.Web.UI;
 using System.Configuration.Assemblies;
-using static elements.clsNextFastIniFile;
 using System.Linq.Expressions;
 using System.Web.UI.WebControls;
 using ZetaLongPaths;
 using System.Web.UI.HtmlControls;
 using System.Security.AccessControl;
 using System.Security.Principal;
-using Deliveries.FastWrapper.ConvertEngine;
 
 namespace elements
 {

@@ -15,7 +15,6 @@ using Microsoft.Win32;
 using Newtonsoft;
 using Newtonsoft.Json;
 
-using Deliveries.FastWrapper.ConvertEngine;
 
 namespace elements
 {

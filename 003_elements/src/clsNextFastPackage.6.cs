@@ -1,4 +1,3 @@
-using Deliveries.TracesAndDeliveries;
 using System;
 using System.Data;
 using System.Diagnostics;
@@ -9,41 +8,8 @@ namespace elements
 {
     public partial class clsNextFastPackage
     {
-        /// <summary>
-        /// Tells whether the upload is run as a portable program or as a setup; portable uploads
-        /// get their metadata read again from the extracted main executable.
-        /// </summary>
-        public enum UploadTypeEnum
-        {
-            portable, installer
-        }
 
-        public enum ArchitectureType
-        {
-            x64, x86
-        }
 
-        /// <summary>
-        /// where will this package be installed at runtime.TargetTypeEnum64 always refers to sysnative folder for 64-bit systems
-        /// </summary>
-        public enum TargetTypeEnum
-        {
-            installer,  // x86 executable setup, msi, msp, msu or inf
-            portable,   // x86 portable executable or zip
-            installer64,   // x64 executable setup, msi, msp, msu or inf
-            portable64,   // x64 portable executable or zip
-            msix,       // msix application
-            mst,        // Microsoft transformation file
-            cert,       // certificate
-            fontx64,    // fonts that goes into sysnative/fonts
-            fontx86,    // fonts that goes into system32/fonts (or sysnative in 32-bit)
-            fonteither, // fonts that goes into system32/fonts or sysnative/fonts in 64-bit
-            archive,    // native zip archive
-            modern,     // uwp app
-            driver,     // driver
-            driver64,     // driver 64-bit
-            appv        // appv
-        }
 
         /// <summary>
         /// Fills manufacturer, product, version and release name from the database for one

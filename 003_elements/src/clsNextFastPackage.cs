@@ -160,59 +160,14 @@ namespace elements
 		private string csConfigItemShortcuts = "";
 
 		private SelectedTypeEnum coSelectedType;
-		/// <summary>
-		/// The first member, nothing, is 0 and is therefore the default of the field until a value
-		/// is assigned. The other enums follow the same layout.
-		/// </summary>
-		public enum SelectedTypeEnum
-		{
-			nothing,
-			NEW,
-			EXISTING,
-			CHANGED
-		}
 
 		private SelectedSubTypeEnum coSelectedSubType;
-		public enum SelectedSubTypeEnum
-		{
-			nothing,
-			NEW_MANUFACTURER,
-			NEW_PRODUCT,
-			NEW_VERSION
-		}
 
 		private NextFastPackageTypeEnum coNextFastPackageType;
-		/// <summary>
-		/// NextFastPackageTypeAsString has a case for every member here except nothing; a new
-		/// member needs a matching case there or it can never be set from a string.
-		/// </summary>
-		public enum NextFastPackageTypeEnum
-		{
-			nothing,
-			msix,
-            msi,
-			silent,
-			appv,
-			font,
-            vsix
-        }
 
 		private ArchitectureType coArchitecture;
-		public enum ArchitectureType
-		{
-			/// <summary>
-			/// x64 is given the value 0, so an unset architecture field defaults to x64, not x86.
-			/// </summary>
-			x64 = 0,
-			x86 = 1
-		}
 
 		private TargetTypeEnum coTargetType;
-		public enum TargetTypeEnum
-		{
-			nothing,
-			mechanism
-		}
 
 		private UploadTypeEnum coUploadType;
 		/// <summary>
@@ -228,7 +183,9 @@ namespace elements
 			macos,
 			msix,
 			macosportable,
-			legacywiz
+			legacywiz,
+			vdi,
+			isoimage
 		}
 
 		/// <summary>

@@ -7,12 +7,8 @@ using System.Security.Principal;
 using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
-using Decrypt;
-using Offreg;
-using Deliveries.FastWrapper.ConvertEngine;
 using System.Net.Http;
 using System.Security.Permissions;
-using ZetaLongPaths;
 
 using Newtonsoft.Json.Linq;
 
@@ -21,7 +17,6 @@ using System.Net.Http.Headers;
 using System.Web.UI;
 using System.Net;
 using System.Drawing.Imaging;
-using MarkdownSharp;
 
 namespace elements
 {

@@ -8,9 +8,6 @@ using Ionic.Zip;
 using System.Security.Principal;
 using System.Linq;
 using System.Xml;
-using Decrypt;
-using Offreg;
-using Deliveries.FastWrapper.ConvertEngine;
 using System.Net.Http;
 using System.Security.Permissions;
 using ZetaLongPaths;
@@ -21,7 +18,6 @@ using Newtonsoft.Json.Linq;
 using System.Net.Http.Headers;
 using System.Web.UI;
 using System.Drawing.Imaging;
-using MarkdownSharp;
 
 namespace elements
 {

@@ -1,12 +1,8 @@
 using Newtonsoft.Json;
 using Ionic.Zip;
 using System.Security.Principal;
-using Decrypt;
-using Offreg;
-using Deliveries.FastWrapper.ConvertEngine;
 using System.Net.Http;
 using System.Security.Permissions;
-using ZetaLongPaths;
 
 using Newtonsoft.Json.Linq;
 
@@ -14,7 +10,6 @@ using Newtonsoft.Json.Linq;
 using System.Net.Http.Headers;
 using System.Web.UI;
 using System.Drawing.Imaging;
-using MarkdownSharp;
 
 namespace elements
 {

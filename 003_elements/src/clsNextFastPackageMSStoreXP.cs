@@ -12,7 +12,6 @@ using System.Dynamic;
 using System.Net;
 using System.Text;
 
-using Deliveries.FastWrapper.ConvertEngine;
 
 using System.Data.Odbc;
 using TracesAndDeliveries;

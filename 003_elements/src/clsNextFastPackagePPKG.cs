@@ -7,13 +7,8 @@ using System.Xml.Serialization;
 using System.Windows.Forms;
 using System.Security.Principal;
 using Microsoft.Win32;
-using Deliveries.DAL;
 using Newtonsoft.Json;
-using Prior.Password;
-using Platform.ToCall;
-using elements.Log;
 
-using elements.BFA2012;
 using Ionic.BZip2;
 using Ionic.Zip;
 using OffregLib;

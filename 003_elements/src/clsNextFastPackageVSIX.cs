@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Linq;
 using ZetaLongPaths;
-using MarkdownSharp;
 using Ionic.Zip;
 using System.Text;
 using System.Net.Http.Headers;

@@ -3,8 +3,6 @@ using System.IO;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Linq;
-using ZetaLongPaths;
-using MarkdownSharp;
 using Ionic.Zip;
 using System.Runtime.InteropServices;
 using System.Text;

@@ -4,7 +4,6 @@ using System.IO;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Web;
-using Deliveries.FastWrapper.ConvertEngine;
 using WelraNex;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -13,8 +12,6 @@ namespace elements
 {
     public partial class clsRESTCommand
     {
-        static string csSignalrServer = "";
-        static string csDeliveriesServer = "";
 
         public enum SysLogCategory
         {

@@ -515,9 +515,5 @@ namespace elements
             return lsResultId;
         }
 
-        private static string EscapeSqlLiteral(string lsValue)
-        {
-            return lsValue == null ? null : lsValue.Replace("'", "''");
-        }
     }
 }

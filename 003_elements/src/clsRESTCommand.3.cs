@@ -3,15 +3,11 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Data;
-using TracesAndDeliveries.FastWrapper;
-using Deliveries.Converter;
-using Deliveries.Commands;
 using OffregLib;
 using Ionic.Zip;
 using Newtonsoft.Json;
 using System.Security.Cryptography;
 using System.Net.Http;
-using Deliveries.FastWrapper.ConvertEngine;
 
 namespace elements
 {
@@ -550,10 +546,6 @@ namespace elements
 
         }
 
-        private static string SqlEscape(string lsValue)
-        {
-            return lsValue == null ? null : lsValue.Replace("'", "''");
-        }
 
         private static bool IsInsideFolder(string lsBaseFolder, string lsPath)
         {

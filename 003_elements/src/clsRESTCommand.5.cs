@@ -11,7 +11,7 @@ using elements;
 
 namespace elements
 {
-    public class clsRESTCommand
+    public partial class clsRESTCommand
     {
         public static string SendFeedback(string lsClientId, string lsUserId, string lsOwnerLogin, string lsOwnerPhone, string lsReferenceNumber, int liPriority, string lsDescription)
         {

@@ -16,14 +16,6 @@ namespace elements
     public partial class clsRESTCommand
     {
 
-        /// <summary>
-        /// Doubles single quotes so a value can be placed inside a quoted SQL literal.
-        /// </summary>
-        private static string EscapeSqlLiteral(string lsValue)
-        {
-            // Only single quotes are doubled; null passes through as null.
-            return lsValue == null ? null : lsValue.Replace("'", "''");
-        }
 
         #region REST (simple HttpAPI) for tickets
         /// <summary>

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.IO;
-using MarkdownSharp;
 using Newtonsoft.Json;
 using System.Runtime.Remoting;
 using System.Web;

@@ -2,7 +2,6 @@
 using System;
 using System.Data;
 using OffregLib;
-using Deliveries.FastWrapper.ConvertEngine;
 using System.Web;
 using System.Security;
 using System.IdentityModel.Tokens.Jwt;
@@ -13,7 +12,6 @@ using Newtonsoft.Json;
 using System.Security.Cryptography;
 using Newtonsoft.Json.Converters;
 using System.Security.Cryptography.X509Certificates;
-using MarkdownSharp;
 using System.IO.Compression;
 using System.Windows.Forms;
 

@@ -9,7 +9,7 @@ namespace elements
     /// Builds per-computer software reports as DataTables for display, including inline HTML image
     /// markup.
     /// </summary>
-    public class clsReport
+    public partial class clsReport
     {
         /// <summary>
         /// Returns the products of the computer's client that appear in lsInstalledSoftwareIDs,

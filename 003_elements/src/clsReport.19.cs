@@ -1,7 +1,5 @@
-using deliveriesportal_v2;
 using elements;
 using WelraNex;
-using GeneralFunctions;
 using Newtonsoft.Json;
 using System;
 using System.Data;

@@ -54,10 +54,6 @@ namespace elements
 			return loXMLDocument;
 		}
 		
-		private static string EscapeSqlValue(string lsValue)
-		{
-			return lsValue == null ? null : lsValue.Replace("'", "''");
-		}
 		
 		public static string GetXMLForDeployId(string lsDeployId, bool lbUseDoubleBackSlash, ref clsDB lcDB, string lsMapPath)
 		{	string lsDeployXML = "";

@@ -9,7 +9,6 @@ using System.Web.Configuration;
 using System.Web;
 using Newtonsoft.Json;
 using Ionic.Zip;
-using MarkdownSharp;
 using OfficeOpenXml;
 using WelraNex;
 namespace elements

@@ -13,12 +13,6 @@ namespace elements
     public partial class clsReport
     {
 
-        private static string EscapeSqlValue(string lsValue)
-        {
-            // Null becomes an empty string, and each single quote is doubled so the value stays
-            // inside the quoted SQL literal it is pasted into.
-            return lsValue == null ? "" : lsValue.Replace("'", "''");
-        }
 
         /// <summary>
         /// Lists the computers whose registry holds the given uninstall entry, with one row per

@@ -396,19 +396,13 @@ namespace elements
             return loRetTable;
         }
 
-        private static string EscapeSqlValue(string lsValue)
-        {
-            // Doubles single quotes so the value can sit inside a quoted SQL literal. Null becomes
-            // an empty string, so a missing id matches only empty values.
-            return lsValue == null ? "" : lsValue.Replace("'", "''");
-        }
 
-        private static void writeToLogFile(string logMessage, ClueLogLevel logLevel = ClueLogLevel._2_INFO)
+        internal static void writeToLogFile(string logMessage, ClueLogLevel logLevel = ClueLogLevel._2_INFO)
         {
             ClueLog.log(logMessage, logLevel, "%temp%\\reportZ.log", "", false);
         }
 
-        private static void writeToLogFileX(string logMessage, ClueLogLevel logLevel = ClueLogLevel._2_INFO)
+        internal static void writeToLogFileX(string logMessage, ClueLogLevel logLevel = ClueLogLevel._2_INFO)
         {
             string sLogFormat = string.Empty;
 

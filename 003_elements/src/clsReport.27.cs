@@ -10,14 +10,6 @@ namespace elements
     public partial class clsReport
     {
         /// <summary>
-        /// Doubles every single quote so the value can sit inside a quoted SQL string literal; null
-        /// becomes an empty string.
-        /// </summary>
-        private static string EscapeSqlValue(string lsValue)
-        {
-            return lsValue == null ? "" : lsValue.Replace("'", "''");
-        }
-        /// <summary>
         /// Builds the next computer name for a client. Each '0' in lsPattern is one digit place,
         /// and every other character forms the name prefix. lsCompletePattern holds ';'-separated
         /// patterns that share the client's numbering. With lbFillEmptyNumbers the result reuses a

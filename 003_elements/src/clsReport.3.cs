@@ -15,7 +15,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using ConvertEngineWrapper;
 using System.Web.Script.Serialization;
 using System.Web.Routing;
 using System.Data.Common;
@@ -25,11 +24,6 @@ namespace elements
     public partial class clsReport
     {
 
-        private static string EscapeSqlValue(string lsValue)
-        {
-            if (lsValue == null) return "";
-            return lsValue.Replace("'", "''");
-        }
 
         private void GetShortcuts_Order(System.Data.DataTable loMatrixTable)
         {

@@ -6,14 +6,6 @@ namespace elements
 {
     public partial class clsReport
     {
-        /// <summary>
-        /// This only doubles single quotes for embedding in a quoted SQL string literal. Null
-        /// becomes "".
-        /// </summary>
-        private static string EscapeSqlLiteral(string value)
-        {
-            return value == null ? "" : value.Replace("'", "''");
-        }
 
         /// <summary>
         /// Returns one row per OS configured for the package's client. Each row holds the OS title,

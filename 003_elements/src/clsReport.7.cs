@@ -571,10 +571,6 @@ namespace elements
             return lcText.ToString();
         }
 
-        private static string EscapeSqlLiteral(string lsValue)
-        {
-            return (lsValue ?? "").Replace("'", "''");
-        }
 
         private static bool IsLinkTarget(string lsLink)
         {

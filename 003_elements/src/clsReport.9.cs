@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Data;
 using System.IO.Compression;
-using ZetaLongPaths;
 using System.IdentityModel;
 using System.Security.Cryptography.X509Certificates;
 using Newtonsoft.Json;

@@ -15,15 +15,6 @@ namespace elements
             ClueLog.config("%TEMP%\\report.log", ClueLogLevel._1_DEBUG);
         }
 
-        /// <summary>
-        /// Doubles each single quote so the value can sit inside a T-SQL string literal, e.g.
-        /// O'Brien becomes O''Brien. A null input stays null, and string concatenation then adds
-        /// nothing to the query.
-        /// </summary>
-        private static string EscapeSqlLiteral(string lsValue)
-        {
-            return lsValue == null ? null : lsValue.Replace("'", "''");
-        }
 
         /// <summary>
         /// Returns one row per hardware item: the computer itself, its PC type, OS, BIOS and

@@ -3,7 +3,6 @@ using System.Data;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Web;
-using Deliveries.FastWrapper.ConvertEngine;
 using WelraNex;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -16,8 +16,6 @@ using System.Web.Security;
 using System.Web.SessionState;
 using System.Windows.Forms;
 using System.Xml.Serialization;
-using MarkdownSharp;
-using static elements.clsSqlOperations;
 namespace elements
 {
     public partial class clsString

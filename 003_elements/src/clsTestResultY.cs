@@ -7,7 +7,6 @@ using System.IO.Compression;
 using System.Xml;
 using System.Data;
 using System.Net;
-using Deliveries.TracesAndDeliveries;
 using System.Xml.Linq;
 using OffregLib;
 

@@ -1,8 +1,5 @@
 using WelraNex;
 using elements;
-using elements.Models;
-using GoBDVerifier;
-using IdentityModel;
 using Ionic.Zip;
 using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json;

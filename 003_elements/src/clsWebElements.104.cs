@@ -1,4 +1,3 @@
-using Deliveries.FastConvert;
 using WelraNex;
 using Ionic.Zip;
 using Newtonsoft.Json;

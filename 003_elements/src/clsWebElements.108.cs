@@ -1,5 +1,4 @@
 using WelraNex;
-using ExtensionMethods;
 using Newtonsoft.Json.Linq;
 using System;
 using System.IO;
@@ -23,9 +22,6 @@ using System.Net.Http.Headers;
 using System.Net;
 using Image = System.Drawing.Image;
 using System.IO.Pipes;
-using MarkdownSharp;
-using ZetaLongPaths;
-using Deliveries.FastWrapper.ConvertEngine;
 
 namespace elements
 {    

@@ -8,7 +8,7 @@ using System.Windows.Forms;
 
 namespace elements
 {
-    public class clsWebElements
+    public partial class clsWebElements
     {
 
         public static string documentationGetHTMLAttachements(

@@ -21,7 +21,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Security.Authentication;
 using System.Security.Cryptography;
 using Newtonsoft.Json;
-using MarkdownSharp;
 using WelraNex;
 
 using Newtonsoft.Json.Converters;
@@ -31,7 +30,7 @@ using Newtonsoft.Json.Converters;
 
 namespace elements
 {
-    public class clsWebElements
+    public partial class clsWebElements
     {
         /// <summary>
         /// Builds the workflow event table for one client's settings screen. Rows come from four

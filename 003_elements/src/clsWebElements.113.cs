@@ -3,7 +3,6 @@ using System.Text;
 using System.Data;
 using System.IO;
 using System.Web;
-using ZetaLongPaths;
 using WelraNex;
 
 namespace elements

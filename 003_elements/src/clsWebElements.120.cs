@@ -19,7 +19,6 @@ using elements;
 using WelraNex;
 using System.Linq.Expressions;
 using Newtonsoft.Json;
-using MarkdownSharp;
 
 namespace elements
 {

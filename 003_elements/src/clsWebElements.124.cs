@@ -8,10 +8,6 @@ namespace elements
 {
 	public partial class clsWebElements
 	{
-        private static string escapeSqlValue(string lsValue)
-        {
-            return (lsValue ?? "").Replace("'", "''");
-        }
 
         public static DataTable stagingGetDataGetMeshTable(string lsClientId, string lsRemoteTools, string lsConnectionString)
         {

@@ -11,7 +11,6 @@ using System.Text;
 using System.Web;
 
 using WelraNex;
-using Fragments;
 using elements;
 
 #endregion
@@ -222,7 +221,7 @@ namespace elements
                 sb.AppendLine("<td style='width: 130px;'>");
                 // The package type here is a fixed id for the download dialog, not the row's own
                 // packagetypeid.
-                sb.AppendLine("<div class='divButton' onclick='jsoncommondialog(event,\"{\\\"clientid\\\":\\\""+ EncodeJsonAttributeValue(lsClientId) + "\\\",\\\"deployid\\\":\\\"" + EncodeJsonAttributeValue(loDataRow["deployid"].ToString()) + "\\\",\\\"softwareid\\\":\\\"" + EncodeJsonAttributeValue(loDataRow["softwareid"].ToString()) + "\\\",\\\"packagetypeid\\\":\\\"" + "0aaab7bb-d78a-4946-80d3-e96976738168" + "\\\",\\\"msixfile\\\":\\\"" + EncodeJsonAttributeValue(Path.GetFileNameWithoutExtension(loDataRow["download"].ToString())) + "\\\",\\\"language\\\":\\\"" + EncodeJsonAttributeValue(lsLanguage) + "\\\"}\",\"libraryDownloadDialog\",true)' style='width: 120px;'>Download</div>");
+                sb.AppendLine("<div class='divButton' onclick='jsoncommondialog(event,\"{\\\"clientid\\\":\\\""+ EncodeJsonHtmlValue(lsClientId) + "\\\",\\\"deployid\\\":\\\"" + EncodeJsonHtmlValue(loDataRow["deployid"].ToString()) + "\\\",\\\"softwareid\\\":\\\"" + EncodeJsonHtmlValue(loDataRow["softwareid"].ToString()) + "\\\",\\\"packagetypeid\\\":\\\"" + "0aaab7bb-d78a-4946-80d3-e96976738168" + "\\\",\\\"msixfile\\\":\\\"" + EncodeJsonHtmlValue(Path.GetFileNameWithoutExtension(loDataRow["download"].ToString())) + "\\\",\\\"language\\\":\\\"" + EncodeJsonHtmlValue(lsLanguage) + "\\\"}\",\"libraryDownloadDialog\",true)' style='width: 120px;'>Download</div>");
                 sb.AppendLine("</td>");
 
                 string lsPublishValue = loDataRow["published"].ToString();
@@ -231,7 +230,7 @@ namespace elements
                 // The option's value is joined into the JSON text at click time inside the
                 // handler; the option values written below are GUIDs or empty, so they need no
                 // escaping.
-                sb.AppendLine("<select style='width: 100%;' class='chosen' onchange='robotmsixpublish_onchange(event,\"{\\\"clientid\\\":\\\"" + EncodeJsonAttributeValue(lsClientId) + "\\\",\\\"deployid\\\":\\\"" + EncodeJsonAttributeValue(loDataRow["deployid"].ToString()) + "\\\",\\\"language\\\":\\\"" + EncodeJsonAttributeValue(lsLanguage) + "\\\",\\\"action\\\":\\\"\" + this.value + \"\\\"}\")'>");
+                sb.AppendLine("<select style='width: 100%;' class='chosen' onchange='robotmsixpublish_onchange(event,\"{\\\"clientid\\\":\\\"" + EncodeJsonHtmlValue(lsClientId) + "\\\",\\\"deployid\\\":\\\"" + EncodeJsonHtmlValue(loDataRow["deployid"].ToString()) + "\\\",\\\"language\\\":\\\"" + EncodeJsonHtmlValue(lsLanguage) + "\\\",\\\"action\\\":\\\"\" + this.value + \"\\\"}\")'>");
                 // Upper-casing makes the match work however the database spells the GUID; the
                 // selected option reflects the current publish state.
                 if (lsPublishValue.ToUpper() == "A236799E-30B4-4DE8-81A3-D0DCB50ECE24")
@@ -348,7 +347,7 @@ namespace elements
                 bool lShowCheckIcon = false;
 
 
-                sb.AppendLine("<select id='ddlmyaction"+ HttpUtility.HtmlEncode(dr["incoming_id"].ToString())+"' style='width: 95%; height: 32px;' onchange='sharedownload_onchange(event,\"{\\\"clientid\\\":\\\""+ EncodeJsonAttributeValue(lsClientId) + "\\\",\\\"incomingid\\\":\\\"" + EncodeJsonAttributeValue(dr["incoming_id"].ToString()) + "\\\",\\\"type\\\":\\\"" + EncodeJsonAttributeValue(dr["type"].ToString()) + "\\\",\\\"shares\\\":\\\"" + EncodeJsonAttributeValue(lsSharesValue.ToLower()) + "\\\",\\\"language\\\":\\\"" + EncodeJsonAttributeValue(lsLanguage) + "\\\",\\\"action\\\":\\\"\" + this.value + \"\\\"}\")' >");
+                sb.AppendLine("<select id='ddlmyaction"+ HttpUtility.HtmlEncode(dr["incoming_id"].ToString())+"' style='width: 95%; height: 32px;' onchange='sharedownload_onchange(event,\"{\\\"clientid\\\":\\\""+ EncodeJsonHtmlValue(lsClientId) + "\\\",\\\"incomingid\\\":\\\"" + EncodeJsonHtmlValue(dr["incoming_id"].ToString()) + "\\\",\\\"type\\\":\\\"" + EncodeJsonHtmlValue(dr["type"].ToString()) + "\\\",\\\"shares\\\":\\\"" + EncodeJsonHtmlValue(lsSharesValue.ToLower()) + "\\\",\\\"language\\\":\\\"" + EncodeJsonHtmlValue(lsLanguage) + "\\\",\\\"action\\\":\\\"\" + this.value + \"\\\"}\")' >");
                 sb.AppendLine("<option value=''></option>");
 
 
@@ -451,7 +450,7 @@ namespace elements
         }
 
         // Encodes a value for a JSON string held in a JavaScript string inside an HTML attribute.
-        private static string EncodeJsonAttributeValue(string lsValue)
+        private static string EncodeJsonHtmlValue(string lsValue)
         {
             // Each layer undoes one decoding step in reverse order: the HTML parser removes the
             // entity encoding, the inline handler's string literal removes one escape layer, and

@@ -15,7 +15,6 @@ using System.Net.Http;
 using Newtonsoft.Json;
 using System.Windows.Forms;
 using Ionic.Zip;
-using ZetaLongPaths;
 
 namespace elements
 {

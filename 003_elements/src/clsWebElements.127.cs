@@ -1,6 +1,3 @@
-using Deliveries.CoreConnector;
-using Deliveries.CoreConnector.DataAccess;
-using Deliveries.CoreConnector.Models;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -8,7 +5,7 @@ using System.Linq;
 
 namespace elements
 {
-    public class clsWebElements
+    public partial class clsWebElements
     {
         #region =====================Robot functions=======================
         /// <summary>

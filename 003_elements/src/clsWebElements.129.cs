@@ -9,7 +9,6 @@ using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using System.Windows;
-using ZetaLongPaths;
 using System.Linq;
 using WelraNex;
 namespace elements

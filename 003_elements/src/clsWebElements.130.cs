@@ -3,8 +3,6 @@ using System;
 using System.Data;
 using System.IO;
 using System.Text;
-using Deliveries.FastWrapper.ConvertEngine;
-using MarkdownSharp;
 using OffregLib;
 using TracesAndDeliveries;
 using WelraNex;

@@ -8,7 +8,6 @@ using Newtonsoft.Json.Linq;
 using System.Windows.Forms.VisualStyles;
 using System.Data.SqlTypes;
 using System.Net.NetworkInformation;
-using MarkdownSharp;
 using OfficeOpenXml.FormulaParsing.Excel.Functions.DateTime;
 using static System.Windows.Forms.VisualStyles.VisualStyleElement;
 using System.Dynamic;
@@ -17,7 +16,7 @@ using System.Net;
 
 namespace elements
 {
-    public class clsWebElements
+    public partial class clsWebElements
     {
         public static string solutionGetHTMLItems(DataTable loDataTable, DataTable loFamilyDownload, DataTable loLanguageTable, string lsClientId, string lsLanguage)
         {

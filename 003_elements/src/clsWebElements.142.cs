@@ -1,11 +1,5 @@
-using Weltarex.Core;
-using Weltarex.Deliveries.FastWrapper;
-using Weltarex.Deliveries.FastWrapper.ConvertEngine;
-using Weltarex.TracesAndDeliveries.Helper;
 using WelraNex;
-using WelraNex.Wrapper;
 using Ionic.Zip;
-using MarkdownSharp;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

@@ -9,7 +9,6 @@ using System.Xml;
 using System.Xml.Xsl;
 using System.Web;
 using System.Net;
-using MarkdownSharp;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using Newtonsoft.Json;

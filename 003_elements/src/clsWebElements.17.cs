@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.IO;
 using System.Web;
-using ZetaLongPaths;
 
 namespace elements {
 public partial class clsWebElements

@@ -1,11 +1,9 @@
-using Deliveries.FastWrapper.ConvertEngine;
 using System;
 using System.Data;
 using System.IO;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
-using static elements.clsDBConnector;
 namespace elements
 {
     public partial class clsWebElements

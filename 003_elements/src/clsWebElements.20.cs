@@ -11,7 +11,6 @@ namespace elements
     using System.Text;
     using System.Web;
     using TracesAndDeliveries;
-    using ZetaLongPaths;
 
     public partial class clsWebElements
     {

@@ -10,7 +10,6 @@ using System.Windows.Forms;
 using System.Net.Mail;
 using System.Net.NetworkInformation;
 using System.Security.Cryptography.X509Certificates;
-using ZetaLongPaths;
 using WelraNex;
 
 #region Using directives

@@ -41,18 +41,6 @@ namespace elements
     {
 
 
-        /// <summary>
-        /// Doubles single quotes so the value can sit inside a quoted SQL literal, for example
-        /// O'Neil becomes O''Neil. A null passes through and is concatenated as an empty string.
-        /// </summary>
-        private static string sqlEscapeLiteral(string lsValue)
-        {
-            if (lsValue == null)
-            {
-                return null;
-            }
-            return lsValue.Replace("'", "''");
-        }
 
         /// <summary>
         /// Returns all library tickets joined to their deployment, with profile and UAT test ids

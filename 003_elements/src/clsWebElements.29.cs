@@ -10,17 +10,6 @@ namespace elements
     public partial class clsWebElements
     {
 
-        /// <summary>
-        /// Makes a value fit inside a single-quoted T-SQL literal by doubling each quote, so
-        /// O'Brien becomes O''Brien. Null gives an empty string, so a null id matches only rows
-        /// whose column is empty.
-        /// </summary>
-        private static string EscapeSqlLiteral(string lsValue)
-        {
-            if (lsValue == null)
-                return "";
-            return lsValue.Replace("'", "''");
-        }
 
         /// <summary>
         /// Builds the device dialog from the table returned by

@@ -1,4 +1,3 @@
-using Elements;
 using System;
 using System.Data;
 using System.IO;

@@ -12,14 +12,12 @@ using System.Security.Cryptography.X509Certificates;
 using System.Security.Principal;
 using System.Web;
 using WelraNex;
-using MarkdownSharp;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Microsoft.CSharp;
 using System.Windows.Forms;
 using DataTable = System.Data.DataTable;
 using File = System.IO.File;
-using Deliveries.FastWrapper.ConvertEngine;
 using System.Web.Security;
 using System.Web.UI;
 

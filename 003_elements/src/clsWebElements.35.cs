@@ -3,7 +3,6 @@ using System.IO;
 using System.Net;
 using System.Data;
 using System.Text;
-using MarkdownSharp;
 
 namespace elements
 {

@@ -17,14 +17,10 @@ using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using OffregLib;
-using ZetaLongPaths;
-using System.Management.Automation;
-using System.Management.Automation.Runspaces;
 
 using System.Xml.Schema;
 using System.Windows.Forms;
 
-using Deliveries.FastWrapper.ConvertEngine;
 
 namespace elements
 {

@@ -21,7 +21,6 @@ using System.Security.Cryptography.X509Certificates;
 
 using Newtonsoft.Json;
 using System.Web.Security;
-using MarkdownSharp;
 using WelraNex;
 #endregion
 

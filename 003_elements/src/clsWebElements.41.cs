@@ -23,9 +23,7 @@ using System.Net.Http.Headers;
 using System.Security.Claims;
 using System.IdentityModel.Tokens.Jwt;
 using System.Net.Sockets;
-using MarkdownSharp;
 using System.Security.Cryptography.X509Certificates;
-using ZetaLongPaths;
 
 namespace elements
 {

@@ -13,14 +13,6 @@ using System.Data.OleDb;
 using System.Xml.Serialization;
 
 using Deliveries;
-using Deliveries.Settings;
-using Library.Addons;
-using Library.CustomDB;
-using Library.ClientSocket;
-using Library.TSPrint;
-using Library.OSD;
-using Library.PackageInfo;
-using Library.ELMUpgrade;
 using WelraNex;
 
 namespace elements

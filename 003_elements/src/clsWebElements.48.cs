@@ -4,7 +4,6 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Text;
-using Elements;
 using Newtonsoft.Json;
 using Deliveries;
 using System.IO;
@@ -15,7 +14,7 @@ using System.Net.Mail;
 
 namespace elements
 {
-    public class clsWebElements
+    public partial class clsWebElements
     {
         #region syslog
         /// <summary>

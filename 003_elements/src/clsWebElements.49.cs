@@ -7,14 +7,10 @@ using System.Data.SqlClient;
 using System.Xml.Linq;
 using System.Xml.Serialization;
 using System.Windows.Forms;
-using MarkdownSharp;
-using static WelraNex.clsCrypt;
-using static WelraNex.clsCryptropia;
 using System.Net.Http;
 using Newtonsoft.Json;
 using System.Net.Http.Headers;
 using System.IO.Compression;
-using ZetaLongPaths;
 using OfficeOpenXml;
 using System.Security.Policy;
 #if PackageProvider

@@ -14,7 +14,6 @@ using System.Web.SessionState;
 using Microsoft.VisualBasic;
 using System.Linq;
 using OfficeOpenXml;
-using ZetaLongPaths;
 
 using System.IO.Compression;
 
@@ -23,22 +22,12 @@ using System.IdentityModel.Tokens.Jwt;
 
 using DataTable = System.Data.DataTable;
 
-using clsDeliveries = tdDeliveriesWeb.clsDB_Deliveries;
 
 
 namespace elements 
 {
 	public partial class clsWebElements 
 	{
-        private static string sqlEscapeLiteral(string lsValue)
-        {
-            if (lsValue == null)
-            {
-                return "";
-            }
-
-            return lsValue.Replace("'", "''");
-        }
 
         public static System.Data.DataTable robotreportGetDataTicketHeader(string lsTestId, string lsConnectionString, string lsLanguage, string lsMapPath)
         {

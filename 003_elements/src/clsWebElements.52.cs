@@ -11,7 +11,6 @@ using System;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Windows.Forms;
-using ZetaLongPaths;
 using WelraNex;
 
 namespace elements

@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.IO;
 using WelraNex;
-using TracesAndDeliveries.Model;
 
 namespace elements
 {

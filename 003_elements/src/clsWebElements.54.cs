@@ -4,12 +4,6 @@ using System.Text;
 using System.Data;
 namespace elements {
 	public partial class clsWebElements {
-		private static string EscapeSqlLiteral(string lsValue) {
-			if(lsValue==null) {
-				return null;
-			}
-			return lsValue.Replace("'","''");
-		}
 		public static string robotreportGetHTMLVerdictHistory(DataTable loDataTable, string lsLanguage, string lsMapPath) {
 			StringBuilder lcHTML = new StringBuilder();
 			string lsColor = "#ffffff";

@@ -22,7 +22,7 @@ namespace elements
             return lsValue.Replace("'", "''");
         }
 
-        private static string JsonAttributeValue(string lsValue)
+        private static string JsonUnicodeAttributeValue(string lsValue)
         {
             if (lsValue == null)
             {
@@ -53,7 +53,7 @@ namespace elements
             StringBuilder loHTML = new StringBuilder();
             string lsBackgroundColor = "#ffffff";
 
-            loHTML.AppendLine("<table style='width: 100%;'><tr><td><h2 class='sidebarmenu'>Software</h2></td><td style='width: 36px;'><div class='divButton' onclick='jsoncommondialog(event,\"{\\\"clientid\\\":\\\"" + JsonAttributeValue(lsClientId) + "\\\",\\\"deployid\\\":\\\"" + JsonAttributeValue(lsDeployId) + "\\\",\\\"action\\\":\\\"edit\\\", \\\"language\\\":\\\"" + JsonAttributeValue(lsLanguage) + "\\\",\\\"packagetype\\\":\\\"software\\\"}\",\"libraryPropertyDialog\",true)'><img src='/fragments2/content/images/edit.svg' style='width: 22px; height: 22px;'></div></td></tr></table><br />");
+            loHTML.AppendLine("<table style='width: 100%;'><tr><td><h2 class='sidebarmenu'>Software</h2></td><td style='width: 36px;'><div class='divButton' onclick='jsoncommondialog(event,\"{\\\"clientid\\\":\\\"" + JsonUnicodeAttributeValue(lsClientId) + "\\\",\\\"deployid\\\":\\\"" + JsonUnicodeAttributeValue(lsDeployId) + "\\\",\\\"action\\\":\\\"edit\\\", \\\"language\\\":\\\"" + JsonUnicodeAttributeValue(lsLanguage) + "\\\",\\\"packagetype\\\":\\\"software\\\"}\",\"libraryPropertyDialog\",true)'><img src='/fragments2/content/images/edit.svg' style='width: 22px; height: 22px;'></div></td></tr></table><br />");
             loHTML.AppendLine("<table style='width: 100%;' class='gridsearchtable'>");
             foreach (DataRow loRow in loTable.Rows)
             {
@@ -375,7 +375,7 @@ namespace elements
                                 lsBackgroundColor = "#5aa1dd";
                             }
 
-                            loHTML.AppendLine("<tr class='patchpatchrow' id='patchpatchrow" + WebUtility.HtmlEncode(loRow["id"].ToString()) + "' style=\"background-color: " + lsBackgroundColor + ";\" onclick='patchhotfixclick(event,\"{\\\"clientid\\\":\\\"" + JsonAttributeValue(lsClientId) + "\\\",\\\"hotfixid\\\":\\\"" + JsonAttributeValue(loRow["id"].ToString()) + "\\\",\\\"language\\\":\\\"" + JsonAttributeValue(lsLanguage) + "\\\"}\")'   >");
+                            loHTML.AppendLine("<tr class='patchpatchrow' id='patchpatchrow" + WebUtility.HtmlEncode(loRow["id"].ToString()) + "' style=\"background-color: " + lsBackgroundColor + ";\" onclick='patchhotfixclick(event,\"{\\\"clientid\\\":\\\"" + JsonUnicodeAttributeValue(lsClientId) + "\\\",\\\"hotfixid\\\":\\\"" + JsonUnicodeAttributeValue(loRow["id"].ToString()) + "\\\",\\\"language\\\":\\\"" + JsonUnicodeAttributeValue(lsLanguage) + "\\\"}\")'   >");
                             // shelper_image and shelper_searchtag are already-built HTML from
                             // patchingGetDataPatches, so they are not encoded again here.
                             loHTML.AppendLine("<td style=\"width: 36px; cursor: pointer;\">" + loRow["shelper_image"].ToString() + "</td>");
@@ -413,7 +413,7 @@ namespace elements
                                 // example, 12 installed and 3 not installed gives "12/15".
                                 loHTML.AppendLine("<td style='text-align: right; padding-right: 4px; padding-left: 4px;'>" + liCountInstalled.ToString() + "/" + (liCountInstalled + liCountNotInstalled).ToString() + "</td>");
                             }
-                            loHTML.AppendLine("<td style='width: 36px;'><div class='divButton' onclick='jsoncommondialog(event,\"{\\\"clientid\\\":\\\"" + JsonAttributeValue(lsClientId) + "\\\",\\\"hotfixid\\\":\\\"" + JsonAttributeValue(loRow["id"].ToString()) + "\\\",\\\"language\\\":\\\"" + JsonAttributeValue(lsLanguage) + "\\\"}\",\"patchTooltipDialog\",false)' ><img src='" + WebUtility.HtmlEncode(lsApplicationPath) + "/Content/images/info.svg' title='" + WebUtility.HtmlEncode(clsString.TranslateItem("information", "scheduled",lsLanguage,ref loDataSetMenu)) + "' style='width: 22px; height: 22px;' /></div></td>");
+                            loHTML.AppendLine("<td style='width: 36px;'><div class='divButton' onclick='jsoncommondialog(event,\"{\\\"clientid\\\":\\\"" + JsonUnicodeAttributeValue(lsClientId) + "\\\",\\\"hotfixid\\\":\\\"" + JsonUnicodeAttributeValue(loRow["id"].ToString()) + "\\\",\\\"language\\\":\\\"" + JsonUnicodeAttributeValue(lsLanguage) + "\\\"}\",\"patchTooltipDialog\",false)' ><img src='" + WebUtility.HtmlEncode(lsApplicationPath) + "/Content/images/info.svg' title='" + WebUtility.HtmlEncode(clsString.TranslateItem("information", "scheduled",lsLanguage,ref loDataSetMenu)) + "' style='width: 22px; height: 22px;' /></div></td>");
                             loHTML.AppendLine("</tr>");
                         }
                     }
@@ -561,7 +561,7 @@ namespace elements
                 {
                     loHTML.AppendLine("<td>" + WebUtility.HtmlEncode(loRow["shelper_name"].ToString()) + "</td>");
                 }
-                loHTML.AppendLine("<td style='width: 36px;'><div class='divButton' onclick='jsoncommondialog(event,\"{\\\"tooltip\\\":\\\"" + JsonAttributeValue(lsTooltipID) + "\\\",\\\"language\\\":\\\"" + JsonAttributeValue(lsLanguage) + "\\\"}\",\"tooltipDialog\",false)'><img src='/fragments2/content/images/info.svg'  style='width: 22px; height: 22px;' /></div></td>");
+                loHTML.AppendLine("<td style='width: 36px;'><div class='divButton' onclick='jsoncommondialog(event,\"{\\\"tooltip\\\":\\\"" + JsonUnicodeAttributeValue(lsTooltipID) + "\\\",\\\"language\\\":\\\"" + JsonUnicodeAttributeValue(lsLanguage) + "\\\"}\",\"tooltipDialog\",false)'><img src='/fragments2/content/images/info.svg'  style='width: 22px; height: 22px;' /></div></td>");
                 loHTML.AppendLine("</tr>");
             }
 

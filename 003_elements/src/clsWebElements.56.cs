@@ -15,7 +15,6 @@ using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Security;
 using System.Security.AccessControl;
-using MarkdownSharp;
 using System.Security.Principal;
 using WelraNex;
 

@@ -6,7 +6,7 @@ using System.Text;
 
 namespace elements
 {
-    public class clsWebElements
+    public partial class clsWebElements
     {
         public static string requestGetHTMLDeadLine(System.Data.DataTable loDataTable, string lsFilter, string lsClientId, bool lbPrinterFriendly, string lsLanguage, string lsMapPath)
         {

@@ -1,4 +1,3 @@
-using Deliveries.FastWrapper.ConvertEngine;
 using WelraNex;
 using Newtonsoft.Json;
 using OffregLib;
@@ -14,7 +13,6 @@ using System.Web;
 using System.Web.UI;
 using System.Windows.Forms;
 using System.Xml.XPath;
-using ZetaLongPaths;
 using System.Net.NetworkInformation;
 namespace elements
 {

@@ -10,7 +10,7 @@ namespace elements
     /// <summary>
     /// Builds the option lists used by the web pages.
     /// </summary>
-    public class clsWebElements
+    public partial class clsWebElements
     {
 
         /// <summary>

@@ -278,10 +278,6 @@ namespace elements
             return lsSB.ToString();
 
         }
-        private static string JsonAttributeValue(string lsValue)
-        {
-            return HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(HttpUtility.JavaScriptStringEncode(lsValue)));
-        }
 
         public static DataTable licenseGetDataLicenseUsage(string lsClientId, string lsConnectionString, string lsLanguage, string lsApplicationPath, string lsMapPath)
         {

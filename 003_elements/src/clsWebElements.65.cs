@@ -1,4 +1,3 @@
-using Deliveries.FastWrapper.ConvertEngine;
 using WelraNex;
 using System;
 using System.Data;
@@ -664,15 +663,6 @@ namespace elements
             return sbResult.ToString();
         }
 
-        private static string SqlEscape(string lsValue)
-        {
-            return lsValue?.Replace("'", "''");
-        }
 
-        // value inside a JSON string that is itself inside a JavaScript string in an HTML attribute
-        private static string JsonAttributeValue(string lsValue)
-        {
-            return HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(HttpUtility.JavaScriptStringEncode(lsValue ?? "")));
-        }
     }
 }

@@ -21,7 +21,6 @@ using Microsoft.CSharp;
 using System.Windows.Forms;
 using Ionic.Zip;
 using System.Runtime.Remoting.Metadata.W3cXsd2001;
-using OffReg;
 using Microsoft.Win32;
 using System.Web.Configuration;
 using System.Web.Mail;

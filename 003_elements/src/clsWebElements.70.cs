@@ -5,7 +5,6 @@ using Newtonsoft.Json.Linq;
 using System.Data.SqlClient;
 using System.Web.UI;
 using System.Windows.Forms;
-using MarkdownSharp;
 using System.Text;
 using System.Net.NetworkInformation;
 using OfficeOpenXml;
@@ -22,7 +21,6 @@ using Ionic.Zlib;
 using TracesAndDeliveries;
 using System.Security.Cryptography;
 using OffregLib;
-using Deliveries.FastWrapper.ConvertEngine;
 
 namespace elements
 {

@@ -1,4 +1,3 @@
-using OffregLib.Offline;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -7,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using static elements.clsWebElements;
-using static WelraNex.clsGlobal;
 
 namespace elements {
     public partial class clsWebElements {

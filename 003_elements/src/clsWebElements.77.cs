@@ -1,4 +1,3 @@
-using Deliveries.FastWrapper.ConvertEngine;
 using System;
 using System.Data;
 using System.IO;
@@ -17,7 +16,7 @@ namespace elements
             string lsClientsFolder = lsMapPath + "\\cluebizdata\\clients\\";
             string lsEnvScanFolder = lsClientsFolder + lsClientId + "\\envscan\\";
             string lsCachedFile = lsEnvScanFolder + lsGuidelineId + "_cached.xml";
-            if (isPathInsideFolder(lsEnvScanFolder, lsClientsFolder) && isPathInsideFolder(lsCachedFile, lsEnvScanFolder) && File.Exists(lsCachedFile) && !lbForceReload)
+            if (isPathInFolder(lsEnvScanFolder, lsClientsFolder) && isPathInFolder(lsCachedFile, lsEnvScanFolder) && File.Exists(lsCachedFile) && !lbForceReload)
             {
                 dataTable = new DataTable();
                 DataSet dataSet = new DataSet();
@@ -27,7 +26,7 @@ namespace elements
             return dataTable;
         }
 
-        private static bool isPathInsideFolder(string lsPath, string lsFolder)
+        private static bool isPathInFolder(string lsPath, string lsFolder)
         {
             try
             {
@@ -338,10 +337,6 @@ namespace elements
             return stringBuilder.ToString();
         }
 
-        private static string escapeSqlLiteral(string lsValue)
-        {
-            return (lsValue ?? "").Replace("'", "''");
-        }
 
         public static DataTable softwareGetDataHeader(string lsDeployId, string lsDisplayName, string lsMultiClientId, string lsConnectionString, string lsLanguage, string lsMapPath)
         {

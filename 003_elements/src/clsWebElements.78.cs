@@ -17,11 +17,8 @@ using Newtonsoft.Json;
 using System.Dynamic;
 using System.Linq.Expressions;
 using System.Net.Http;
-using TaldedexLibrary;
 using WelraNex;
 
-using Deliveries.FastWrapper.Libraries;
-using Deliveries.FastWrapper.ConvertEngine;
 
 namespace elements
 {

@@ -6,19 +6,15 @@ using System.Security.Cryptography;
 using System.Linq.Expressions;
 using System.Runtime.CompilerServices;
 using Newtonsoft.Json.Linq;
-using ClueTracesAndDeliveries;
 using OffregLib;
 using Deliveries.FastWrapper;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.IO.Compression;
-using MarkdownSharp;
 using Microsoft.Win32;
 using System.Net.Http;
-using ClueTracesAndDeliveries.Json;
 using System.Web.SessionState;
 using Microsoft.Win32.SafeHandles;
-using ClueTracesAndDeliveries.Packages;
 using System.Windows.Forms;
 using System.Data.SqlClient;
 using WelraNex;
@@ -345,12 +341,6 @@ namespace elements
         }
 
 
-        private static string sqlEscape(string lsValue)
-        {
-            // Only doubles single quotes, so the result is fit only inside a single-quoted SQL
-            // literal; a null input becomes an empty literal rather than failing.
-            return (lsValue ?? "").Replace("'", "''");
-        }
 
 
         private static string htmlEncode(string lsValue)

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Data;
 using System.Windows.Forms;
 using Microsoft.Win32;
-using MarkdownSharp;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.IO.Compression;

@@ -5,7 +5,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.IO;
 using System.Security.Cryptography;
-using MarkdownSharp;
 using WelraNex;
 
 namespace elements

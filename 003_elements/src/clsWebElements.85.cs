@@ -12,7 +12,6 @@ using System.Web.UI;
 using System.Xml.Serialization;
 using elements;
 using WelraNex;
-using MarkdownSharp;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using OfficeOpenXml;
@@ -210,14 +209,6 @@ namespace elements
             }
         }
 
-        private static string sqlEscape(string lsValue)
-        {
-            if (lsValue == null)
-            {
-                return "";
-            }
-            return lsValue.Replace("'", "''");
-        }
 
         public static DataTable testGetDataQuestionList2(string lsTestId, string lsClientId, string lsCategory, string lsCustomFieldGroupId, string lsLanguage, string lsConnectionString, string lsApplicationPath, string lsMapPath)
         {

@@ -17,7 +17,6 @@ using System.IO.Compression;
 using System.Drawing.Imaging;
 using System.Web.UI.WebControls;
 using System.Net.NetworkInformation;
-using MarkdownSharp;
 
 namespace elements
 {

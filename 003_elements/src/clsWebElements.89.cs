@@ -2,8 +2,6 @@ using WelraNex;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Data;
-using static WelraNex.Functions;
-using static WelraNex.Info;
 
 namespace elements
 {

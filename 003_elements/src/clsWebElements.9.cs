@@ -1,6 +1,3 @@
-using DeliveriesCommunicator;
-using ELEMENTS.BackupStation;
-using ELEMENTS.SimpleJSON;
 using Newtonsoft.Json;
 using System;
 using System.Collections;
@@ -16,7 +13,7 @@ namespace elements
 	/// <summary>
 	/// Builds the data and markup for a customer's computer list and its scheduled-task table.
 	/// </summary>
-	public class clsWebElements
+	public partial class clsWebElements
 	{
 		/// <summary>
 		/// Returns one row per non-deleted, non-mobile computer of the client, ordered by name,

@@ -1,4 +1,3 @@
-using MarkdownSharp;
 using System;
 using System.Data;
 using System.IO;
@@ -13,7 +12,6 @@ using System.Text;
 using System.Web;
 using System.Web.UI;
 using TracesAndDeliveries;
-using ZetaLongPaths;
 
 
 namespace elements

@@ -17,8 +17,6 @@ using Ionic.Zlib;
 using Microsoft.Win32.SafeHandles;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using ZetaLongPaths;
-using Deliveries.FastWrapper.ConvertEngine;
 
 
 

@@ -10,12 +10,15 @@ using System.Diagnostics;
 using Debug = System.Diagnostics.Debug;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
-using Deliveries.FastWrapper.ConvertEngine;
 
 namespace elements
 {
     public partial class clsWebElements
     {
+        // The portal screens log through the report classes' pair (clsReport.23.cs).
+        internal static void writeToLogFile(string logMessage, ClueLogLevel logLevel = ClueLogLevel._2_INFO) { clsReport.writeToLogFile(logMessage, logLevel); }
+        internal static void writeToLogFileX(string logMessage, ClueLogLevel logLevel = ClueLogLevel._2_INFO) { clsReport.writeToLogFileX(logMessage, logLevel); }
+
 
         /// <summary>
         /// Returns the store catalog from content\msstore.xml as a table sorted by softwaretitle.

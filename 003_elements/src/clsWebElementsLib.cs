@@ -5,7 +5,6 @@ using System.Runtime.Versioning;
 using System.Text;
 using System.Linq;
 using System.IO.Compression;
-using ZetaLongPaths;
 
 namespace elements
 {

@@ -7,7 +7,6 @@ using Microsoft.Win32;
 using System.Net.Http;
 using System.Windows.Forms;
 using System.Data.SqlClient;
-using Deliveries.FastWrapper.ConvertEngine;
 namespace elements
 {
     public partial class clsWebElements

@@ -24,12 +24,12 @@ namespace elements
             dynamic message = obj_with_cmd;
 
             //serialize dynamic type
-            string json = message.ToString(Formatting.None);
+            string json = message.ToString(Newtonsoft.Json.Formatting.None);
 
             // The key is masked on a copy, so the real key never reaches the log.
             JObject logObj = (JObject)obj_with_cmd.DeepClone();
             logObj["key"] = "***";
-            writeToLogFile("webhookRequest\n   url: " + url + "\n   json: " + logObj.ToString(Formatting.None));
+            writeToLogFile("webhookRequest\n   url: " + url + "\n   json: " + logObj.ToString(Newtonsoft.Json.Formatting.None));
 
             try
             {

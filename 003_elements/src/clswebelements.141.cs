@@ -1,4 +1,3 @@
-using MarkdownSharp;
 using Newtonsoft.Json;
 using System;
 using System.Data;

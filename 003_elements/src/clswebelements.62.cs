@@ -8,7 +8,6 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 
-using MarkdownSharp;
 using System.Net.Http;
 using System.IO;
 

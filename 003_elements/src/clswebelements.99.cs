@@ -1,4 +1,3 @@
-using Deliveries.Convert.Library;
 using WelraNex;
 using System;
 using System.Data;
@@ -11,7 +10,6 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Security.Cryptography;
-using MarkdownSharp;
 
 namespace elements
 {

@@ -127,8 +127,8 @@ namespace elements
             {
                 writeToLogFile("ClueJsonObject.Save " + filename);
                 var formatting = indented
-                    ? Formatting.Indented
-                    : Formatting.None;
+                    ? Newtonsoft.Json.Formatting.Indented
+                    : Newtonsoft.Json.Formatting.None;
                 File.WriteAllText(filename, _jObject.ToString(formatting));
                 LockFile.Unlock(filename);
             }
@@ -149,8 +149,8 @@ namespace elements
         public string ToString(bool indented=false)
         {
             var formatting = indented
-            ? Formatting.Indented
-            : Formatting.None;
+            ? Newtonsoft.Json.Formatting.Indented
+            : Newtonsoft.Json.Formatting.None;
             
             return _jObject.ToString(formatting);
 
@@ -380,8 +380,8 @@ namespace elements
             {
                 writeToLogFile("ClueJsonArray.Save " + filename);
                 var formatting = indented
-                    ? Formatting.Indented
-                    : Formatting.None;
+                    ? Newtonsoft.Json.Formatting.Indented
+                    : Newtonsoft.Json.Formatting.None;
                 File.WriteAllText(filename, _jArray.ToString(formatting));
                 LockFile.Unlock(filename);
             }
@@ -399,8 +399,8 @@ namespace elements
         public string ToString(bool indented = false)
         {
             var formatting = indented
-            ? Formatting.Indented
-            : Formatting.None;
+            ? Newtonsoft.Json.Formatting.Indented
+            : Newtonsoft.Json.Formatting.None;
             
             return _jArray.ToString(formatting);
 

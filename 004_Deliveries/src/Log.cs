@@ -2,7 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 
-namespace Deliveries
+namespace WelraNex
 {
     public enum ClueLogLevel
     {
@@ -11,7 +11,8 @@ namespace Deliveries
         _3_WARNING,
         _4_ERROR,
         _5_FATAL,
-        _6_NOLOG
+        _6_NOLOG,
+        _1_DEBUG = 1, debug = 1, INFO = 2, info = 2, error = 4
     }
     public class ClueLog
     {
@@ -63,7 +64,7 @@ namespace Deliveries
         }
 
         public static void log(string text, ClueLogLevel loglevel = ClueLogLevel._2_INFO, 
-            string logfile="", string debugid="", Boolean notrim = false) {
+            string logfile="", string subname="", Boolean notrim = false) {
             try {
 
                 //---logfile
@@ -84,10 +85,10 @@ namespace Deliveries
                 }
 
                 //---выбор нужен ли log в зависимости от loglevel
-                if (loglevel < mySettings.loglevel && debugid != mySettings.debugid) { return; }
+                if (loglevel < mySettings.loglevel && subname != mySettings.debugid) { return; }
 
                 //---trim
-                if (loglevel == ClueLogLevel._2_INFO && !notrim && debugid != mySettings.debugid && text.Length > mySettings.maxinfo) {
+                if (loglevel == ClueLogLevel._2_INFO && !notrim && subname != mySettings.debugid && text.Length > mySettings.maxinfo) {
                     text = text.Substring(0, mySettings.maxinfo) + " ...TRIM...";
                 }
 

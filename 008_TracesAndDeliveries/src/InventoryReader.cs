@@ -8,6 +8,7 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.IO;
 using System.Globalization;
+using Deliveries = WelraNex;
 
 namespace TracesAndDeliveries
 {
