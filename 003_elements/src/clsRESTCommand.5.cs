@@ -15,8 +15,8 @@ namespace elements
     {
         public static string SendFeedback(string lsClientId, string lsUserId, string lsOwnerLogin, string lsOwnerPhone, string lsReferenceNumber, int liPriority, string lsDescription)
         {
-            clsGlobalFunctions.writeToLogFile("sendfeedback ownerlogin: " + lsOwnerLogin);
-            clsGlobalFunctions.writeToLogFile("sendfeedback description: " + lsDescription);
+            writeToLogFile("sendfeedback ownerlogin: " + lsOwnerLogin);
+            writeToLogFile("sendfeedback description: " + lsDescription);
             dynamic o = new System.Dynamic.ExpandoObject();
             string result = "";
 
@@ -53,8 +53,8 @@ namespace elements
 
                 // The request body is the envelope {"cmd":"ticketAddOrModify","data":{...}}
                 // serialized without indentation.
-                string json = a.ToString(Formatting.None);
-                clsGlobalFunctions.writeToLogFile("jsonRequest:" + json);
+                string json = a.ToString(Newtonsoft.Json.Formatting.None);
+                writeToLogFile("jsonRequest:" + json);
 
                 // Disposing the writer flushes and closes the request stream, which must happen
                 // before GetResponse sends the request.
@@ -73,7 +73,7 @@ namespace elements
                 }
 
 
-                clsGlobalFunctions.writeToLogFile(text);
+                writeToLogFile(text);
 
 
                 JsonSerializerSettings settings = new JsonSerializerSettings();
@@ -89,7 +89,7 @@ namespace elements
                 }
                 catch (Exception e)
                 {
-                    clsGlobalFunctions.writeToLogFile("getJsonObj error: " + e.Message);
+                    writeToLogFile("getJsonObj error: " + e.Message);
                 }
 
             }

@@ -331,7 +331,7 @@ namespace elements
                             // The image chosen depends on the last ping against the threshold of
                             // 10 and the dead-day count. A non-numeric lsHostDeadDays throws in
                             // Convert.ToInt32 and leaves the image empty.
-                            dbRow2["shelper_online"] = lsApplicationPath + "/Content/images/" + loHelperString.GetImageForOnline((DateTime)dbRows[0]["lastpingdate"], 10, Convert.ToInt32(lsHostDeadDays));
+                            dbRow2["shelper_online"] = lsApplicationPath + "/Content/images/" + loHelperString.GetImageForOnline((DateTime)dbRows[0]["lastpingdate"], 10, Convert.ToInt32(lsHostDeadDays), false, "", "");
                         }
                         catch { }
                         try { dbRow2["hasbattery"] = dbRows[0]["hasbattery"]; } catch { }

@@ -147,7 +147,7 @@ namespace elements
                 // lastpingdate is DBNull and the cast fails.
                 lrDataRow["simage_online"] = "<img src='"+lsApplicationPath+ "/Content/images/power_off.svg' style='width: 22px; height: 22px;' />";
                 try {
-                    lrDataRow["simage_online"] = "<img src='" + lsApplicationPath + "/Content/images/" + lcString.GetImageForOnline((DateTime)lrDataRow["lastpingdate"], 10, 90, lbWirelessState, lrDataRow["donotdisturb"].ToString()) + "'  style='width: 22px; height: 22px;' />";
+                    lrDataRow["simage_online"] = "<img src='" + lsApplicationPath + "/Content/images/" + lcString.GetImageForOnline((DateTime)lrDataRow["lastpingdate"], 10, 90, lbWirelessState, lrDataRow["donotdisturb"].ToString(), "") + "'  style='width: 22px; height: 22px;' />";
                 }
                 catch { }
                 lrDataRow["bhelper_remoteimgvisible"] = false;

@@ -131,7 +131,7 @@ namespace elements
                         }
                         // Graph data has no battery flag, so "false" is passed and the type comes
                         // from manufacturer, model, name and OS only.
-                        lsPCType = clsString.GetPCTypeFromPC("false", ldrMDM["manufacturer"].ToString(), ldrMDM["model"].ToString(), lsPCName, ldrMDM["operatingSystem"].ToString());
+                        lsPCType = clsString.GetPCTypeFromPC("false", ldrMDM["manufacturer"].ToString(), ldrMDM["model"].ToString(), lsPCName, ldrMDM["operatingSystem"].ToString(), "", "");
                         lsVersion = clsString.GetImageForPC(lsPCType);
                         lsManufacturer = clsString.FlattenManufacturer(ldrMDM["manufacturer"].ToString());
                         lsModel = clsString.FlattenProduct(ldrMDM["model"].ToString());
@@ -263,7 +263,7 @@ namespace elements
                     {
                         lsCPUName = ldrCPU["name"].ToString();
                     }
-                    lsYear = clsString.GetProcessorYear(lsCPUName);
+                    lsYear = clsString.GetProcessorYear(lsCPUName, "");
 
                     DataRow ldrTR;
                     ldrTR = ldt.NewRow();
