@@ -1380,6 +1380,630 @@ namespace elements
 				coSelectedSubType = value;
 			}
 		}
+
+		/// <summary>
+		/// The camelCase names are the ones GeneratePackage sets; deliveriesSetupPath and
+		/// deliveriesSetupCorePath share their fields with DeliveriesSetupPath/DeliveriesSetupCorePath.
+		/// </summary>
+
+		public string DeployPath
+		{
+			get
+			{
+				return csDeployPath;
+			}
+			set
+			{
+				csDeployPath = value;
+			}
+		}
+
+		public string ReleaseName
+		{
+			get
+			{
+				return csReleaseName;
+			}
+			set
+			{
+				csReleaseName = value;
+			}
+		}
+
+		public string Version
+		{
+			get
+			{
+				return csVersion;
+			}
+			set
+			{
+				csVersion = value;
+			}
+		}
+
+		public string ForceUninstallKey
+		{
+			get
+			{
+				return csForceUninstallkey;
+			}
+			set
+			{
+				csForceUninstallkey = value;
+			}
+		}
+
+		public string Languages
+		{
+			get
+			{
+				return csLanguages;
+			}
+			set
+			{
+				csLanguages = value;
+			}
+		}
+
+		public string OriginalSoftwareId
+		{
+			get
+			{
+				return csOriginalSoftwareId;
+			}
+			set
+			{
+				csOriginalSoftwareId = value;
+			}
+		}
+
+		public string UploadedMainFile
+		{
+			get
+			{
+				return csUploadedMainFile;
+			}
+			set
+			{
+				csUploadedMainFile = value;
+			}
+		}
+
+		public string ExtractedPath
+		{
+			get
+			{
+				return csExtractedPath;
+			}
+			set
+			{
+				csExtractedPath = value;
+			}
+		}
+
+		public string ExtractedMainFile
+		{
+			get
+			{
+				return csExtractedMainFile;
+			}
+			set
+			{
+				csExtractedMainFile = value;
+			}
+		}
+
+		public string TempPath
+		{
+			get
+			{
+				return csTempPath;
+			}
+			set
+			{
+				csTempPath = value;
+			}
+		}
+
+		public string ImagePath
+		{
+			get
+			{
+				return csImagePath;
+			}
+			set
+			{
+				csImagePath = value;
+			}
+		}
+
+		public string FinalPath
+		{
+			get
+			{
+				return csFinalPath;
+			}
+			set
+			{
+				csFinalPath = value;
+			}
+		}
+
+		public string FinalZipPath
+		{
+			get
+			{
+				return csFinalZipPath;
+			}
+			set
+			{
+				csFinalZipPath = value;
+			}
+		}
+
+		public string SnapshotPath
+		{
+			get
+			{
+				return csSnapshotPath;
+			}
+			set
+			{
+				csSnapshotPath = value;
+			}
+		}
+
+		public string MSStoreDownloader
+		{
+			get
+			{
+				return csMSStoreDownloader;
+			}
+			set
+			{
+				csMSStoreDownloader = value;
+			}
+		}
+
+		public string DMGLabel
+		{
+			get
+			{
+				return csDMGLabel;
+			}
+			set
+			{
+				csDMGLabel = value;
+			}
+		}
+
+		public string SigningServer
+		{
+			get
+			{
+				return csSigningServer;
+			}
+			set
+			{
+				csSigningServer = value;
+			}
+		}
+
+		public string sevenzPath
+		{
+			get
+			{
+				return cs7zPath;
+			}
+			set
+			{
+				cs7zPath = value;
+			}
+		}
+
+		public string gscaperPath
+		{
+			get
+			{
+				return csgscaperPath;
+			}
+			set
+			{
+				csgscaperPath = value;
+			}
+		}
+
+		public string icnsreaderPath
+		{
+			get
+			{
+				return csicnsreaderPath;
+			}
+			set
+			{
+				csicnsreaderPath = value;
+			}
+		}
+
+		public string azuresignPath
+		{
+			get
+			{
+				return csazuresignPath;
+			}
+			set
+			{
+				csazuresignPath = value;
+			}
+		}
+
+		public string plutilPath
+		{
+			get
+			{
+				return csplutilPath;
+			}
+			set
+			{
+				csplutilPath = value;
+			}
+		}
+
+		public string officePath
+		{
+			get
+			{
+				return csofficePath;
+			}
+			set
+			{
+				csofficePath = value;
+			}
+		}
+
+		public string psfPath
+		{
+			get
+			{
+				return cspsfPath;
+			}
+			set
+			{
+				cspsfPath = value;
+			}
+		}
+
+		public string appVPath
+		{
+			get
+			{
+				return csAppVPath;
+			}
+			set
+			{
+				csAppVPath = value;
+			}
+		}
+
+		public string appVExternalPath
+		{
+			get
+			{
+				return csAppVExternalPath;
+			}
+			set
+			{
+				csAppVExternalPath = value;
+			}
+		}
+
+		public string deliveriesSetupPath
+		{
+			get
+			{
+				return csDeliveriesSetupPath;
+			}
+			set
+			{
+				csDeliveriesSetupPath = value;
+			}
+		}
+
+		public string deliveriesSetupMacPath
+		{
+			get
+			{
+				return csDeliveriesSetupMacPath;
+			}
+			set
+			{
+				csDeliveriesSetupMacPath = value;
+			}
+		}
+
+		public string deliveriesSetupCorePath
+		{
+			get
+			{
+				return csDeliveriesSetupCorePath;
+			}
+			set
+			{
+				csDeliveriesSetupCorePath = value;
+			}
+		}
+
+		public string makeAppXPath
+		{
+			get
+			{
+				return csMakeAppXPath;
+			}
+			set
+			{
+				csMakeAppXPath = value;
+			}
+		}
+
+		public string makePriPath
+		{
+			get
+			{
+				return csMakePriPath;
+			}
+			set
+			{
+				csMakePriPath = value;
+			}
+		}
+
+		public string deployTemplatePath
+		{
+			get
+			{
+				return csDeployTemplatePath;
+			}
+			set
+			{
+				csDeployTemplatePath = value;
+			}
+		}
+
+		public string certificatePublisher
+		{
+			get
+			{
+				return csCertificatePublisher;
+			}
+			set
+			{
+				csCertificatePublisher = value;
+			}
+		}
+
+		public string signToolCertificate
+		{
+			get
+			{
+				return csSignToolCertificate;
+			}
+			set
+			{
+				csSignToolCertificate = value;
+			}
+		}
+
+		public string certificateKVU
+		{
+			get
+			{
+				return csCertificateKVU;
+			}
+			set
+			{
+				csCertificateKVU = value;
+			}
+		}
+
+		public string certificateKVT
+		{
+			get
+			{
+				return csCertificateKVT;
+			}
+			set
+			{
+				csCertificateKVT = value;
+			}
+		}
+
+		public string certificateKVI
+		{
+			get
+			{
+				return csCertificateKVI;
+			}
+			set
+			{
+				csCertificateKVI = value;
+			}
+		}
+
+		public string certificateKVS
+		{
+			get
+			{
+				return csCertificateKVS;
+			}
+			set
+			{
+				csCertificateKVS = value;
+			}
+		}
+
+		public string certificateKVC
+		{
+			get
+			{
+				return csCertificateKVC;
+			}
+			set
+			{
+				csCertificateKVC = value;
+			}
+		}
+
+		public string signToolPath
+		{
+			get
+			{
+				return csSignToolPath;
+			}
+			set
+			{
+				csSignToolPath = value;
+			}
+		}
+
+		public string inTuneWinAppUtilPath
+		{
+			get
+			{
+				return csInTuneWinAppUtilPath;
+			}
+			set
+			{
+				csInTuneWinAppUtilPath = value;
+			}
+		}
+
+		public string inTuneMacAppUtilPath
+		{
+			get
+			{
+				return csInTuneMacAppUtilPath;
+			}
+			set
+			{
+				csInTuneMacAppUtilPath = value;
+			}
+		}
+
+		public string msiTemplate
+		{
+			get
+			{
+				return csMSITemplate;
+			}
+			set
+			{
+				csMSITemplate = value;
+			}
+		}
+
+		public ArchitectureType Architecture
+		{
+			get
+			{
+				return coArchitecture;
+			}
+			set
+			{
+				coArchitecture = value;
+			}
+		}
+
+		/// <summary>
+		/// Reads back the enum member name ("x86", "x64", "arm", "arm64"). Matching on set is
+		/// case-insensitive; "amd64" counts as x64, and any other text (e.g. "neutral") gives x86.
+		/// </summary>
+		public string ArchitectureAsString
+		{
+			get
+			{
+				return coArchitecture.ToString();
+			}
+			set
+			{
+				coArchitecture = ArchitectureType.x86;
+				switch (value.ToLower())
+				{
+					case "x64":
+					case "amd64":
+						{
+							coArchitecture = ArchitectureType.x64;
+							break;
+						}
+					case "arm":
+						{
+							coArchitecture = ArchitectureType.arm;
+							break;
+						}
+					case "arm64":
+						{
+							coArchitecture = ArchitectureType.arm64;
+							break;
+						}
+				}
+			}
+		}
+
+		public string TargetTypeAsString
+		{
+			get
+			{
+				return coTargetType.ToString();
+			}
+		}
+
+		/// <summary>
+		/// Languages holds "EN" or a list such as "EN;DE" (or "EN,DE"). RealLanguages gives the single
+		/// language, or "ML" for several (as the download naming does).
+		/// </summary>
+		public string RealLanguages
+		{
+			get
+			{
+				string lsLanguages = csLanguages.Trim();
+				if (lsLanguages.Contains(";") || lsLanguages.Contains(","))
+				{
+					return "ML";
+				}
+				return lsLanguages;
+			}
+		}
+
+		/// <summary>
+		/// Three-letter form of the language: DEU, ENU, FRA, ITA, SVE, ESN; several or no languages
+		/// give "MUI".
+		/// </summary>
+		public string RealLanguages3
+		{
+			get
+			{
+				switch (RealLanguages.ToUpper())
+				{
+					case "DE":
+						return "DEU";
+					case "EN":
+						return "ENU";
+					case "FR":
+						return "FRA";
+					case "IT":
+						return "ITA";
+					case "SE":
+						return "SVE";
+					case "ES":
+						return "ESN";
+					case "ML":
+					case "":
+						return "MUI";
+				}
+				return RealLanguages.ToUpper();
+			}
+		}
+
 		#endregion
 	}
 }

@@ -350,7 +350,7 @@ namespace elements
       catch { }
       try
       {
-        System.IO.File.Copy(MSITemplate, lsTargetFile, true);
+        System.IO.File.Copy(msiTemplate, lsTargetFile, true);
       }
       catch { }
 
