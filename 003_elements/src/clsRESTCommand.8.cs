@@ -41,17 +41,17 @@ namespace elements
             string lsPath = lsMapPath + "\\FentatiaData\\clients\\" + lsClientId + "\\" + lsRelativePath;
             try
             {
-                // The trailing backslash is trimmed so that the parent comparison and the prefix
+                // The trailing separator is trimmed so that the parent comparison and the prefix
                 // test below compare like with like.
-                string lsClientsFolder = Path.GetFullPath(lsMapPath + "\\FentatiaData\\clients\\").TrimEnd('\\');
-                string lsClientFolder = Path.GetFullPath(lsClientsFolder + "\\" + lsClientId + "\\").TrimEnd('\\');
+                string lsClientsFolder = Path.GetFullPath(lsMapPath + "\\FentatiaData\\clients\\").TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+                string lsClientFolder = Path.GetFullPath(lsClientsFolder + "\\" + lsClientId + "\\").TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                 // Rejects a client id that is empty, contains separators, or contains "..". In
                 // each of these cases the resolved folder's parent is not the clients folder.
                 if (!string.Equals(Path.GetDirectoryName(lsClientFolder), lsClientsFolder, StringComparison.OrdinalIgnoreCase))
                     return null;
-                // The extra "\\" in the prefix stops a sibling folder such as "clientX2" from
+                // The extra separator in the prefix stops a sibling folder such as "clientX2" from
                 // matching "clientX".
-                if (!Path.GetFullPath(lsPath).StartsWith(lsClientFolder + "\\", StringComparison.OrdinalIgnoreCase))
+                if (!Path.GetFullPath(lsPath).StartsWith(lsClientFolder + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                     return null;
             }
             catch
