@@ -1,0 +1,93 @@
+using System;
+using System.Data;
+using System.IO;
+using System.Linq;
+using elements;
+using OfficeOpenXml;
+using Xunit;
+
+namespace Tests
+{
+    public class ReportTests
+    {
+        [Fact]
+        public void GetTracesPCByClientListsLiveDevicesWithOwnerAndLeavesDeadOnesOut()
+        {
+            string lsClientName = "inventory " + Guid.NewGuid();
+            string lsClientId = RestDb.AddClient(lsClientName);
+            string lsAliveId = RestDb.AddComputer(lsClientId, "PC-ALIVE", DateTime.Now);
+            RestDb.AddComputer(lsClientId, "PC-DEAD", DateTime.Now.AddDays(-200));
+            string lsLoginId = Guid.NewGuid().ToString();
+            RestDb.Exec("INSERT INTO [pe_login] ([login_id], [sLogin], [sFriendlyName]) VALUES (@p0, 'anna', 'Anna Muster')", lsLoginId);
+            RestDb.Exec("INSERT INTO [pe_loginrelation] ([table_id], [login_id], [host_id]) VALUES (@p0, @p1, @p2)", Guid.NewGuid().ToString(), lsLoginId, lsAliveId);
+
+            DataTable loTable = new clsReport("").GetTracesPCByClient(RestDb.ConnectionString, "/fragments2", RestDb.MapPath(), lsClientId);
+
+            DataRow loRow = Assert.Single(loTable.Rows.Cast<DataRow>());
+            Assert.Equal("PC-ALIVE", loRow["Name"].ToString());
+            Assert.Equal(lsClientName, loRow["shelper_product"].ToString());
+            Assert.Equal("Anna Muster", loRow["sFriendlyName"].ToString());
+            Assert.Equal("power_on.svg", loRow["simage_online"].ToString());
+        }
+
+        [Fact]
+        public void ExportTracesComputersWritesAWorkbookWithOneRowPerDevice()
+        {
+            string lsClientName = "export " + Guid.NewGuid();
+            string lsClientId = RestDb.AddClient(lsClientName);
+            string lsComputerId = RestDb.AddComputer(lsClientId, "PC-XLS", DateTime.Now);
+            RestDb.Exec("UPDATE [trc_Computer] SET [PCManufacturer]='Dell Inc.', [PCModel]='Latitude 7490', [MemoryBytes]=@p1 WHERE [Id]=@p0", lsComputerId, 16L * 1024 * 1024 * 1024);
+
+            byte[] loBytes = new clsReport("").ExportTracesComputers(RestDb.ConnectionString, lsClientId, "", RestDb.MapPath());
+
+            using (ExcelPackage loPackage = new ExcelPackage(new MemoryStream(loBytes)))
+            {
+                ExcelWorksheet loSheet = loPackage.Workbook.Worksheets["PC"];
+                Assert.NotNull(loSheet);
+                int liName = Enumerable.Range(1, loSheet.Dimension.End.Column).First(c => loSheet.Cells[1, c].Text == "Name");
+                int liMemory = Enumerable.Range(1, loSheet.Dimension.End.Column).First(c => loSheet.Cells[1, c].Text == "Memory");
+                int liCustomer = Enumerable.Range(1, loSheet.Dimension.End.Column).First(c => loSheet.Cells[1, c].Text == "Customer");
+                Assert.Equal(2, loSheet.Dimension.End.Row);
+                Assert.Equal("PC-XLS", loSheet.Cells[2, liName].Text);
+                Assert.Equal("16384", loSheet.Cells[2, liMemory].Text);
+                Assert.Equal(lsClientName, loSheet.Cells[2, liCustomer].Text);
+                Assert.NotNull(loPackage.Workbook.Worksheets["Monitor"]);
+            }
+        }
+
+        [Fact]
+        public void GetFeaturesRendersTheFeatureTreeAsHtml()
+        {
+            string lsPackageId = "pkg-" + Guid.NewGuid().ToString("N");
+            RestDb.Exec("INSERT INTO [ele_SyncElements] ([sIdentifier], [sType]) VALUES (@p0, 'msi')", lsPackageId);
+            RestDb.Exec("INSERT INTO [ele_MSIProperty] ([table_id], [sIdentifier], [Property], [Value]) VALUES (@p0, @p1, 'INSTALLLEVEL', '100')", Guid.NewGuid().ToString(), lsPackageId);
+            RestDb.Exec("INSERT INTO [ele_MSIFeature] ([table_id], [sIdentifier], [Feature], [Feature_Parent], [Title], [Description], [Display], [Level], [Attributes]) VALUES (@p0, @p1, 'Main', '', 'Main program', '', 2, 1, 0)", Guid.NewGuid().ToString(), lsPackageId);
+            RestDb.Exec("INSERT INTO [ele_MSIFeature] ([table_id], [sIdentifier], [Feature], [Feature_Parent], [Title], [Description], [Display], [Level], [Attributes]) VALUES (@p0, @p1, 'Docs', 'Main', 'Documentation', 'manuals', 4, 200, 0)", Guid.NewGuid().ToString(), lsPackageId);
+
+            string lsHtml = new clsReport("").GetFeatures(lsPackageId, RestDb.Open(), "/img/");
+
+            Assert.Contains("<h2>Features</h2>", lsHtml);
+            int liMain = lsHtml.IndexOf("Main program");
+            int liDocs = lsHtml.IndexOf("Documentation (manuals)");
+            Assert.True(liMain > 0 && liDocs > liMain);
+            Assert.Contains("/img/featurewhite_enabled.png", lsHtml.Substring(0, liMain));
+            Assert.Contains("/img/featurewhite_disabled.png", lsHtml.Substring(liMain, liDocs - liMain));
+        }
+
+        [Fact]
+        public void GetWindowsVersionsJoinsTheStoredSystemsWithTheWindows10Builds()
+        {
+            string lsFamilyId = Guid.NewGuid().ToString();
+            string lsTitle = "W7ENT " + Guid.NewGuid().ToString("N").Substring(0, 8);
+            RestDb.Exec("INSERT INTO [pe_osfamily] ([osfamily_id], [sFamilyTitle]) VALUES (@p0, 'Windows 7')", lsFamilyId);
+            RestDb.Exec("INSERT INTO [pe_os] ([os_id], [osfamily_id], [ostitle], [oslongtitle], [order]) VALUES (@p0, @p1, @p2, 'Windows 7 Enterprise', 1)", Guid.NewGuid().ToString(), lsFamilyId, lsTitle);
+
+            DataTable loTable = new clsReport("").GetWindowsVersions(RestDb.Open());
+
+            DataRow loRow = loTable.Select("os='" + lsTitle + "'").Single();
+            Assert.Equal("Windows 7", loRow["osfamily"].ToString());
+            Assert.Equal("6.1.7600.0", loRow["version"].ToString());
+            Assert.Equal("10.0.16299.19", loTable.Select("ostitle='Windows 10 Professional x86 (1709)'").Single()["version"].ToString());
+        }
+    }
+}

@@ -1,0 +1,91 @@
+using System;
+using System.Data;
+using System.Data.SqlClient;
+using System.IO;
+using elements;
+
+namespace Tests
+{
+    // Database access for the REST and report tests: the SQL Server stand-in named by
+    // BACKEND_TEST_DB. Seed rows go in with parameters; every test uses its own fresh ids.
+    internal static class RestDb
+    {
+        public static string ConnectionString
+        {
+            get
+            {
+                string lsConnection = Environment.GetEnvironmentVariable("BACKEND_TEST_DB");
+                if (string.IsNullOrEmpty(lsConnection))
+                    throw new InvalidOperationException("BACKEND_TEST_DB is not set");
+                return lsConnection;
+            }
+        }
+
+        public static clsDB Open()
+        {
+            clsDB lcDB = new clsDB("");
+            lcDB.ConnectionString = ConnectionString;
+            lcDB.Connected = true;
+            return lcDB;
+        }
+
+        private static SqlCommand Command(SqlConnection loConnection, string lsSql, object[] loValues)
+        {
+            SqlCommand loCommand = new SqlCommand(lsSql, loConnection);
+            for (int i = 0; i < loValues.Length; i++)
+                loCommand.Parameters.AddWithValue("@p" + i, loValues[i] ?? DBNull.Value);
+            return loCommand;
+        }
+
+        public static void Exec(string lsSql, params object[] loValues)
+        {
+            using (SqlConnection loConnection = new SqlConnection(ConnectionString))
+            {
+                loConnection.Open();
+                Command(loConnection, lsSql, loValues).ExecuteNonQuery();
+            }
+        }
+
+        public static DataTable Table(string lsSql, params object[] loValues)
+        {
+            using (SqlConnection loConnection = new SqlConnection(ConnectionString))
+            {
+                loConnection.Open();
+                DataTable loTable = new DataTable();
+                new SqlDataAdapter(Command(loConnection, lsSql, loValues)).Fill(loTable);
+                return loTable;
+            }
+        }
+
+        public static int Count(string lsSql, params object[] loValues)
+        {
+            return Convert.ToInt32(Table(lsSql, loValues).Rows[0][0]);
+        }
+
+        public static string AddClient(string lsName)
+        {
+            string lsClientId = Guid.NewGuid().ToString();
+            Exec("INSERT INTO [cus_Clients] ([client_id], [sName], [sAddress], [sTown]) VALUES (@p0, @p1, '', '')", lsClientId, lsName);
+            return lsClientId;
+        }
+
+        public static string AddComputer(string lsClientId, string lsName, DateTime ldLastPing)
+        {
+            string lsComputerId = Guid.NewGuid().ToString();
+            Exec("INSERT INTO [trc_Computer] ([Id], [ClientId], [Name], [CreatedDate], [LastPingDate], [IPAddress], [Online]) VALUES (@p0, @p1, @p2, @p3, @p3, '10.0.0.5', 1)", lsComputerId, lsClientId, lsName, ldLastPing);
+            return lsComputerId;
+        }
+
+        public static void SetMeta(string lsTable, string lsClientId, string lsName, string lsValue)
+        {
+            Exec("INSERT INTO [" + lsTable + "] ([table_id], [client_id], [sName], [sValue]) VALUES (@p0, @p1, @p2, @p3)", Guid.NewGuid().ToString(), lsClientId, lsName, lsValue);
+        }
+
+        public static string MapPath()
+        {
+            string lsMapPath = Path.Combine(Path.GetTempPath(), "resttest_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(lsMapPath);
+            return lsMapPath;
+        }
+    }
+}
