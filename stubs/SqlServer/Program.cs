@@ -2,7 +2,8 @@
 // which can't be had here. A small TDS server on 127.0.0.1 that keeps each database (the Initial
 // Catalog named in the login) in a SQLite file <data folder>/<catalog>.db; a new database gets the
 // schema file run into it.
-//   usage: dotnet SqlServer.dll <port> <data folder> [schema.sql]
+//   usage: dotnet SqlServer.dll <port> <data folder> [schema.sql]     (port 0: any free port; the
+//   first line printed names the port: "... listening on 127.0.0.1,<port> ...")
 //   SQLSTANDIN_TRACE=1 logs every request and its SQLite translation to stderr.
 using System;
 using System.IO;
@@ -32,7 +33,9 @@ namespace SqlServerStandIn
             Directory.CreateDirectory(dataDir);
             var listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
-            Console.WriteLine("SQL Server stand-in listening on 127.0.0.1," + port + ", data in " + dataDir);
+            port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            Console.WriteLine("SQL Server stand-in listening on 127.0.0.1," + port + " data in " + dataDir);
+            Console.Out.Flush();
             while (true)
             {
                 var c = listener.AcceptTcpClient();
