@@ -13,9 +13,21 @@ namespace elements
 {
     public partial class clsNextFastPackage
     {
-        public virtual string Product { get; set; }
-        public virtual string Manufacturer { get; set; }
-        public virtual string UninstallKey { get; set; }
+        public virtual string Product
+        {
+            get { return csProduct; }
+            set { csProduct = value; }
+        }
+        public virtual string Manufacturer
+        {
+            get { return csManufacturer; }
+            set { csManufacturer = value; }
+        }
+        public virtual string UninstallKey
+        {
+            get { return csUninstallkey; }
+            set { csUninstallkey = value; }
+        }
 
         public static DataSet SolutionFileExportFromDatabase(string lsConnectionString, string lsFamilyId,string lsMapPath)
         {

@@ -639,6 +639,109 @@ namespace elements
         }
 
         /// <summary>
+        /// Replaces the naming variables ([Manufacturer], [Product], [ProductName], [Version],
+        /// [ReleaseName], [UninstallKey], [ProductCode], [Architecture], [Language], [Internal],
+        /// [yyyyMMdd], [StatusDate8yyyyMMdd], also in %Name% form) in a customer pattern. The
+        /// pattern's own text is kept as it is; with lbUseUnderscores the spaces in manufacturer,
+        /// product and version become underscores (or are removed for shopblankspaces=remove,
+        /// kept for shopblankspaces=space), as ResolveDownloadName does.
+        /// </summary>
+        public string ReplaceAllNamingVariables(string lsNewValue, bool lbUseUnderscores, DataTable loParameterTable)
+        {
+            string shopinternalidpattern = "00";
+            string lsBlankSpaces = "";
+            string statusdate8yyyymmdd = "";
+
+            try
+            {
+                foreach (System.Data.DataRow parameterItem in loParameterTable.Select("custom<>'true'"))
+                {
+                    switch (parameterItem["name"].ToString())
+                    {
+                        case "shopinternalidpattern":
+                            shopinternalidpattern = parameterItem["value"].ToString();
+                            break;
+                        case "shopblankspaces":
+                            lsBlankSpaces = parameterItem["value"].ToString();
+                            break;
+                        case "statusdate8yyyymmdd":
+                            statusdate8yyyymmdd = parameterItem["value"].ToString();
+                            break;
+                    }
+                }
+            }
+            catch
+            {
+
+            }
+
+            if (statusdate8yyyymmdd == "")
+            {
+                statusdate8yyyymmdd = DateTime.Now.ToString("yyyyMMdd");
+            }
+
+            int liInternalId = 1;
+            if (InternalId != "")
+            {
+                try
+                {
+                    liInternalId = Convert.ToInt32(InternalId);
+                }
+                catch
+                {
+
+                }
+            }
+
+            string lsInternalId = liInternalId.ToString();
+            try
+            {
+                lsInternalId = liInternalId.ToString(shopinternalidpattern);
+            }
+            catch
+            {
+
+            }
+
+            string myProduct = Product;
+            string myManufacturer = Manufacturer;
+            string myVersion = Version;
+            if (lbUseUnderscores == true && lsBlankSpaces != "space")
+            {
+                myProduct = Product.Replace(" ", "_");
+                myManufacturer = Manufacturer.Replace(" ", "_");
+                myVersion = Version.Replace(" ", "_");
+
+                if (lsBlankSpaces == "remove")
+                {
+                    myProduct = Product.Replace(" ", "");
+                    myManufacturer = Manufacturer.Replace(" ", "");
+                    myVersion = Version.Replace(" ", "");
+                }
+            }
+
+            writeToLogFile("ReplaceAllNamingVariables " + lsNewValue, false);
+
+            foreach (string lsFormat in new string[] { "[{0}]", "%{0}%" })
+            {
+                lsNewValue = lsNewValue.Replace(string.Format(lsFormat, "Manufacturer"), myManufacturer);
+                lsNewValue = lsNewValue.Replace(string.Format(lsFormat, "Product"), myProduct);
+                lsNewValue = lsNewValue.Replace(string.Format(lsFormat, "ProductName"), myProduct);
+                lsNewValue = lsNewValue.Replace(string.Format(lsFormat, "Version"), myVersion);
+                lsNewValue = lsNewValue.Replace(string.Format(lsFormat, "ReleaseName"), ReleaseName);
+                lsNewValue = lsNewValue.Replace(string.Format(lsFormat, "UninstallKey"), UninstallKey);
+                lsNewValue = lsNewValue.Replace(string.Format(lsFormat, "Architecture"), ArchitectureAsString);
+                lsNewValue = lsNewValue.Replace(string.Format(lsFormat, "Language"), RealLanguages3);
+                lsNewValue = lsNewValue.Replace(string.Format(lsFormat, "ProductCode"), UninstallKey);
+                lsNewValue = lsNewValue.Replace(string.Format(lsFormat, "Internal"), lsInternalId);
+                lsNewValue = lsNewValue.Replace(string.Format(lsFormat, "yyyyMMdd"), DateTime.Now.ToString("yyyyMMdd"));
+                lsNewValue = lsNewValue.Replace(string.Format(lsFormat, "StatusDate8yyyyMMdd"), statusdate8yyyymmdd);
+            }
+
+            return lsNewValue;
+        }
+
+        /// <summary>
         /// Builds a display name joined with spaces. Unknown pattern names return an empty string.
         /// </summary>
         public string ResolveApplicationName(string lsDownloadName)

@@ -94,6 +94,14 @@ namespace elements {
             dynamic objProperty = keyList[0].GetType().GetProperty(property);
             return keyList.FindAll(tst => (((string)objProperty.GetValue(tst)).ToLower().Contains(search.ToLower())));
         }
+        /// <summary>
+        /// Loads a deploy XML text into the package's deploy document.
+        /// </summary>
+        public void LoadXML(string lsXML)
+        {
+            coDeploy.LoadXml(lsXML);
+        }
+
         public virtual TargetTypeEnum TargetType {
             get { return coTargetType; }
             set { coTargetType = value; }

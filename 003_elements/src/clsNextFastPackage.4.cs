@@ -324,7 +324,7 @@ namespace elements
             // Detection runs only when no concrete type is set yet, or when the type is one of the
             // store or winget types, which an uploaded installer may replace. Any IO error, such
             // as a missing upload folder, is swallowed and leaves the type unchanged.
-            if (coNextFastPackageType == NextFastPackageTypeEnum.None || coNextFastPackageType == NextFastPackageTypeEnum.msstore || coNextFastPackageType == NextFastPackageTypeEnum.msstorexp || coNextFastPackageType == NextFastPackageTypeEnum.winget)
+            if (coNextFastPackageType == NextFastPackageTypeEnum.nothing || coNextFastPackageType == NextFastPackageTypeEnum.msstore || coNextFastPackageType == NextFastPackageTypeEnum.msstorexp || coNextFastPackageType == NextFastPackageTypeEnum.winget)
             {
                 try
                 {
@@ -424,7 +424,7 @@ namespace elements
                     }
                     // An .exe is considered only when no other installer type matched. The search
                     // stops at the first .exe found.
-                    if (coNextFastPackageType == NextFastPackageTypeEnum.None || coNextFastPackageType == NextFastPackageTypeEnum.silent)
+                    if (coNextFastPackageType == NextFastPackageTypeEnum.nothing || coNextFastPackageType == NextFastPackageTypeEnum.silent)
                     {
                         foreach (string lsFile in Directory.GetFiles(csUploadedPath, "*.*", SearchOption.TopDirectoryOnly))
                         {

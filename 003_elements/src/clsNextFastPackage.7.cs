@@ -359,11 +359,11 @@ namespace elements
             // below do nothing.
             if (lcConfigItemFiles != "")
             {
-                dtconfigitemfiles = clsWebElements.robottaskGetDataSnapshotsContent("", TempPath + @"\legacywizconfig.xmlsnapshot", "Files_and_folders");
+                dtconfigitemfiles = clsWebElements.robottaskGetDataSnapshotsContent("", TempPath + @"\legacywizconfig.xmlsnapshot", "Files_and_folders", "", "", "", "");
             }
             if (lcConfigItemReg != "")
             {
-                dtconfigitemreg = clsWebElements.robottaskGetDataSnapshotsContent("", TempPath + @"\legacywizconfig.xmlsnapshot", "Registry");
+                dtconfigitemreg = clsWebElements.robottaskGetDataSnapshotsContent("", TempPath + @"\legacywizconfig.xmlsnapshot", "Registry", "", "", "", "");
                 sbxmldeploycontent.AppendLine("<!-- configitemreg x " + dtconfigitemreg.Rows.Count + " -->");
                 sbxmldeploycontent.AppendLine("<!-- configitemreg x " + TempPath + @"\legacywizconfig.xmlsnapshot -->");
             }
@@ -372,7 +372,7 @@ namespace elements
             // columns used later.
             if (lcConfigItemShortcuts != "")
             {
-                dtconfigitemshortcuts = clsWebElements.robottaskGetDataSnapshotsContent("", TempPath + @"\legacywizconfig.xmlsnapshot", "Files_and_folders");
+                dtconfigitemshortcuts = clsWebElements.robottaskGetDataSnapshotsContent("", TempPath + @"\legacywizconfig.xmlsnapshot", "Files_and_folders", "", "", "", "");
                 sbxmldeploycontent.AppendLine("<!-- configitemshortcuts x " + dtconfigitemshortcuts.Rows.Count + " -->");
             }
 
@@ -429,7 +429,7 @@ namespace elements
                         // files are not locked.
                         sbxmldeploycontent.AppendLine("<killprocessbypath path=\"" + lcProgramfilesfolderX64 + "\" />");
                         writeToLogFile("reading " + TempPath + @"\output\output.xmlsnapshot");
-                        DataTable dtconfigitems = clsWebElements.robottaskGetDataSnapshotsContent("", TempPath + @"\output\output.xmlsnapshot", "Files_and_folders");
+                        DataTable dtconfigitems = clsWebElements.robottaskGetDataSnapshotsContent("", TempPath + @"\output\output.xmlsnapshot", "Files_and_folders", "", "", "", "");
                         writeToLogFile("found x " + dtconfigitems.Rows.Count);
 
 

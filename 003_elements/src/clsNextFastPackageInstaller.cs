@@ -1456,6 +1456,95 @@ namespace elements
 
         }
 
+        /// <summary>
+        /// Applies the wrapper step rows (type, name, parameter0, parameter1) to MSIFileName:
+        /// msistep runs the SQL in parameter0, msipropertychange sets property name to
+        /// parameter1, msipropertydelete removes property name, binaryfile puts the file
+        /// parameter1 into the Binary table row name, msisummarychange sets summary property
+        /// name to parameter1. With lbSummaryOnly only the summary rows run: a transform does not
+        /// carry summary information, so they are applied to the package itself as well.
+        /// Failures are logged; the remaining rows still run.
+        /// </summary>
+        public void ApplyFastWrapperStepsToMSI(DataTable loStepsTable, bool lbSummaryOnly)
+        {
+            writeToLogFile("ApplyFastWrapperStepsToMSI " + csMSIFileName + " summaryonly " + lbSummaryOnly.ToString());
+
+            if (lbSummaryOnly == false)
+            {
+                try
+                {
+                    Type loType = Type.GetTypeFromProgID("WindowsInstaller.Installer");
+                    dynamic loInstaller = Activator.CreateInstance(loType);
+                    dynamic loDataBase = loInstaller.OpenDatabase(csMSIFileName, 2);// open MSI for writing
+
+                    foreach (DataRow loRow in loStepsTable.Rows)
+                    {
+                        string lsName = loRow["name"].ToString();
+                        try
+                        {
+                            switch (loRow["type"].ToString())
+                            {
+                                case "msistep":
+                                    ExecuteMSIView(loDataBase, loRow["parameter0"].ToString(), null);
+                                    break;
+                                case "msipropertychange":
+                                    dynamic loChange = loInstaller.CreateRecord(2);
+                                    loChange.set_StringData(1, loRow["parameter1"].ToString());
+                                    loChange.set_StringData(2, lsName);
+                                    ExecuteMSIView(loDataBase, "UPDATE `Property` SET `Value`=? WHERE `Property`=?", loChange);
+                                    break;
+                                case "msipropertydelete":
+                                    dynamic loDelete = loInstaller.CreateRecord(1);
+                                    loDelete.set_StringData(1, lsName);
+                                    ExecuteMSIView(loDataBase, "DELETE FROM `Property` WHERE `Property`=?", loDelete);
+                                    break;
+                                case "binaryfile":
+                                    dynamic loBinaryView = loDataBase.OpenView("SELECT `Name`, `Data` FROM `Binary`");
+                                    loBinaryView.Execute();
+                                    dynamic loBinary = loInstaller.CreateRecord(2);
+                                    loBinary.set_StringData(1, lsName);
+                                    loBinary.SetStream(2, loRow["parameter1"].ToString());
+                                    loBinaryView.Modify(3, loBinary);// msiViewModifyAssign: insert or replace
+                                    loBinaryView.Close();
+                                    Marshal.FinalReleaseComObject(loBinaryView);
+                                    break;
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            writeToLogFile("ApplyFastWrapperStepsToMSI " + loRow["type"].ToString() + " " + lsName + ": " + ex.Message);
+                        }
+                    }
+
+                    loDataBase.Commit();
+                    try
+                    {
+                        Marshal.FinalReleaseComObject(loDataBase);
+                    }
+                    catch
+                    { }
+                    loDataBase = null;
+                }
+                catch (Exception ex)
+                {
+                    writeToLogFile("ApplyFastWrapperStepsToMSI: " + ex.Message);
+                }
+            }
+
+            foreach (DataRow loRow in loStepsTable.Select("type='msisummarychange'"))
+            {
+                WriteSummary(csMSIFileName, loRow["name"].ToString(), loRow["parameter1"].ToString());
+            }
+        }
+
+        private void ExecuteMSIView(dynamic loDataBase, string lsQuery, dynamic loParameters)
+        {
+            dynamic loView = loDataBase.OpenView(lsQuery);
+            loView.Execute(loParameters);
+            loView.Close();
+            Marshal.FinalReleaseComObject(loView);
+        }
+
         #region clsNextFastPackage overrides
         /// <summary>
         /// Applies the wrapper steps to a temporary copy of the uploaded package, diffs it against

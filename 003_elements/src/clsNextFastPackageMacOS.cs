@@ -74,8 +74,8 @@ namespace elements
             {
                 var psi = new System.Diagnostics.ProcessStartInfo
                 {
-                    WorkingDirectory = Path.GetDirectoryName(clsNextFastPackage.plutilPath),
-                    FileName = clsNextFastPackage.plutilPath, // cancels, if file not found
+                    WorkingDirectory = Path.GetDirectoryName(this.plutilPath),
+                    FileName = this.plutilPath, // cancels, if file not found
                     Arguments = "-convert xml1 \"" + lsPListFile + "\"",
                     CreateNoWindow = true,
                     WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden,
@@ -601,14 +601,14 @@ namespace elements
 
         public override void UpdateDeliveriesSetupFiles()
         {
-            string lsDeliveriesSetupMacPath = clsNextFastPackage.deliveriesSetupMacPath;
+            string lsDeliveriesSetupMacPath = this.deliveriesSetupMacPath;
 
             try
             {
                 System.IO.Directory.CreateDirectory(this.FinalZipPath + "\\package");
             }
             catch { }
-            File.Copy(clsNextFastPackage.deliveriesSetupCorePath, this.FinalZipPath + "\\" + Path.GetFileName(clsNextFastPackage.deliveriesSetupCorePath));
+            File.Copy(this.deliveriesSetupCorePath, this.FinalZipPath + "\\" + Path.GetFileName(this.deliveriesSetupCorePath));
             //DeliveriesSetup.zip
 
             using (Ionic.Zip.ZipFile zip = Ionic.Zip.ZipFile.Read(this.DeliveriesSetupPath))
@@ -656,7 +656,7 @@ namespace elements
 
             try
             {
-                File.Copy(clsNextFastPackage.inTuneMacAppUtilPath, this.FinalZipPath + "\\" + Path.GetFileName(clsNextFastPackage.inTuneMacAppUtilPath), true);
+                File.Copy(this.inTuneMacAppUtilPath, this.FinalZipPath + "\\" + Path.GetFileName(this.inTuneMacAppUtilPath), true);
             }
             catch
             { }
@@ -873,7 +873,7 @@ namespace elements
         {
             string lsFileName = this.UploadedMainFile;
 
-            clsNextFastPackage.writeToLogFile("macos extracting files " + clsNextFastPackage.sevenzPath);
+            clsNextFastPackage.writeToLogFile("macos extracting files " + this.sevenzPath);
             clsNextFastPackage.writeToLogFile("macos extracting files x \"" + lsFileName + "\" -o\"" + this.ExtractedPath + "\" -y");
             clsNextFastPackage.writeToLogFile("macos extracting files Reading file " + Path.GetFileName(lsFileName));
 
@@ -899,7 +899,7 @@ namespace elements
                 try
                 {
                     System.Diagnostics.Process Proc = new System.Diagnostics.Process();
-                    Proc.StartInfo.FileName = clsNextFastPackage.sevenzPath;
+                    Proc.StartInfo.FileName = this.sevenzPath;
                     Proc.StartInfo.Arguments = "x \"" + lsFileName + "\" -o\"" + this.ExtractedPath + "\" -y";
                     Proc.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
                     clsNextFastPackage.writeToLogFile("macos extracting files args " + Proc.StartInfo.Arguments);
@@ -929,7 +929,7 @@ namespace elements
                         catch
                         { }
                         System.Diagnostics.Process Proc = new System.Diagnostics.Process();
-                        Proc.StartInfo.FileName = clsNextFastPackage.sevenzPath;
+                        Proc.StartInfo.FileName = this.sevenzPath;
                         Proc.StartInfo.Arguments = "x \"" + loFI.FullName + "\" -o\"" + this.ExtractedPath + "\\" + Path.GetFileNameWithoutExtension(loFI.FullName) + "\" -y";
                         Proc.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
                         Proc.Start();
@@ -958,7 +958,7 @@ namespace elements
                         catch
                         { }
                         System.Diagnostics.Process Proc = new System.Diagnostics.Process();
-                        Proc.StartInfo.FileName = clsNextFastPackage.sevenzPath;
+                        Proc.StartInfo.FileName = this.sevenzPath;
                         Proc.StartInfo.Arguments = "x \"" + loFI.FullName + "\" -o\"" + this.ExtractedPath + "\\" + Path.GetFileNameWithoutExtension(loFI.FullName) + "\" -y";
                         Proc.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
                         Proc.Start();
@@ -986,7 +986,7 @@ namespace elements
                     try
                     {
                         System.Diagnostics.Process Proc = new System.Diagnostics.Process();
-                        Proc.StartInfo.FileName = clsNextFastPackage.sevenzPath;
+                        Proc.StartInfo.FileName = this.sevenzPath;
                         Proc.StartInfo.Arguments = "x \"" + lsOnlyFile + "\" -o\"" + this.ExtractedPath + "\" -y";
                         Proc.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
                         Proc.Start();

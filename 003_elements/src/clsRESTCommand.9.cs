@@ -572,7 +572,7 @@ namespace elements
 
                     // x86 takes the x86 main install folder; every other architecture takes the
                     // x64 folder.
-                    if (lcRestCommandPackage.Architecture == clsNextFastPackage.ArchitectureEnum.x86)
+                    if (lcRestCommandPackage.Architecture == clsNextFastPackage.ArchitectureType.x86)
                     {
                         lcRowx["path"] = lcRestCommandPackage.MainInstallFolderx86 + "\\" +lcRestCommandPackage.MainInstallExe;
                     }

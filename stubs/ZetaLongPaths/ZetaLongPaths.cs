@@ -19,6 +19,7 @@ namespace ZetaLongPaths
         public bool Exists => fi.Exists;
         public DateTime LastWriteTime => fi.LastWriteTime;
         public void CopyTo(string destination, bool overwrite) { fi.CopyTo(destination, overwrite); }
+        public void CopyTo(ZlpFileInfo destination, bool overwrite) { fi.CopyTo(destination.FullName, overwrite); }
         public override string ToString() => FullName;
     }
 
@@ -33,7 +34,10 @@ namespace ZetaLongPaths
         public ZlpFileInfo[] GetFiles() => ZlpIOHelper.GetFiles(FullName);
         public ZlpFileInfo[] GetFiles(string pattern) => ZlpIOHelper.GetFiles(FullName, pattern);
         public ZlpFileInfo[] GetFiles(string pattern, SearchOption option) => ZlpIOHelper.GetFiles(FullName, pattern, option);
+        public ZlpFileInfo[] GetFiles(SearchOption option) => ZlpIOHelper.GetFiles(FullName, option);
         public ZlpDirectoryInfo[] GetDirectories() => ZlpIOHelper.GetDirectories(FullName, "*");
+        public ZlpDirectoryInfo[] GetDirectories(SearchOption option) => ZlpIOHelper.GetDirectories(FullName, option);
+        public ZlpDirectoryInfo[] GetDirectories(string pattern, SearchOption option) => ZlpIOHelper.GetDirectories(FullName, pattern, option);
         public override string ToString() => FullName;
     }
 
