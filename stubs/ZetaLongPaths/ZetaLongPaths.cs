@@ -46,12 +46,13 @@ namespace ZetaLongPaths
         public static ZlpFileInfo[] GetFiles(string path) => GetFiles(path, "*", SearchOption.TopDirectoryOnly);
         public static ZlpFileInfo[] GetFiles(string path, string pattern) => GetFiles(path, pattern, SearchOption.TopDirectoryOnly);
         public static ZlpFileInfo[] GetFiles(string path, SearchOption option) => GetFiles(path, "*", option);
+        // As in the library, a missing folder lists nothing (no exception).
         public static ZlpFileInfo[] GetFiles(string path, string pattern, SearchOption option) =>
-            Directory.GetFiles(path, pattern, option).Select(f => new ZlpFileInfo(f)).ToArray();
+            Directory.Exists(path) ? Directory.GetFiles(path, pattern, option).Select(f => new ZlpFileInfo(f)).ToArray() : new ZlpFileInfo[0];
         public static ZlpDirectoryInfo[] GetDirectories(string path, string pattern) => GetDirectories(path, pattern, SearchOption.TopDirectoryOnly);
         public static ZlpDirectoryInfo[] GetDirectories(string path, SearchOption option) => GetDirectories(path, "*", option);
         public static ZlpDirectoryInfo[] GetDirectories(string path, string pattern, SearchOption option) =>
-            Directory.GetDirectories(path, pattern, option).Select(d => new ZlpDirectoryInfo(d)).ToArray();
+            Directory.Exists(path) ? Directory.GetDirectories(path, pattern, option).Select(d => new ZlpDirectoryInfo(d)).ToArray() : new ZlpDirectoryInfo[0];
         public static void CreateDirectory(string path) { Directory.CreateDirectory(path); }
         public static bool DirectoryExists(string path) => Directory.Exists(path);
         public static bool FileExists(string path) => File.Exists(path);
