@@ -2,8 +2,6 @@ using System.Xml;
 using System.Drawing.Imaging;
 using System.Windows.Forms;
 using System.Runtime.InteropServices; //MouseButton
-using System.Windows.Automation;
-using Gma.System.MouseKeyHook;
 using Microsoft.Win32; // for registerkey
 using System.Diagnostics.Eventing.Reader; // retrieve eventlog entries
 using System.Xml.XPath; // for implementing SelectSingleNode

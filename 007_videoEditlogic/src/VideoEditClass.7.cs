@@ -9,6 +9,8 @@ namespace videoEdit.logic
 {
 	public partial class VideoEditClass
 	{
+		// lets makeHighlevelCmds run Dns.GetHostEntry asynchronously (BeginInvoke) with a timeout
+		delegate IPHostEntry GetHostEntryHandler(string host);
 
 		private void makeHighlevelCmds()
 		{

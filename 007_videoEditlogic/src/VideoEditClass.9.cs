@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Specialized;
-using Gma.System.MouseKeyHook;
-using System.Windows.Automation;
 using System.Windows.Forms;
 using static System.Windows.Forms.AxHost;
 namespace videoEdit.logic
