@@ -24,5 +24,24 @@ namespace Tests
             Assert.Contains("*WARNING* a warning", text);
             Assert.Contains("*ERROR* an error", text);
         }
+
+        [Fact]
+        public void LogRotatesAFullFileToNumberedArchives()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "logrot_" + System.Guid.NewGuid().ToString("N"));
+            string file = Path.Combine(dir, "app.log");
+            ClueLog.config(maxfilesize: 0, maxfilecount: 3);
+            try
+            {
+                for (int i = 1; i <= 4; i++)
+                    ClueLog.log("line " + i, ClueLogLevel._2_INFO, file);
+            }
+            finally { ClueLog.config(maxfilesize: 10, maxfilecount: 20); }
+            ClueLog.log("flush", ClueLogLevel._2_INFO, Path.Combine(Path.GetTempPath(), "other.log"));
+            // with maxfilecount 3 two archives are kept: _1 is dropped and _2 moves down
+            Assert.Contains("line 2", File.ReadAllText(Path.Combine(dir, "app_1.log")));
+            Assert.Contains("line 3", File.ReadAllText(Path.Combine(dir, "app_2.log")));
+            Assert.Contains("line 4", File.ReadAllText(file));
+        }
     }
 }
