@@ -107,14 +107,14 @@ namespace elements
 
                 requestBody = requestBody.Replace(Environment.NewLine, "").Replace("  ", "");
 
-                writeToLogFile("POST https://login.microsoftonline.com/" + tenant + "/oauth2/v2.0/token");
+                writeToLogFile("POST " + csLoginBaseUrl + "/" + tenant + "/oauth2/v2.0/token");
 
                 try
                 {
                     var client = new WebClient();
                     client.UseDefaultCredentials = true;
                     client.Headers["Content-type"] = @"application/x-www-form-urlencoded";
-                    string response = client.UploadString("https://login.microsoftonline.com/" + tenant + "/oauth2/v2.0/token", "POST", requestBody);
+                    string response = client.UploadString(csLoginBaseUrl + "/" + tenant + "/oauth2/v2.0/token", "POST", requestBody);
                     lsReturn = JsonConvert.DeserializeObject<Dictionary<string, string>>(response)["access_token"];
                     writeToLogFile("access_token payload:");
                     prettyPrintJson(decryptToken(lsReturn).Payload, "white");
