@@ -2,7 +2,7 @@
 # Builds everything and runs the tests under Mono; prints "N passed, N failed".
 set -uo pipefail
 cd "$(dirname "$0")"
-export MONO_IOMAP=all TEMP=/tmp
+export MONO_IOMAP=all TEMP=/tmp temp=/tmp
 dotnet build Backend.sln -v q -nologo || exit 1
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 out=$(mktemp)
