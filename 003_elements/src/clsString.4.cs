@@ -595,7 +595,7 @@ namespace elements
         /// release, then (x64), then the languages in brackets, then the package-type tag, then the
         /// internal id. For example, "Acme Tool 2.0 R1 (x64) (de) (AppV)".
         /// </summary>
-        public string GetSoftwareName(string lsManufacturer, string lsProduct, string lsVersion, string lsReleaseName, string lsArchitecture, string lsLanguages, string lsPackageTypeId, bool lbIncludeInternalId, string lsInteralId)
+        public string GetSoftwareName(string lsManufacturer, string lsProduct, string lsVersion, string lsReleaseName, string lsArchitecture, string lsLanguages, string lsPackageTypeId, bool lbIncludeInternalId, string lsInteralId = "")
         {
             string lsName = "";
             lsName = lsManufacturer + " " + lsProduct + " " + lsVersion;

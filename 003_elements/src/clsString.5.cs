@@ -15,7 +15,7 @@ namespace elements
         /// null lsName passes the empty check and then throws a NullReferenceException at the
         /// ToLower call. lsDescription is not read anywhere in the method.
         /// </summary>
-        public static string GetProcessorYear(string lsName, string lsDescription)
+        public static string GetProcessorYear(string lsName, string lsDescription = "")
         {
             // The starting value decides the empty-input result. An empty name can never satisfy
             // any Contains check below, so it keeps "" all the way to the return.

@@ -281,7 +281,7 @@ namespace elements
         //
         // get the online image for the computer
         //
-        public string GetImageForOnline(DateTime? ldLastPingDate, int liMinutesOffline, int liDaysDead, bool lbWireless, string lsDoNotDisturb, string lsTokenError, string lsWorkstationName = null, string lsUserName = null, string lsDomain = null)
+        public string GetImageForOnline(DateTime? ldLastPingDate, int liMinutesOffline, int liDaysDead, bool lbWireless = false, string lsDoNotDisturb = "", string lsTokenError = "", string lsWorkstationName = null, string lsUserName = null, string lsDomain = null)
         {
             // Later steps override earlier ones: logon, then wireless, then do-not-disturb
             // replaces any online variant. A token error of any non-empty value, null included,
@@ -679,7 +679,7 @@ namespace elements
         //
         // get the pc type for the database
         //
-        public static string GetPCTypeFromPC(string lsHasBattery, string lsPCManufacturer, string lsPCModel, string lsPCName, string lsOperatingSystem, string lsHasTouch, string lsIsWorkstation)
+        public static string GetPCTypeFromPC(string lsHasBattery, string lsPCManufacturer, string lsPCModel, string lsPCName, string lsOperatingSystem, string lsHasTouch = "", string lsIsWorkstation = "")
         {
             string l_image = "desktop";
 
