@@ -26,7 +26,7 @@ namespace elements
             string lsMapPath
             )
         {
-            WelraNex.clsLogging.writeToLogFile("checkemptyfiles is " + lsCheckEmptyFiles, WelraNex.ClueLogLevel._2_INFO);
+            writeToLogFile("checkemptyfiles is " + lsCheckEmptyFiles, WelraNex.ClueLogLevel._2_INFO);
 
             // translate
             DataTable loTranslations = new DataTable();
@@ -322,8 +322,8 @@ namespace elements
                 catch { }
             }
 
-            elements.WelraNex.clsLogging.writeToLogFile("settingsGetDataWorkflowSLA", WelraNex.ClueLogLevel._2_INFO);
-            elements.WelraNex.clsLogging.writeToLogFile("settingsGetDataWorkflowSLA: clientid " + lsClientId, WelraNex.ClueLogLevel._2_INFO);
+            writeToLogFile("settingsGetDataWorkflowSLA", WelraNex.ClueLogLevel._2_INFO);
+            writeToLogFile("settingsGetDataWorkflowSLA: clientid " + lsClientId, WelraNex.ClueLogLevel._2_INFO);
 
             clsDB loElementsDB = new clsDB("");
             loElementsDB.ConnectionString = lsConnectionString;
@@ -360,7 +360,7 @@ namespace elements
             loElementsDB.ExecuteCommand("SET TRANSACTION ISOLATION LEVEL READ COMMITTED");
             loElementsDB.Connected = false;
 
-            elements.WelraNex.clsLogging.writeToLogFile("returning " + loMatrixTable.Rows.Count.ToString(), WelraNex.ClueLogLevel._2_INFO);
+            writeToLogFile("returning " + loMatrixTable.Rows.Count.ToString(), WelraNex.ClueLogLevel._2_INFO);
             return loMatrixTable;
 
         }
@@ -385,7 +385,7 @@ namespace elements
 
             int liMatrixRows = loMatrixTable.Rows.Count;
 
-            WelraNex.clsLogging.writeToLogFile(lsLog + liMatrixRows, WelraNex.ClueLogLevel._2_INFO);
+            writeToLogFile(lsLog + liMatrixRows, WelraNex.ClueLogLevel._2_INFO);
 
             StringBuilder loStringBuilder = new StringBuilder();
             loStringBuilder.AppendLine("<table style='width: 100%' class='gridsearchtable'>");

@@ -279,7 +279,7 @@ namespace elements
 
 
 
-            if (clsPermission.GetItemState("pinboardmanager", sPermission, sPermissionsub, sPermissionsubsub, sPermissionselected, sPermissionsubselected, sPermissionsubsubselected, sViewtype, ref dsPermission) != "hidden")
+            if (clsPermission.GetItemState("pinboardmanager", sViewtype, sPermission, sPermissionsub, sPermissionsubsub, sPermissionselected, sPermissionsubselected, sPermissionsubsubselected, ref dsPermission) != "hidden")
             {
                 pinboardManagerActivated = true;
             }

@@ -26,7 +26,7 @@ namespace elements
         public static DataTable blockedGetDataIssues(string lsMultiClientId, bool lbAliveOnly, string lsConnectionString, string lsApplicationPath)
         {
             writeToLogFile("start blockedGetDataIssues " + lsMultiClientId, WelraNex.ClueLogLevel._2_INFO);
-            TracesAndDeliveries.clsDB mobj_db = new TracesAndDeliveries.clsDB("");
+            clsDB mobj_db = new clsDB("");
             mobj_db.ConnectionString = lsConnectionString;
             mobj_db.TimeOut = 1800;
             mobj_db.Connected = true;
@@ -287,7 +287,7 @@ namespace elements
         /// </summary>
         public static DataTable patchingGetDataComputersForPatch(string lsHotfixId, string lsClientId, string lsConnectionString, string lsApplicationPath)
         {
-            TracesAndDeliveries.clsDB mobj_db = new TracesAndDeliveries.clsDB("");
+            clsDB mobj_db = new clsDB("");
             mobj_db.ConnectionString = lsConnectionString;
             mobj_db.Connected = true;
             mobj_db.ExecuteCommand("SET TRANSACTION ISOLATION LEVEL READ UNCOMMITTED");

@@ -173,7 +173,7 @@ namespace elements
                 }
 			// Dropdowns also appear when the "globalsettings" permission evaluates to "enabled"
 			// for the passed role and license ids.
-			if (clsPermission.GetItemState("globalsettings",lsGlobalRoleId,lsShopRoleId,lsDeliveriesRoleId,lsRobotRoleId,lsLicenseDeliveriesId,lsLicenseShopId,lsLicenseRobotId,ref loDataSet)=="enabled")
+			if (clsPermission.GetItemState("globalsettings",lsGlobalRoleId,lsShopRoleId,lsDeliveriesRoleId,lsRobotRoleId,lsLicenseShopId,lsLicenseDeliveriesId,lsLicenseRobotId,ref loDataSet)=="enabled")
 			{
 				lbGlobalRole=true;
 			}

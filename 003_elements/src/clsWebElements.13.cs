@@ -361,7 +361,7 @@ namespace elements
                 loRow["shelper_objecttype"] = loRow["sobjecttype"].ToString();
                 if (loRow["sobjecttype"].ToString() == "package")
                 {
-                    loRow["shelper_software"] = loString.GetSoftwareName(loRow["ManufacturerTitle"].ToString(), loRow["Product"].ToString(), loRow["Version"].ToString(), loRow["ReleaseName"].ToString(), "x86", "", loRow["packagetypeid"].ToString(), true);
+                    loRow["shelper_software"] = loString.GetSoftwareName(loRow["ManufacturerTitle"].ToString(), loRow["Product"].ToString(), loRow["Version"].ToString(), loRow["ReleaseName"].ToString(), "x86", "", loRow["packagetypeid"].ToString(), true, "");
                 }
                 else
                 {

@@ -558,7 +558,7 @@ writeToLogFile ("getresulttable: " + loRow["itemtarget"].ToString() + "*********
 								string lsValue = "";
 								try { lsValue = loRowSnap["name"].ToString(); } catch { }
 								try { lsValue = lsValue.Substring(lsValue.ToLower().IndexOf(@"\services\") + @"\services\".Length); } catch { }
-								lsValue = lsValue.Replace(@"\DisplayName", "", StringComparison.OrdinalIgnoreCase);
+								lsValue = lsValue.ReplaceNoCase(@"\DisplayName", "");
 								// Entry reads "ServiceName (Display Name)", e.g. "MySvc (My
 								// Service)".
 								try { lsValue = lsValue = lsValue + " (" + loRowSnap["value"].ToString() + ")"; } catch { }

@@ -54,7 +54,7 @@ namespace elements
             clsDB.ExecuteCommand("SET TRANSACTION ISOLATION LEVEL READ UNCOMMITTED");
             string commandText = "select * from pin_message join pin_messagecontent on pin_MessageContent.Message_id=pin_Message.Id where pin_message.id='" + escapeSqlLiteral(lsMessageId) + "'";
             clsWebElements.writeToLogFile(commandText, ClueLogLevel._2_INFO);
-            DataTable messageTable = clsDB.GetDataTable(commandText, suppressMessages: true);
+            DataTable messageTable = clsDB.GetDataTable(commandText, true);
             DataTable resultTable = new DataTable();
             resultTable.Columns.Add("id", typeof(Guid));
             resultTable.Columns.Add("sNumber", typeof(string));
@@ -124,7 +124,7 @@ namespace elements
                 string logPrefix = "pinboardGetHTMLPersonalContent: ";
                 int rowCount = messageTable.Rows.Count;
                 clsWebElements.writeToLogFile(logPrefix + rowCount.ToString(), ClueLogLevel._2_INFO);
-                DataTable taskTable = clsDB.GetDataTable("select * from pe_ScheduledTask where id='" + escapeSqlLiteral(lsMessageId) + "'", suppressMessages: true);
+                DataTable taskTable = clsDB.GetDataTable("select * from pe_ScheduledTask where id='" + escapeSqlLiteral(lsMessageId) + "'", true);
                 foreach (DataRow taskRow in taskTable.Rows)
                 {
                     int recurringMinutes = 0;
@@ -152,7 +152,7 @@ namespace elements
                     DateTime lastExecutionDate = Convert.ToDateTime("2000-01-01");
                     // Only the newest log entry for this task and computer is read; with none, the
                     // last execution stays at 2000-01-01.
-                    DataTable taskLogTable = clsDB.GetDataTable("SELECT TOP(1) * FROM [pe_ScheduledTaskLog] WHERE [ScheduledTaskId]='" + escapeSqlLiteral(taskRow["Id"].ToString()) + "' AND [ComputerId]='" + escapeSqlLiteral(lsComputerId) + "' ORDER BY ExecutionDate DESC", suppressMessages: true);
+                    DataTable taskLogTable = clsDB.GetDataTable("SELECT TOP(1) * FROM [pe_ScheduledTaskLog] WHERE [ScheduledTaskId]='" + escapeSqlLiteral(taskRow["Id"].ToString()) + "' AND [ComputerId]='" + escapeSqlLiteral(lsComputerId) + "' ORDER BY ExecutionDate DESC", true);
                     if (taskLogTable.Rows.Count > 0)
                     {
                         lastExecutionDate = (DateTime)taskLogTable.Rows[0]["ExecutionDate"];
@@ -182,7 +182,7 @@ namespace elements
                         DateTime lastRebootDate = Convert.ToDateTime("2000-01-01");
                         // Every "lastreboot" entry is read; the last one wins. An unparsable value
                         // keeps the 2000-01-01 default.
-                        foreach (DataRow metaRow in clsDB.GetDataTable("select * from trc_ComputerMeta where computerid='" + escapeSqlLiteral(lsComputerId) + "'", suppressMessages: true).Rows)
+                        foreach (DataRow metaRow in clsDB.GetDataTable("select * from trc_ComputerMeta where computerid='" + escapeSqlLiteral(lsComputerId) + "'", true).Rows)
                         {
                             if (metaRow["name"].ToString() == "lastreboot")
                             {
@@ -222,7 +222,7 @@ namespace elements
                         // The outer query only decides how often the block runs: each matching row
                         // appends the text again, so several rows for one deploy id repeat the
                         // notice.
-                        foreach (DataRow deployRow in clsDB.GetDataTable("SELECT * FROM [pe_Software] JOIN [pe_Package] ON [pe_Package].[SoftwareId]=[pe_Software].[SoftwareID] JOIN [pe_Release] ON [pe_Release].[PackageId]=[pe_Package].[PackageId] JOIN [pe_DeployXML] ON [pe_DeployXML].[ReleaseId]=[pe_Release].[ReleaseID] JOIN [pe_Manufacturer] ON [pe_Manufacturer].[ManufacturerID]=[pe_Software].[ManufacturerID] WHERE [pe_DeployXML].[DeployId]='" + escapeSqlLiteral(taskRow["TaskArguments"].ToString()) + "'", suppressMessages: true).Rows)
+                        foreach (DataRow deployRow in clsDB.GetDataTable("SELECT * FROM [pe_Software] JOIN [pe_Package] ON [pe_Package].[SoftwareId]=[pe_Software].[SoftwareID] JOIN [pe_Release] ON [pe_Release].[PackageId]=[pe_Package].[PackageId] JOIN [pe_DeployXML] ON [pe_DeployXML].[ReleaseId]=[pe_Release].[ReleaseID] JOIN [pe_Manufacturer] ON [pe_Manufacturer].[ManufacturerID]=[pe_Software].[ManufacturerID] WHERE [pe_DeployXML].[DeployId]='" + escapeSqlLiteral(taskRow["TaskArguments"].ToString()) + "'", true).Rows)
                         {
                             // Both branches build the same text; the final-date check changes
                             // nothing in the output.
@@ -230,7 +230,7 @@ namespace elements
                             {
                                 string softwareQuery = "select * from pe_deployxml join pe_Release on pe_deployxml.releaseid=pe_Release.ReleaseId join pe_Package on pe_Package.PackageId=pe_Release.PackageId join pe_Software on pe_Software.softwareid=pe_Package.SoftwareId join pe_manufacturer on pe_manufacturer.manufacturerid=pe_software.manufacturerid where deployid='" + escapeSqlLiteral(taskRow["taskarguments"].ToString()) + "'";
                                 clsWebElements.writeToLogFile(softwareQuery, ClueLogLevel._2_INFO);
-                                foreach (DataRow softwareRow in clsDB.GetDataTable(softwareQuery, suppressMessages: true).Rows)
+                                foreach (DataRow softwareRow in clsDB.GetDataTable(softwareQuery, true).Rows)
                                 {
                                     messageDate = Convert.ToDateTime(taskRow["schedulestart"].ToString());
                                     if (taskRow["finaldate"].ToString() != "")
@@ -241,7 +241,7 @@ namespace elements
                                     {
                                         // If the name cannot be built the error is logged and the
                                         // title keeps the previous software name, or stays empty.
-                                        softwareName = loStringFunctions.GetSoftwareName(softwareRow["manufacturertitle"].ToString(), softwareRow["product"].ToString(), softwareRow["version"].ToString(), softwareRow["releasename"].ToString(), "", "", softwareRow["packagetypeid"].ToString(), onlyFullDisplayName: false, "");
+                                        softwareName = loStringFunctions.GetSoftwareName(softwareRow["manufacturertitle"].ToString(), softwareRow["product"].ToString(), softwareRow["version"].ToString(), softwareRow["releasename"].ToString(), "", "", softwareRow["packagetypeid"].ToString(), false, "");
                                     }
                                     catch (Exception ex)
                                     {
@@ -273,7 +273,7 @@ namespace elements
                             {
                                 string softwareQuery = "select * from pe_deployxml join pe_Release on pe_deployxml.releaseid=pe_Release.ReleaseId join pe_Package on pe_Package.PackageId=pe_Release.PackageId join pe_Software on pe_Software.softwareid=pe_Package.SoftwareId join pe_manufacturer on pe_manufacturer.manufacturerid=pe_software.manufacturerid where deployid='" + escapeSqlLiteral(taskRow["taskarguments"].ToString()) + "'";
                                 clsWebElements.writeToLogFile(softwareQuery, ClueLogLevel._2_INFO);
-                                foreach (DataRow softwareRow in clsDB.GetDataTable(softwareQuery, suppressMessages: true).Rows)
+                                foreach (DataRow softwareRow in clsDB.GetDataTable(softwareQuery, true).Rows)
                                 {
                                     messageDate = Convert.ToDateTime(taskRow["schedulestart"].ToString());
                                     if (taskRow["finaldate"].ToString() != "")
@@ -282,7 +282,7 @@ namespace elements
                                     }
                                     try
                                     {
-                                        softwareName = loStringFunctions.GetSoftwareName(softwareRow["manufacturertitle"].ToString(), softwareRow["product"].ToString(), softwareRow["version"].ToString(), softwareRow["releasename"].ToString(), "", "", softwareRow["packagetypeid"].ToString(), onlyFullDisplayName: false, "");
+                                        softwareName = loStringFunctions.GetSoftwareName(softwareRow["manufacturertitle"].ToString(), softwareRow["product"].ToString(), softwareRow["version"].ToString(), softwareRow["releasename"].ToString(), "", "", softwareRow["packagetypeid"].ToString(), false, "");
                                     }
                                     catch (Exception ex)
                                     {
@@ -310,7 +310,7 @@ namespace elements
                     }
                     else if (taskType == "uninstall")
                     {
-                        foreach (DataRow uninstallRow in clsDB.GetDataTable("SELECT * FROM [pe_Software] JOIN [pe_Package] ON [pe_Package].[SoftwareId]=[pe_Software].[SoftwareID] JOIN [pe_Release] ON [pe_Release].[PackageId]=[pe_Package].[PackageId] JOIN [pe_DeployXML] ON [pe_DeployXML].[ReleaseId]=[pe_Release].[ReleaseID] JOIN [pe_Manufacturer] ON [pe_Manufacturer].[ManufacturerID]=[pe_Software].[ManufacturerID] WHERE [pe_DeployXML].[DeployId]='" + escapeSqlLiteral(taskRow["TaskArguments"].ToString()) + "'", suppressMessages: true).Rows)
+                        foreach (DataRow uninstallRow in clsDB.GetDataTable("SELECT * FROM [pe_Software] JOIN [pe_Package] ON [pe_Package].[SoftwareId]=[pe_Software].[SoftwareID] JOIN [pe_Release] ON [pe_Release].[PackageId]=[pe_Package].[PackageId] JOIN [pe_DeployXML] ON [pe_DeployXML].[ReleaseId]=[pe_Release].[ReleaseID] JOIN [pe_Manufacturer] ON [pe_Manufacturer].[ManufacturerID]=[pe_Software].[ManufacturerID] WHERE [pe_DeployXML].[DeployId]='" + escapeSqlLiteral(taskRow["TaskArguments"].ToString()) + "'", true).Rows)
                         {
                             // Each matching row overwrites the content, so only the last row is
                             // shown.
@@ -351,7 +351,7 @@ namespace elements
             // Here the message id is used as a profile id; only entries whose object type starts
             // with "scheduled" count.
             commandText = commandText + "where profile_id='" + escapeSqlLiteral(lsMessageId) + "' and sObjectType like 'scheduled%'";
-            DataTable scheduledSoftwareTable = clsDB.GetDataTable(commandText, suppressMessages: true);
+            DataTable scheduledSoftwareTable = clsDB.GetDataTable(commandText, true);
             if (scheduledSoftwareTable.Rows.Count > 0)
             {
                 DataRow updateRow = resultTable.NewRow();
@@ -400,7 +400,7 @@ namespace elements
             string clientId = "";
             string profileId = "";
             clsWebElements.writeToLogFile("pinboardGetDataOpenTasks select * from trc_computer left outer join pe_schedule on pe_schedule.host_id=trc_Computer.id where trc_computer.id='" + escapeSqlLiteral(lsComputerId) + "'", ClueLogLevel._2_INFO);
-            DataTable computerTable = clsDB.GetDataTable("select * from trc_computer left outer join pe_schedule on pe_schedule.host_id=trc_Computer.id where trc_computer.id='" + escapeSqlLiteral(lsComputerId) + "'", suppressMessages: true);
+            DataTable computerTable = clsDB.GetDataTable("select * from trc_computer left outer join pe_schedule on pe_schedule.host_id=trc_Computer.id where trc_computer.id='" + escapeSqlLiteral(lsComputerId) + "'", true);
             // With several schedule rows the last one decides client and profile; an unknown
             // computer leaves both empty, and the queries below then look for empty ids.
             foreach (DataRow computerRow in computerTable.Rows)
@@ -408,7 +408,7 @@ namespace elements
                 clientId = computerRow["clientid"].ToString();
                 profileId = computerRow["profile_id"].ToString();
             }
-            DataTable softwareTable = clsDB.GetDataTable("select * from pe_SoftwareGroupContent join pe_SoftwareGroup on pe_SoftwareGroup.softwaregroup_id=pe_SoftwareGroupContent.softwaregroup_id join pe_SoftwareGroupRelation on pe_SoftwareGroupRelation.softwaregroup_id=pe_SoftwareGroup.softwaregroup_id join pe_DeployXML on pe_deployxml.DeployID=pe_SoftwareGroupContent.deploy_id join pe_Release on pe_Release.ReleaseID=pe_deployxml.ReleaseID join pe_Package on pe_Package.PackageID=pe_Release.PackageID join pe_Software on pe_Software.SoftwareID=pe_Package.SoftwareID join pe_Manufacturer on pe_Manufacturer.ManufacturerID=pe_Software.ManufacturerID  where profile_id='" + escapeSqlLiteral(profileId) + "'", suppressMessages: true);
+            DataTable softwareTable = clsDB.GetDataTable("select * from pe_SoftwareGroupContent join pe_SoftwareGroup on pe_SoftwareGroup.softwaregroup_id=pe_SoftwareGroupContent.softwaregroup_id join pe_SoftwareGroupRelation on pe_SoftwareGroupRelation.softwaregroup_id=pe_SoftwareGroup.softwaregroup_id join pe_DeployXML on pe_deployxml.DeployID=pe_SoftwareGroupContent.deploy_id join pe_Release on pe_Release.ReleaseID=pe_deployxml.ReleaseID join pe_Package on pe_Package.PackageID=pe_Release.PackageID join pe_Software on pe_Software.SoftwareID=pe_Package.SoftwareID join pe_Manufacturer on pe_Manufacturer.ManufacturerID=pe_Software.ManufacturerID  where profile_id='" + escapeSqlLiteral(profileId) + "'", true);
             foreach (DataRow softwareRow in softwareTable.Rows)
             {
                 if (softwareRow["sObjectType"].ToString().StartsWith("scheduled"))
@@ -439,7 +439,7 @@ namespace elements
             }
             // Same -2000 threshold as pinboardGetDataMessage: only one-off reboot tasks are
             // listed.
-            DataTable rebootTable = clsDB.GetDataTable("select * from  pe_ScheduledTask where ClientId='" + escapeSqlLiteral(clientId) + "' and tasktype='reboot' and RecurringMinutes<-2000", suppressMessages: true);
+            DataTable rebootTable = clsDB.GetDataTable("select * from  pe_ScheduledTask where ClientId='" + escapeSqlLiteral(clientId) + "' and tasktype='reboot' and RecurringMinutes<-2000", true);
             foreach (DataRow rebootRow in rebootTable.Rows)
             {
                 DataRow taskRow = openTasks.NewRow();
@@ -538,7 +538,7 @@ namespace elements
             commandText += "FROM [pin_Message] ";
             commandText = commandText + "WHERE [client_id]='" + escapeSqlLiteral(lsClientId) + "' ";
             commandText += "ORDER BY [iNumber] DESC";
-            DataTable messageTable = clsDB.GetDataTable(commandText, suppressMessages: true);
+            DataTable messageTable = clsDB.GetDataTable(commandText, true);
             messageTable.Columns.Add("shelper_draft", typeof(string));
             messageTable.Columns.Add("shelper_urgent", typeof(string));
             messageTable.Columns.Add("shelper_targets", typeof(string));

@@ -57,7 +57,7 @@ namespace elements
                 lsReturn.AppendLine("<tr style='background-color: " + lsBackground + "; height: 36px;'>");
 
                 JsonSerializerSettings poJsonSettings = new JsonSerializerSettings();
-                poJsonSettings.Formatting = Formatting.Indented;
+                poJsonSettings.Formatting = Newtonsoft.Json.Formatting.Indented;
 
                 lsReturn.AppendLine("<td style='width: 160px;'>" + loRow["dDateTime"].ToString() + "</td>");
                 try

@@ -1134,7 +1134,7 @@ namespace elements
                     ldr["contentvalues"] = "d735ecc5-dde7-4b66-98e7-0ab814283fdc|1210acbc-1b2f-4775-a75f-26ffc84fe871";
                     ldtAllSettings.Rows.Add(ldr);
 
-                    if (WelraNex.clsPermission.GetItemState("pinboardmanager", lsViewing, lsAdding, lsEditing, lsEditingOwn, lsDeleting, lsDeletingOwn, lsExecuting, ref mdsPermission) != "hidden")
+                    if (clsPermission.GetItemState("pinboardmanager", lsViewing, lsAdding, lsEditing, lsEditingOwn, lsDeleting, lsDeletingOwn, lsExecuting, ref mdsPermission) != "hidden")
                     {
                         ldr = ldtAllSettings.NewRow();
                         ldr["name"] = "request";

@@ -111,7 +111,7 @@ namespace elements
 
 
             DataTable lo_GetDataFrame3a = new DataTable();
-            clsReport loReport = new clsReport();
+            clsReport loReport = new clsReport("");
 
             clsString loString = new clsString();
             DataTable loTable2 = new DataTable();
@@ -268,7 +268,7 @@ namespace elements
                     catch { }
                     // The cast throws when lastpingdate is DBNull. The status then stays empty,
                     // and the row is classed as alive but not online below.
-                    try { age["shelper_status"] = lsApplicationPath + "/Content/images/" + loString.GetImageForOnline(((DateTime)age["lastpingdate"]), 10, Convert.ToInt32(lsHostdeaddays), false); }
+                    try { age["shelper_status"] = lsApplicationPath + "/Content/images/" + loString.GetImageForOnline(((DateTime)age["lastpingdate"]), 10, Convert.ToInt32(lsHostdeaddays), false, "", ""); }
                     catch { }
                     try { age["simage_online"] = age["shelper_status"].ToString(); }
                     catch { }

@@ -407,8 +407,8 @@ namespace elements
                             }
                             catch { };
 
-                            lsManufacturer = WelraNex.clsString.FlattenManufacturer(loMSRow["publisher"].ToString());
-                            lsProduct = WelraNex.clsString.FlattenProduct(loMSRow["packagename"].ToString());
+                            lsManufacturer = clsString.FlattenManufacturer(loMSRow["publisher"].ToString());
+                            lsProduct = clsString.FlattenProduct(loMSRow["packagename"].ToString());
 
                             try
                             {

@@ -9,7 +9,7 @@ namespace elements
     {
         public static DataTable libraryGetDataRelease(string lsSoftwareId, string lsConnnectionString, string lsApplicationPath, string lsMapPath)
         {
-            var clsDB = new WelraNex.clsDB("");
+            var clsDB = new clsDB("");
             clsDB.ConnectionString = lsConnnectionString;
             // The timeout is long because the main query runs a dozen correlated subqueries per
             // release row.
@@ -88,7 +88,7 @@ namespace elements
             res.Columns.Add("shelper_winget", typeof(string));
             res.Columns.Add("shelper_source", typeof(string));
 
-            var clsString = new WelraNex.clsString();
+            var clsString = new clsString();
 
             // The clone is taken after the helper columns are added so that catalogue rows carry
             // them too. It copies the schema only, with no rows.

@@ -37,7 +37,7 @@ namespace elements
 			// customer has several "hostdeaddays" rows, the last one read wins. A non-numeric
 			// value makes Convert.ToInt32 throw on the first computer row.
 			string text = "90";
-			IEnumerator enumerator = clsDB.GetDataTable("SELECT * FROM [cus_General] WHERE [client_id]='" + clientIdSql + "' AND [sName]='hostdeaddays'", bVerbose: true).Rows.GetEnumerator();
+			IEnumerator enumerator = clsDB.GetDataTable("SELECT * FROM [cus_General] WHERE [client_id]='" + clientIdSql + "' AND [sName]='hostdeaddays'", true).Rows.GetEnumerator();
 			try
 			{
 				while (enumerator.MoveNext())
@@ -53,15 +53,15 @@ namespace elements
 					(enumerator as IDisposable).Dispose();
 				}
 			}
-			DataTable customerSettingsDt = clsDB.GetDataTable("SELECT * FROM [cus_General] WHERE [client_id]='" + clientIdSql + "' AND [sName] LIKE 'internalbackup%'", bVerbose: true);
-			DataTable profileSettingsDt = clsDB.GetDataTable("SELECT * FROM [pe_configuration] WHERE [sName] LIKE 'internalbackup%'", bVerbose: true);
-			DataTable computerSettingsDt = clsDB.GetDataTable("SELECT * FROM [trc_ComputerMeta] WHERE [Name] LIKE 'internalbackup%'", bVerbose: true);
+			DataTable customerSettingsDt = clsDB.GetDataTable("SELECT * FROM [cus_General] WHERE [client_id]='" + clientIdSql + "' AND [sName] LIKE 'internalbackup%'", true);
+			DataTable profileSettingsDt = clsDB.GetDataTable("SELECT * FROM [pe_configuration] WHERE [sName] LIKE 'internalbackup%'", true);
+			DataTable computerSettingsDt = clsDB.GetDataTable("SELECT * FROM [trc_ComputerMeta] WHERE [Name] LIKE 'internalbackup%'", true);
 			string text2 = "";
 			// Backup files are linked to a restore task by the first 36 characters of the file
 			// name, which must be the task's GUID in text form; sizes come back in whole GiB
 			// (integer division, so 1.9 GiB becomes 1). Newest first, so element 0 of a
 			// per-computer Select is the latest file.
-			DataTable internalBackupUsageDt = clsDB.GetDataTable("SELECT trc_Computer.Id ComputerId, sFileName, iFileSize / 1024 / 1024 / 1024 [iFileSize] , dLastModified, pe_TaskBackupRestore.Id [TaskRestoreId] FROM [pe_InternalBackup] JOIN pe_TaskBackupRestore on CONVERT(nvarchar(36),pe_TaskBackupRestore.Id)=SUBSTRING(sfilename,1,36) JOIN [trc_Computer] ON [trc_Computer].[Id]=pe_TaskBackupRestore.[computerid] ORDER BY [dLastModified] DESC ", bVerbose: true);
+			DataTable internalBackupUsageDt = clsDB.GetDataTable("SELECT trc_Computer.Id ComputerId, sFileName, iFileSize / 1024 / 1024 / 1024 [iFileSize] , dLastModified, pe_TaskBackupRestore.Id [TaskRestoreId] FROM [pe_InternalBackup] JOIN pe_TaskBackupRestore on CONVERT(nvarchar(36),pe_TaskBackupRestore.Id)=SUBSTRING(sfilename,1,36) JOIN [trc_Computer] ON [trc_Computer].[Id]=pe_TaskBackupRestore.[computerid] ORDER BY [dLastModified] DESC ", true);
 			text2 += "SELECT [Name], [trc_Computer].[Id], [HasBattery], [PCModel], [PCManufacturer], [OperatingSystem], [LastPingDate], [LastLoggedInUser], [TotalBytes], [FreeBytes], [trc_rawTerminalSession].[WorkstationName], [trc_rawTerminalSession].[UserName], [trc_rawTerminalSession].[Domain], ";
 			text2 += "(SELECT TOP(1) [Value] FROM trc_ComputerMeta WHERE trc_ComputerMeta.[Name]='internalbackuptype' AND [trc_ComputerMeta].[ComputerId]=[trc_Computer].[Id]) [backuptype], ";
 			// Matches backup shares of the form "::<computer GUID>..."; the size stays in bytes
@@ -91,7 +91,7 @@ namespace elements
 			text2 += "AND (([PCManufacturer] NOT LIKE 'apple') OR [PCManufacturer] IS NULL) ";
 			text2 += "AND (([OperatingSystem] NOT LIKE 'iOS%' AND [OperatingSystem] NOT LIKE 'android%' AND [OperatingSystem]<>'Docking') OR [OperatingSystem] IS NULL) ";
 			text2 += "ORDER BY [Name]";
-			DataTable dataTable = clsDB.GetDataTable(text2, bVerbose: true);
+			DataTable dataTable = clsDB.GetDataTable(text2, true);
 			dataTable.Columns.Add("order", typeof(int));
 			dataTable.Columns.Add("shelper_image", typeof(string));
 			dataTable.Columns.Add("simage_online", typeof(string));

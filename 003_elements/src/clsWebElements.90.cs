@@ -23,7 +23,7 @@ namespace elements
 
         public static string convertMarkdownToHTML(string lsText)
         {
-            MarkdownSharp.Markdown loMarkdown = new MarkdownSharp.Markdown();
+            HeyRed.MarkdownSharp.Markdown loMarkdown = new HeyRed.MarkdownSharp.Markdown();
             string lsAnswer = loMarkdown.Transform(lsText);
             return lsAnswer;
         }
