@@ -8,13 +8,16 @@ namespace elements
     public partial class clsNextFastPackage
     {
         /// <summary>
-        /// Reads the files of a systrace snapshot report (the .htm an install robot leaves beside
-        /// or instead of the .xmlsnapshot) into a DataSet with one table "file" (name, path, size,
-        /// modifydate, info), the shape the robot report reads from .xmlsnapshot files. The report
-        /// lists one item per HTML table row: the first cell is the full path, registry rows start
-        /// with HKEY_ and are skipped here. A cell holding a size in bytes or a date fills size and
-        /// modifydate. The change type (info: "new", "modify", "delete") comes from a cell naming it
-        /// or else from the last heading above the row (e.g. "Files - deleted").
+        /// Reads a systrace snapshot report (the .htm an install robot leaves beside or instead of
+        /// the .xmlsnapshot) into a DataSet with the tables "registry" (name, value, info) and
+        /// "file" (name, path, size, modifydate, info), the shape the robot report reads from
+        /// .xmlsnapshot files. The file table comes last, as clsTestResultY keeps the last table.
+        /// The report lists one item per HTML table row: the first cell is the full path of a file
+        /// or, for registry rows (starting with HKEY_ or under a "Registry" heading), the key and
+        /// value name in one; the next cell of a registry row is the value. A cell holding a size
+        /// in bytes or a date fills size and modifydate. The change type (info: "new", "modify",
+        /// "delete") comes from a cell naming it or else from the last heading above the row
+        /// (e.g. "Files - deleted").
         /// </summary>
         public static DataSet ReadFileTableFromSystrace(string lsSystraceFile)
         {
@@ -24,6 +27,10 @@ namespace elements
             loFileTable.Columns.Add("size", typeof(string));
             loFileTable.Columns.Add("modifydate", typeof(string));
             loFileTable.Columns.Add("info", typeof(string));
+            DataTable loRegistryTable = new DataTable("registry");
+            loRegistryTable.Columns.Add("name", typeof(string));
+            loRegistryTable.Columns.Add("value", typeof(string));
+            loRegistryTable.Columns.Add("info", typeof(string));
 
             string lsHtml = System.IO.File.ReadAllText(lsSystraceFile);
             string lsSection = "";
@@ -45,8 +52,29 @@ namespace elements
                     continue;
                 }
                 string lsName = systraceText(loRowCells[0].Groups["cell"].Value);
-                if (lsName == "" || lsName.ToUpper().StartsWith("HKEY_") || lsSection == "registry")
+                if (lsName == "")
                 {
+                    continue;
+                }
+                if (lsName.ToUpper().StartsWith("HKEY_") || lsSection == "registry")
+                {
+                    DataRow loRegistryRow = loRegistryTable.NewRow();
+                    loRegistryRow["name"] = lsName;
+                    loRegistryRow["value"] = "";
+                    loRegistryRow["info"] = lsSectionInfo;
+                    for (int i = 1; i < loRowCells.Count; i++)
+                    {
+                        string lsCell = systraceText(loRowCells[i].Groups["cell"].Value);
+                        if (i > 1 && systraceInfo(lsCell.ToLower()) != "" && lsCell.Length <= 10)
+                        {
+                            loRegistryRow["info"] = systraceInfo(lsCell.ToLower());
+                        }
+                        else if (i == 1)
+                        {
+                            loRegistryRow["value"] = lsCell;
+                        }
+                    }
+                    loRegistryTable.Rows.Add(loRegistryRow);
                     continue;
                 }
                 DataRow loRow = loFileTable.NewRow();
@@ -77,6 +105,7 @@ namespace elements
             }
 
             DataSet loResult = new DataSet();
+            loResult.Tables.Add(loRegistryTable);
             loResult.Tables.Add(loFileTable);
             return loResult;
         }
