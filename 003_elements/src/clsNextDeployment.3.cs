@@ -14,6 +14,7 @@ using System.Net.Http.Headers;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Security.Policy;
+using ZetaLongPaths;
 
 
 
@@ -593,7 +594,7 @@ namespace elements
                         // The longer, more specific paths are replaced first. Replacing
                         // "%windir%\debug\" first would cut "%windir%\debug\msipackages\" short
                         // and leave "msipackages\" behind the new path.
-                        lsDeployXMLContent = lsDeployXMLContent.Replace("%systemroot%\\debug\\msipackages\\", lslogpath, StringComparison.InvariantCultureIgnoreCase);
+                        lsDeployXMLContent = ZlpExtensions.Replace(lsDeployXMLContent, "%systemroot%\\debug\\msipackages\\", lslogpath, StringComparison.InvariantCultureIgnoreCase);
                     }
                     catch (Exception ex)
                     {
@@ -601,7 +602,7 @@ namespace elements
                     }
                     try
                     {
-                        lsDeployXMLContent = lsDeployXMLContent.Replace("%windir%\\debug\\msipackages\\", lslogpath, StringComparison.InvariantCultureIgnoreCase);
+                        lsDeployXMLContent = ZlpExtensions.Replace(lsDeployXMLContent, "%windir%\\debug\\msipackages\\", lslogpath, StringComparison.InvariantCultureIgnoreCase);
                     }
                     catch (Exception ex)
                     {
@@ -609,7 +610,7 @@ namespace elements
                     }
                     try
                     {
-                        lsDeployXMLContent = lsDeployXMLContent.Replace("%windir%\\debug\\", lslogpath, StringComparison.InvariantCultureIgnoreCase);
+                        lsDeployXMLContent = ZlpExtensions.Replace(lsDeployXMLContent, "%windir%\\debug\\", lslogpath, StringComparison.InvariantCultureIgnoreCase);
                     }
                     catch (Exception ex)
                     {
@@ -617,7 +618,7 @@ namespace elements
                     }
                     try
                     {
-                        lsDeployXMLContent = lsDeployXMLContent.Replace("c:\\windows\\debug\\", lslogpath, StringComparison.InvariantCultureIgnoreCase);
+                        lsDeployXMLContent = ZlpExtensions.Replace(lsDeployXMLContent, "c:\\windows\\debug\\", lslogpath, StringComparison.InvariantCultureIgnoreCase);
                     }
                     catch (Exception ex)
                     {

@@ -10,7 +10,6 @@ using System.Xml.Xsl;
 using Ionic.Zip;
 using System.Diagnostics;
 using System.Security.Cryptography.X509Certificates;
-using OffregLib;
 using System.Runtime.InteropServices;
 using System.Net.Http;
 using Microsoft.CSharp;

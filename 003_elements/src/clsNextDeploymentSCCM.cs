@@ -158,7 +158,7 @@ namespace elements
             }
             try
             {
-                ZlpIOHelper.CreateDirectory(NextFastPackage.DeployPath + clsNextDeployment.InternalPath);
+                ZlpIOHelper.CreateDirectory(NextFastPackage.DeployPath + InternalPath);
             }
             catch
             {
@@ -178,7 +178,7 @@ namespace elements
                     lcA = fi.Extension.ToLower();
                     if (lcA == ".ps1" || lcA == ".xml")
                     {
-                        ZlpIOHelper.CopyFile(fi.FullName, NextFastPackage.DeployPath + clsNextDeployment.InternalPath + "\\" + fi.Name, true);
+                        ZlpIOHelper.CopyFile(fi.FullName, NextFastPackage.DeployPath + InternalPath + "\\" + fi.Name, true);
                     }
                 }
             }
@@ -204,7 +204,7 @@ namespace elements
                         writeToLogFile("copying zip stuff: " + zfi.Name, false);
 
                         ZlpIOHelper.CopyFile(zfi.FullName,
-                      NextFastPackage.DeployPath + clsNextDeployment.InternalPath + "\\" + zfi.Name, true);
+                      NextFastPackage.DeployPath + InternalPath + "\\" + zfi.Name, true);
                     }
                 }
                 catch { }
@@ -221,7 +221,7 @@ namespace elements
                 // must name the same file.
                 string cs_sccm_script = CreateSCCMScripts("ps1", NextFastPackage.DeployAsString, NextFastPackage.Manufacturer, NextFastPackage.Product, NextFastPackage.Version, NextFastPackage.ReleaseName, NextFastPackage.ReleaseComment, NextFastPackage.UninstallKey, NextFastPackage.ArchitectureAsString, downloadName, lcShare,
             lcDomain, lcSccmSite, lcSccmLimitCollection, lcReleaseId, lcSccmApplicationRootPath, lcSccmCollectionRootPath, lcSccmCollectionUninstallRootPath, "", "", lcSccmDefaultSiteserver, lcSccmSecGroup, lcSccmSecUserServer, lcSccmSecUserName, lcSccmInternalPackageId, lcShopArt, NextFastPackage.RealLanguages, lcPackageTyp,
-         lcInternalId, lcVersionDetectKey, loParameterTable, NextFastPackage.DeployPath + clsNextDeployment.InternalPath + "\\integrate_in_sccm.ps1");
+         lcInternalId, lcVersionDetectKey, loParameterTable, NextFastPackage.DeployPath + InternalPath + "\\integrate_in_sccm.ps1");
 
                 // Encoding.UTF8.GetBytes emits no byte-order mark, so the .ps1 file is written as
                 // UTF-8 without a BOM.
@@ -230,8 +230,8 @@ namespace elements
                 writeToLogFile("installscript is: " + cs_sccm_script, false);
                 ms.Seek(0, SeekOrigin.Begin);
                 // speichern
-                writeToLogFile("saving to " + NextFastPackage.DeployPath + clsNextDeployment.InternalPath + "\\integrate_in_sccm.ps1", false);
-                File.WriteAllBytes(NextFastPackage.DeployPath + clsNextDeployment.InternalPath + "\\integrate_in_sccm.ps1", file);
+                writeToLogFile("saving to " + NextFastPackage.DeployPath + InternalPath + "\\integrate_in_sccm.ps1", false);
+                File.WriteAllBytes(NextFastPackage.DeployPath + InternalPath + "\\integrate_in_sccm.ps1", file);
 
 
             }
@@ -267,10 +267,114 @@ namespace elements
                     ms.Seek(0, SeekOrigin.Begin);
                     // The notice is overwritten on each run and is written only when the flag is
                     // set. A file left over from an earlier run is not removed here.
-                    File.WriteAllBytes(NextFastPackage.DeployPath + clsNextDeployment.InternalPath + "\\" + "rebootmessage.vbs", file);
+                    File.WriteAllBytes(NextFastPackage.DeployPath + InternalPath + "\\" + "rebootmessage.vbs", file);
                 }
             }
 
+        }
+
+        #endregion
+
+        #region SCCM Script
+
+        /// <summary>
+        /// Builds integrate_in_sccm.ps1, the script the customer runs on the SCCM site server. It
+        /// creates the application with one script deployment type that runs the package's
+        /// deliveries_setup.exe from the share, distributes the content, and creates an install and
+        /// an uninstall device collection (below the limiting collection, moved into the given
+        /// root folders) with a required deployment each. When an LDAP path is given, one AD group
+        /// per collection is created and the collection takes its members from that group.
+        /// The detection follows the neighbours: MSI packages by product code, otherwise the
+        /// uninstall key, compared on DisplayVersion when versiondetect is set.
+        /// </summary>
+        public static string CreateSCCMScripts(string lsType, string lsDeployXML, string lsManufacturer, string lsProduct, string lsVersion, string lsReleaseName, string lsReleaseComment, string lsUninstallKey, string lsArchitectures, string lsDownloadName, string lsShare,
+            string lsDomain, string lsSite, string lsLimitCollection, string lsReleaseId, string lsApplicationRootPath, string lsCollectionRootPath, string lsCollectionUninstallRootPath, string lsCollectionInstallName, string lsCollectionUninstallName, string lsSiteServer, string lsSecurityGroupLdap, string lsSecurityServer, string lsSecurityName, string lsInternalPackageId, string lsShopArt, string lsLanguages, string lsPackageTypeId,
+            string lsInternalId, string lsVersionDetect, DataTable loParameterTable, string lsTargetPath)
+        {
+            Func<string, string> q = s => "'" + (s ?? "").Replace("'", "''") + "'";
+            string lsApplicationName = lsDownloadName;
+            foreach (DataRow dr in loParameterTable.Select("name='shopsccmapplicationname'"))
+            {
+                if (dr["value"].ToString() != "")
+                    lsApplicationName = dr["value"].ToString();
+            }
+            if ((lsCollectionInstallName ?? "") == "")
+                lsCollectionInstallName = lsApplicationName + "_install";
+            if ((lsCollectionUninstallName ?? "") == "")
+                lsCollectionUninstallName = lsApplicationName + "_uninstall";
+            string lsIs64Bit = (lsArchitectures ?? "").ToLower().Contains("x64") ? " -Is64Bit" : "";
+            string lsUninstallPath = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + lsUninstallKey;
+
+            StringBuilder loScript = new StringBuilder();
+            loScript.AppendLine("# " + lsTargetPath);
+            loScript.AppendLine("# " + lsManufacturer + " " + lsProduct + " " + lsVersion + " " + lsReleaseName + " (" + lsArchitectures + ", " + lsLanguages + ")");
+            loScript.AppendLine("# release " + lsReleaseId + ", internal id " + lsInternalId + ", internal package id " + lsInternalPackageId + ", deployment " + lsShopArt);
+            loScript.AppendLine("$SiteCode = " + q(lsSite));
+            loScript.AppendLine("$SiteServer = " + q(lsSiteServer));
+            loScript.AppendLine("$Domain = " + q(lsDomain));
+            loScript.AppendLine("$ApplicationName = " + q(lsApplicationName));
+            loScript.AppendLine("$ContentLocation = " + q(lsShare.TrimEnd('\\') + "\\" + lsDownloadName));
+            loScript.AppendLine("$LimitingCollection = " + q(lsLimitCollection));
+            loScript.AppendLine("Try {");
+            loScript.AppendLine("Import-Module ($Env:SMS_ADMIN_UI_PATH.Substring(0, $Env:SMS_ADMIN_UI_PATH.Length - 5) + '\\ConfigurationManager.psd1')");
+            loScript.AppendLine("}");
+            loScript.AppendLine("Catch { }");
+            loScript.AppendLine("Set-Location ($SiteCode + ':')");
+            loScript.AppendLine("");
+            loScript.AppendLine("$app = Get-CMApplication -Name $ApplicationName");
+            loScript.AppendLine("if ($app -eq $null) {");
+            loScript.AppendLine("$app = New-CMApplication -Name $ApplicationName -Publisher " + q(lsManufacturer) + " -SoftwareVersion " + q(lsVersion) + " -Description " + q(lsReleaseComment));
+            loScript.AppendLine("}");
+            if ((lsPackageTypeId ?? "").ToUpper() == "97054A19-A3B6-4213-9A30-AD50D7270344") //msi
+            {
+                loScript.AppendLine("$Detection = New-CMDetectionClauseWindowsInstaller -ProductCode " + q(lsUninstallKey) + " -Existence");
+            }
+            else if ((lsVersionDetect ?? "") != "")
+            {
+                loScript.AppendLine("$Detection = New-CMDetectionClauseRegistryKeyValue -Hive LocalMachine -KeyName " + q(lsUninstallPath) + " -ValueName 'DisplayVersion' -PropertyType String -ExpressionOperator IsEquals -ExpectedValue " + q(lsVersion) + " -Value" + lsIs64Bit);
+            }
+            else
+            {
+                loScript.AppendLine("$Detection = New-CMDetectionClauseRegistryKey -Hive LocalMachine -KeyName " + q(lsUninstallPath) + " -Existence" + lsIs64Bit);
+            }
+            loScript.AppendLine("Add-CMScriptDeploymentType -ApplicationName $ApplicationName -DeploymentTypeName $ApplicationName -ContentLocation $ContentLocation -InstallCommand 'deliveries_setup.exe type=i' -UninstallCommand 'deliveries_setup.exe type=x' -AddDetectionClause $Detection -InstallationBehaviorType InstallForSystem -LogonRequirementType WhetherOrNotUserLoggedOn");
+            if ((lsApplicationRootPath ?? "") != "")
+                loScript.AppendLine("Move-CMObject -FolderPath ($SiteCode + ':\\Application\\' + " + q(lsApplicationRootPath) + ") -InputObject $app");
+            loScript.AppendLine("if ($SiteServer -ne '') {");
+            loScript.AppendLine("Start-CMContentDistribution -ApplicationName $ApplicationName -DistributionPointName $SiteServer");
+            loScript.AppendLine("}");
+            if ((lsSecurityGroupLdap ?? "") != "")
+            {
+                loScript.AppendLine("Try {");
+                loScript.AppendLine("Import-Module ActiveDirectory");
+                loScript.AppendLine("}");
+                loScript.AppendLine("Catch { }");
+            }
+
+            // One block per collection: install first, then uninstall.
+            string[,] laCollections = { { lsCollectionInstallName, lsCollectionRootPath, "Install" }, { lsCollectionUninstallName, lsCollectionUninstallRootPath, "Uninstall" } };
+            for (int i = 0; i < 2; i++)
+            {
+                loScript.AppendLine("");
+                loScript.AppendLine("$CollectionName = " + q(laCollections[i, 0]));
+                loScript.AppendLine("$coll = Get-CMDeviceCollection -Name $CollectionName");
+                loScript.AppendLine("if ($coll -eq $null) {");
+                loScript.AppendLine("$coll = New-CMDeviceCollection -Name $CollectionName -LimitingCollectionName $LimitingCollection -RefreshType Continuous");
+                loScript.AppendLine("}");
+                if ((laCollections[i, 1] ?? "") != "")
+                    loScript.AppendLine("Move-CMObject -FolderPath ($SiteCode + ':\\DeviceCollection\\' + " + q(laCollections[i, 1]) + ") -InputObject $coll");
+                if ((lsSecurityGroupLdap ?? "") != "")
+                {
+                    loScript.AppendLine("$GroupName = " + q(lsSecurityName + laCollections[i, 0]));
+                    loScript.AppendLine("Try {");
+                    loScript.AppendLine("New-ADGroup -Name $GroupName -Path " + q(lsSecurityGroupLdap) + " -Server " + q(lsSecurityServer) + " -GroupScope Global -GroupCategory Security");
+                    loScript.AppendLine("}");
+                    loScript.AppendLine("Catch { }");
+                    loScript.AppendLine("Add-CMDeviceCollectionQueryMembershipRule -CollectionName $CollectionName -RuleName $GroupName -QueryExpression (\"select SMS_R_System.ResourceId from SMS_R_System where SMS_R_System.SystemGroupName = '\" + $Domain + '\\\\' + $GroupName + \"'\")");
+                }
+                loScript.AppendLine("New-CMApplicationDeployment -Name $ApplicationName -CollectionName $CollectionName -DeployAction " + laCollections[i, 2] + " -DeployPurpose Required");
+            }
+            return loScript.ToString();
         }
 
         #endregion

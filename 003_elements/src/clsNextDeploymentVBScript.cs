@@ -61,7 +61,7 @@ namespace elements
 
             writeToLogFile("createvbscripts");
             writeToLogFile("appvpackageid: " + lsAppVPackageId);
-            DataTable laDeploymentTable = ConvertXMLToDataTable(lsType, lsDeployXML);
+            DataTable laDeploymentTable = ConvertXMLToDataTable(lsType, lsDeployXML, false);
 
             writeToLogFile("rows: " + laDeploymentTable.Rows.Count);
 
