@@ -19,6 +19,7 @@ namespace ZetaLongPaths
         public bool Exists => fi.Exists;
         public DateTime LastWriteTime => fi.LastWriteTime;
         public void CopyTo(string destination, bool overwrite) { fi.CopyTo(destination, overwrite); }
+        public void CopyTo(ZlpFileInfo destination, bool overwrite) { fi.CopyTo(destination.FullName, overwrite); }
         public override string ToString() => FullName;
     }
 
@@ -33,7 +34,10 @@ namespace ZetaLongPaths
         public ZlpFileInfo[] GetFiles() => ZlpIOHelper.GetFiles(FullName);
         public ZlpFileInfo[] GetFiles(string pattern) => ZlpIOHelper.GetFiles(FullName, pattern);
         public ZlpFileInfo[] GetFiles(string pattern, SearchOption option) => ZlpIOHelper.GetFiles(FullName, pattern, option);
+        public ZlpFileInfo[] GetFiles(SearchOption option) => ZlpIOHelper.GetFiles(FullName, option);
         public ZlpDirectoryInfo[] GetDirectories() => ZlpIOHelper.GetDirectories(FullName, "*");
+        public ZlpDirectoryInfo[] GetDirectories(SearchOption option) => ZlpIOHelper.GetDirectories(FullName, option);
+        public ZlpDirectoryInfo[] GetDirectories(string pattern, SearchOption option) => ZlpIOHelper.GetDirectories(FullName, pattern, option);
         public override string ToString() => FullName;
     }
 
@@ -42,12 +46,13 @@ namespace ZetaLongPaths
         public static ZlpFileInfo[] GetFiles(string path) => GetFiles(path, "*", SearchOption.TopDirectoryOnly);
         public static ZlpFileInfo[] GetFiles(string path, string pattern) => GetFiles(path, pattern, SearchOption.TopDirectoryOnly);
         public static ZlpFileInfo[] GetFiles(string path, SearchOption option) => GetFiles(path, "*", option);
+        // As in the library, a missing folder lists nothing (no exception).
         public static ZlpFileInfo[] GetFiles(string path, string pattern, SearchOption option) =>
-            Directory.GetFiles(path, pattern, option).Select(f => new ZlpFileInfo(f)).ToArray();
+            Directory.Exists(path) ? Directory.GetFiles(path, pattern, option).Select(f => new ZlpFileInfo(f)).ToArray() : new ZlpFileInfo[0];
         public static ZlpDirectoryInfo[] GetDirectories(string path, string pattern) => GetDirectories(path, pattern, SearchOption.TopDirectoryOnly);
         public static ZlpDirectoryInfo[] GetDirectories(string path, SearchOption option) => GetDirectories(path, "*", option);
         public static ZlpDirectoryInfo[] GetDirectories(string path, string pattern, SearchOption option) =>
-            Directory.GetDirectories(path, pattern, option).Select(d => new ZlpDirectoryInfo(d)).ToArray();
+            Directory.Exists(path) ? Directory.GetDirectories(path, pattern, option).Select(d => new ZlpDirectoryInfo(d)).ToArray() : new ZlpDirectoryInfo[0];
         public static void CreateDirectory(string path) { Directory.CreateDirectory(path); }
         public static bool DirectoryExists(string path) => Directory.Exists(path);
         public static bool FileExists(string path) => File.Exists(path);
