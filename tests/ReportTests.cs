@@ -58,7 +58,7 @@ namespace Tests
         [Fact]
         public void GetFeaturesRendersTheFeatureTreeAsHtml()
         {
-            string lsPackageId = "pkg-" + Guid.NewGuid().ToString("N");
+            string lsPackageId = Guid.NewGuid().ToString();
             RestDb.Exec("INSERT INTO [ele_SyncElements] ([sIdentifier], [sType]) VALUES (@p0, 'msi')", lsPackageId);
             RestDb.Exec("INSERT INTO [ele_MSIProperty] ([table_id], [sIdentifier], [Property], [Value]) VALUES (@p0, @p1, 'INSTALLLEVEL', '100')", Guid.NewGuid().ToString(), lsPackageId);
             RestDb.Exec("INSERT INTO [ele_MSIFeature] ([table_id], [sIdentifier], [Feature], [Feature_Parent], [Title], [Description], [Display], [Level], [Attributes]) VALUES (@p0, @p1, 'Main', '', 'Main program', '', 2, 1, 0)", Guid.NewGuid().ToString(), lsPackageId);

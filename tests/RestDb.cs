@@ -1,24 +1,17 @@
 using System;
 using System.Data;
-using System.Data.SqlClient;
 using System.IO;
 using elements;
 
 namespace Tests
 {
-    // Database access for the REST and report tests: the SQL Server stand-in named by
-    // BACKEND_TEST_DB. Seed rows go in with parameters; every test uses its own fresh ids.
+    // Seed and read-back helpers of the REST and report tests on the SQL Server stand-in (Db).
+    // Every test uses its own fresh ids.
     internal static class RestDb
     {
         public static string ConnectionString
         {
-            get
-            {
-                string lsConnection = Environment.GetEnvironmentVariable("BACKEND_TEST_DB");
-                if (string.IsNullOrEmpty(lsConnection))
-                    throw new InvalidOperationException("BACKEND_TEST_DB is not set");
-                return lsConnection;
-            }
+            get { return Db.ConnectionString; }
         }
 
         public static clsDB Open()
@@ -29,32 +22,14 @@ namespace Tests
             return lcDB;
         }
 
-        private static SqlCommand Command(SqlConnection loConnection, string lsSql, object[] loValues)
-        {
-            SqlCommand loCommand = new SqlCommand(lsSql, loConnection);
-            for (int i = 0; i < loValues.Length; i++)
-                loCommand.Parameters.AddWithValue("@p" + i, loValues[i] ?? DBNull.Value);
-            return loCommand;
-        }
-
         public static void Exec(string lsSql, params object[] loValues)
         {
-            using (SqlConnection loConnection = new SqlConnection(ConnectionString))
-            {
-                loConnection.Open();
-                Command(loConnection, lsSql, loValues).ExecuteNonQuery();
-            }
+            Db.Run(lsSql, loValues);
         }
 
         public static DataTable Table(string lsSql, params object[] loValues)
         {
-            using (SqlConnection loConnection = new SqlConnection(ConnectionString))
-            {
-                loConnection.Open();
-                DataTable loTable = new DataTable();
-                new SqlDataAdapter(Command(loConnection, lsSql, loValues)).Fill(loTable);
-                return loTable;
-            }
+            return Db.Query(lsSql, loValues);
         }
 
         public static int Count(string lsSql, params object[] loValues)

@@ -223,7 +223,7 @@ namespace Tests
         {
             string lsClientId = RestDb.AddClient("orders " + Guid.NewGuid());
             if (RestDb.Count("SELECT COUNT(*) FROM [obk_CodeOrderStatus]") == 0)
-                RestDb.Exec("INSERT INTO [obk_CodeOrderStatus] ([orderstatus_id], [iOrder], [sName]) VALUES (@p0, 5, 'new')", Guid.NewGuid().ToString());
+                RestDb.Exec("INSERT INTO [obk_CodeOrderStatus] ([orderstatus_id], [iOrder]) VALUES (@p0, 5)", Guid.NewGuid().ToString());
             string lsFirstStatus = RestDb.Table("SELECT * FROM [obk_CodeOrderStatus] ORDER BY [iOrder] ASC").Rows[0]["orderstatus_id"].ToString();
             string lsFieldId = Guid.NewGuid().ToString();
             RestDb.Exec("INSERT INTO [cus_CustomField] ([customfield_id], [client_id], [sName], [sType], [sSource]) VALUES (@p0, @p1, 'Cost centre', 'text', 'order')", lsFieldId, lsClientId);
