@@ -2,8 +2,9 @@
 // which can't be had here. A small TDS server on 127.0.0.1 that keeps each database (the Initial
 // Catalog named in the login) in a SQLite file <data folder>/<catalog>.db; a new database gets the
 // schema file run into it.
-//   usage: dotnet SqlServer.dll <port> <data folder> [schema.sql]     (port 0: any free port; the
-//   first line printed names the port: "... listening on 127.0.0.1,<port> ...")
+//   usage: dotnet SqlServer.dll <port> <data folder> [schema.sql [catalog,...]]
+//   Port 0 takes any free port; the line printed once it listens names it ("listening on
+//   127.0.0.1,<port>"). Catalogs named after the schema are created at start, the rest at first login.
 //   SQLSTANDIN_TRACE=1 logs every request and its SQLite translation to stderr.
 using System;
 using System.IO;
@@ -25,12 +26,13 @@ namespace SqlServerStandIn
         {
             if (args.Length < 2 || !int.TryParse(args[0], out int port))
             {
-                Console.Error.WriteLine("usage: SqlServer <port> <data folder> [schema.sql]");
+                Console.Error.WriteLine("usage: SqlServer <port> <data folder> [schema.sql [catalog,...]]");
                 return 2;
             }
             dataDir = Path.GetFullPath(args[1]);
             schemaFile = args.Length > 2 ? Path.GetFullPath(args[2]) : null;
             Directory.CreateDirectory(dataDir);
+            if (args.Length > 3) foreach (var catalog in args[3].Split(',')) Open(catalog).Dispose();
             var listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
             port = ((IPEndPoint)listener.LocalEndpoint).Port;

@@ -110,7 +110,7 @@ namespace SqlServerStandIn
             foreach (var c in cols)
             {
                 U32(0);
-                U16((c.Nullable ? 1 : 0) | (c.Identity ? 0x10 : 0) | (c.BaseColumn != null && !c.Identity ? 0x04 : 0));
+                U16((c.Nullable ? 1 : 0) | (c.Identity ? 0x10 : 0) | 0x08); // updatable: unknown (SqlClient: not read-only)
                 switch (c.Type)
                 {
                     case CT.Guid: B(0x24); B(16); break;

@@ -4,7 +4,7 @@
 #                                 # waits until it listens, exports BACKEND_TEST_DB
 #   sqlstandin_stop               # stops it and removes the temp folder
 SQLSTANDIN_DIR=$(mktemp -d "${TMPDIR:-/tmp}/sqlstandin.XXXXXX")
-dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll 0 "$SQLSTANDIN_DIR" 003_elements/sql/schema.sql > "$SQLSTANDIN_DIR/server.log" 2>&1 &
+dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll 0 "$SQLSTANDIN_DIR" 003_elements/sql/schema.sql backend > "$SQLSTANDIN_DIR/server.log" 2>&1 &
 SQLSTANDIN_PID=$!
 SQLSTANDIN_PORT=""
 for _ in $(seq 1 300); do
