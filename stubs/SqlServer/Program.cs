@@ -59,6 +59,8 @@ namespace SqlServerStandIn
                 TSql.Register(c);
                 raw.sqlite3_busy_timeout(c.Handle, 60000);
                 raw.sqlite3_exec(c.Handle, "PRAGMA synchronous=OFF");
+                raw.sqlite3_db_config(c.Handle, 1013, 0, out _); // SQLITE_DBCONFIG_DQS_DML off: "x" is a name, never a string
+                raw.sqlite3_db_config(c.Handle, 1014, 0, out _); // SQLITE_DBCONFIG_DQS_DDL off
                 if (fresh)
                 {
                     raw.sqlite3_exec(c.Handle, "PRAGMA journal_mode=WAL");

@@ -214,7 +214,7 @@ namespace SqlServerStandIn
         {
             string e = raw.sqlite3_errmsg(db).utf8_to_string();
             Match x;
-            if ((x = Regex.Match(e, @"^no such column: (.*)$")).Success) return new SqlError(207, "Invalid column name '" + x.Groups[1].Value.Split('.').Last() + "'.");
+            if ((x = Regex.Match(e, @"^no such column: ""?(.+?)""?(?: - .*)?$")).Success) return new SqlError(207, "Invalid column name '" + x.Groups[1].Value.Split('.').Last() + "'.");
             if ((x = Regex.Match(e, @"^no such table: (.*)$")).Success) return new SqlError(208, "Invalid object name '" + x.Groups[1].Value.Split('.').Last() + "'.");
             if ((x = Regex.Match(e, @"^(?:table|index|trigger) (.*) already exists$")).Success) return new SqlError(2714, "There is already an object named '" + x.Groups[1].Value.Trim('"') + "' in the database.");
             if (e.StartsWith("CHECK constraint failed: truncated")) return new SqlError(8152, "String or binary data would be truncated.");

@@ -175,7 +175,6 @@ namespace SqlServerStandIn
                 if (k.Is("WITH") && i + 1 < t.Count && t[i + 1].Is("(")) { t.RemoveRange(i, Match(t, i + 1) - i + 1); i--; continue; }
                 if (k.Is("(") && i + 2 < t.Count && t[i + 1].K == TK.Word && Hints.Contains(t[i + 1].U) && t[i + 2].Is(")")) { t.RemoveRange(i, 3); i--; continue; }
                 if (k.Is("COLLATE") && i + 1 < t.Count) { t[i + 1] = W("NOCASE"); continue; }
-                if ((k.K == TK.Word || k.K == TK.QName) && k.T.Equals("dbo", StringComparison.OrdinalIgnoreCase) && i + 1 < t.Count && t[i + 1].Is(".")) { t.RemoveRange(i, 2); i--; continue; }
                 if (k.Is("CURRENT_TIMESTAMP")) { t[i] = W("t_getdate"); t.InsertRange(i + 1, new[] { O("("), O(")") }); continue; }
                 if (k.K != TK.Word || i + 1 >= t.Count || !t[i + 1].Is("(") || (i > 0 && t[i - 1].Is("."))) continue;
                 string u = k.U;
@@ -263,7 +262,6 @@ namespace SqlServerStandIn
         public sealed class Result
         {
             public List<string> Sql = new List<string>();
-            public bool Skip;          // nothing to run (e.g. ON [PRIMARY] leftovers)
             public bool RowsOnly;      // a plain SELECT (returns rows; safe under FMTONLY)
             public List<List<Tok>> SelectItems; // the select list of the outer SELECT, for result typing
         }
@@ -274,6 +272,8 @@ namespace SqlServerStandIn
             var t = new List<Tok>(src); var r = new Result();
             string kw = t[0].U;
             if (kw == "TRUNCATE" && t.Count > 2) { t.RemoveAt(0); t[0] = W("DELETE"); t.Insert(1, W("FROM")); kw = "DELETE"; }
+            for (int i = 0; i + 1 < t.Count; i++)
+                if ((t[i].K == TK.Word || t[i].K == TK.QName) && t[i].T.Equals("dbo", StringComparison.OrdinalIgnoreCase) && t[i + 1].Is(".")) t.RemoveRange(i, 2);
             if (kw == "CREATE" && t.Count > 2 && t[1].Is("TABLE")) { CreateTable(t, r); return r; }
             bool delTop = kw == "DELETE" && t.Count > 1 && t[1].Is("TOP");
             Common(t);
@@ -306,6 +306,24 @@ namespace SqlServerStandIn
                 return r;
             }
             else if (kw == "DELETE" && t.Count > 1 && !t[1].Is("FROM")) { t.Insert(1, W("FROM")); }
+            else if (kw == "UPDATE")
+            {
+                // UPDATE t SET t.a = ...: SQLite takes no qualified names as SET targets
+                int set = t.FindIndex(x => x.Is("SET"));
+                for (int j = set + 1, d = 0; set > 0 && j + 3 < t.Count; j++)
+                {
+                    if (t[j].Is("(")) d++; else if (t[j].Is(")")) d--;
+                    else if (d == 0 && (t[j].Is("FROM") || t[j].Is("WHERE"))) break;
+                    if (d == 0 && (t[j - 1].Is("SET") || t[j - 1].Is(",")) && t[j + 1].Is(".") && t[j + 3].Is("=")) t.RemoveRange(j, 2);
+                }
+            }
+            else if (kw == "INSERT")
+            {
+                // INSERT INTO t (t.a, b): SQLite takes no qualified names in the column list
+                int open = t.FindIndex(x => x.Is("INTO")) + 2;
+                if (open > 1 && open < t.Count && t[open].Is("("))
+                    for (int j = Match(t, open) - 1; j > open; j--) if (t[j].Is(".")) { t.RemoveRange(j - 1, 2); j--; }
+            }
             else if (kw == "CREATE")
             {
                 // CREATE [UNIQUE] [NON]CLUSTERED INDEX name ON table (cols) [INCLUDE (...)] [ON [PRIMARY]]
@@ -360,7 +378,7 @@ namespace SqlServerStandIn
             int open = 3; while (open < t.Count && !t[open].Is("(")) open++;
             int close = Match(t, open);
             var defs = Args(t, open, close);
-            var outDefs = new List<string>(); var typed = new List<(string col, string type)>();
+            var outDefs = new List<string>(); var constraints = new List<List<Tok>>(); var typed = new List<(string col, string type)>();
             string identity = null;
             foreach (var d0 in defs)
             {
@@ -371,15 +389,16 @@ namespace SqlServerStandIn
                 {
                     if (d[0].Is("INDEX")) continue;
                     int on = d.FindIndex(x => x.Is("ON")); if (on > 0) d.RemoveRange(on, d.Count - on);
-                    outDefs.Add(Emit(d));
+                    constraints.Add(d);
                     continue;
                 }
                 outDefs.Add(ColumnDef(d, name, out var ty, out bool ident));
                 if (ident) identity = d[0].T;
                 if (ty != "" && !IsCharType(ty) && ty != "uniqueidentifier" && !ident) typed.Add((d[0].T, ty));
             }
-            if (identity != null) // the identity column is the rowid; drop a table-level key on it alone
-                outDefs.RemoveAll(x => x.Contains("PRIMARY KEY") && x.EndsWith("( " + Q(identity) + " )"));
+            foreach (var d in constraints) // the identity column is the rowid: a key on it alone goes
+                if (identity == null || !d.Any(x => x.Is("PRIMARY")) || d.SkipWhile(x => !x.Is("(")).Count(x => x.K == TK.QName || (x.K == TK.Word && !x.Is("ASC") && !x.Is("DESC"))) != 1)
+                    outDefs.Add(Emit(d));
             r.Sql.Add("CREATE " + (temp ? "TEMP " : "") + "TABLE " + Q(name) + " (" + string.Join(", ", outDefs) + ")");
             if (typed.Count > 0)
             {
