@@ -288,7 +288,9 @@ namespace SqlServerStandIn
                 string decl = raw.sqlite3_column_decltype(st, i).utf8_to_string();
                 string table = raw.sqlite3_column_table_name(st, i).utf8_to_string();
                 string origin = raw.sqlite3_column_origin_name(st, i).utf8_to_string();
-                if (table != null && origin != null)
+                // A scalar subquery item, "(SELECT ...) [alias]", is an expression: nullable, no base column.
+                bool subquery = items != null && i < items.Count && (star < 0 || i < star) && items[i].Count > 0 && items[i][0].Is("(");
+                if (table != null && origin != null && !subquery)
                 {
                     raw.sqlite3_table_column_metadata(db, raw.sqlite3_column_database_name(st, i).utf8_to_string(), table, origin, out _, out _, out int nn, out int pk, out int ai);
                     c.Nullable = nn == 0 && pk == 0; c.Key = pk != 0; c.Identity = ai != 0; c.BaseColumn = origin;
