@@ -249,6 +249,35 @@ namespace Tests
         }
 
         [Fact]
+        public void OrderSetStatusStoresTheStatusAndMailsTheGeneralAddress()
+        {
+            using (SmtpServer.LocalSmtpServer loSmtp = new SmtpServer.LocalSmtpServer())
+            {
+                string lsClientId = RestDb.AddClient("status " + Guid.NewGuid());
+                RestDb.SetMeta("obk_Clients_Meta", lsClientId, "SMTPServer", "127.0.0.1");
+                RestDb.SetMeta("obk_Clients_Meta", lsClientId, "smtpport", loSmtp.Port.ToString());
+                RestDb.SetMeta("obk_Clients_Meta", lsClientId, "smtpssl", "no");
+                RestDb.SetMeta("obk_Clients_Meta", lsClientId, "SMTPGeneralEMail", "orders@example.com");
+                string lsOrderId = Guid.NewGuid().ToString();
+                string lsStatusId = Guid.NewGuid().ToString();
+                RestDb.Exec("INSERT INTO [obk_SyncOrders] ([order_id], [client_id], [sManufacturer], [sProductName], [sVersion], [iDeleted]) VALUES (@p0, @p1, 'Mojang', 'Minecraft', '3.7', 0)", lsOrderId, lsClientId);
+                string lsMapPath = RestDb.MapPath();
+                Directory.CreateDirectory(Path.Combine(lsMapPath, "content"));
+                File.WriteAllText(Path.Combine(lsMapPath, "content", "mail_template.html"), "<html><body>%CONTENT%</body></html>");
+                clsDB lcDB = RestDb.Open();
+
+                clsRESTCommand.OrderSetStatus(ref lcDB, lsClientId, lsStatusId, lsOrderId, csUser, csIP, "/fragments2", lsMapPath);
+
+                Assert.Equal(lsStatusId, RestDb.Table("SELECT * FROM [obk_SyncOrders] WHERE [order_id]=@p0", lsOrderId).Rows[0]["orderstatus_id"].ToString());
+                SmtpServer.ReceivedMail loMail = loSmtp.Mails.Single();
+                Assert.Equal("orders@example.com", loMail.From);
+                Assert.Equal(new[] { "orders@example.com" }, loMail.To.ToArray());
+                Assert.Contains("<html><body>", loMail.Data);
+                Assert.Equal(1, RestDb.Count("SELECT COUNT(*) FROM [log_Main] WHERE [ClientId]=@p0 AND [Message] LIKE '%sendmail%orders@example.com%'", lsClientId));
+            }
+        }
+
+        [Fact]
         public void PrepareMailContentFillsTheClientTemplate()
         {
             string lsClientId = RestDb.AddClient("Acme");

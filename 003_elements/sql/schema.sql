@@ -164,7 +164,9 @@ CREATE TABLE [obk_SyncOrders] (
 );
 CREATE TABLE [obk_CodeOrderStatus] (
     [orderstatus_id] uniqueidentifier NOT NULL PRIMARY KEY,
-    [iOrder] int NULL
+    [iOrder] int NULL,
+    [sTitle] nvarchar(255) NULL,
+    [iUserVisible] int NULL
 );
 CREATE TABLE [obk_CustomFieldContent] (
     [table_id] uniqueidentifier NOT NULL PRIMARY KEY,
