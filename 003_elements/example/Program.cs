@@ -32,7 +32,15 @@ namespace Example
             {
                 if (arg != "--") { call.Add(arg); continue; }
                 if (call.Count == 0) continue;
-                previous = Run(call[0], call.Skip(1).ToArray(), previous as DataTable);
+                try
+                {
+                    previous = Run(call[0], call.Skip(1).ToArray(), previous as DataTable);
+                }
+                catch (Exception e)
+                {
+                    Console.Error.WriteLine(call[0] + ": " + ((e as TargetInvocationException)?.InnerException ?? e));
+                    return 1;
+                }
                 Print(call[0], previous);
                 call.Clear();
             }
