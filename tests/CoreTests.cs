@@ -45,14 +45,16 @@ namespace Tests
         }
 
         [Fact]
-        public void OnlineImageCalledWithTheShortParameterListIsNoTokenError()
+        public void OlderShortParameterListsKeepTheRules()
         {
-            // The report and screen callers pass only date, minutes and days.
+            // The report and screen callers pass only date, minutes and days: no token error.
             var loString = new clsString();
             Assert.Equal("power_on.svg", loString.GetImageForOnline(DateTime.Now.AddMinutes(-2), 10, 90));
             Assert.Equal("power_off.svg", loString.GetImageForOnline(DateTime.Now.AddHours(-2), 10, 90, false));
             Assert.Equal("power_dead.svg", loString.GetImageForOnline(DateTime.Now.AddDays(-100), 10, 90));
             Assert.Equal("broken.svg", loString.GetImageForOnline(DateTime.Now, 10, 90, false, "", "expired"));
+            // clsWebElements.13 leaves out the internal id while asking for it.
+            Assert.Equal("Acme Tool 2.0 R1 (x64) (de) (AppV)", loString.GetSoftwareName("Acme", "Tool", "2.0", "R1", "x64", "de", "f20b2729-dd60-43c5-bf37-3e91e50c89c8", true));
         }
 
         [Fact]
