@@ -82,7 +82,7 @@ CREATE TABLE [trc_Computer] (
     [LastPingDate] datetime NULL,
     [IPAddress] nvarchar(100) NULL,
     [Online] int NULL,
-    [Deleted] int NULL,
+    [Deleted] bit NULL,
     [OperatingSystem] nvarchar(255) NULL,
     [ExactOS] nvarchar(255) NULL,
     [Architecture] nvarchar(50) NULL,
