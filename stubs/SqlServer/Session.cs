@@ -53,9 +53,9 @@ namespace SqlServerStandIn
                             default: throw new SqlError(0, "stand-in: unsupported request type " + type);
                         }
                     }
-                    catch (SqlError e)
+                    catch (Exception e) when (e is SqlError || e is SqliteException || e is NotSupportedException)
                     {
-                        w = new TdsWriter(); w.Message(true, e.Number, 16, e.Message); w.Done(0xFD, TdsWriter.DoneError, 0);
+                        w = new TdsWriter(); w.Message(true, (e as SqlError)?.Number ?? 0, 16, e.Message); w.Done(0xFD, TdsWriter.DoneError, 0);
                     }
                     Tds.Send(s, 4, w.ToArray(), packetSize);
                 }
@@ -296,7 +296,7 @@ namespace SqlServerStandIn
                     if (at < 0) { tableNames.Add(table); at = tableNames.Count - 1; }
                     c.TableNo = at + 1;
                 }
-                else if (!Ident.IsMatch(c.Name)) c.Name = "";
+                else if (!Ident.IsMatch(c.Name) || c.Name.Equals("NULL", StringComparison.OrdinalIgnoreCase)) c.Name = "";
                 bool strItem = items != null && i < items.Count && (star < 0 || i < star)
                     && items[i].Select((x, j) => x.Is("||") || (x.T == "t_convert" && j + 2 < items[i].Count && TSql.IsCharType(items[i][j + 2].T))).Any(b => b);
                 Type(c, decl, rows, i, strItem);
