@@ -191,6 +191,7 @@ namespace SqlServerStandIn
             {
                 if (Trace) Console.Error.WriteLine("  -> " + tr.Sql[i]);
                 long n = Query(tr.Sql[i], prms, out var cols, out var rows, tr.SelectItems);
+                if (tr.Compound && cols != null) foreach (var c in cols) c.Key = false;
                 if (cols != null)
                 {
                     w.ColMetadata(cols);

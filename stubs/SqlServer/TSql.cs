@@ -264,6 +264,7 @@ namespace SqlServerStandIn
             public List<string> Sql = new List<string>();
             public bool RowsOnly;      // a plain SELECT (returns rows; safe under FMTONLY)
             public List<List<Tok>> SelectItems; // the select list of the outer SELECT, for result typing
+            public bool Compound;      // UNION/EXCEPT/INTERSECT
         }
 
         /// <summary>Translates one T-SQL statement (already split) into SQLite statements.</summary>
@@ -293,6 +294,8 @@ namespace SqlServerStandIn
                     return r;
                 }
                 r.RowsOnly = true; r.SelectItems = SelectList(t);
+                int dd = 0; // a UNION of selects carries no key of a base table
+                foreach (var x in t) { if (x.Is("(")) dd++; else if (x.Is(")")) dd--; else if (dd == 0 && (x.Is("UNION") || x.Is("EXCEPT") || x.Is("INTERSECT"))) r.Compound = true; }
             }
             else if (delTop)
             {
