@@ -157,7 +157,7 @@ namespace SqlServerStandIn
 
         // ---------- translation ----------
         static readonly HashSet<string> Hints = new HashSet<string> { "NOLOCK", "ROWLOCK", "UPDLOCK", "READPAST", "HOLDLOCK", "TABLOCK", "TABLOCKX", "PAGLOCK", "XLOCK", "READUNCOMMITTED", "READCOMMITTED", "NOWAIT", "SERIALIZABLE" };
-        static readonly HashSet<string> StrFuncs = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "char", "nchar", "upper", "lower", "substr", "t_left", "t_right", "replace", "ltrim", "rtrim", "t_str" };
+        static readonly HashSet<string> StrFuncs = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "char", "nchar", "upper", "lower", "substr", "t_left", "t_right", "replace", "ltrim", "rtrim" };
         static readonly Dictionary<string, string> Renames = new Dictionary<string, string>
         {
             ["ISNULL"] = "ifnull", ["LEN"] = "t_len", ["LEFT"] = "t_left", ["RIGHT"] = "t_right", ["CHARINDEX"] = "t_charindex",
