@@ -2,7 +2,9 @@
 // which can't be had here. A small TDS server on 127.0.0.1 that keeps each database (the Initial
 // Catalog named in the login) in a SQLite file <data folder>/<catalog>.db; a new database gets the
 // schema file run into it.
-//   usage: dotnet SqlServer.dll <port> <data folder> [schema.sql]
+//   usage: dotnet SqlServer.dll <port> <data folder> [schema.sql [catalog,...]]
+//   Port 0 takes any free port; the line printed once it listens names it ("listening on
+//   127.0.0.1,<port>"). Catalogs named after the schema are created at start, the rest at first login.
 //   SQLSTANDIN_TRACE=1 logs every request and its SQLite translation to stderr.
 using System;
 using System.IO;
@@ -24,15 +26,18 @@ namespace SqlServerStandIn
         {
             if (args.Length < 2 || !int.TryParse(args[0], out int port))
             {
-                Console.Error.WriteLine("usage: SqlServer <port> <data folder> [schema.sql]");
+                Console.Error.WriteLine("usage: SqlServer <port> <data folder> [schema.sql [catalog,...]]");
                 return 2;
             }
             dataDir = Path.GetFullPath(args[1]);
             schemaFile = args.Length > 2 ? Path.GetFullPath(args[2]) : null;
             Directory.CreateDirectory(dataDir);
+            if (args.Length > 3) foreach (var catalog in args[3].Split(',')) Open(catalog).Dispose();
             var listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
-            Console.WriteLine("SQL Server stand-in listening on 127.0.0.1," + port + ", data in " + dataDir);
+            port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            Console.WriteLine("SQL Server stand-in listening on 127.0.0.1," + port + " data in " + dataDir);
+            Console.Out.Flush();
             while (true)
             {
                 var c = listener.AcceptTcpClient();
@@ -54,6 +59,8 @@ namespace SqlServerStandIn
                 TSql.Register(c);
                 raw.sqlite3_busy_timeout(c.Handle, 60000);
                 raw.sqlite3_exec(c.Handle, "PRAGMA synchronous=OFF");
+                raw.sqlite3_db_config(c.Handle, 1013, 0, out _); // SQLITE_DBCONFIG_DQS_DML off: "x" is a name, never a string
+                raw.sqlite3_db_config(c.Handle, 1014, 0, out _); // SQLITE_DBCONFIG_DQS_DDL off
                 if (fresh)
                 {
                     raw.sqlite3_exec(c.Handle, "PRAGMA journal_mode=WAL");
