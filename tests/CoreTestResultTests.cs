@@ -1,7 +1,6 @@
 // clsTestResult.cs and clsTestResultY.cs compile once clsNextFastPackage.3/.9/.14.cs,
 // clsWebElements.34.cs and clsNextFastPackage.ReadFileTableFromSystrace are in the build; remove
 // this #if then.
-#if CORE_TESTRESULT
 using System;
 using System.Data;
 using System.IO;
@@ -104,4 +103,3 @@ namespace Tests
         }
     }
 }
-#endif
