@@ -1,9 +1,14 @@
 #!/usr/bin/env bash
-# Builds everything and runs the tests under Mono; prints "N passed, N failed".
+# Builds everything, starts the SQL Server stand-in and runs the tests under Mono; prints "N passed, N failed".
 set -uo pipefail
 cd "$(dirname "$0")"
 export MONO_IOMAP=all TEMP=/tmp temp=/tmp
 dotnet build Backend.sln -v q -nologo || exit 1
+# the SQL Server stand-in for the database tests (exports BACKEND_TEST_DB; stopped on exit)
+if [ -z "${BACKEND_TEST_DB:-}" ]; then
+  . stubs/SqlServer/start.sh
+  trap sqlstandin_stop EXIT
+fi
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 out=$(mktemp)
 mono "$runner" tests/bin/Debug/net48/Tests.dll -noshadow -parallel none "$@" | tee "$out"
