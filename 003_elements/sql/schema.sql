@@ -90,7 +90,8 @@ CREATE TABLE [trc_Computer] (
     [PCModel] nvarchar(255) NULL,
     [PCManufacturer] nvarchar(255) NULL,
     [DeliveriesAgentVersion] nvarchar(50) NULL,
-    [LastLoggedInUser] nvarchar(255) NULL
+    [LastLoggedInUser] nvarchar(255) NULL,
+    [MemoryBytes] bigint NULL
 );
 CREATE TABLE [trc_ComputerMeta] (
     [Id] uniqueidentifier NOT NULL PRIMARY KEY,
@@ -158,11 +159,14 @@ CREATE TABLE [obk_SyncOrders] (
     [iDeleted] int NULL,
     [sAppOwnerName] nvarchar(255) NULL,
     [sAppOwnerMail] nvarchar(255) NULL,
+    [responsible_id] uniqueidentifier NULL,
     [dDateCreated] datetime NULL
 );
 CREATE TABLE [obk_CodeOrderStatus] (
     [orderstatus_id] uniqueidentifier NOT NULL PRIMARY KEY,
-    [iOrder] int NULL
+    [iOrder] int NULL,
+    [sTitle] nvarchar(255) NULL,
+    [iUserVisible] int NULL
 );
 CREATE TABLE [obk_CustomFieldContent] (
     [table_id] uniqueidentifier NOT NULL PRIMARY KEY,
@@ -195,3 +199,86 @@ CREATE TABLE [obk_GuidelineMeta] (
     [name] nvarchar(255) NULL,
     [value] nvarchar(max) NULL
 );
+
+-- rest (further tables of the REST commands: tasks, software library, profiles, software lists,
+-- clients, device clean-up, users and the audit log rules)
+CREATE TABLE [pe_TaskReboot] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ComputerId] uniqueidentifier NULL, [CreatedDate] datetime NULL, [StartedDate] datetime NULL, [FinishedDate] datetime NULL, [RebootId] uniqueidentifier NULL);
+CREATE TABLE [pe_TaskPatch] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ComputerId] uniqueidentifier NULL, [CreatedDate] datetime NULL, [StartedDate] datetime NULL, [FinishedDate] datetime NULL, [Type] nvarchar(50) NULL);
+CREATE TABLE [pe_TaskDefender] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ComputerId] uniqueidentifier NULL, [CreatedDate] datetime NULL, [StartedDate] datetime NULL, [FinishedDate] datetime NULL, [Type] nvarchar(50) NULL);
+CREATE TABLE [pe_TaskBackupRestore] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ComputerId] uniqueidentifier NULL, [CreatedDate] datetime NULL, [StartedDate] datetime NULL, [FinishedDate] datetime NULL, [Type] nvarchar(50) NULL);
+CREATE TABLE [pe_TaskInstallUninstallRepair] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ComputerId] uniqueidentifier NULL, [Type] uniqueidentifier NULL, [DeployId] uniqueidentifier NULL, [CreatedDate] datetime NULL, [StartedDate] datetime NULL, [FinishDate] datetime NULL);
+CREATE TABLE [pe_TaskDownload] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ComputerId] uniqueidentifier NULL);
+CREATE TABLE [pe_ScheduledTask] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ClientId] uniqueidentifier NULL, [TaskType] nvarchar(50) NULL, [TaskName] nvarchar(255) NULL, [TaskArguments] nvarchar(max) NULL, [ScheduleStart] datetime NULL, [RecurringMinutes] int NULL, [RecurringEvent] nvarchar(50) NULL, [UserInteraction] int NULL, [Active] int NULL, [FinalDate] datetime NULL, [EOLDate] datetime NULL);
+CREATE TABLE [pe_ScheduledTaskTarget] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ScheduledTaskId] uniqueidentifier NULL, [TargetType] nvarchar(50) NULL, [TargetId] nvarchar(255) NULL);
+CREATE TABLE [pe_schedule] ([schedule_id] uniqueidentifier NOT NULL PRIMARY KEY, [host_id] uniqueidentifier NULL, [task_id] uniqueidentifier NULL, [profile_id] uniqueidentifier NULL, [iActive] int NULL);
+CREATE TABLE [pe_serveraction] ([serveraction_id] uniqueidentifier NOT NULL PRIMARY KEY, [client_id] uniqueidentifier NULL, [sAction] nvarchar(255) NULL, [sParameter] nvarchar(max) NULL, [dDateTime] datetime NULL);
+CREATE TABLE [pe_staging] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ComputerId] uniqueidentifier NULL);
+CREATE TABLE [pe_ComputerPackagePart] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ComputerId] uniqueidentifier NULL, [OtherComputerId] uniqueidentifier NULL, [PackagePartId] uniqueidentifier NULL);
+CREATE TABLE [pe_internalbackup] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [sShare] nvarchar(255) NULL);
+CREATE TABLE [pe_Assignment] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ComputerId] uniqueidentifier NULL, [DeployId] uniqueidentifier NULL);
+CREATE TABLE [pe_log] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [host_id] uniqueidentifier NULL);
+CREATE TABLE [pe_meta] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [host_id] uniqueidentifier NULL);
+CREATE TABLE [pe_nic] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [host_id] uniqueidentifier NULL, [macaddress] nvarchar(50) NULL);
+CREATE TABLE [trc_FileImport] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ComputerId] uniqueidentifier NULL);
+CREATE TABLE [trc_rawDriver] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ComputerId] uniqueidentifier NULL, [ClassGuid] nvarchar(255) NULL, [DeviceId] nvarchar(max) NULL, [Description] nvarchar(max) NULL, [PNPDeviceId] nvarchar(max) NULL, [Manufacturer] nvarchar(255) NULL);
+CREATE TABLE [trc_rawEventLog] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ComputerId] uniqueidentifier NULL);
+CREATE TABLE [trc_rawEventLogLastEventTime] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ComputerId] uniqueidentifier NULL);
+CREATE TABLE [trc_rawHarddisk] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ComputerId] uniqueidentifier NULL, [IsSystemDrive] int NULL, [TotalBytes] bigint NULL, [FreeBytes] bigint NULL);
+CREATE TABLE [trc_rawLocalGroup] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ComputerId] uniqueidentifier NULL);
+CREATE TABLE [trc_rawLocalUser] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ComputerId] uniqueidentifier NULL);
+CREATE TABLE [trc_rawUserOrGroup] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [LocalGroupId] uniqueidentifier NULL, [LocalUserId] uniqueidentifier NULL);
+CREATE TABLE [trc_rawRegistry] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ComputerId] uniqueidentifier NULL, [Path] nvarchar(max) NULL, [Name] nvarchar(255) NULL, [Value] nvarchar(max) NULL);
+CREATE TABLE [trc_rawSoftware] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ComputerId] uniqueidentifier NULL);
+CREATE TABLE [trc_Error] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ComputerId] uniqueidentifier NULL);
+CREATE TABLE [trc_JobHistory] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ComputerId] uniqueidentifier NULL);
+CREATE TABLE [trc_wu_ComputerUpdates] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ComputerId] uniqueidentifier NULL);
+CREATE TABLE [trc_wu_updateruns] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ComputerId] uniqueidentifier NULL);
+CREATE TABLE [trc_wu_CustomerUpdates] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [CustomerID] uniqueidentifier NULL);
+CREATE TABLE [trc_wu_UpdateInfoCustomer] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [CustomerID] uniqueidentifier NULL);
+CREATE TABLE [trc_rawRunningProgram] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ComputerId] uniqueidentifier NULL);
+CREATE TABLE [trc_rawFileOrFolder] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ComputerId] uniqueidentifier NULL);
+CREATE TABLE [trc_rawTerminalSession] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ComputerId] uniqueidentifier NULL, [State] nvarchar(50) NULL, [UserName] nvarchar(255) NULL);
+CREATE TABLE [cus_trc_RunningProgramOrService] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ClientId] uniqueidentifier NULL);
+CREATE TABLE [cus_trc_RunningProgram] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [RunningProgramOrServiceId] uniqueidentifier NULL);
+CREATE TABLE [cus_trc_RunningService] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [RunningProgramOrServiceId] uniqueidentifier NULL);
+CREATE TABLE [pe_ProductivePackage] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ClientId] uniqueidentifier NULL);
+CREATE TABLE [pe_ProductivePackagePart] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [PackageId] uniqueidentifier NULL);
+CREATE TABLE [pe_Deploy] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [PackageId] uniqueidentifier NULL);
+CREATE TABLE [pe_History] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [DeployId] uniqueidentifier NULL);
+CREATE TABLE [pe_HistoryFinish] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [HistoryId] uniqueidentifier NULL);
+CREATE TABLE [pe_Manufacturer] ([ManufacturerID] uniqueidentifier NOT NULL PRIMARY KEY, [ManufacturerTitle] nvarchar(255) NULL, [Deleted] int NULL);
+CREATE TABLE [pe_Software] ([SoftwareID] uniqueidentifier NOT NULL PRIMARY KEY, [ManufacturerID] uniqueidentifier NULL, [Product] nvarchar(255) NULL, [Version] nvarchar(255) NULL, [SoftwareTypeID] uniqueidentifier NULL, [client_id] uniqueidentifier NULL, [OriginalSoftwareID] uniqueidentifier NULL);
+CREATE TABLE [pe_Package] ([PackageID] uniqueidentifier NOT NULL PRIMARY KEY, [SoftwareID] uniqueidentifier NULL, [PackageTypeID] uniqueidentifier NULL, [ArchitectureID] uniqueidentifier NULL, [PackageComment] nvarchar(max) NULL, [Deleted] int NULL, [OriginalPackageID] uniqueidentifier NULL);
+CREATE TABLE [pe_Release] ([ReleaseID] uniqueidentifier NOT NULL PRIMARY KEY, [PackageID] uniqueidentifier NULL, [ReleaseVersion] nvarchar(255) NULL, [ReleaseName] nvarchar(255) NULL, [ReleaseComment] nvarchar(max) NULL, [ReleaseOwner] nvarchar(255) NULL, [Deleted] int NULL, [ProductCode] nvarchar(255) NULL, [UninstallKey] nvarchar(255) NULL, [OriginalReleaseID] uniqueidentifier NULL);
+CREATE TABLE [pe_DeployXML] ([DeployID] uniqueidentifier NOT NULL PRIMARY KEY, [ReleaseID] uniqueidentifier NULL, [sDeployXML] nvarchar(max) NULL, [sDeployComment] nvarchar(max) NULL, [Deleted] int NULL, [OriginalDeployID] uniqueidentifier NULL);
+CREATE TABLE [pe_Profile] ([profile_id] uniqueidentifier NOT NULL PRIMARY KEY, [profiletitle] nvarchar(255) NULL, [client_id] uniqueidentifier NULL, [profiledescription] nvarchar(max) NULL, [osbaseid] uniqueidentifier NULL);
+CREATE TABLE [pe_SoftwareGroup] ([softwaregroup_id] uniqueidentifier NOT NULL PRIMARY KEY, [sTitle] nvarchar(255) NULL, [client_id] uniqueidentifier NULL, [sDescription] nvarchar(max) NULL);
+CREATE TABLE [pe_SoftwareGroupRelation] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [softwaregroup_id] uniqueidentifier NULL, [profile_id] uniqueidentifier NULL, [iOrder] int NULL);
+CREATE TABLE [pe_SoftwareGroupContent] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [softwaregroup_id] uniqueidentifier NULL, [deploy_id] uniqueidentifier NULL);
+CREATE TABLE [cus_Clients] ([client_id] uniqueidentifier NOT NULL PRIMARY KEY, [sName] nvarchar(255) NULL, [sAddress] nvarchar(255) NULL, [sTown] nvarchar(255) NULL);
+CREATE TABLE [ele_CodeDB] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [client_id] uniqueidentifier NULL, [sName] nvarchar(255) NULL, [sValue] nvarchar(max) NULL);
+CREATE TABLE [cus_CustomField] ([customfield_id] uniqueidentifier NOT NULL PRIMARY KEY, [client_id] uniqueidentifier NULL, [sName] nvarchar(255) NULL, [sType] nvarchar(50) NULL, [sSource] nvarchar(50) NULL);
+CREATE TABLE [aspnet_Users] ([UserId] uniqueidentifier NOT NULL PRIMARY KEY, [UserName] nvarchar(255) NULL);
+CREATE TABLE [log_MainMeta] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [LogId] uniqueidentifier NULL, [Name] nvarchar(255) NULL, [Value] nvarchar(max) NULL);
+CREATE TABLE [log_rule] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ClientId] uniqueidentifier NULL, [LogTarget] uniqueidentifier NULL, [MessagePattern] nvarchar(max) NULL);
+CREATE TABLE [log_target] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [TargetValue] nvarchar(max) NULL);
+-- reports
+-- Tables the reports read besides the ones above (inventory, hardware export).
+CREATE TABLE [trc_rawWMI] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ComputerId] uniqueidentifier NULL, [WMIConfigId] uniqueidentifier NULL, [Name] nvarchar(max) NULL, [Value0] nvarchar(max) NULL, [Value1] nvarchar(max) NULL, [Value2] nvarchar(max) NULL, [Value3] nvarchar(max) NULL, [Value4] nvarchar(max) NULL, [Value5] nvarchar(max) NULL);
+CREATE TABLE [cus_trc_WMIConfig] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [Title3] nvarchar(255) NULL);
+CREATE TABLE [trc_rawEDID] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ComputerId] uniqueidentifier NULL, [Manufacturer] nvarchar(255) NULL, [Model] nvarchar(255) NULL);
+CREATE TABLE [trc_rawWLan] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ComputerId] uniqueidentifier NULL, [SSID] nvarchar(255) NULL, [SignalQuality] int NULL, [IsConnected] int NULL);
+CREATE TABLE [pe_login] ([login_id] uniqueidentifier NOT NULL PRIMARY KEY, [sLogin] nvarchar(255) NULL, [sFriendlyName] nvarchar(255) NULL);
+CREATE TABLE [pe_loginrelation] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [login_id] uniqueidentifier NULL, [host_id] uniqueidentifier NULL);
+CREATE TABLE [pe_NetworkInterface] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ComputerId] uniqueidentifier NULL, [MacAdress] nvarchar(50) NULL);
+CREATE TABLE [pe_NetworkInterfaceIPAddress] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [NetworkInterfaceId] uniqueidentifier NULL, [IPAddress] nvarchar(50) NULL, [Gateway] nvarchar(50) NULL);
+CREATE TABLE [pe_printer] ([printer_id] uniqueidentifier NOT NULL PRIMARY KEY, [sPrinterName] nvarchar(255) NULL, [printerhardware_id] uniqueidentifier NULL, [PrinterType] nvarchar(50) NULL);
+CREATE TABLE [pe_PrinterHardware] ([printerhardware_id] uniqueidentifier NOT NULL PRIMARY KEY, [client_id] uniqueidentifier NULL, [IPAddress] nvarchar(50) NULL, [HardwareDescription] nvarchar(255) NULL);
+CREATE TABLE [pe_AgentVersion] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [Name] nvarchar(255) NULL);
+CREATE TABLE [ud_ReleaseClient] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [client_id] uniqueidentifier NULL, [agent_id] uniqueidentifier NULL, [isDefault] int NULL);
+CREATE TABLE [ud_ReleaseComputer] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [computer_id] uniqueidentifier NULL, [agent_id] uniqueidentifier NULL);
+CREATE TABLE [pe_osfamily] ([osfamily_id] uniqueidentifier NOT NULL PRIMARY KEY, [sFamilyTitle] nvarchar(255) NULL);
+CREATE TABLE [pe_os] ([os_id] uniqueidentifier NOT NULL PRIMARY KEY, [osfamily_id] uniqueidentifier NULL, [ostitle] nvarchar(255) NULL, [oslongtitle] nvarchar(255) NULL, [order] int NULL);
+CREATE TABLE [ele_SyncElements_Wrapper] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [package_id] uniqueidentifier NULL, [child_id] uniqueidentifier NULL);
+CREATE TABLE [ele_MSIProperty] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [sIdentifier] uniqueidentifier NULL, [Property] nvarchar(255) NULL, [Value] nvarchar(max) NULL);
+CREATE TABLE [ele_MSIFeature] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [sIdentifier] uniqueidentifier NULL, [Feature] nvarchar(255) NULL, [Feature_Parent] nvarchar(255) NULL, [Title] nvarchar(255) NULL, [Description] nvarchar(max) NULL, [Display] int NULL, [Level] int NULL, [Attributes] int NULL);
