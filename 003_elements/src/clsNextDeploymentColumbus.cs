@@ -77,7 +77,7 @@ namespace elements
 
                     try
                     {
-                        System.IO.Directory.CreateDirectory(NextFastPackage.DeployPath + "\\Cache");
+                        System.IO.Directory.CreateDirectory(NextFastPackage.DeployPath + "\\" + this.InternalPath + "\\Cache");
                     }
                     catch { }
                     System.IO.File.WriteAllText(NextFastPackage.DeployPath + "\\" + this.InternalPath + "\\Cache\\package.wms", sbContent.ToString(), Encoding.Unicode);

@@ -566,10 +566,10 @@ namespace elements
                         writer.WriteLine("##");
                         // The uninstall key is masked in both the native view and the Wow6432Node
                         // view, so either registration is covered.
-                        writer.WriteLine(@"HKEY_LOCAL_MACHINE\Software\Microsoft\Windows\Uninstall\" + NextFastPackage.UninstallKey + "\t\t\t\t0x00000221\t");
+                        writer.WriteLine(@"HKEY_LOCAL_MACHINE\Software\Microsoft\Windows\CurrentVersion\Uninstall\" + NextFastPackage.UninstallKey + "\t\t\t\t0x00000221\t");
 
                         writer.WriteLine("##");
-                        writer.WriteLine(@"HKEY_LOCAL_MACHINE\Software\Wow6432Node\Microsoft\Windows\Uninstall\" + NextFastPackage.UninstallKey + "\t\t\t\t0x00000221\t");
+                        writer.WriteLine(@"HKEY_LOCAL_MACHINE\Software\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall\" + NextFastPackage.UninstallKey + "\t\t\t\t0x00000221\t");
 
 
 

@@ -71,7 +71,7 @@ namespace elements
             string lsFilesPath = NextFastPackage.DeployPath + "\\Files";
 
             // CreateDirectory does nothing if the folder exists; any failure is swallowed, and a
-            // missing folder then makes the GetFiles call on "\files" throw.
+            // missing folder then makes the GetFiles call on "\Files" throw.
             try
             {
                 System.IO.Directory.CreateDirectory(NextFastPackage.DeployPath + "\\Files");
@@ -213,7 +213,7 @@ namespace elements
 
             // Only the top level of Files is scanned. Suffix matching is case-sensitive, so
             // "_MAIN.PNG" is kept, and "_128.png" is not in this list.
-            string[] fileEntries = System.IO.Directory.GetFiles(NextFastPackage.DeployPath + "\\files");
+            string[] fileEntries = System.IO.Directory.GetFiles(NextFastPackage.DeployPath + "\\Files");
 
             foreach (string fileEntry in fileEntries)
             {

@@ -121,16 +121,14 @@ namespace elements
 
             }
             byte[] lsText = new UTF8Encoding(false).GetBytes(sb.ToString());
-            // Lowercase "deploy" refers to the "Deploy" folder created above, since NTFS paths are
-            // case-insensitive.
-            System.IO.File.WriteAllBytes(lsDestinationPath + "\\deploy\\P_" + lsLanguage + "_" + lsArchitecture + "\\launcherConfig.xml", lsText);
+            System.IO.File.WriteAllBytes(lsDestinationPath + "\\Deploy\\P_" + lsLanguage + "_" + lsArchitecture + "\\launcherConfig.xml", lsText);
 
             try
             {
 
                 // Copy without overwrite throws if the launcher already exists, and the swallowed
                 // error leaves the existing file in place on reruns.
-                System.IO.File.Copy(DeploymentTemplatePath + "\\netecm\\RunLauncher.exe", lsDestinationPath + "\\deploy\\P_" + lsLanguage + "_" + lsArchitecture + "\\RunLauncher.exe");
+                System.IO.File.Copy(DeploymentTemplatePath + "\\netecm\\RunLauncher.exe", lsDestinationPath + "\\Deploy\\P_" + lsLanguage + "_" + lsArchitecture + "\\RunLauncher.exe");
             }
             catch
             {
@@ -139,7 +137,7 @@ namespace elements
             try
             {
 
-                System.IO.File.Copy(DeploymentTemplatePath + "\\netecm\\RunLauncher.exe.config", lsDestinationPath + "\\deploy\\P_" + lsLanguage + "_" + lsArchitecture + "\\RunLauncher.exe.config");
+                System.IO.File.Copy(DeploymentTemplatePath + "\\netecm\\RunLauncher.exe.config", lsDestinationPath + "\\Deploy\\P_" + lsLanguage + "_" + lsArchitecture + "\\RunLauncher.exe.config");
             }
             catch
             {
@@ -149,7 +147,7 @@ namespace elements
             sb = new StringBuilder();
             // Only the launcher folder is scanned, so icon images found there are removed and the
             // 128-pixel one is kept as logo.png.
-            string[] fileEntries = System.IO.Directory.GetFiles(lsDestinationPath + "\\deploy\\P_" + lsLanguage + "_" + lsArchitecture);
+            string[] fileEntries = System.IO.Directory.GetFiles(lsDestinationPath + "\\Deploy\\P_" + lsLanguage + "_" + lsArchitecture);
 
             foreach (string fileEntry in fileEntries)
             {
@@ -205,7 +203,7 @@ namespace elements
                 {
                     // Overwrite is allowed so a rerun replaces logo.png; an error here is not
                     // caught and aborts the method.
-                    System.IO.File.Copy(fileEntry, lsDestinationPath + "\\deploy\\P_" + lsLanguage + "_" + lsArchitecture + "\\logo.png", true);
+                    System.IO.File.Copy(fileEntry, lsDestinationPath + "\\Deploy\\P_" + lsLanguage + "_" + lsArchitecture + "\\logo.png", true);
 
                     try
                     {
