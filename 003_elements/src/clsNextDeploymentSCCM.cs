@@ -306,7 +306,7 @@ namespace elements
             string lsUninstallPath = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + lsUninstallKey;
 
             StringBuilder loScript = new StringBuilder();
-            loScript.AppendLine("# " + lsTargetPath);
+            loScript.AppendLine("# " + Path.GetFileName(lsTargetPath));
             loScript.AppendLine("# " + lsManufacturer + " " + lsProduct + " " + lsVersion + " " + lsReleaseName + " (" + lsArchitectures + ", " + lsLanguages + ")");
             loScript.AppendLine("# release " + lsReleaseId + ", internal id " + lsInternalId + ", internal package id " + lsInternalPackageId + ", deployment " + lsShopArt);
             loScript.AppendLine("$SiteCode = " + q(lsSite));
