@@ -42,11 +42,10 @@ namespace elements
             ldt.Columns.Add("Product", typeof(string));
             ldt.Columns.Add("Version", typeof(string));
 
-            string lsSQL = "SELECT trc_cached_InstalledSoftware.*, pe_Software.Product [originalproduct], pe_Manufacturer.ManufacturerTitle [originalmanufacturer], pe_Software.[Version] [originalversion], pe_Release.ReleaseName [originalreleasename], pe_Package.PackageTypeID [originalpackagetypeid] ";
+            string lsSQL = "SELECT trc_cached_InstalledSoftware.*, pe_Software.Product [originalproduct], pe_Manufacturer.ManufacturerTitle [originalmanufacturer], pe_Software.[Version] [originalversion], pe_Release.ReleaseName [originalreleasename] ";
             lsSQL += "FROM [trc_cached_InstalledSoftware] ";
             lsSQL += "LEFT OUTER JOIN [pe_Software] ON [pe_Software].[SoftwareId]=[trc_cached_InstalledSoftware].[SoftwareId] ";
             lsSQL += "LEFT OUTER JOIN [pe_Manufacturer] ON [pe_Manufacturer].[ManufacturerId]=[pe_Software].[ManufacturerId] ";
-            lsSQL += "LEFT OUTER JOIN [pe_Package] ON [pe_Package].[PackageId]=[trc_cached_InstalledSoftware].[PackageId] ";
             lsSQL += "LEFT OUTER JOIN [pe_Release] ON [pe_Release].[ReleaseId]=[trc_cached_InstalledSoftware].[ReleaseId] ";
             lsSQL += "WHERE [SystemComponent]=0 AND [DriverOrUpdate]=0 AND [trc_cached_InstalledSoftware].[ComputerId]=@computerid ORDER BY [trc_cached_InstalledSoftware].[Product] ASC";
             Dictionary<string, string> loParams = new Dictionary<string, string>();
@@ -60,7 +59,7 @@ namespace elements
                     continue;
                 }
                 DataRow dr = ldt.NewRow();
-                dr["Name"] = (ldr["Publisher"].ToString() + " " + ldr["Product"].ToString() + " " + ldr["DisplayVersion"].ToString()).Trim();
+                dr["Name"] = (ldr["Manufacturer"].ToString() + " " + ldr["Product"].ToString() + " " + ldr["DisplayVersion"].ToString()).Trim();
                 dr["Value"] = "unmanaged";
                 dr["ColorName"] = "White";
                 dr["Count"] = 1;
@@ -69,12 +68,12 @@ namespace elements
                 dr["packageid"] = ldr["PackageId"].ToString();
                 dr["releaseid"] = ldr["ReleaseId"].ToString();
                 dr["deployid"] = ldr["DeployId"].ToString();
-                dr["packagetypeid"] = ldr["originalpackagetypeid"].ToString();
+                dr["packagetypeid"] = ldr["PackageTypeID"].ToString();
                 dr["uninstallstring"] = ldr["UninstallString"].ToString();
                 dr["uninstallkey"] = ldr["UninstallKey"].ToString();
                 dr["displayname"] = ldr["Value"].ToString();
                 dr["tableid"] = ldr["table_id"].ToString();
-                dr["ManufacturerTitle"] = ldr["Publisher"].ToString();
+                dr["ManufacturerTitle"] = ldr["Manufacturer"].ToString();
                 dr["Product"] = ldr["Product"].ToString();
                 dr["Version"] = ldr["DisplayVersion"].ToString();
                 dr["ReleaseName"] = "";
