@@ -231,8 +231,8 @@ namespace Tests
 
         /// <summary>
         /// The "globalsettings" permission (content\permission.xml) turns the user's role cells
-        /// into dropdowns. Here it is granted to a shop role under the shop licence only, so the
-        /// dropdowns appear only when the licence ids arrive in the shop, deliveries, robot order.
+        /// into dropdowns. Here it is granted to a shop role; the client's licence must grant it
+        /// too, so without a licence the roles stay plain text.
         /// </summary>
         [Fact]
         public void Users_GlobalSettingsPermissionNeedsRoleAndShopLicence()
@@ -253,7 +253,7 @@ namespace Tests
             DataTable relation = clsWebElements.userAccountGetDataClientsRelation(Conn);
             DataTable relationAD = clsWebElements.userAccountGetDataClientsRelationAD(Conn);
             string licensed = clsWebElements.userAccountGetHTMLClients(clients, roles, relation, relationAD, user, "", shopRole, "", "", shopLicence, "", "", "english", map);
-            string unlicensed = clsWebElements.userAccountGetHTMLClients(clients, roles, relation, relationAD, user, "", shopRole, "", "", "", shopLicence, "", "english", map);
+            string unlicensed = clsWebElements.userAccountGetHTMLClients(clients, roles, relation, relationAD, user, "", shopRole, "", "", "", "", "", "english", map);
             Assert.Contains("Customer A", licensed);
             Assert.Contains("id='ddlshop" + client, licensed);
             Assert.DoesNotContain("<select", unlicensed);

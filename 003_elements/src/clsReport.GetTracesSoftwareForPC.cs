@@ -33,6 +33,7 @@ namespace elements
             ldt.Columns.Add("packagetypeid", typeof(string));
             ldt.Columns.Add("releaseid", typeof(string));
             ldt.Columns.Add("deployid", typeof(string));
+            ldt.Columns.Add("manualpackagetype", typeof(string));
             ldt.Columns.Add("uninstallstring", typeof(string));
             ldt.Columns.Add("uninstallkey", typeof(string));
             ldt.Columns.Add("displayname", typeof(string));
@@ -69,6 +70,7 @@ namespace elements
                 dr["releaseid"] = ldr["ReleaseId"].ToString();
                 dr["deployid"] = ldr["DeployId"].ToString();
                 dr["packagetypeid"] = ldr["PackageTypeID"].ToString();
+                dr["manualpackagetype"] = ldr["PackageType"].ToString();
                 dr["uninstallstring"] = ldr["UninstallString"].ToString();
                 dr["uninstallkey"] = ldr["UninstallKey"].ToString();
                 dr["displayname"] = ldr["Value"].ToString();
