@@ -329,6 +329,76 @@ namespace Tests
         }
 
         [Fact]
+        public void Agents_ListShowsDeliveriesAgentWithItsComputers()
+        {
+            string map = MapPath(), client = Id(), agent = Id();
+            Insert("pe_AgentVersion", new { Id = agent, Name = "Deliveries 7.4.1", checksum = "ab12cd", size = "4 MB", agenttype = "deliveries", increment = 3 });
+            Insert("ud_ReleaseClient", new { table_id = Id(), agent_id = agent, client_id = client, isDefault = 1 });
+            Insert("trc_Computer", new { Id = Id(), ClientId = client, Name = "PC-A", DeliveriesAgentVersion = agent });
+            Insert("trc_Computer", new { Id = Id(), ClientId = client, Name = "PC-B", DeliveriesAgentVersion = agent });
+            DataTable dt = clsWebElements.agentsGetDataAgents(client, Conn, App, map);
+            string html = clsWebElements.agentsGetHTMLAgents(dt, client, "english");
+            Assert.Contains("Deliveries 7.4.1", html);
+            Assert.Contains(">2</div>", html);
+            Assert.Contains("missing", html);
+            Assert.Contains("tick-button-green.svg", html);
+        }
+
+        [Fact]
+        public void P2P_GroupsCountTheComputersBehindTheirGateways()
+        {
+            string map = MapPath(), client = Id(), building = Id();
+            Insert("cus_General", new { table_id = Id(), client_id = client, sName = "p2pgateway1", sValue = "10.1.0.1|10.2.0.1" });
+            Insert("cus_General", new { table_id = Id(), client_id = client, sName = "p2pdesc1", sValue = "Head office" });
+            Insert("cus_General", new { table_id = Id(), client_id = client, sName = "p2pbuilding1", sValue = building });
+            Insert("pe_building", new { building_id = building, client_id = client, description = "Main building" });
+            foreach (string gateway in new[] { "10.1.0.1", "10.2.0.1", "10.9.0.1" })
+            {
+                string computer = Id(), nic = Id();
+                Insert("trc_Computer", new { Id = computer, ClientId = client, Name = "PC" + gateway });
+                Insert("pe_NetworkInterface", new { Id = nic, ComputerId = computer });
+                Insert("pe_NetworkInterfaceIpAddress", new { Id = Id(), NetworkInterfaceId = nic, Address = gateway.Replace(".1", ".20"), Gateway = gateway });
+            }
+            DataTable dt = clsWebElements.p2pGetDataGroupItems(client, Conn);
+            string html = clsWebElements.p2pGetHTMLGroupItems(dt, client, "english", map);
+            Assert.Contains("Head office", html);
+            Assert.Contains("Main building", html);
+            Assert.Equal(2, dt.Rows[0]["count"]);
+        }
+
+        [Fact]
+        public void Schedule_TasksShowNameAndState()
+        {
+            string map = MapPath(), client = Id();
+            Insert("pe_ScheduledTask", new { id = Id(), clientid = client, tasktype = "patchread", taskname = "Weekly patch scan", ScheduleStart = DateTime.Now.AddDays(1), RecurringMinutes = 10080, UserInteraction = 0, Active = 1 });
+            Insert("pe_ScheduledTask", new { id = Id(), clientid = client, tasktype = "reboot", taskname = "Nightly reboot", ScheduleStart = DateTime.Now.AddDays(1), RecurringMinutes = 1440, UserInteraction = 1, Active = 0 });
+            DataTable dt = clsWebElements.scheduleGetDataItems(client, "patching", "english", Conn, App, map);
+            string html = clsWebElements.scheduleGetHTMLItems(dt, "", client, false, "english", map);
+            Assert.Contains("Weekly patch scan", html);
+            Assert.DoesNotContain("Nightly reboot", html);
+        }
+
+        /// <summary>
+        /// The "request" setting of the staging settings' agent section is shown only where the
+        /// "pinboardmanager" permission is enabled: the administrator role with a licence that
+        /// grants it (content\permission.xml).
+        /// </summary>
+        [Fact]
+        public void StagingSettings_RequestSettingNeedsThePinboardManagerPermission()
+        {
+            string map = MapPath(), client = Id(), licensedUser = Id(), otherUser = Id(), profile = Id();
+            Insert("cus_Clients", new { client_id = client, sName = "Customer S" });
+            Insert("cus_ClientsRelation", new { id = Id(), user_id = licensedUser, client_id = client, role_id = "4918a016-d369-4375-ab13-1c5d0e4a8bc4" });
+            Insert("cus_ClientsRelation", new { id = Id(), user_id = otherUser, client_id = client, shoprole_id = "9dd62cf0-d7c8-4c31-9182-5db8431710cd" });
+            Insert("ele_CodeDB", new { table_id = Id(), client_id = client, sName = "licenseshop", sValue = "0e68c46a-22d7-4ddb-bc5b-4b5e94a5977e" });
+            DataTable admin = clsWebElements.stagingsettingsGetDataSettings("agent", client, profile, licensedUser, 9, "english", Conn, App, map);
+            DataTable other = clsWebElements.stagingsettingsGetDataSettings("agent", client, profile, otherUser, 9, "english", Conn, App, map);
+            Assert.Single(admin.Select("name='request'"));
+            Assert.Empty(other.Select("name='request'"));
+            Assert.Contains("balloontips", clsWebElements.stagingsettingsGetHTMLSettings(admin, client, profile, licensedUser, "", "", 9, "english", App, map));
+        }
+
+        [Fact]
         public void Guidelines_MarkdownBecomesHtml()
         {
             Assert.Contains("<strong>Silent</strong>", clsWebElements.convertMarkdownToHTML("**Silent** install"));

@@ -277,3 +277,86 @@ CREATE TABLE [trc_cached_InstalledSoftware] (
     [InstallDate] nvarchar(255) NULL,
     [UninstallKey] nvarchar(255) NULL
 );
+-- agents: versions and the clients they are released to
+CREATE TABLE [pe_AgentVersion] (
+    [Id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [Name] nvarchar(255) NULL,
+    [checksum] nvarchar(255) NULL,
+    [size] nvarchar(255) NULL,
+    [agenttype] nvarchar(255) NULL,
+    [increment] int NULL
+);
+CREATE TABLE [trc_AgentVersion] (
+    [Id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [Name] nvarchar(255) NULL,
+    [checksum] nvarchar(255) NULL,
+    [size] nvarchar(255) NULL,
+    [agenttype] nvarchar(255) NULL,
+    [increment] int NULL
+);
+CREATE TABLE [ud_ReleaseClient] (
+    [table_id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [agent_id] uniqueidentifier NULL,
+    [client_id] uniqueidentifier NULL,
+    [isDefault] int NULL
+);
+-- P2P groups: buildings and network interfaces
+CREATE TABLE [pe_building] (
+    [building_id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [client_id] uniqueidentifier NULL,
+    [description] nvarchar(255) NULL
+);
+CREATE TABLE [pe_NetworkInterface] (
+    [Id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [ComputerId] uniqueidentifier NULL,
+    [MacAdress] nvarchar(255) NULL,
+    [Type] nvarchar(255) NULL,
+    [OperationalStatus] nvarchar(255) NULL
+);
+CREATE TABLE [pe_NetworkInterfaceIpAddress] (
+    [Id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [NetworkInterfaceId] uniqueidentifier NULL,
+    [Address] nvarchar(255) NULL,
+    [Gateway] nvarchar(255) NULL,
+    [IsV6] int NULL
+);
+-- scheduled tasks
+CREATE TABLE [pe_ScheduledTask] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [clientid] uniqueidentifier NULL,
+    [tasktype] nvarchar(255) NULL,
+    [taskname] nvarchar(255) NULL,
+    [TaskArguments] nvarchar(max) NULL,
+    [ScheduleStart] datetime NULL,
+    [RecurringMinutes] bigint NULL,
+    [RecurringEvent] nvarchar(255) NULL,
+    [FinalDate] datetime NULL,
+    [EOLDate] datetime NULL,
+    [UserInteraction] int NULL,
+    [Active] int NULL
+);
+CREATE TABLE [pe_ScheduledTaskTarget] (
+    [Id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [ScheduledTaskId] uniqueidentifier NULL,
+    [TargetType] nvarchar(255) NULL,
+    [TargetId] uniqueidentifier NULL
+);
+-- staging settings: licence codes, profile configuration, user settings
+CREATE TABLE [ele_CodeDB] (
+    [table_id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [client_id] uniqueidentifier NULL,
+    [sName] nvarchar(255) NULL,
+    [sValue] nvarchar(255) NULL
+);
+CREATE TABLE [pe_Configuration] (
+    [table_id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [profile_id] uniqueidentifier NULL,
+    [sName] nvarchar(255) NULL,
+    [sValue] nvarchar(max) NULL
+);
+CREATE TABLE [cus_UserGeneral] (
+    [table_id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [user_id] uniqueidentifier NULL,
+    [sName] nvarchar(255) NULL,
+    [sValue] nvarchar(max) NULL
+);
