@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using elements;
@@ -15,27 +14,23 @@ namespace Tests
     /// </summary>
     public class WebElementsTests
     {
-        static string Conn => Environment.GetEnvironmentVariable("BACKEND_TEST_DB") ?? "";
+        static string Conn => Db.ConnectionString;
 
         static string Id() => Guid.NewGuid().ToString();
 
-        /// <summary>Inserts one row; the anonymous object's properties are the columns.</summary>
+        /// <summary>Inserts one row through Db.Insert; the anonymous object's properties are the
+        /// columns, GUID strings go in as uniqueidentifier.</summary>
         static void Insert(string table, object row)
         {
-            var props = row.GetType().GetProperties();
-            using (var con = new SqlConnection(Conn))
-            using (var cmd = con.CreateCommand())
+            var values = new System.Collections.Generic.List<object>();
+            foreach (var p in row.GetType().GetProperties())
             {
-                con.Open();
-                cmd.CommandText = "INSERT INTO [" + table + "] (" + string.Join(", ", props.Select(p => "[" + p.Name + "]")) + ") VALUES (" + string.Join(", ", props.Select(p => "@" + p.Name)) + ")";
-                foreach (var p in props)
-                {
-                    object v = p.GetValue(row);
-                    if (v is string s && Guid.TryParse(s, out Guid g) && s.Length == 36) v = g;
-                    cmd.Parameters.AddWithValue("@" + p.Name, v ?? DBNull.Value);
-                }
-                cmd.ExecuteNonQuery();
+                object v = p.GetValue(row);
+                if (v is string s && s.Length == 36 && Guid.TryParse(s, out Guid g)) v = g;
+                values.Add(p.Name);
+                values.Add(v);
             }
+            Db.Insert(table, values.ToArray());
         }
 
         /// <summary>A unique map path (site root) holding a copy of the shipped content folder.</summary>
@@ -333,7 +328,7 @@ namespace Tests
         {
             string map = MapPath(), client = Id(), agent = Id();
             Insert("pe_AgentVersion", new { Id = agent, Name = "Deliveries 7.4.1", checksum = "ab12cd", size = "4 MB", agenttype = "deliveries", increment = 3 });
-            Insert("ud_ReleaseClient", new { table_id = Id(), agent_id = agent, client_id = client, isDefault = 1 });
+            Insert("ud_ReleaseClient", new { Id = Id(), agent_id = agent, client_id = client, isDefault = 1 });
             Insert("trc_Computer", new { Id = Id(), ClientId = client, Name = "PC-A", DeliveriesAgentVersion = agent });
             Insert("trc_Computer", new { Id = Id(), ClientId = client, Name = "PC-B", DeliveriesAgentVersion = agent });
             DataTable dt = clsWebElements.agentsGetDataAgents(client, Conn, App, map);
