@@ -394,6 +394,32 @@ namespace Tests
         }
 
         [Fact]
+        public void DeployGui_ClientDialogContentReplacesTheDefaultText()
+        {
+            string map = MapPath(), client = Id(), other = Id();
+            Directory.CreateDirectory(Path.Combine(map, "FentatiaData", "clients", client));
+            File.WriteAllText(Path.Combine(map, "FentatiaData", "clients", client, "deploygui_dialogcontent_reboot.html"), "<p>Please save your work, the PC restarts in 10 minutes.</p>");
+            string own = clsWebElements.deployguigethtml("reboot", client, "", true, true, "Acme Tool", "", "0", "0", Conn, "english", map, App);
+            string standard = clsWebElements.deployguigethtml("reboot", other, "", true, true, "Acme Tool", "", "0", "0", Conn, "english", map, App);
+            Assert.Contains("restarts in 10 minutes", own);
+            Assert.DoesNotContain("restarts in 10 minutes", standard);
+            Assert.Contains("<center><div style=\"font-size: 9pt;\">Reboot</div></center>", standard);
+        }
+
+        [Fact]
+        public void Tickets_ListShowsStatusTargetAndDescription()
+        {
+            string map = MapPath(), client = Id(), computer = Id(), user = Id();
+            Insert("trc_Computer", new { Id = computer, ClientId = client, Name = "PC-SALES-07" });
+            Insert("tic_ticket", new { id = Id(), clientid = client, ticketnumber = 815, categorytype = "other", targettype = "computer", targetvalue = computer, status = 20, priority = 1, ownerlogin = "jdoe", description = "Printer driver missing" });
+            DataTable dt = clsWebElements.ticketGetDataTickets(client, "english", Conn, App, map);
+            Assert.Equal("Working", dt.Rows[0]["shelper_status"]);
+            string html = clsWebElements.ticketGetHTMLTickets(dt, client, user, "english", App, map);
+            Assert.Contains("PC-SALES-07", html);
+            Assert.Contains("Printer driver missing", html);
+        }
+
+        [Fact]
         public void Guidelines_MarkdownBecomesHtml()
         {
             Assert.Contains("<strong>Silent</strong>", clsWebElements.convertMarkdownToHTML("**Silent** install"));

@@ -500,3 +500,25 @@ ALTER TABLE [pe_NetworkInterface] ADD [OperationalStatus] nvarchar(255) NULL;
 ALTER TABLE [pe_NetworkInterfaceIPAddress] ADD [Address] nvarchar(255) NULL;
 ALTER TABLE [pe_NetworkInterfaceIPAddress] ADD [IsV6] int NULL;
 ALTER TABLE [ud_ReleaseClient] ADD [table_id] uniqueidentifier NULL;
+-- tickets: journal and targets
+CREATE TABLE [tic_Journal] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [client_id] uniqueidentifier NULL,
+    [ticket_id] uniqueidentifier NULL,
+    [dStartDate] datetime NULL,
+    [dEndDate] datetime NULL,
+    [dBreak] datetime NULL,
+    [iCharged] int NULL,
+    [sComment] nvarchar(max) NULL
+);
+CREATE TABLE [tic_Target] (
+    [TargetId] uniqueidentifier NOT NULL PRIMARY KEY,
+    [clientid] uniqueidentifier NULL,
+    [TargetName] nvarchar(255) NULL,
+    [Deleted] int NULL
+);
+CREATE TABLE [tic_TargetSub] (
+    [targetsubid] uniqueidentifier NOT NULL PRIMARY KEY,
+    [targetid] uniqueidentifier NULL,
+    [targetsubname] nvarchar(255) NULL
+);
