@@ -53,9 +53,9 @@ namespace SqlServerStandIn
                             default: throw new SqlError(0, "stand-in: unsupported request type " + type);
                         }
                     }
-                    catch (SqlError e)
+                    catch (Exception e) when (e is SqlError || e is SqliteException || e is NotSupportedException)
                     {
-                        w = new TdsWriter(); w.Message(true, e.Number, 16, e.Message); w.Done(0xFD, TdsWriter.DoneError, 0);
+                        w = new TdsWriter(); w.Message(true, (e as SqlError)?.Number ?? 0, 16, e.Message); w.Done(0xFD, TdsWriter.DoneError, 0);
                     }
                     Tds.Send(s, 4, w.ToArray(), packetSize);
                 }
@@ -191,6 +191,7 @@ namespace SqlServerStandIn
             {
                 if (Trace) Console.Error.WriteLine("  -> " + tr.Sql[i]);
                 long n = Query(tr.Sql[i], prms, out var cols, out var rows, tr.SelectItems);
+                if (tr.Compound && cols != null) foreach (var c in cols) c.Key = false;
                 if (cols != null)
                 {
                     w.ColMetadata(cols);
@@ -288,7 +289,9 @@ namespace SqlServerStandIn
                 string decl = raw.sqlite3_column_decltype(st, i).utf8_to_string();
                 string table = raw.sqlite3_column_table_name(st, i).utf8_to_string();
                 string origin = raw.sqlite3_column_origin_name(st, i).utf8_to_string();
-                if (table != null && origin != null)
+                // A scalar subquery item, "(SELECT ...) [alias]", is an expression: nullable, no base column.
+                bool subquery = items != null && i < items.Count && (star < 0 || i < star) && items[i].Count > 0 && items[i][0].Is("(");
+                if (table != null && origin != null && !subquery)
                 {
                     raw.sqlite3_table_column_metadata(db, raw.sqlite3_column_database_name(st, i).utf8_to_string(), table, origin, out _, out _, out int nn, out int pk, out int ai);
                     c.Nullable = nn == 0 && pk == 0; c.Key = pk != 0; c.Identity = ai != 0; c.BaseColumn = origin;
@@ -296,7 +299,7 @@ namespace SqlServerStandIn
                     if (at < 0) { tableNames.Add(table); at = tableNames.Count - 1; }
                     c.TableNo = at + 1;
                 }
-                else if (!Ident.IsMatch(c.Name)) c.Name = "";
+                else if (!Ident.IsMatch(c.Name) || c.Name.Equals("NULL", StringComparison.OrdinalIgnoreCase)) c.Name = "";
                 bool strItem = items != null && i < items.Count && (star < 0 || i < star)
                     && items[i].Select((x, j) => x.Is("||") || (x.T == "t_convert" && j + 2 < items[i].Count && TSql.IsCharType(items[i][j + 2].T))).Any(b => b);
                 Type(c, decl, rows, i, strItem);

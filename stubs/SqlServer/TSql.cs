@@ -157,7 +157,7 @@ namespace SqlServerStandIn
 
         // ---------- translation ----------
         static readonly HashSet<string> Hints = new HashSet<string> { "NOLOCK", "ROWLOCK", "UPDLOCK", "READPAST", "HOLDLOCK", "TABLOCK", "TABLOCKX", "PAGLOCK", "XLOCK", "READUNCOMMITTED", "READCOMMITTED", "NOWAIT", "SERIALIZABLE" };
-        static readonly HashSet<string> StrFuncs = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "char", "nchar", "upper", "lower", "substr", "t_left", "t_right", "replace", "ltrim", "rtrim", "t_str" };
+        static readonly HashSet<string> StrFuncs = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "char", "nchar", "upper", "lower", "substr", "t_left", "t_right", "replace", "ltrim", "rtrim" };
         static readonly Dictionary<string, string> Renames = new Dictionary<string, string>
         {
             ["ISNULL"] = "ifnull", ["LEN"] = "t_len", ["LEFT"] = "t_left", ["RIGHT"] = "t_right", ["CHARINDEX"] = "t_charindex",
@@ -264,6 +264,7 @@ namespace SqlServerStandIn
             public List<string> Sql = new List<string>();
             public bool RowsOnly;      // a plain SELECT (returns rows; safe under FMTONLY)
             public List<List<Tok>> SelectItems; // the select list of the outer SELECT, for result typing
+            public bool Compound;      // UNION/EXCEPT/INTERSECT
         }
 
         /// <summary>Translates one T-SQL statement (already split) into SQLite statements.</summary>
@@ -293,6 +294,8 @@ namespace SqlServerStandIn
                     return r;
                 }
                 r.RowsOnly = true; r.SelectItems = SelectList(t);
+                int dd = 0; // a UNION of selects carries no key of a base table
+                foreach (var x in t) { if (x.Is("(")) dd++; else if (x.Is(")")) dd--; else if (dd == 0 && (x.Is("UNION") || x.Is("EXCEPT") || x.Is("INTERSECT"))) r.Compound = true; }
             }
             else if (delTop)
             {
