@@ -341,7 +341,7 @@ CREATE TABLE [pe_TaskScript] (
     [ErrorMessage] nvarchar(max) NULL
 );
 -- software library: manufacturer, software, package, release, deployment
--- printers
+-- printers of a computer
 CREATE TABLE [pe_PrinterRelationComputer] (
     [id] uniqueidentifier NOT NULL PRIMARY KEY,
     [printer_id] uniqueidentifier NULL,
