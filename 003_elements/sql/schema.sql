@@ -82,7 +82,7 @@ CREATE TABLE [trc_Computer] (
     [LastPingDate] datetime NULL,
     [IPAddress] nvarchar(100) NULL,
     [Online] int NULL,
-    [Deleted] bit NULL,
+    [Deleted] int NULL,
     [OperatingSystem] nvarchar(255) NULL,
     [ExactOS] nvarchar(255) NULL,
     [Architecture] nvarchar(50) NULL,
@@ -282,3 +282,245 @@ CREATE TABLE [pe_os] ([os_id] uniqueidentifier NOT NULL PRIMARY KEY, [osfamily_i
 CREATE TABLE [ele_SyncElements_Wrapper] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [package_id] uniqueidentifier NULL, [child_id] uniqueidentifier NULL);
 CREATE TABLE [ele_MSIProperty] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [sIdentifier] uniqueidentifier NULL, [Property] nvarchar(255) NULL, [Value] nvarchar(max) NULL);
 CREATE TABLE [ele_MSIFeature] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [sIdentifier] uniqueidentifier NULL, [Feature] nvarchar(255) NULL, [Feature_Parent] nvarchar(255) NULL, [Title] nvarchar(255) NULL, [Description] nvarchar(max) NULL, [Display] int NULL, [Level] int NULL, [Attributes] int NULL);
+
+-- webelements
+-- portal screens: software library (SCCM/Intune rows)
+CREATE TABLE [inv_ManagedRaw] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [rawid] nvarchar(255) NULL,
+    [guidelineid] uniqueidentifier NULL,
+    [publisher] nvarchar(255) NULL,
+    [displayname] nvarchar(255) NULL,
+    [displayversion] nvarchar(255) NULL,
+    [packagetype] nvarchar(255) NULL
+);
+-- solution detail: detection rules
+CREATE TABLE [sol_Detection] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [familyid] uniqueidentifier NULL,
+    [field] nvarchar(255) NULL,
+    [pattern] nvarchar(max) NULL
+);
+-- robot settings and robot report: checks
+CREATE TABLE [pe_RobotCheck] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [clientid] uniqueidentifier NULL,
+    [softwareid] uniqueidentifier NULL,
+    [iOrder] int NULL,
+    [iHeight] int NULL,
+    [ItemTitle] nvarchar(255) NULL,
+    [ItemTarget] nvarchar(255) NULL,
+    [LookForItem] nvarchar(255) NULL,
+    [ItemPath] nvarchar(max) NULL,
+    [ItemName] nvarchar(255) NULL,
+    [ItemParameter0] nvarchar(255) NULL,
+    [ItemParameter1] nvarchar(255) NULL,
+    [TestRule] nvarchar(255) NULL
+);
+-- tickets: transfer permissions and the users/logins they name
+CREATE TABLE [tic_TransferPermission] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [TransferId] uniqueidentifier NULL,
+    [UserId] uniqueidentifier NULL,
+    [LoginId] uniqueidentifier NULL,
+    [PermissionType] nvarchar(255) NULL
+);
+-- syslog rules and targets
+-- backup and package-store task lists
+CREATE TABLE [pe_TaskInstallUninstallRepairType] (
+    [Id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [Name] nvarchar(255) NULL
+);
+CREATE TABLE [pe_TaskScript] (
+    [Id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [ComputerId] uniqueidentifier NULL,
+    [DeployId] uniqueidentifier NULL,
+    [CreatedDate] datetime NULL,
+    [StartedDate] datetime NULL,
+    [FinishedDate] datetime NULL,
+    [ErrorMessage] nvarchar(max) NULL
+);
+-- software library: manufacturer, software, package, release, deployment
+-- printers of a computer
+CREATE TABLE [pe_PrinterRelationComputer] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [printer_id] uniqueidentifier NULL,
+    [Computer_id] uniqueidentifier NULL,
+    [iOrder] int NULL
+);
+-- pinboard messages
+CREATE TABLE [pin_Message] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [client_id] uniqueidentifier NULL,
+    [iNumber] int NULL,
+    [sAuthor] nvarchar(255) NULL,
+    [dDate] datetime NULL,
+    [dValid] datetime NULL,
+    [iisUrgent] int NULL,
+    [iisDraft] int NULL
+);
+CREATE TABLE [pin_MessageContent] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [message_id] uniqueidentifier NULL,
+    [iLanguage] int NULL,
+    [sTitle] nvarchar(255) NULL,
+    [sContent] nvarchar(max) NULL
+);
+CREATE TABLE [pin_MessageTarget] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [Message_id] uniqueidentifier NULL,
+    [TargetType] nvarchar(255) NULL,
+    [TargetId] uniqueidentifier NULL
+);
+-- unknown-software rules
+CREATE TABLE [pe_ARP] (
+    [arpid] uniqueidentifier NOT NULL PRIMARY KEY,
+    [client_id] uniqueidentifier NULL,
+    [ARPText] nvarchar(255) NULL,
+    [packageid] uniqueidentifier NULL
+);
+-- clients and profiles (client lists, Datto sites)
+-- Defender detections
+CREATE TABLE [mp_Detection] (
+    [Id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [ComputerId] uniqueidentifier NULL,
+    [ThreatId] bigint NULL,
+    [DetectionDate] datetime NULL
+);
+CREATE TABLE [mp_Category] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [ThreatId] bigint NULL,
+    [ThreatName] nvarchar(255) NULL,
+    [SeverityId] int NULL
+);
+CREATE TABLE [mp_DetectionResource] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [DetectionId] uniqueidentifier NULL,
+    [FilePath] nvarchar(max) NULL,
+    [FileType] nvarchar(255) NULL
+);
+-- grabber: LDAP searches and broker computers
+CREATE TABLE [trc_rawLDAPSearch] (
+    [Id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [ClientId] uniqueidentifier NULL,
+    [LDAPSearch] nvarchar(255) NULL,
+    [LDAPUser] nvarchar(255) NULL,
+    [userautoimport] int NULL
+);
+CREATE TABLE [pe_BrokerComputer] (
+    [Id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [ClientId] uniqueidentifier NULL,
+    [sComputerName] nvarchar(255) NULL
+);
+CREATE TABLE [pe_BrokerComputerLDAP] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [LDAPSearchId] uniqueidentifier NULL,
+    [BrokerComputer_id] uniqueidentifier NULL
+);
+-- installed software per computer (quality check), as clsReport builds it
+CREATE TABLE [trc_cached_InstalledSoftware] (
+    [table_id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [KeyPath] nvarchar(255) NULL,
+    [Name] nvarchar(255) NULL,
+    [Value] nvarchar(255) NULL,
+    [ComputerId] uniqueidentifier NULL,
+    [ClientId] uniqueidentifier NULL,
+    [Deleted] int NULL,
+    [Publisher] nvarchar(255) NULL,
+    [Product] nvarchar(255) NULL,
+    [Manufacturer] nvarchar(255) NULL,
+    [DisplayVersion] nvarchar(255) NULL,
+    [SystemComponent] nvarchar(255) NULL,
+    [DriverOrUpdate] nvarchar(255) NULL,
+    [UninstallString] nvarchar(255) NULL,
+    [PackageType] nvarchar(255) NULL,
+    [SoftwareId] uniqueidentifier NULL,
+    [PackageId] uniqueidentifier NULL,
+    [ReleaseId] uniqueidentifier NULL,
+    [DeployId] uniqueidentifier NULL,
+    [PackageTypeID] uniqueidentifier NULL,
+    [InstallSource] nvarchar(255) NULL,
+    [InstallDate] nvarchar(255) NULL,
+    [UninstallKey] nvarchar(255) NULL
+);
+-- agents: versions and the clients they are released to
+CREATE TABLE [trc_AgentVersion] (
+    [Id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [Name] nvarchar(255) NULL,
+    [checksum] nvarchar(255) NULL,
+    [size] nvarchar(255) NULL,
+    [agenttype] nvarchar(255) NULL,
+    [increment] int NULL
+);
+-- P2P groups: buildings and network interfaces
+CREATE TABLE [pe_building] (
+    [building_id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [client_id] uniqueidentifier NULL,
+    [description] nvarchar(255) NULL
+);
+-- scheduled tasks
+-- staging settings: licence codes, profile configuration, user settings
+CREATE TABLE [pe_Configuration] (
+    [table_id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [profile_id] uniqueidentifier NULL,
+    [sName] nvarchar(255) NULL,
+    [sValue] nvarchar(max) NULL
+);
+CREATE TABLE [cus_UserGeneral] (
+    [table_id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [user_id] uniqueidentifier NULL,
+    [sName] nvarchar(255) NULL,
+    [sValue] nvarchar(max) NULL
+);
+-- columns the portal screens read in tables of the blocks above
+ALTER TABLE [pe_login] ADD [client_id] uniqueidentifier NULL;
+ALTER TABLE [pe_login] ADD [ObjectGuid] nvarchar(255) NULL;
+ALTER TABLE [log_rule] ADD [RuleType] nvarchar(255) NULL;
+ALTER TABLE [log_target] ADD [clientid] uniqueidentifier NULL;
+ALTER TABLE [log_target] ADD [TargetType] nvarchar(255) NULL;
+ALTER TABLE [pe_TaskBackupRestore] ADD [ErrorMessage] nvarchar(max) NULL;
+ALTER TABLE [pe_TaskInstallUninstallRepair] ADD [StartDate] datetime NULL;
+ALTER TABLE [pe_TaskInstallUninstallRepair] ADD [FinishedDate] datetime NULL;
+ALTER TABLE [pe_TaskInstallUninstallRepair] ADD [LastErrorMessage] nvarchar(max) NULL;
+ALTER TABLE [pe_staging] ADD [deployid] uniqueidentifier NULL;
+ALTER TABLE [pe_staging] ADD [CreatedDate] datetime NULL;
+ALTER TABLE [pe_staging] ADD [StartedDate] datetime NULL;
+ALTER TABLE [pe_staging] ADD [FinishedDate] datetime NULL;
+ALTER TABLE [pe_staging] ADD [ErrorMessage] nvarchar(max) NULL;
+ALTER TABLE [pe_TaskReboot] ADD [ErrorMessage] nvarchar(max) NULL;
+ALTER TABLE [pe_TaskPatch] ADD [ErrorMessage] nvarchar(max) NULL;
+ALTER TABLE [pe_Software] ADD [Deleted] int NULL;
+ALTER TABLE [pe_printer] ADD [client_id] uniqueidentifier NULL;
+ALTER TABLE [pe_printer] ADD [sFriendlyName] nvarchar(255) NULL;
+ALTER TABLE [pe_Profile] ADD [osbase_id] uniqueidentifier NULL;
+ALTER TABLE [pe_AgentVersion] ADD [checksum] nvarchar(255) NULL;
+ALTER TABLE [pe_AgentVersion] ADD [size] nvarchar(255) NULL;
+ALTER TABLE [pe_AgentVersion] ADD [agenttype] nvarchar(255) NULL;
+ALTER TABLE [pe_AgentVersion] ADD [increment] int NULL;
+ALTER TABLE [pe_NetworkInterface] ADD [Type] nvarchar(255) NULL;
+ALTER TABLE [pe_NetworkInterface] ADD [OperationalStatus] nvarchar(255) NULL;
+ALTER TABLE [pe_NetworkInterfaceIPAddress] ADD [Address] nvarchar(255) NULL;
+ALTER TABLE [pe_NetworkInterfaceIPAddress] ADD [IsV6] int NULL;
+ALTER TABLE [ud_ReleaseClient] ADD [table_id] uniqueidentifier NULL;
+-- tickets: journal and targets
+CREATE TABLE [tic_Journal] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [client_id] uniqueidentifier NULL,
+    [ticket_id] uniqueidentifier NULL,
+    [dStartDate] datetime NULL,
+    [dEndDate] datetime NULL,
+    [dBreak] datetime NULL,
+    [iCharged] int NULL,
+    [sComment] nvarchar(max) NULL
+);
+CREATE TABLE [tic_Target] (
+    [TargetId] uniqueidentifier NOT NULL PRIMARY KEY,
+    [clientid] uniqueidentifier NULL,
+    [TargetName] nvarchar(255) NULL,
+    [Deleted] int NULL
+);
+CREATE TABLE [tic_TargetSub] (
+    [targetsubid] uniqueidentifier NOT NULL PRIMARY KEY,
+    [targetid] uniqueidentifier NULL,
+    [targetsubname] nvarchar(255) NULL
+);
