@@ -9,7 +9,8 @@ if [ -z "${BACKEND_TEST_DB:-}" ]; then
   . stubs/SqlServer/start.sh
   trap sqlstandin_stop EXIT
 fi
-runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
+packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: *//')
+runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 out=$(mktemp)
 mono "$runner" tests/bin/Debug/net48/Tests.dll -noshadow -parallel none "$@" | tee "$out"
 rc=${PIPESTATUS[0]}
