@@ -192,6 +192,8 @@ namespace SqlServerStandIn
                 if (Trace) Console.Error.WriteLine("  -> " + tr.Sql[i]);
                 long n = Query(tr.Sql[i], prms, out var cols, out var rows, tr.SelectItems);
                 if (tr.Compound && cols != null) foreach (var c in cols) c.Key = false;
+                if (tr.OuterTables != null && cols != null)
+                    foreach (var c in cols) if (c.TableNo > 0 && (tr.OuterTables.Contains("*") || tr.OuterTables.Contains(tableNames[c.TableNo - 1]))) c.Nullable = true;
                 if (cols != null)
                 {
                     w.ColMetadata(cols);

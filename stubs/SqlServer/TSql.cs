@@ -265,6 +265,7 @@ namespace SqlServerStandIn
             public bool RowsOnly;      // a plain SELECT (returns rows; safe under FMTONLY)
             public List<List<Tok>> SelectItems; // the select list of the outer SELECT, for result typing
             public bool Compound;      // UNION/EXCEPT/INTERSECT
+            public HashSet<string> OuterTables; // tables on the NULL side of an outer join ("*": all), whose columns are nullable
         }
 
         /// <summary>Translates one T-SQL statement (already split) into SQLite statements.</summary>
@@ -296,6 +297,15 @@ namespace SqlServerStandIn
                 r.RowsOnly = true; r.SelectItems = SelectList(t);
                 int dd = 0; // a UNION of selects carries no key of a base table
                 foreach (var x in t) { if (x.Is("(")) dd++; else if (x.Is(")")) dd--; else if (dd == 0 && (x.Is("UNION") || x.Is("EXCEPT") || x.Is("INTERSECT"))) r.Compound = true; }
+                // As in SQL Server, the columns of a table joined by LEFT JOIN (or of all tables, for
+                // RIGHT/FULL JOIN) are nullable in the result, whatever their declaration.
+                for (int j = 2; j + 1 < t.Count; j++)
+                {
+                    if (!t[j].Is("JOIN")) continue;
+                    var side = t[j - 1].Is("OUTER") ? t[j - 2] : t[j - 1];
+                    if (side.Is("LEFT")) (r.OuterTables = r.OuterTables ?? new HashSet<string>(StringComparer.OrdinalIgnoreCase)).Add(t[j + 1].T);
+                    else if (side.Is("RIGHT") || side.Is("FULL")) (r.OuterTables = r.OuterTables ?? new HashSet<string>(StringComparer.OrdinalIgnoreCase)).Add("*");
+                }
             }
             else if (delTop)
             {
