@@ -524,3 +524,78 @@ CREATE TABLE [tic_TargetSub] (
     [targetid] uniqueidentifier NULL,
     [targetsubname] nvarchar(255) NULL
 );
+
+-- webelements-a
+-- portal screens of issue 9 (tables and columns their tests read)
+-- install-robot tests and robot settings
+CREATE TABLE [pe_RobotTest] (
+    [test_id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [deploy_id] uniqueidentifier NULL,
+    [profile_id] uniqueidentifier NULL,
+    [sTemplate] nvarchar(255) NULL,
+    [sVerdict] nvarchar(255) NULL,
+    [dStartDate] datetime NULL
+);
+CREATE TABLE [pe_profilegroup] (
+    [profilegroup_id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [client_id] uniqueidentifier NULL,
+    [profilegrouptitle] nvarchar(255) NULL
+);
+ALTER TABLE [pe_Deploy] ADD [deployxml] nvarchar(max) NULL;
+ALTER TABLE [pe_ProductivePackage] ADD [CreationTime] datetime NULL;
+-- profiles and software groups
+CREATE TABLE [pe_Architecture] (
+    [ArchitectureID] uniqueidentifier NOT NULL PRIMARY KEY,
+    [Title] nvarchar(255) NULL
+);
+ALTER TABLE [pe_SoftwareGroupContent] ADD [softwaregroupcontent_id] uniqueidentifier NULL;
+ALTER TABLE [pe_SoftwareGroupContent] ADD [sObjectType] nvarchar(255) NULL;
+ALTER TABLE [pe_SoftwareGroupContent] ADD [iOrder] int NULL;
+ALTER TABLE [pe_SoftwareGroupContent] ADD [sOS] nvarchar(255) NULL;
+ALTER TABLE [pe_SoftwareGroupContent] ADD [sArchitecture] nvarchar(255) NULL;
+ALTER TABLE [pe_SoftwareGroupContent] ADD [sPlatform] nvarchar(255) NULL;
+-- custom fields
+CREATE TABLE [cus_CustomFieldGroup] (
+    [customfieldgroup_id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [client_id] uniqueidentifier NULL,
+    [sGroupName] nvarchar(255) NULL,
+    [iOrder] int NULL
+);
+ALTER TABLE [cus_CustomField] ADD [customfieldgroup_id] uniqueidentifier NULL;
+ALTER TABLE [cus_CustomField] ADD [iOrder] int NULL;
+ALTER TABLE [cus_CustomField] ADD [sPattern] nvarchar(max) NULL;
+ALTER TABLE [cus_CustomField] ADD [iRequired] int NULL;
+ALTER TABLE [cus_CustomField] ADD [iVisibility] int NULL;
+ALTER TABLE [cus_CustomField] ADD [sParameterType] nvarchar(255) NULL;
+-- patching: Windows updates per customer and computer
+CREATE TABLE [trc_wu_Update] (
+    [Id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [Title] nvarchar(max) NULL,
+    [Type] nvarchar(50) NULL,
+    [MsrcSeverity] nvarchar(50) NULL,
+    [MaxDownloadSize] bigint NULL,
+    [LastDeploymentChangeTime] datetime NULL
+);
+CREATE TABLE [trc_wu_KBArticle] (
+    [Id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [KBArticleID] nvarchar(50) NULL
+);
+CREATE TABLE [trc_wu_UpdateKBArticle] (
+    [Id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [UpdateID] uniqueidentifier NULL,
+    [KBArticleID] uniqueidentifier NULL
+);
+CREATE TABLE [trc_wu_Category] (
+    [Id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [Name] nvarchar(255) NULL
+);
+CREATE TABLE [trc_wu_UpdateCategory] (
+    [Id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [UpdateID] uniqueidentifier NULL,
+    [CategoryID] uniqueidentifier NULL
+);
+ALTER TABLE [trc_wu_ComputerUpdates] ADD [UpdateID] uniqueidentifier NULL;
+ALTER TABLE [trc_wu_ComputerUpdates] ADD [IsInstalled] int NULL;
+ALTER TABLE [trc_wu_ComputerUpdates] ADD [Timestamp] datetime NULL;
+ALTER TABLE [trc_wu_CustomerUpdates] ADD [UpdateId] uniqueidentifier NULL;
+ALTER TABLE [trc_Computer] ADD [OsLanguage] nvarchar(50) NULL;
