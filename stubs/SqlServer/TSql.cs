@@ -201,6 +201,11 @@ namespace SqlServerStandIn
                     continue;
                 }
             }
+            // A date literal compared with <, >, <= or >= is converted to a date in SQL Server; here it
+            // is written in the stored form, so that text order is date order.
+            for (int i = 0; i < t.Count; i++)
+                if (t[i].K == TK.Str && DateLit.IsMatch(t[i].T) && ((i > 0 && Rel(t[i - 1])) || (i + 1 < t.Count && Rel(t[i + 1]))) && TryDate(t[i].T, out var dl))
+                    t[i] = new Tok(TK.Str, DateStr(dl));
             // '+' on strings becomes '||', along the whole chain of operands joined by '+'
             for (int i = 1; i + 1 < t.Count; i++)
             {
@@ -211,6 +216,9 @@ namespace SqlServerStandIn
             }
             Top(t);
         }
+
+        static readonly System.Text.RegularExpressions.Regex DateLit = new System.Text.RegularExpressions.Regex(@"^(\d{4}-\d\d-\d\d([ T]\d\d:\d\d(:\d\d(\.\d+)?)?)?|\d{1,2}/\d{1,2}/\d{4}( \d{1,2}:\d\d(:\d\d)?( ?[AP]M)?)?)$");
+        static bool Rel(Tok k) => k.Is("<") || k.Is(">") || k.Is("<=") || k.Is(">=");
 
         static bool StrCall(List<Tok> t, int nameAt) =>
             nameAt >= 0 && t[nameAt].K == TK.Word && (StrFuncs.Contains(t[nameAt].T) ||
@@ -583,6 +591,7 @@ namespace SqlServerStandIn
             c.CreateFunction("t_right", (string s, long n) => s == null ? null : s.Substring(s.Length - (int)Math.Max(0, Math.Min(n, s.Length))), true);
             c.CreateFunction("t_charindex", (string f, string s) => f == null || s == null ? (object)null : (long)(s.IndexOf(f, StringComparison.OrdinalIgnoreCase) + 1), true);
             c.CreateFunction("t_charindex", (string f, string s, long st) => f == null || s == null ? (object)null : (long)(s.IndexOf(f, (int)Math.Min(Math.Max(st - 1, 0), s.Length), StringComparison.OrdinalIgnoreCase) + 1), true);
+            c.CreateFunction("reverse", (string s) => s == null ? null : new string(s.Reverse().ToArray()), true);
             c.CreateFunction("t_year", (object v) => v == null ? (object)null : (long)Date(v).Year, true);
             c.CreateFunction("t_month", (object v) => v == null ? (object)null : (long)Date(v).Month, true);
             c.CreateFunction("t_day", (object v) => v == null ? (object)null : (long)Date(v).Day, true);
