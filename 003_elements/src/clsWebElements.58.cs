@@ -1143,7 +1143,7 @@ namespace elements
                 writeToLogFile("lastlogdate " + ddtLast.ToString() + " comp " + ddtLastTicket.ToString() + " -> " + dcomp.ToString(), ClueLogLevel._2_INFO);
 
 
-                string lsLast = dcomp.ToString("yyyy-MM-ddHTT:mm:ss");
+                string lsLast = dcomp.ToString("yyyy-MM-ddTHH:mm:ss");
 
                 string lsPriority = rr["iPriority"].ToString();
 
