@@ -274,5 +274,182 @@ namespace Tests
             Assert.Contains(">2/3</td>", html);
             Assert.DoesNotContain("Other customer", html);
         }
+
+        [Fact]
+        public void Orders_ListShowsTheClientsOrdersWithStatusAndLastChange()
+        {
+            string map = MapPath(), client = Id(), user = Id(), order = Id(), status = Id();
+            Insert("obk_CodeOrderStatus", new { orderstatus_id = status, iOrder = 20, sTitle = "In progress", iUserVisible = 1 });
+            Insert("obk_SyncOrders", new { order_id = order, client_id = client, orderstatus_id = status, sManufacturer = "Acme", sProductName = "Tool", sVersion = "5", sAppOwnerMail = "owner@example.org", iPriority = 2 });
+            Insert("obk_SyncOrders", new { order_id = Id(), client_id = Id(), orderstatus_id = status, sManufacturer = "Other", sProductName = "Customer", sVersion = "1" });
+            Insert("obk_Log", new { log_id = Id(), order_id = order, dDate = new DateTime(2025, 3, 1, 9, 30, 0), sText = "created" });
+            DataTable dt = clsWebElements.requestGetDataOrders(client, user, "", "", Conn, "Fentatia", "", "english", App, map);
+            DataTable orderStatus = Db.Query("SELECT * FROM [obk_CodeOrderStatus]");
+            DataTable docStatus = clsWebElements.documentationGetDataStatus(client, true, "english", Conn, map);
+            DataTable meta = new DataTable();
+            string html = clsWebElements.requestGetHTMLOrders(dt, orderStatus, docStatus, client, user, true, false, false, false, "Fentatia", "", "english", App, map, "", "", "", "", ref meta, new DataTable());
+            Assert.Contains("Acme Tool 5", html);
+            Assert.DoesNotContain("Other Customer", html);
+            Assert.Contains("01.03.2025", html);
+            // the hidden sort tag orders the list by the last change
+            Assert.Contains("'lastchange':'2025-03-01T09:30:00'", html);
+        }
+
+        [Fact]
+        public void Orders_DeadlineReportShowsStartAndDueDate()
+        {
+            string map = MapPath(), client = Id(), order = Id(), field = Id();
+            Insert("obk_SyncOrders", new { order_id = order, client_id = client, sManufacturer = "Acme", sProductName = "Tool", sVersion = "5", sAppOwnerMail = "owner@example.org" });
+            Insert("obk_Log", new { log_id = Id(), order_id = order, dDate = DateTime.Today.AddDays(-10), sText = "created" });
+            Insert("cus_CustomField", new { customfield_id = field, client_id = client, sName = "Fälligkeitsdatum", sType = "date", sSource = "order" });
+            Insert("obk_CustomFieldContent", new { table_id = Id(), order_id = order, customfield_id = field, sValue = DateTime.Today.AddDays(20).ToString("yyyy-MM-dd") });
+            DataTable dt = clsWebElements.requestGetDataDeadLine(client, DateTime.Today.AddDays(-30), DateTime.Today, Conn, "english", App, map);
+            string html = clsWebElements.requestGetHTMLDeadLine(dt, "", client, false, "english", map);
+            Assert.Contains("Acme Tool 5", html);
+            Assert.Contains("owner@example.org", html);
+            Assert.Contains(DateTime.Today.AddDays(-10).ToString("dd.MM.yyyy"), html);
+            Assert.Contains(DateTime.Today.AddDays(20).ToString("dd.MM.yyyy"), html);
+        }
+
+        [Fact]
+        public void HardwareReport_TreeNodeListsTheManufacturersComputers()
+        {
+            string map = MapPath(), client = Id();
+            Insert("trc_Computer", new { Id = Id(), ClientId = client, Name = "NB-001", PCManufacturer = "Dell Inc.", PCModel = "Latitude 5440", HasBattery = "true", LastLoggedInUser = "anna", LastPingDate = DateTime.Now.AddHours(-2) });
+            Insert("trc_Computer", new { Id = Id(), ClientId = client, Name = "PC-002", PCManufacturer = "HP", PCModel = "EliteDesk 800", HasBattery = "false", LastPingDate = DateTime.Now.AddHours(-2) });
+            // the tree names the manufacturer as the report flattens it ("Dell Inc." -> "Dell")
+            DataTable dt = clsWebElements.reportHardwareGetDataTreeData(client, Conn, "Managed Hardware/computer", "level1:Dell", 90, App, map);
+            string html = clsWebElements.reportHardwareGetHTMLTreeData(dt, "computer", client, "english", map);
+            Assert.Contains("Latitude 5440", html);
+            Assert.Contains("NB-001", html);
+            Assert.DoesNotContain("EliteDesk", html);
+        }
+
+        [Fact]
+        public void HardwareReport_LastRebootListsTheOldestRebootFirst()
+        {
+            string map = MapPath(), client = Id(), recent = Id(), stale = Id();
+            Insert("trc_Computer", new { Id = recent, ClientId = client, Name = "PC-RECENT", LastLoggedInUser = "anna", LastPingDate = DateTime.Now.AddHours(-1) });
+            Insert("trc_Computer", new { Id = stale, ClientId = client, Name = "PC-STALE", LastLoggedInUser = "ben", LastPingDate = DateTime.Now.AddHours(-1) });
+            Insert("trc_ComputerMeta", new { Id = Id(), ComputerId = recent, Name = "lastreboot", Value = DateTime.Now.AddDays(-3).ToString("yyyy-MM-ddTHH:mm:ss") });
+            Insert("trc_ComputerMeta", new { Id = Id(), ComputerId = stale, Name = "lastreboot", Value = DateTime.Now.AddDays(-60).ToString("yyyy-MM-ddTHH:mm:ss") });
+            DataTable dt = clsWebElements.reportHardwareGetDataLastReboot(client, Conn, App, map);
+            string html = clsWebElements.reportHardwareGetHTMLLastReboot(dt, 0, client, "english", App, map);
+            Assert.Contains("(3 days ago)", html);
+            Assert.Contains("(60 days ago)", html);
+            Assert.True(html.IndexOf("PC-STALE") < html.IndexOf("PC-RECENT"));
+        }
+
+        [Fact]
+        public void SoftwareReport_TopInstalledCountsTheDetectedInstallations()
+        {
+            string map = MapPath(), client = Id(), guideline = Id(), known = Id(), release = Id();
+            Insert("inv_KnownSoftware", new { id = known, GuidelineId = guideline, manufacturer = "Acme", product = "Viewer" });
+            Insert("inv_KnownSoftware", new { id = Id(), GuidelineId = Id(), manufacturer = "Other", product = "Guideline" });
+            Insert("inv_KnownSoftwareRelease", new { id = release, KnownSoftwareId = known, releasename = "3.2" });
+            Insert("inv_KnownSoftwareMeta", new { id = Id(), KnownSoftwareId = known, Name = "category", Value = "graphics" });
+            string raw = Id();
+            Insert("inv_SoftwareRaw", new { id = raw, HashMD5 = "A1B2C3" });
+            Insert("inv_KnownSoftwareReleaseRelation", new { id = Id(), KnownSoftwareReleaseId = release, RelationHashMD5 = "A1B2C3", GuidelineId = guideline });
+            for (int i = 0; i < 3; i++) Insert("inv_SoftwareRawRelation", new { id = Id(), SoftwareRawId = raw, ComputerId = Id() });
+            DataTable dt = clsWebElements.reportSoftwareGetDataTopInstalledX(client, guideline, "", Conn, App, map);
+            Assert.Equal(3, dt.Rows[0]["count"]);
+            Assert.Equal("detected", dt.Rows[0]["type"]);
+            string html = clsWebElements.reportSoftwareGetHTMLTopInstalledX(dt, client, guideline, "", "english", App, map);
+            Assert.Contains("<td>Viewer</td>", html);
+            Assert.Contains(">(3)</td>", html);
+            Assert.Contains("registry.svg", html);
+            Assert.DoesNotContain("Guideline", html);
+        }
+
+        [Fact]
+        public void P2P_OverviewListsGatewaysWithRuleDescriptionAndDevices()
+        {
+            string map = MapPath(), client = Id();
+            Insert("cus_General", new { table_id = Id(), client_id = client, sName = "p2pgateway1", sValue = "10.1.0.1" });
+            Insert("cus_General", new { table_id = Id(), client_id = client, sName = "p2prule1", sValue = "peers in subnet" });
+            Insert("cus_General", new { table_id = Id(), client_id = client, sName = "p2pgtdesc10.1.0.1", sValue = "Head office" });
+            foreach (string address in new[] { "10.1.0.20", "10.1.0.21", "169.254.3.4" })
+            {
+                string computer = Id(), nic = Id();
+                // the computer's own IPAddress is the address it reached the server from
+                Insert("trc_Computer", new { Id = computer, ClientId = client, Name = "PC" + address, IPAddress = "203.0.113.7", LastPingDate = DateTime.Now.AddHours(-1) });
+                Insert("pe_NetworkInterface", new { Id = nic, ComputerId = computer });
+                Insert("pe_NetworkInterfaceIPAddress", new { Id = Id(), NetworkInterfaceId = nic, Address = address, Gateway = "10.1.0.1", IsV6 = 0 });
+            }
+            DataTable dt = clsWebElements.p2pGetDataOverviewItems(client, Conn);
+            string html = clsWebElements.p2pGetHTMLOverviewItems(dt, client, "english", map);
+            Assert.Contains("<td>Head office</td>", html);
+            Assert.Contains("<td>peers in subnet</td>", html);
+            Assert.Contains("<td>203.0.113.7</td>", html);
+            Assert.Contains("<td>2</td>", html);
+        }
+
+        [Fact]
+        public void WLan_NetworksAreCountedPerSsid()
+        {
+            string map = MapPath(), client = Id();
+            foreach (var (ssid, days) in new[] { ("CORP", 1), ("CORP", 2), ("GUEST", 1), ("OLDNET", 200) })
+            {
+                string computer = Id();
+                Insert("trc_Computer", new { Id = computer, ClientId = client, Name = "PC" + computer.Substring(0, 4), LastPingDate = DateTime.Now.AddDays(-days) });
+                Insert("trc_rawWLan", new { Id = Id(), ComputerId = computer, SSID = ssid });
+            }
+            DataTable dt = clsWebElements.WLanGetData(client, Conn);
+            string html = clsWebElements.WLanGetHTML(dt, "english", App, map).Replace("\r", "").Replace("\n", "");
+            Assert.Contains("<td>CORP</td><td>2</td>", html);
+            Assert.Contains("<td>GUEST</td><td>1</td>", html);
+            Assert.DoesNotContain("OLDNET", html);
+        }
+
+        [Fact]
+        public void Buildings_ListShowsTheAddressFromTheMetaRows()
+        {
+            string map = MapPath(), client = Id(), building = Id();
+            Insert("pe_building", new { building_id = building, client_id = client, description = "Main building", abbreviation = "MB" });
+            Insert("pe_buildingmeta", new { id = Id(), buildingid = building, name = "street", value = "Station Road" });
+            Insert("pe_buildingmeta", new { id = Id(), buildingid = building, name = "streetnumber", value = "12" });
+            Insert("pe_buildingmeta", new { id = Id(), buildingid = building, name = "city", value = "Springfield" });
+            Insert("pe_building", new { building_id = Id(), client_id = Id(), description = "Other client's building" });
+            DataTable dt = clsWebElements.assetsGetDataBuilding(client, Conn, "english", App, map);
+            string html = clsWebElements.assetsGetHTMLBuilding(dt, client, "english", "", "", App, map);
+            Assert.Contains("Main building", html);
+            Assert.Contains("Station Road 12", html);
+            Assert.Contains("Springfield", html);
+            Assert.DoesNotContain("Other client", html);
+        }
+
+        [Fact]
+        public void Downloads_InstallersIncludeRemoteDesktopWhenConfigured()
+        {
+            string map = MapPath(), client = Id();
+            Insert("cus_General", new { table_id = Id(), client_id = client, sName = "remotetools", sValue = "remotely" });
+            Insert("cus_pe_General", new { table_id = Id(), client_id = client, sName = "deliveriesserver", sValue = "https://portal.example.org/fragments2" });
+            // the front end ships the media wizard zip; here it holds no wizard executable
+            Directory.CreateDirectory(Path.Combine(map, "Content", "files"));
+            using (ZipArchive archive = ZipFile.Open(Path.Combine(map, "Content", "files", "Deliveries_BootableMediaWizard.zip"), ZipArchiveMode.Create))
+                using (var writer = new StreamWriter(archive.CreateEntry("readme.txt").Open())) writer.Write("x");
+            DataTable dt = clsWebElements.sharedGetDataDownloads(client, client, "exe", Conn, "english", App, map);
+            string html = clsWebElements.sharedGetHTMLDownloads(dt, "exe", "english", App, map);
+            Assert.Contains("Remote Desktop Setup (Windows)", html);
+            Assert.Contains("https://remote-portal.example.org", html);
+            Assert.Contains("curl \"https://portal.example.org/fragments2/shared/interface/agentdownload?clientid=" + client + "&agenttype=deliveriesmacos\"", html);
+            Assert.Contains("1.0.0", html);
+        }
+
+        [Fact]
+        public void Licences_UsageShowsAmountAndInstalledCount()
+        {
+            string map = MapPath(), client = Id(), software = Id(), licence = Id(), type = "614417d5-f296-470c-b90a-b70ee485d310";
+            AddSoftware(client, Id(), Id(), software, "Acme", "Office", "2024", "16.0");
+            Insert("pe_licensetype", new { licensetype_id = type, sTitle = "Per user" });
+            Insert("pe_license", new { license_id = licence, licensetype_id = type, sLicenseTitle = "Volume 2024", iAmount = 10, iPrice = 100, iPriceYearly = 20 });
+            Insert("pe_license_content", new { table_id = Id(), license_id = licence, software_id = software });
+            DataTable dt = clsWebElements.licenseGetDataLicenseUsage(client, Conn, "english", App, map);
+            string html = clsWebElements.licenseGetHTMLLicenseUsage(dt, client, "english", App, map);
+            Assert.Contains("Acme Office 2024", html);
+            Assert.Contains("Volume 2024", html);
+            Assert.Contains("person_green.svg", html);
+        }
     }
 }

@@ -599,3 +599,112 @@ ALTER TABLE [trc_wu_ComputerUpdates] ADD [IsInstalled] int NULL;
 ALTER TABLE [trc_wu_ComputerUpdates] ADD [Timestamp] datetime NULL;
 ALTER TABLE [trc_wu_CustomerUpdates] ADD [UpdateId] uniqueidentifier NULL;
 ALTER TABLE [trc_Computer] ADD [OsLanguage] nvarchar(50) NULL;
+-- orders: priority, complexity and package descriptions
+ALTER TABLE [obk_SyncOrders] ADD [iPriority] int NULL;
+ALTER TABLE [obk_SyncOrders] ADD [iComplexity] int NULL;
+ALTER TABLE [obk_SyncOrders] ADD [architecture_id] uniqueidentifier NULL;
+ALTER TABLE [obk_SyncOrders] ADD [software_id] uniqueidentifier NULL;
+CREATE TABLE [obk_PackageDescription] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [order_id] uniqueidentifier NULL,
+    [sName] nvarchar(255) NULL,
+    [sValue] nvarchar(max) NULL
+);
+-- software inventory: known software, its releases and the raw detections they match
+CREATE TABLE [inv_KnownSoftware] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [GuidelineId] uniqueidentifier NULL,
+    [manufacturer] nvarchar(255) NULL,
+    [product] nvarchar(255) NULL
+);
+CREATE TABLE [inv_KnownSoftwareMeta] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [KnownSoftwareId] uniqueidentifier NULL,
+    [Name] nvarchar(255) NULL,
+    [Value] nvarchar(max) NULL
+);
+CREATE TABLE [inv_KnownSoftwareRelease] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [KnownSoftwareId] uniqueidentifier NULL,
+    [releasename] nvarchar(255) NULL
+);
+CREATE TABLE [inv_KnownSoftwareReleaseMeta] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [KnownSoftwareReleaseId] uniqueidentifier NULL,
+    [Name] nvarchar(255) NULL,
+    [Value] nvarchar(max) NULL
+);
+CREATE TABLE [inv_KnownSoftwareReleaseRelation] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [KnownSoftwareReleaseId] uniqueidentifier NULL,
+    [RelationHashMD5] nvarchar(255) NULL,
+    [GuidelineId] uniqueidentifier NULL
+);
+CREATE TABLE [inv_SoftwareRaw] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [HashMD5] nvarchar(255) NULL
+);
+CREATE TABLE [inv_SoftwareRawRelation] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [SoftwareRawId] uniqueidentifier NULL,
+    [ComputerId] uniqueidentifier NULL
+);
+CREATE TABLE [inv_ManagedRawRelation] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [ManagedRawId] uniqueidentifier NULL
+);
+CREATE TABLE [inv_ManagedRawMeta] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [ManagedRawId] uniqueidentifier NULL,
+    [Name] nvarchar(255) NULL,
+    [Value] nvarchar(max) NULL
+);
+ALTER TABLE [inv_ManagedRaw] ADD [HashMD5] nvarchar(255) NULL;
+-- buildings: address rows and computer assignments
+ALTER TABLE [pe_building] ADD [abbreviation] nvarchar(50) NULL;
+CREATE TABLE [pe_buildingmeta] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [buildingid] uniqueidentifier NULL,
+    [name] nvarchar(255) NULL,
+    [value] nvarchar(max) NULL
+);
+CREATE TABLE [pe_BuildingComputerRelation] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [building_id] uniqueidentifier NULL,
+    [computer_id] uniqueidentifier NULL
+);
+-- software licences
+CREATE TABLE [pe_licensetype] (
+    [licensetype_id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [sTitle] nvarchar(255) NULL
+);
+CREATE TABLE [pe_license] (
+    [license_id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [licensetype_id] uniqueidentifier NULL,
+    [sLicenseTitle] nvarchar(255) NULL,
+    [iAmount] int NULL,
+    [iPrice] int NULL,
+    [iPriceYearly] int NULL,
+    [dLicenseStart] datetime NULL,
+    [dLicenseEnd] datetime NULL
+);
+CREATE TABLE [pe_license_content] (
+    [table_id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [license_id] uniqueidentifier NULL,
+    [software_id] uniqueidentifier NULL
+);
+CREATE TABLE [pe_license_key] (
+    [table_id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [license_id] uniqueidentifier NULL,
+    [sKey] nvarchar(255) NULL
+);
+CREATE TABLE [pe_license_key_relation] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [license_key] uniqueidentifier NULL,
+    [computer_id] uniqueidentifier NULL
+);
+CREATE TABLE [pe_PackageType] (
+    [packagetypeid] uniqueidentifier NOT NULL PRIMARY KEY,
+    [Description] nvarchar(255) NULL
+);
+ALTER TABLE [trc_rawRegistry] ADD [KeyPath] nvarchar(max) NULL;
