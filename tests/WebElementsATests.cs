@@ -72,6 +72,22 @@ namespace Tests
         }
 
         [Fact]
+        public void FastWrapper_ImagesListVectorBeforeSmallBitmaps()
+        {
+            string map = MapPath(), client = Id(), wrapper = Id();
+            string folder = Path.Combine(ClientFolder(map, "FentatiaData", client, "fastwrapper"), wrapper, "image");
+            Directory.CreateDirectory(folder);
+            // a 1x1 PNG and an SVG logo
+            File.WriteAllBytes(Path.Combine(folder, "icon.png"), Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg=="));
+            File.WriteAllText(Path.Combine(folder, "logo.svg"), "<svg xmlns='http://www.w3.org/2000/svg'/>");
+            DataTable dt = clsWebElements.fastWrapperGetDataImages(client, wrapper, map);
+            string html = clsWebElements.fastWrapperGetHTMLImages(dt, "logo.svg", client, wrapper, map);
+            Assert.Contains("iconimagedimensions='1x1'", html);
+            Assert.Contains("iconimagedimensions='(vector)'", html);
+            Assert.True(html.IndexOf("value='logo.svg'") < html.IndexOf("value='icon.png'"));
+        }
+
+        [Fact]
         public void RobotReport_TestResultJudgesTheChecksAgainstTheSnapshot()
         {
             string map = MapPath(), client = Id(), deploy = Id();
@@ -213,6 +229,33 @@ namespace Tests
             Assert.Contains(">Acme Tool 5 5.1<", html);
             Assert.Contains(">Reboot<", html);
             Assert.Contains("'>Spare tools</option>", html);
+        }
+
+        /// <summary>
+        /// The staging screen of a computer lists the steps of its profile: disk, OS, driver,
+        /// Windows set-up, the profile's software and actions, clean-up; before anything has run
+        /// the disk step is the current one.
+        /// </summary>
+        [Fact]
+        public void PeSetup_StagingListsTheProfilesSoftwareAfterTheSystemSteps()
+        {
+            string map = MapPath(), client = Id(), computer = Id(), profile = Id(), group = Id(), deploy = Id();
+            AddSoftware(client, deploy, Id(), Id());
+            Insert("trc_Computer", new { Id = computer, ClientId = client, Name = "NEW-PC" });
+            Insert("pe_schedule", new { schedule_id = Id(), host_id = computer, profile_id = profile, iActive = 1 });
+            Insert("pe_SoftwareGroup", new { softwaregroup_id = group, client_id = client, sTitle = "Base software" });
+            Insert("pe_SoftwareGroupRelation", new { table_id = Id(), softwaregroup_id = group, profile_id = profile, iOrder = 1 });
+            Insert("pe_SoftwareGroupContent", new { table_id = Id(), softwaregroup_id = group, deploy_id = deploy, sObjectType = "package", iOrder = 1 });
+            Insert("pe_SoftwareGroupContent", new { table_id = Id(), softwaregroup_id = group, sObjectType = "patchinstall", iOrder = 2 });
+            DataTable dt = clsWebElements.pesetupGetDataSoftwareForProfile(computer, true, "Latitude 5440", "", 0, "english", Conn, App, map);
+            string html = clsWebElements.pesetupGetHTMLSoftwareForProfile(dt, 36, 0);
+            Assert.Contains("Acme Tool 5 5.1 (0%)", html);
+            Assert.Contains("Installing Patches", html);
+            Assert.True(html.IndexOf("Unknown OS") < html.IndexOf("Acme Tool"));
+            string current = html.Substring(html.IndexOf("<tr class='selectedline'"));
+            current = current.Substring(0, current.IndexOf("</tr>"));
+            Assert.Contains("progressbar.gif", current);
+            Assert.Contains("Stagingpreparedisk", current);
         }
 
         [Fact]

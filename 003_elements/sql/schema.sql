@@ -708,3 +708,28 @@ CREATE TABLE [pe_PackageType] (
     [Description] nvarchar(255) NULL
 );
 ALTER TABLE [trc_rawRegistry] ADD [KeyPath] nvarchar(max) NULL;
+-- PE set-up (staging) of a computer: its schedule, languages and staging steps
+ALTER TABLE [pe_schedule] ADD [os_id] uniqueidentifier NULL;
+ALTER TABLE [pe_schedule] ADD [language_id] uniqueidentifier NULL;
+ALTER TABLE [pe_staging] ADD [order] int NULL;
+ALTER TABLE [pe_ComputerPackagePart] ADD [FinishedDate] datetime NULL;
+CREATE TABLE [pe_PackageLanguages] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [PackageID] uniqueidentifier NULL,
+    [LanguageID] uniqueidentifier NULL
+);
+CREATE TABLE [pe_language] (
+    [language_id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [abbreviation] nvarchar(10) NULL
+);
+CREATE TABLE [pe_DeployXMLRelease] (
+    [TableID] uniqueidentifier NOT NULL PRIMARY KEY,
+    [DeployID] uniqueidentifier NULL,
+    [CollectionID] uniqueidentifier NULL,
+    [statusid] uniqueidentifier NULL
+);
+CREATE TABLE [pe_Collection] (
+    [CollectionID] uniqueidentifier NOT NULL PRIMARY KEY,
+    [CollectionTitle] nvarchar(255) NULL
+);
+ALTER TABLE [pe_osfamily] ADD [osbase_id] uniqueidentifier NULL;
