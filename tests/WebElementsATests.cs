@@ -71,6 +71,26 @@ namespace Tests
             Insert("pe_DeployXML", new { DeployID = deploy, ReleaseID = release });
         }
 
+        /// <summary>
+        /// For an SCCM guideline the dependency graph is built from the inventory's
+        /// dependencychild meta rows (the Intune branch asks MS Graph and is not run here).
+        /// </summary>
+        [Fact]
+        public void Dependencies_SccmGraphLinksParentAndChildPackages()
+        {
+            string client = Id(), guideline = Id(), parent = Id(), child = Id();
+            Insert("obk_Guideline", new { id = guideline, clientid = client, title = "Workstations" });
+            Insert("obk_GuidelineMeta", new { id = Id(), guidelineid = guideline, name = "shopdeployment", value = "sccm" });
+            Insert("inv_ManagedRaw", new { id = parent, rawid = "ScopeId_1/Application_10", guidelineid = guideline, publisher = "Acme", displayname = "Acme Suite", displayversion = "7.0" });
+            Insert("inv_ManagedRaw", new { id = child, rawid = "ScopeId_1/Application_11", guidelineid = guideline, publisher = "Microsoft", displayname = "VC Runtime", displayversion = "14.38" });
+            Insert("inv_ManagedRawMeta", new { id = Id(), ManagedRawId = parent, Name = "dependencychild1", Value = "ScopeId_1/Application_11" });
+            Insert("inv_ManagedRawMeta", new { id = Id(), ManagedRawId = parent, Name = "sourcesize", Value = "2048" });
+            string json = clsWebElements.dependencyGetJsonData(client, guideline, new DataTable(), Conn, "english", App, MapPath());
+            Assert.Contains("Acme Suite", json);
+            Assert.Contains("VC Runtime", json);
+            Assert.Contains("2 MB", json);
+        }
+
         [Fact]
         public void FastWrapper_ImagesListVectorBeforeSmallBitmaps()
         {
