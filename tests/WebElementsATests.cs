@@ -501,7 +501,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Licences_UsageShowsAmountAndInstalledCount()
+        public void Licences_UsageShowsTheLicensedSoftwareWithTypeAndAmount()
         {
             string map = MapPath(), client = Id(), software = Id(), licence = Id(), type = "614417d5-f296-470c-b90a-b70ee485d310";
             AddSoftware(client, Id(), Id(), software, "Acme", "Office", "2024", "16.0");
@@ -513,6 +513,7 @@ namespace Tests
             Assert.Contains("Acme Office 2024", html);
             Assert.Contains("Volume 2024", html);
             Assert.Contains("person_green.svg", html);
+            Assert.Contains("<td>10</td>", html);
         }
     }
 }
