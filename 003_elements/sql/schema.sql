@@ -524,3 +524,212 @@ CREATE TABLE [tic_TargetSub] (
     [targetid] uniqueidentifier NULL,
     [targetsubname] nvarchar(255) NULL
 );
+
+-- webelements-a
+-- portal screens of issue 9 (tables and columns their tests read)
+-- install-robot tests and robot settings
+CREATE TABLE [pe_RobotTest] (
+    [test_id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [deploy_id] uniqueidentifier NULL,
+    [profile_id] uniqueidentifier NULL,
+    [sTemplate] nvarchar(255) NULL,
+    [sVerdict] nvarchar(255) NULL,
+    [dStartDate] datetime NULL
+);
+CREATE TABLE [pe_profilegroup] (
+    [profilegroup_id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [client_id] uniqueidentifier NULL,
+    [profilegrouptitle] nvarchar(255) NULL
+);
+ALTER TABLE [pe_Deploy] ADD [deployxml] nvarchar(max) NULL;
+ALTER TABLE [pe_ProductivePackage] ADD [CreationTime] datetime NULL;
+-- profiles and software groups
+CREATE TABLE [pe_Architecture] (
+    [ArchitectureID] uniqueidentifier NOT NULL PRIMARY KEY,
+    [Title] nvarchar(255) NULL
+);
+ALTER TABLE [pe_SoftwareGroupContent] ADD [softwaregroupcontent_id] uniqueidentifier NULL;
+ALTER TABLE [pe_SoftwareGroupContent] ADD [sObjectType] nvarchar(255) NULL;
+ALTER TABLE [pe_SoftwareGroupContent] ADD [iOrder] int NULL;
+ALTER TABLE [pe_SoftwareGroupContent] ADD [sOS] nvarchar(255) NULL;
+ALTER TABLE [pe_SoftwareGroupContent] ADD [sArchitecture] nvarchar(255) NULL;
+ALTER TABLE [pe_SoftwareGroupContent] ADD [sPlatform] nvarchar(255) NULL;
+-- custom fields
+CREATE TABLE [cus_CustomFieldGroup] (
+    [customfieldgroup_id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [client_id] uniqueidentifier NULL,
+    [sGroupName] nvarchar(255) NULL,
+    [iOrder] int NULL
+);
+ALTER TABLE [cus_CustomField] ADD [customfieldgroup_id] uniqueidentifier NULL;
+ALTER TABLE [cus_CustomField] ADD [iOrder] int NULL;
+ALTER TABLE [cus_CustomField] ADD [sPattern] nvarchar(max) NULL;
+ALTER TABLE [cus_CustomField] ADD [iRequired] int NULL;
+ALTER TABLE [cus_CustomField] ADD [iVisibility] int NULL;
+ALTER TABLE [cus_CustomField] ADD [sParameterType] nvarchar(255) NULL;
+-- patching: Windows updates per customer and computer
+CREATE TABLE [trc_wu_Update] (
+    [Id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [Title] nvarchar(max) NULL,
+    [Type] nvarchar(50) NULL,
+    [MsrcSeverity] nvarchar(50) NULL,
+    [MaxDownloadSize] bigint NULL,
+    [LastDeploymentChangeTime] datetime NULL
+);
+CREATE TABLE [trc_wu_KBArticle] (
+    [Id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [KBArticleID] nvarchar(50) NULL
+);
+CREATE TABLE [trc_wu_UpdateKBArticle] (
+    [Id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [UpdateID] uniqueidentifier NULL,
+    [KBArticleID] uniqueidentifier NULL
+);
+CREATE TABLE [trc_wu_Category] (
+    [Id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [Name] nvarchar(255) NULL
+);
+CREATE TABLE [trc_wu_UpdateCategory] (
+    [Id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [UpdateID] uniqueidentifier NULL,
+    [CategoryID] uniqueidentifier NULL
+);
+ALTER TABLE [trc_wu_ComputerUpdates] ADD [UpdateID] uniqueidentifier NULL;
+ALTER TABLE [trc_wu_ComputerUpdates] ADD [IsInstalled] int NULL;
+ALTER TABLE [trc_wu_ComputerUpdates] ADD [Timestamp] datetime NULL;
+ALTER TABLE [trc_wu_CustomerUpdates] ADD [UpdateId] uniqueidentifier NULL;
+ALTER TABLE [trc_Computer] ADD [OsLanguage] nvarchar(50) NULL;
+-- orders: priority, complexity and package descriptions
+ALTER TABLE [obk_SyncOrders] ADD [iPriority] int NULL;
+ALTER TABLE [obk_SyncOrders] ADD [iComplexity] int NULL;
+ALTER TABLE [obk_SyncOrders] ADD [architecture_id] uniqueidentifier NULL;
+ALTER TABLE [obk_SyncOrders] ADD [software_id] uniqueidentifier NULL;
+CREATE TABLE [obk_PackageDescription] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [order_id] uniqueidentifier NULL,
+    [sName] nvarchar(255) NULL,
+    [sValue] nvarchar(max) NULL
+);
+-- software inventory: known software, its releases and the raw detections they match
+CREATE TABLE [inv_KnownSoftware] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [GuidelineId] uniqueidentifier NULL,
+    [manufacturer] nvarchar(255) NULL,
+    [product] nvarchar(255) NULL
+);
+CREATE TABLE [inv_KnownSoftwareMeta] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [KnownSoftwareId] uniqueidentifier NULL,
+    [Name] nvarchar(255) NULL,
+    [Value] nvarchar(max) NULL
+);
+CREATE TABLE [inv_KnownSoftwareRelease] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [KnownSoftwareId] uniqueidentifier NULL,
+    [releasename] nvarchar(255) NULL
+);
+CREATE TABLE [inv_KnownSoftwareReleaseMeta] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [KnownSoftwareReleaseId] uniqueidentifier NULL,
+    [Name] nvarchar(255) NULL,
+    [Value] nvarchar(max) NULL
+);
+CREATE TABLE [inv_KnownSoftwareReleaseRelation] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [KnownSoftwareReleaseId] uniqueidentifier NULL,
+    [RelationHashMD5] nvarchar(255) NULL,
+    [GuidelineId] uniqueidentifier NULL
+);
+CREATE TABLE [inv_SoftwareRaw] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [HashMD5] nvarchar(255) NULL
+);
+CREATE TABLE [inv_SoftwareRawRelation] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [SoftwareRawId] uniqueidentifier NULL,
+    [ComputerId] uniqueidentifier NULL
+);
+CREATE TABLE [inv_ManagedRawRelation] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [ManagedRawId] uniqueidentifier NULL
+);
+CREATE TABLE [inv_ManagedRawMeta] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [ManagedRawId] uniqueidentifier NULL,
+    [Name] nvarchar(255) NULL,
+    [Value] nvarchar(max) NULL
+);
+ALTER TABLE [inv_ManagedRaw] ADD [HashMD5] nvarchar(255) NULL;
+-- buildings: address rows and computer assignments
+ALTER TABLE [pe_building] ADD [abbreviation] nvarchar(50) NULL;
+CREATE TABLE [pe_buildingmeta] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [buildingid] uniqueidentifier NULL,
+    [name] nvarchar(255) NULL,
+    [value] nvarchar(max) NULL
+);
+CREATE TABLE [pe_BuildingComputerRelation] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [building_id] uniqueidentifier NULL,
+    [computer_id] uniqueidentifier NULL
+);
+-- software licences
+CREATE TABLE [pe_licensetype] (
+    [licensetype_id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [sTitle] nvarchar(255) NULL
+);
+CREATE TABLE [pe_license] (
+    [license_id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [licensetype_id] uniqueidentifier NULL,
+    [sLicenseTitle] nvarchar(255) NULL,
+    [iAmount] int NULL,
+    [iPrice] int NULL,
+    [iPriceYearly] int NULL,
+    [dLicenseStart] datetime NULL,
+    [dLicenseEnd] datetime NULL
+);
+CREATE TABLE [pe_license_content] (
+    [table_id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [license_id] uniqueidentifier NULL,
+    [software_id] uniqueidentifier NULL
+);
+CREATE TABLE [pe_license_key] (
+    [table_id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [license_id] uniqueidentifier NULL,
+    [sKey] nvarchar(255) NULL
+);
+CREATE TABLE [pe_license_key_relation] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [license_key] uniqueidentifier NULL,
+    [computer_id] uniqueidentifier NULL
+);
+CREATE TABLE [pe_PackageType] (
+    [packagetypeid] uniqueidentifier NOT NULL PRIMARY KEY,
+    [Description] nvarchar(255) NULL
+);
+ALTER TABLE [trc_rawRegistry] ADD [KeyPath] nvarchar(max) NULL;
+-- PE set-up (staging) of a computer: its schedule, languages and staging steps
+ALTER TABLE [pe_schedule] ADD [os_id] uniqueidentifier NULL;
+ALTER TABLE [pe_schedule] ADD [language_id] uniqueidentifier NULL;
+ALTER TABLE [pe_staging] ADD [order] int NULL;
+ALTER TABLE [pe_ComputerPackagePart] ADD [FinishedDate] datetime NULL;
+CREATE TABLE [pe_PackageLanguages] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [PackageID] uniqueidentifier NULL,
+    [LanguageID] uniqueidentifier NULL
+);
+CREATE TABLE [pe_language] (
+    [language_id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [abbreviation] nvarchar(10) NULL
+);
+CREATE TABLE [pe_DeployXMLRelease] (
+    [TableID] uniqueidentifier NOT NULL PRIMARY KEY,
+    [DeployID] uniqueidentifier NULL,
+    [CollectionID] uniqueidentifier NULL,
+    [statusid] uniqueidentifier NULL
+);
+CREATE TABLE [pe_Collection] (
+    [CollectionID] uniqueidentifier NOT NULL PRIMARY KEY,
+    [CollectionTitle] nvarchar(255) NULL
+);
+ALTER TABLE [pe_osfamily] ADD [osbase_id] uniqueidentifier NULL;
