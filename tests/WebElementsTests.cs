@@ -20,7 +20,7 @@ namespace Tests
 
         /// <summary>Inserts one row through Db.Insert; the anonymous object's properties are the
         /// columns, GUID strings go in as uniqueidentifier.</summary>
-        static void Insert(string table, object row)
+        internal static void Insert(string table, object row)
         {
             var values = new System.Collections.Generic.List<object>();
             foreach (var p in row.GetType().GetProperties())
@@ -34,7 +34,7 @@ namespace Tests
         }
 
         /// <summary>A unique map path (site root) holding a copy of the shipped content folder.</summary>
-        static string MapPath()
+        internal static string MapPath()
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
             while (!Directory.Exists(Path.Combine(dir, "003_elements", "content"))) dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));

@@ -524,3 +524,22 @@ CREATE TABLE [tic_TargetSub] (
     [targetid] uniqueidentifier NULL,
     [targetsubname] nvarchar(255) NULL
 );
+
+-- webelements-b
+-- portal screens, second half: blocked installs, patching, rollout
+CREATE TABLE [pe_PackageType] ([PackageTypeID] uniqueidentifier NOT NULL PRIMARY KEY, [PackageTypeTitle] nvarchar(255) NULL);
+CREATE TABLE [pe_Architecture] ([ArchitectureID] uniqueidentifier NOT NULL PRIMARY KEY, [ArchitectureTitle] nvarchar(255) NULL);
+CREATE TABLE [trc_wu_Update] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [Title] nvarchar(max) NULL, [Type] nvarchar(50) NULL, [MsrcSeverity] nvarchar(50) NULL, [LastDeploymentChangeTime] datetime NULL, [InstallationBehaviorCanRequestUserInput] bit NULL);
+CREATE TABLE [trc_wu_Category] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [Name] nvarchar(255) NULL);
+CREATE TABLE [trc_wu_UpdateCategory] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [UpdateId] uniqueidentifier NULL, [CategoryId] uniqueidentifier NULL);
+CREATE TABLE [trc_wu_UpdatePatchGroup] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ClientId] uniqueidentifier NULL, [Title] nvarchar(255) NULL, [Color] nvarchar(50) NULL);
+CREATE TABLE [trc_wu_UpdatePatchGroupMembers] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [PatchGroupId] uniqueidentifier NULL, [MemberId] uniqueidentifier NULL);
+CREATE TABLE [trc_wu_UpdatePatchGroupContent] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [PatchGroupId] uniqueidentifier NULL, [UpdateId] uniqueidentifier NULL, [Action] int NULL);
+CREATE TABLE [cus_trc_groups] ([group_id] uniqueidentifier NOT NULL PRIMARY KEY, [client_id] uniqueidentifier NULL, [sGroupTitle] nvarchar(255) NULL, [sColor] nvarchar(50) NULL);
+CREATE TABLE [cus_trc_groupsRelation] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [group_id] uniqueidentifier NULL, [computer_id] uniqueidentifier NULL);
+ALTER TABLE [trc_wu_ComputerUpdates] ADD [UpdateId] uniqueidentifier NULL;
+ALTER TABLE [trc_wu_ComputerUpdates] ADD [IsInstalled] bit NULL;
+ALTER TABLE [trc_wu_ComputerUpdates] ADD [InstallAllow] bit NULL;
+ALTER TABLE [trc_rawTerminalSession] ADD [WorkstationName] nvarchar(255) NULL;
+ALTER TABLE [trc_rawTerminalSession] ADD [Domain] nvarchar(255) NULL;
+ALTER TABLE [trc_Computer] ADD [OSLanguage] nvarchar(50) NULL;

@@ -1,0 +1,95 @@
+using System;
+using System.Data;
+using System.IO;
+using System.Linq;
+using elements;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// Portal screens, second half (clsWebElements.71 to .143 and the named files): one test per
+    /// screen area, through the screen's GetData on the SQL Server stand-in (rows the test
+    /// inserts) and then its GetHTML with the shipped content files.
+    /// </summary>
+    public class WebElementsBTests
+    {
+        static string Conn => Db.ConnectionString;
+
+        static string Id() => Guid.NewGuid().ToString();
+
+        static void Insert(string table, object row) => WebElementsTests.Insert(table, row);
+
+        static string MapPath() => WebElementsTests.MapPath();
+
+        const string App = "/fragments2";
+
+        /// <summary>Manufacturer, software, package, release and deployment of one client; returns the deploy id.</summary>
+        static string AddRelease(string client, string manufacturer, string product, string version, string release)
+        {
+            string m = Id(), software = Id(), package = Id(), rel = Id(), deploy = Id();
+            Insert("pe_Manufacturer", new { ManufacturerID = m, ManufacturerTitle = manufacturer });
+            Insert("pe_Software", new { SoftwareID = software, ManufacturerID = m, client_id = client, Product = product, Version = version });
+            Insert("pe_Package", new { PackageID = package, SoftwareID = software, PackageTypeID = "97054A19-A3B6-4213-9A30-AD50D7270344", ArchitectureID = "1A6BE3D8-2E1E-4A4D-9B8E-1B5C6A0C0001" });
+            Insert("pe_Release", new { ReleaseID = rel, PackageID = package, ReleaseName = release });
+            Insert("pe_DeployXML", new { DeployID = deploy, ReleaseID = rel });
+            return deploy;
+        }
+
+        [Fact]
+        public void Blocked_IssuesListComputersWithMoreThan50TasksForOneDeployment()
+        {
+            string map = MapPath(), client = Id(), blocked = Id(), fine = Id(), type = Id();
+            string deploy = AddRelease(client, "Acme", "Tool", "5", "5.1");
+            Insert("pe_PackageType", new { PackageTypeID = "97054A19-A3B6-4213-9A30-AD50D7270344", PackageTypeTitle = "MSI" });
+            Insert("pe_Architecture", new { ArchitectureID = "1A6BE3D8-2E1E-4A4D-9B8E-1B5C6A0C0001", ArchitectureTitle = "x64" });
+            Insert("trc_Computer", new { Id = blocked, ClientId = client, Name = "PC-LOOP", LastPingDate = DateTime.Now });
+            Insert("trc_Computer", new { Id = fine, ClientId = client, Name = "PC-FINE", LastPingDate = DateTime.Now });
+            for (int i = 0; i < 51; i++) Insert("pe_TaskInstallUninstallRepair", new { Id = Id(), ComputerId = blocked, Type = type, DeployId = deploy, CreatedDate = DateTime.Now });
+            for (int i = 0; i < 3; i++) Insert("pe_TaskInstallUninstallRepair", new { Id = Id(), ComputerId = fine, Type = type, DeployId = deploy, CreatedDate = DateTime.Now });
+            DataTable dt = clsWebElements.blockedGetDataIssues(client, false, Conn, App);
+            string html = clsWebElements.blockedGetHTMLIssues(dt, "english", App, map);
+            Assert.Contains("PC-LOOP", html);
+            Assert.DoesNotContain("PC-FINE", html);
+            Assert.Contains("Acme Tool 5 5.1", html);
+        }
+
+        [Fact]
+        public void Patching_ComputersShowTheReleasedMissingPatches()
+        {
+            string map = MapPath(), client = Id(), computer = Id(), released = Id(), other = Id(), installed = Id();
+            Insert("trc_Computer", new { Id = computer, ClientId = client, Name = "PC-PATCH", LastPingDate = DateTime.Now, OperatingSystem = "Windows 10 Pro" });
+            foreach (string update in new[] { released, other, installed })
+                Insert("trc_wu_Update", new { Id = update, Title = "KB" + update.Substring(0, 4), Type = "update", MsrcSeverity = "Critical", InstallationBehaviorCanRequestUserInput = 0 });
+            Insert("trc_wu_ComputerUpdates", new { Id = Id(), ComputerId = computer, UpdateId = released, IsInstalled = 0 });
+            Insert("trc_wu_ComputerUpdates", new { Id = Id(), ComputerId = computer, UpdateId = other, IsInstalled = 0 });
+            Insert("trc_wu_ComputerUpdates", new { Id = Id(), ComputerId = computer, UpdateId = installed, IsInstalled = 1 });
+            // released for the client (no patch group: the client id stands for the group)
+            Insert("trc_wu_UpdatePatchGroupContent", new { Id = Id(), PatchGroupId = client, UpdateId = released, Action = 1 });
+            Insert("trc_wu_UpdatePatchGroupContent", new { Id = Id(), PatchGroupId = client, UpdateId = installed, Action = 1 });
+            DataTable dt = clsWebElements.patchingGetDataComputers(client, false, Conn, App);
+            Assert.Equal("1", dt.Rows[0]["shelper_opennative"]);
+            string html = clsWebElements.patchingGetHTMLComputers(dt, "", "", client, true, "english", Conn, App, "localhost", map);
+            Assert.Contains("PC-PATCH", html);
+            Assert.Contains("title='Patches'>1</div>", html);
+        }
+
+        [Fact]
+        public void Rollout_LeftSideListsComputersWithoutTheSoftwareAndNotSelected()
+        {
+            string map = MapPath(), client = Id(), with = Id(), without = Id(), selected = Id(), deploy = Id();
+            Insert("trc_Computer", new { Id = with, ClientId = client, Name = "PC-HAS", LastPingDate = DateTime.Now });
+            Insert("trc_Computer", new { Id = without, ClientId = client, Name = "PC-LACKS", LastPingDate = DateTime.Now });
+            Insert("trc_Computer", new { Id = selected, ClientId = client, Name = "PC-PICKED", LastPingDate = DateTime.Now });
+            Insert("pe_Assignment", new { Id = Id(), ComputerId = with, DeployId = deploy });
+            DataTable dt = clsWebElements.rolloutGetDataPC(client, deploy, "notinstalled", "", "", "", Conn, App);
+            string left = clsWebElements.rolloutGetHTMLPC(dt, client, "left", selected, "english", map);
+            string right = clsWebElements.rolloutGetHTMLPC(dt, client, "right", selected, "english", map);
+            Assert.Contains("PC-LACKS", left);
+            Assert.DoesNotContain("PC-HAS", left);
+            Assert.DoesNotContain("PC-PICKED", left);
+            Assert.Contains("PC-PICKED", right);
+            Assert.Contains("searchtagright", right);
+        }
+    }
+}
