@@ -344,11 +344,13 @@ namespace elements
             }
 
 
-            // The guard catches the exception thrown if a column with this name already exists
-            // from the query.
+            // The query already returns the column as "Name". Add would not throw for a name that
+            // differs only in case, but make a second, empty "name" column that the reads below
+            // would pick, so it is added only when no column of that name exists in any case.
             try
             {
-                loTable0.Columns.Add("name", typeof(string));
+                if (!loTable0.Columns.Contains("name"))
+                    loTable0.Columns.Add("name", typeof(string));
             }
             catch
             {
