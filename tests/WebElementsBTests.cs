@@ -91,5 +91,48 @@ namespace Tests
             Assert.Contains("PC-PICKED", right);
             Assert.Contains("searchtagright", right);
         }
+        [Fact]
+        public void HardwareReport_HddShowsUsedOfTotalAndDropsDeadComputers()
+        {
+            string map = MapPath(), client = Id(), alive = Id(), dead = Id();
+            const long GiB = 1024L * 1024 * 1024;
+            Insert("trc_Computer", new { Id = alive, ClientId = client, Name = "PC-DISK", LastPingDate = DateTime.Now });
+            Insert("trc_Computer", new { Id = dead, ClientId = client, Name = "PC-GONE", LastPingDate = DateTime.Now.AddDays(-200) });
+            Insert("trc_rawHarddisk", new { Id = Id(), ComputerId = alive, Letter = "c", IsSystemDrive = 1, TotalBytes = 500 * GiB, FreeBytes = 100 * GiB });
+            Insert("trc_rawHarddisk", new { Id = Id(), ComputerId = dead, Letter = "c", IsSystemDrive = 1, TotalBytes = 500 * GiB, FreeBytes = 10 * GiB });
+            DataTable dt = clsWebElements.reportHardwareGetDataHDD(client, Conn, App, map);
+            string html = clsWebElements.reportHardwareGetHTMLHDD(dt, 0, client, "english", App, map);
+            Assert.Contains("PC-DISK", html);
+            Assert.Contains("400/500 GB (80%)", html);
+            Assert.DoesNotContain("PC-GONE", html);
+        }
+
+        [Fact]
+        public void OrderReport_ChartCountsTheClientOrdersPerStatus()
+        {
+            string map = MapPath(), client = Id(), other = Id(), building = Id(), testing = Id();
+            Insert("obk_CodeOrderStatus", new { orderstatus_id = building, iOrder = 9101, sTitle = "Packaging running", iUserVisible = 1 });
+            Insert("obk_CodeOrderStatus", new { orderstatus_id = testing, iOrder = 9102, sTitle = "Customer testing", iUserVisible = 1 });
+            Insert("obk_SyncOrders", new { order_id = Id(), client_id = client, orderstatus_id = building, sManufacturer = "Acme", sProductName = "Tool" });
+            Insert("obk_SyncOrders", new { order_id = Id(), client_id = client, orderstatus_id = building, sManufacturer = "Acme", sProductName = "Viewer" });
+            Insert("obk_SyncOrders", new { order_id = Id(), client_id = client, orderstatus_id = testing, sManufacturer = "Acme", sProductName = "Editor" });
+            Insert("obk_SyncOrders", new { order_id = Id(), client_id = client, orderstatus_id = testing, sManufacturer = "Acme", sProductName = "Printer Driver" });
+            Insert("obk_SyncOrders", new { order_id = Id(), client_id = other, orderstatus_id = testing, sManufacturer = "Acme", sProductName = "Other" });
+            DataTable dt = clsWebElements.reportOrdersGetDataOverviewChart(client, "orders", "status", "", "", false, "90", Conn, "english", App, map);
+            string html = clsWebElements.reportOrdersGetHTMLOverviewChart(dt, "english", map);
+            Assert.Contains("<td>2</td>" + Environment.NewLine + "<td>Packaging running</td>", html);
+            Assert.Contains("<td>1</td>" + Environment.NewLine + "<td>Customer testing</td>", html);
+        }
+
+        [Fact]
+        public void ComputerInfo_ShowsNameAndLastUser()
+        {
+            string map = MapPath(), client = Id(), computer = Id();
+            Insert("trc_Computer", new { Id = computer, ClientId = client, Name = "PC-INFO-1", LastPingDate = DateTime.Now, PCManufacturer = "Lenovo", PCModel = "ThinkPad T14", LastLoggedInUser = "CORP\\jdoe", OperatingSystem = "Windows 11 Pro" });
+            DataTable dt = clsWebElements.GetDataComputerInfo(computer, client, Conn, App, map);
+            string html = clsWebElements.GetHTMLComputerInfo(dt, computer, client, "", Conn, "staging", "english", App, map, "localhost", 300, 200, false, 9);
+            Assert.Contains("PC-INFO-1", html);
+            Assert.Contains("jdoe", html);
+        }
     }
 }

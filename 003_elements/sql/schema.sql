@@ -543,3 +543,8 @@ ALTER TABLE [trc_wu_ComputerUpdates] ADD [InstallAllow] bit NULL;
 ALTER TABLE [trc_rawTerminalSession] ADD [WorkstationName] nvarchar(255) NULL;
 ALTER TABLE [trc_rawTerminalSession] ADD [Domain] nvarchar(255) NULL;
 ALTER TABLE [trc_Computer] ADD [OSLanguage] nvarchar(50) NULL;
+-- hardware report (disks), order report, computer info
+ALTER TABLE [trc_rawHarddisk] ADD [Letter] nvarchar(10) NULL;
+CREATE TABLE [mp_SecurityCenter] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ComputerId] uniqueidentifier NULL, [DisplayName] nvarchar(255) NULL, [ProductState] nvarchar(50) NULL);
+CREATE TABLE [trc_rawMDMSearch] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [Title] nvarchar(255) NULL);
+ALTER TABLE [cus_trc_WMIConfig] ADD [Title0] nvarchar(255) NULL;
