@@ -134,5 +134,83 @@ namespace Tests
             Assert.Contains("PC-INFO-1", html);
             Assert.Contains("jdoe", html);
         }
+
+        [Fact]
+        public void Staging_ComputerListShowsNameAndProfile()
+        {
+            string map = MapPath(), client = Id(), computer = Id(), profile = Id();
+            Insert("trc_Computer", new { Id = computer, ClientId = client, Name = "PC-STAGE-3", LastPingDate = DateTime.Now });
+            Insert("pe_Profile", new { profile_id = profile, client_id = client, profiletitle = "Office standard" });
+            Insert("pe_schedule", new { schedule_id = Id(), host_id = computer, profile_id = profile, iActive = 1 });
+            DataTable dt = clsWebElements.stagingGetDataComputers(client, "", 90, Conn, App, map);
+            DataTable profiles = Db.Query("SELECT * FROM [pe_Profile] WHERE [client_id]=@p0", Guid.Parse(client));
+            string html = clsWebElements.stagingGetHTMLComputers(dt, new DataTable(), client, "", profiles, new DataTable(), new DataTable(), "", false, "", "", "", true, "english", App, "localhost", map);
+            Assert.Contains("PC-STAGE-3", html);
+            Assert.Contains("&nbsp;Office standard", html);
+        }
+
+        [Fact]
+        public void Tickets_FormListsTheClientTargetsAndTheComputerOfTheTicket()
+        {
+            string map = MapPath(), client = Id(), computer = Id(), ticket = Id();
+            Insert("trc_Computer", new { Id = computer, ClientId = client, Name = "PC-TICKET" });
+            Insert("tic_Target", new { TargetId = Id(), clientid = client, TargetName = "ERP system", Deleted = 0 });
+            Insert("cus_General", new { table_id = Id(), client_id = client, sName = "tickettargetdisabledmobile", sValue = "1" });
+            Insert("tic_ticket", new { id = ticket, clientid = client, ticketnumber = 4242, categorytype = "hardware", targettype = "computer", targetvalue = computer, status = 10, priority = 2, ownerlogin = "anna", description = "Fan is loud" });
+            DataTable dt = clsWebElements.ticketGetDataMain(client, ticket, "", "", "", "", "", "", "english", Conn, App, map);
+            string html = clsWebElements.ticketGetHTMLMain(dt, client, ticket, "english", App, map);
+            Assert.Contains(">ERP system</option>", html);
+            Assert.DoesNotContain(">Mobile</option>", html);
+            Assert.Contains("value='" + computer + "'  selected >PC-TICKET</option>", html);
+        }
+
+        [Fact]
+        public void Settings_InformationGrabberShowsTheClientHeartbeat()
+        {
+            string map = MapPath(), client = Id(), user = Id();
+            Insert("cus_General", new { table_id = Id(), client_id = client, sName = "heartbeattime", sValue = "120000" });
+            DataTable dt = clsWebElements.settingsGetDataInformationGrabber(client, user, Conn, "english", App, map);
+            string html = clsWebElements.settingsGetHTMLInformationGrabber(dt, "english", App, map);
+            Assert.Contains("<option value='120000'  selected >", html);
+        }
+
+        [Fact]
+        public void Users_ClientUsersShowRoleAndLockAndHideSuperusers()
+        {
+            string map = MapPath(), client = Id(), engineer = Id(), admin = Id(), roleEngineer = Id(), roleSuper = Id();
+            Insert("ele_CodeRole", new { role_id = roleEngineer, sRoleTitle = "Engineer" });
+            Insert("ele_CodeRole", new { role_id = roleSuper, sRoleTitle = "superuser" });
+            Insert("aspnet_Users", new { UserId = engineer, UserName = "eva.engineer" });
+            Insert("aspnet_Users", new { UserId = admin, UserName = "sam.super" });
+            Insert("aspnet_Membership", new { UserId = engineer, IsLockedOut = 1 });
+            Insert("aspnet_Membership", new { UserId = admin, IsLockedOut = 0 });
+            Insert("cus_ClientsRelation", new { id = Id(), user_id = engineer, client_id = client, role_id = roleEngineer });
+            Insert("cus_ClientsRelation", new { id = Id(), user_id = admin, client_id = client, role_id = roleSuper });
+            DataTable dt = clsWebElements.clientGetDataUsers(client, "forms", "", Conn, "english", App, map);
+            DataRow eva = dt.Rows.Cast<DataRow>().Single();
+            Assert.Equal("eva.engineer", eva["username"]);
+            Assert.Equal("Engineer", eva["shelper_fragmentsroletitle"]);
+            Assert.Equal("(locked)", eva["shelper_status"]);
+            Assert.Equal(2, clsWebElements.clientGetDataUsers(client, "forms", "9", Conn, "english", App, map).Rows.Count);
+        }
+
+        [Fact]
+        public void TrayIcon_ShowsTheRunningInstallAndItsDownloadProgress()
+        {
+            string map = MapPath(), client = Id(), computer = Id(), type = Id();
+            string deploy = AddRelease(client, "Acme", "Tool", "5", "5.1");
+            string release = Db.Query("SELECT [ReleaseID] FROM [pe_DeployXML] WHERE [DeployID]=@p0", Guid.Parse(deploy)).Rows[0][0].ToString();
+            Insert("trc_Computer", new { Id = computer, ClientId = client, Name = "PC-TRAY" });
+            Insert("pe_TaskInstallUninstallRepairType", new { Id = type, Name = "Install" });
+            Insert("pe_TaskInstallUninstallRepair", new { Id = Id(), ComputerId = computer, Type = type, DeployId = deploy, CreatedDate = DateTime.Now.AddMinutes(-2) });
+            string[] parts = { Id(), Id(), Id(), Id() };
+            foreach (string part in parts) Insert("pe_ProductivePackagePart", new { Id = part, PackageId = release });
+            Insert("pe_ComputerPackagePart", new { Id = Id(), ComputerId = computer, PackagePartId = parts[0] });
+            Insert("pe_ComputerPackagePart", new { Id = Id(), ComputerId = computer, PackagePartId = parts[1] });
+            string html = clsWebElements.trayciconGet(computer, "", "", "english", "jdoe", "7.4", "", Conn, App, map);
+            Assert.Contains("<td>Acme Tool 5 5.1</td>", html);
+            Assert.Contains("Downloading</td>", html);
+            Assert.Contains(">35%</div>", html);
+        }
     }
 }

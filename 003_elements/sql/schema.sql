@@ -548,3 +548,11 @@ ALTER TABLE [trc_rawHarddisk] ADD [Letter] nvarchar(10) NULL;
 CREATE TABLE [mp_SecurityCenter] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ComputerId] uniqueidentifier NULL, [DisplayName] nvarchar(255) NULL, [ProductState] nvarchar(50) NULL);
 CREATE TABLE [trc_rawMDMSearch] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [Title] nvarchar(255) NULL);
 ALTER TABLE [cus_trc_WMIConfig] ADD [Title0] nvarchar(255) NULL;
+-- staging list, tickets, settings, users, agent tray icon
+CREATE TABLE [pe_task] ([task_id] uniqueidentifier NOT NULL PRIMARY KEY, [taskname] nvarchar(255) NULL);
+ALTER TABLE [pe_schedule] ADD [os_id] uniqueidentifier NULL;
+ALTER TABLE [pe_schedule] ADD [language_id] uniqueidentifier NULL;
+ALTER TABLE [pe_schedule] ADD [iWipeD] int NULL;
+CREATE TABLE [cus_trc_Job] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [Name] nvarchar(255) NULL, [DefaultEnabled] nvarchar(10) NULL, [DefaultTimeSpan] nvarchar(50) NULL);
+CREATE TABLE [ele_CodeRole] ([role_id] uniqueidentifier NOT NULL PRIMARY KEY, [sRoleTitle] nvarchar(255) NULL);
+CREATE TABLE [aspnet_Membership] ([UserId] uniqueidentifier NOT NULL PRIMARY KEY, [Email] nvarchar(255) NULL, [IsLockedOut] bit NULL);
