@@ -33,6 +33,11 @@ namespace Tests
             Insert("pe_Package", new { PackageID = package, SoftwareID = software, PackageTypeID = "97054A19-A3B6-4213-9A30-AD50D7270344", ArchitectureID = "1A6BE3D8-2E1E-4A4D-9B8E-1B5C6A0C0001" });
             Insert("pe_Release", new { ReleaseID = rel, PackageID = package, ReleaseName = release });
             Insert("pe_DeployXML", new { DeployID = deploy, ReleaseID = rel });
+            // the shared code rows of that package type and architecture
+            if (Db.Query("SELECT * FROM [pe_PackageType] WHERE [PackageTypeID]='97054A19-A3B6-4213-9A30-AD50D7270344'").Rows.Count == 0)
+                Insert("pe_PackageType", new { PackageTypeID = "97054A19-A3B6-4213-9A30-AD50D7270344", PackageTypeTitle = "MSI", Description = "MSI" });
+            if (Db.Query("SELECT * FROM [pe_Architecture] WHERE [ArchitectureID]='1A6BE3D8-2E1E-4A4D-9B8E-1B5C6A0C0001'").Rows.Count == 0)
+                Insert("pe_Architecture", new { ArchitectureID = "1A6BE3D8-2E1E-4A4D-9B8E-1B5C6A0C0001", ArchitectureTitle = "x64" });
             return deploy;
         }
 
@@ -41,8 +46,6 @@ namespace Tests
         {
             string map = MapPath(), client = Id(), blocked = Id(), fine = Id(), type = Id();
             string deploy = AddRelease(client, "Acme", "Tool", "5", "5.1");
-            Insert("pe_PackageType", new { PackageTypeID = "97054A19-A3B6-4213-9A30-AD50D7270344", PackageTypeTitle = "MSI" });
-            Insert("pe_Architecture", new { ArchitectureID = "1A6BE3D8-2E1E-4A4D-9B8E-1B5C6A0C0001", ArchitectureTitle = "x64" });
             Insert("trc_Computer", new { Id = blocked, ClientId = client, Name = "PC-LOOP", LastPingDate = DateTime.Now });
             Insert("trc_Computer", new { Id = fine, ClientId = client, Name = "PC-FINE", LastPingDate = DateTime.Now });
             for (int i = 0; i < 51; i++) Insert("pe_TaskInstallUninstallRepair", new { Id = Id(), ComputerId = blocked, Type = type, DeployId = deploy, CreatedDate = DateTime.Now });
@@ -211,6 +214,45 @@ namespace Tests
             Assert.Contains("<td>Acme Tool 5 5.1</td>", html);
             Assert.Contains("Downloading</td>", html);
             Assert.Contains(">35%</div>", html);
+        }
+
+        [Fact]
+        public void PackageStore_PackagesListOnlyReleasedStoreDeployments()
+        {
+            string map = MapPath(), client = Id(), store = Id();
+            string released = AddRelease(client, "Acme", "Tool", "5", "5.1");
+            string pending = AddRelease(client, "Acme", "Beta", "6", "6.0");
+            Insert("pe_Collection", new { CollectionID = store, ClientId = client, CollectionTypeId = "AF62C891-F5B4-46A4-A6C7-B8D73458CBC0", CollectionTitle = "(all)" });
+            Insert("pe_DeployXMLRelease", new { TableId = Id(), DeployId = released, CollectionId = store, StatusId = "e87d986b-7c9b-4a2e-8bb9-ba7e5ea33845" });
+            Insert("pe_DeployXMLRelease", new { TableId = Id(), DeployId = pending, CollectionId = store, StatusId = "a236799e-30b4-4de8-81a3-d0dcb50ece24" });
+            foreach (string deploy in new[] { released, pending })
+            {
+                DataRow ids = Db.Query("SELECT [pe_Release].[ReleaseID], [pe_Release].[PackageID] FROM [pe_DeployXML] JOIN [pe_Release] ON [pe_Release].[ReleaseID]=[pe_DeployXML].[ReleaseID] WHERE [DeployID]=@p0", Guid.Parse(deploy)).Rows[0];
+                Insert("pe_ProductivePackage", new { Id = ids[0].ToString(), ClientId = client, Size = 1048576L });
+                Db.Run("UPDATE [pe_Release] SET [Deleted]=0 WHERE [ReleaseID]=@p0", ids[0]);
+                Db.Run("UPDATE [pe_Package] SET [Deleted]=0 WHERE [PackageID]=@p0", ids[1]);
+                Db.Run("UPDATE [pe_DeployXML] SET [Deleted]=0 WHERE [DeployID]=@p0", Guid.Parse(deploy));
+            }
+            DataTable dt = clsWebElements.packagestoreGetDataPackages(client, "", "", false, "", "", Conn, "english", App, map);
+            string html = clsWebElements.packagestoreGetHTMLPackages(dt, client, "", "english", App, map);
+            Assert.Contains("Acme Tool 5 5.1", html);
+            Assert.DoesNotContain("Acme Beta", html);
+        }
+
+        [Fact]
+        public void Documentation_HistoryShowsTheOrderLogWithAuthors()
+        {
+            string map = MapPath(), client = Id(), order = Id(), user = Id();
+            Insert("aspnet_Users", new { UserId = user, UserName = "paul.packager" });
+            Insert("obk_SyncOrders", new { order_id = order, client_id = client, sManufacturer = "Acme", sProductName = "Tool", sVersion = "5" });
+            Insert("obk_Log", new { log_id = Id(), order_id = order, user_id = user, dDate = new DateTime(2025, 2, 3, 9, 15, 0), sText = "Source files received" });
+            Insert("obk_Log", new { log_id = Id(), order_id = Id(), user_id = user, dDate = new DateTime(2025, 2, 3, 9, 15, 0), sText = "Another order" });
+            DataTable dt = clsWebElements.documentationGetDataHistory(order, client, true, "english", Conn, App, map);
+            DataTable meta = Db.Query("SELECT * FROM [obk_Clients_Meta] WHERE [client_id]=@p0", Guid.Parse(client));
+            string html = clsWebElements.documentationGetHTMLHistory(dt, meta, client, order, user, "english", false, 0, false, App, map);
+            Assert.Contains("paul.packager", html);
+            Assert.Contains("Source files received", html);
+            Assert.DoesNotContain("Another order", html);
         }
     }
 }

@@ -556,3 +556,12 @@ ALTER TABLE [pe_schedule] ADD [iWipeD] int NULL;
 CREATE TABLE [cus_trc_Job] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [Name] nvarchar(255) NULL, [DefaultEnabled] nvarchar(10) NULL, [DefaultTimeSpan] nvarchar(50) NULL);
 CREATE TABLE [ele_CodeRole] ([role_id] uniqueidentifier NOT NULL PRIMARY KEY, [sRoleTitle] nvarchar(255) NULL);
 CREATE TABLE [aspnet_Membership] ([UserId] uniqueidentifier NOT NULL PRIMARY KEY, [Email] nvarchar(255) NULL, [IsLockedOut] bit NULL);
+-- package store, order documentation history
+ALTER TABLE [pe_PackageType] ADD [Description] nvarchar(255) NULL;
+CREATE TABLE [pe_SoftwareType] ([SoftwareTypeID] uniqueidentifier NOT NULL PRIMARY KEY, [SoftwareTypeTitle] nvarchar(255) NULL);
+ALTER TABLE [pe_ProductivePackage] ADD [Size] bigint NULL;
+CREATE TABLE [pe_Collection] ([CollectionID] uniqueidentifier NOT NULL PRIMARY KEY, [ClientId] uniqueidentifier NULL, [CollectionTypeId] uniqueidentifier NULL, [CollectionTitle] nvarchar(255) NULL);
+CREATE TABLE [pe_DeployXMLRelease] ([TableId] uniqueidentifier NOT NULL PRIMARY KEY, [DeployId] uniqueidentifier NULL, [CollectionId] uniqueidentifier NULL, [StatusId] uniqueidentifier NULL);
+CREATE TABLE [pe_Language] ([Language_id] uniqueidentifier NOT NULL PRIMARY KEY, [Abbreviation] nvarchar(10) NULL);
+CREATE TABLE [pe_PackageLanguages] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [PackageID] uniqueidentifier NULL, [LanguageID] uniqueidentifier NULL);
+CREATE TABLE [pe_RobotHistory] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ReleaseId] uniqueidentifier NULL, [user_id] uniqueidentifier NULL, [dDateTime] datetime NULL, [sCompatibleTitle] nvarchar(255) NULL, [sCompatibleMessage] nvarchar(max) NULL);
