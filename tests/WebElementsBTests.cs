@@ -254,5 +254,31 @@ namespace Tests
             Assert.Contains("Source files received", html);
             Assert.DoesNotContain("Another order", html);
         }
+
+        [Fact]
+        public void Solutions_ListShowsPublicAndPackagedVersionPerFamily()
+        {
+            string client = Id(), family = Id(), shopGroup = Id(), shop = Id(), otherFamily = Id();
+            string deploy = AddRelease(client, "Acme", "Tool", "", "5.1");
+            DataRow ids = Db.Query("SELECT [pe_Package].[PackageID], [pe_Package].[SoftwareID] FROM [pe_DeployXML] JOIN [pe_Release] ON [pe_Release].[ReleaseID]=[pe_DeployXML].[ReleaseID] JOIN [pe_Package] ON [pe_Package].[PackageID]=[pe_Release].[PackageID] WHERE [DeployID]=@p0", Guid.Parse(deploy)).Rows[0];
+            Db.Run("UPDATE [pe_Package] SET [ArchitectureID]='303678C9-C5F9-4221-9077-34F5C1F7DF86' WHERE [PackageID]=@p0", ids[0]);
+            // released to the client's shop: a collection titled with the id of its "shop" group
+            Insert("cus_trc_groups", new { group_id = shopGroup, client_id = client, sGroupTitle = "shop" });
+            Insert("pe_Collection", new { CollectionID = shop, ClientId = client, CollectionTitle = shopGroup });
+            Insert("pe_DeployXMLRelease", new { TableId = Id(), DeployId = deploy, CollectionId = shop, StatusId = "e87d986b-7c9b-4a2e-8bb9-ba7e5ea33845" });
+            Insert("sol_Family", new { id = family, clientid = client, Manufacturer = "Acme", Product = "Tool", LocalSoftwareId = ids[1].ToString() });
+            Insert("sol_Family_Meta", new { id = Id(), familyid = family, name = "enablelegacyx64", value = "1" });
+            Insert("sol_PublicVersion", new { id = Id(), familyid = family, source = "custom", build = "6.0" });
+            Insert("sol_Family", new { id = otherFamily, clientid = Id(), Manufacturer = "Other", Product = "Thing" });
+            DataTable dt = clsWebElements.solutionGetDataItems(client, "english", Conn, App, MapPath());
+            DataRow row = dt.Rows.Cast<DataRow>().Single();
+            Assert.Equal("5.1.0.0", row["shelper_versionlegacyx64"]);
+            Assert.Equal(false, row["bhelper_matchversionlegacyx64"]);
+            string html = clsWebElements.solutionGetHTMLItems(dt, new DataTable(), new DataTable(), client, "english");
+            Assert.Contains("Acme Tool", html);
+            Assert.Contains("6.0.0.0", html);
+            // outdated: the cell offers to build the public version
+            Assert.Contains("title=\"5.1.0.0\" style=\"width: 62px\">x64</div>", html);
+        }
     }
 }

@@ -565,3 +565,12 @@ CREATE TABLE [pe_DeployXMLRelease] ([TableId] uniqueidentifier NOT NULL PRIMARY 
 CREATE TABLE [pe_Language] ([Language_id] uniqueidentifier NOT NULL PRIMARY KEY, [Abbreviation] nvarchar(10) NULL);
 CREATE TABLE [pe_PackageLanguages] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [PackageID] uniqueidentifier NULL, [LanguageID] uniqueidentifier NULL);
 CREATE TABLE [pe_RobotHistory] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ReleaseId] uniqueidentifier NULL, [user_id] uniqueidentifier NULL, [dDateTime] datetime NULL, [sCompatibleTitle] nvarchar(255) NULL, [sCompatibleMessage] nvarchar(max) NULL);
+-- solutions (software families) and their public versions
+CREATE TABLE [sol_Family] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [clientid] uniqueidentifier NULL, [Manufacturer] nvarchar(255) NULL, [Product] nvarchar(255) NULL, [LocalSoftwareId] uniqueidentifier NULL, [SelectMedia] nvarchar(50) NULL, [FlexeraSoftware] nvarchar(255) NULL, [CVESoftware] nvarchar(255) NULL);
+CREATE TABLE [sol_Family_Meta] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [familyid] uniqueidentifier NULL, [name] nvarchar(255) NULL, [value] nvarchar(max) NULL);
+CREATE TABLE [sol_FamilyDownload] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [solutionid] uniqueidentifier NULL);
+CREATE TABLE [sol_PublicVersion] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [familyid] uniqueidentifier NULL, [source] nvarchar(50) NULL, [build] nvarchar(100) NULL);
+CREATE TABLE [sol_PublicVersionHistory] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [familyid] uniqueidentifier NULL, [source] nvarchar(50) NULL, [build] nvarchar(100) NULL, [newdate] datetime NULL);
+CREATE TABLE [sol_PublicVersionStatus] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [familyid] uniqueidentifier NULL, [build] nvarchar(100) NULL, [status] int NULL);
+CREATE TABLE [sol_PreReqRelation] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [familyid] uniqueidentifier NULL, [prereqfamilyid] uniqueidentifier NULL);
+ALTER TABLE [pe_ProductivePackage] ADD [CreationTime] datetime NULL;
