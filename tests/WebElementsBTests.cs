@@ -37,7 +37,7 @@ namespace Tests
             if (Db.Query("SELECT * FROM [pe_PackageType] WHERE [PackageTypeID]='97054A19-A3B6-4213-9A30-AD50D7270344'").Rows.Count == 0)
                 Insert("pe_PackageType", new { PackageTypeID = "97054A19-A3B6-4213-9A30-AD50D7270344", PackageTypeTitle = "MSI", Description = "MSI" });
             if (Db.Query("SELECT * FROM [pe_Architecture] WHERE [ArchitectureID]='1A6BE3D8-2E1E-4A4D-9B8E-1B5C6A0C0001'").Rows.Count == 0)
-                Insert("pe_Architecture", new { ArchitectureID = "1A6BE3D8-2E1E-4A4D-9B8E-1B5C6A0C0001", ArchitectureTitle = "x64" });
+                Insert("pe_Architecture", new { ArchitectureID = "1A6BE3D8-2E1E-4A4D-9B8E-1B5C6A0C0001", Title = "x64" });
             return deploy;
         }
 
@@ -279,6 +279,22 @@ namespace Tests
             Assert.Contains("6.0.0.0", html);
             // outdated: the cell offers to build the public version
             Assert.Contains("title=\"5.1.0.0\" style=\"width: 62px\">x64</div>", html);
+        }
+
+        [Fact]
+        public void PackageInfo_HeaderShowsSoftwareReleaseArchitectureAndSize()
+        {
+            string map = MapPath(), client = Id();
+            string deploy = AddRelease(client, "Acme", "Tool", "5", "5.1");
+            string release = Db.Query("SELECT [ReleaseID] FROM [pe_DeployXML] WHERE [DeployID]=@p0", Guid.Parse(deploy)).Rows[0][0].ToString();
+            Insert("pe_ProductivePackage", new { Id = release, ClientId = client, Size = 3L * 1024 * 1024, UnzippedSize = 9L * 1024 * 1024, CreationTime = new DateTime(2025, 6, 1) });
+            DataTable dt = clsWebElements.packageinfoGetDataHeaderFromDB(deploy, client, "english", Conn, App, map);
+            string html = clsWebElements.packageinfoGetHTMLHeader(dt, "english", App, map);
+            Assert.Contains("<td style='width: 60%'>Acme</td>", html);
+            Assert.Contains("<td style='width: 60%'>Tool 5</td>", html);
+            Assert.Contains("<td style='width: 60%'>5.1</td>", html);
+            Assert.Contains("<td style='width: 60%'>x64</td>", html);
+            Assert.Contains("<td style='width: 60%'>01.06.2025</td>", html);
         }
     }
 }

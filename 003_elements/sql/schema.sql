@@ -528,7 +528,7 @@ CREATE TABLE [tic_TargetSub] (
 -- webelements-b
 -- portal screens, second half: blocked installs, patching, rollout
 CREATE TABLE [pe_PackageType] ([PackageTypeID] uniqueidentifier NOT NULL PRIMARY KEY, [PackageTypeTitle] nvarchar(255) NULL);
-CREATE TABLE [pe_Architecture] ([ArchitectureID] uniqueidentifier NOT NULL PRIMARY KEY, [ArchitectureTitle] nvarchar(255) NULL);
+CREATE TABLE [pe_Architecture] ([ArchitectureID] uniqueidentifier NOT NULL PRIMARY KEY, [Title] nvarchar(255) NULL);
 CREATE TABLE [trc_wu_Update] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [Title] nvarchar(max) NULL, [Type] nvarchar(50) NULL, [MsrcSeverity] nvarchar(50) NULL, [LastDeploymentChangeTime] datetime NULL, [InstallationBehaviorCanRequestUserInput] bit NULL);
 CREATE TABLE [trc_wu_Category] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [Name] nvarchar(255) NULL);
 CREATE TABLE [trc_wu_UpdateCategory] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [UpdateId] uniqueidentifier NULL, [CategoryId] uniqueidentifier NULL);
@@ -574,3 +574,10 @@ CREATE TABLE [sol_PublicVersionHistory] ([id] uniqueidentifier NOT NULL PRIMARY 
 CREATE TABLE [sol_PublicVersionStatus] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [familyid] uniqueidentifier NULL, [build] nvarchar(100) NULL, [status] int NULL);
 CREATE TABLE [sol_PreReqRelation] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [familyid] uniqueidentifier NULL, [prereqfamilyid] uniqueidentifier NULL);
 ALTER TABLE [pe_ProductivePackage] ADD [CreationTime] datetime NULL;
+-- package information
+ALTER TABLE [pe_ProductivePackage] ADD [UnzippedSize] bigint NULL;
+ALTER TABLE [sol_Family] ADD [WebUrl] nvarchar(max) NULL;
+ALTER TABLE [sol_Family] ADD [LicenseUrl] nvarchar(max) NULL;
+ALTER TABLE [sol_Family] ADD [Description] nvarchar(max) NULL;
+ALTER TABLE [sol_Family] ADD [MainInstallFolderX64] nvarchar(max) NULL;
+ALTER TABLE [sol_Family] ADD [MainInstallExe] nvarchar(255) NULL;
