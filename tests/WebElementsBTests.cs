@@ -296,5 +296,24 @@ namespace Tests
             Assert.Contains("<td style='width: 60%'>x64</td>", html);
             Assert.Contains("<td style='width: 60%'>01.06.2025</td>", html);
         }
+
+        [Fact]
+        public void UpdateHub_ListsNewReleasesNewerThanTheClientPackage()
+        {
+            string map = MapPath(), client = Id(), tool = Id(), viewer = Id();
+            foreach (var (deploy, original) in new[] { (AddRelease(client, "Acme", "Tool", "", "5.1"), tool), (AddRelease(client, "Acme", "Viewer", "", "3.0"), viewer) })
+                Db.Run("UPDATE [pe_Software] SET [OriginalSoftwareID]=@p0 WHERE [SoftwareID]=(SELECT [pe_Package].[SoftwareID] FROM [pe_DeployXML] JOIN [pe_Release] ON [pe_Release].[ReleaseID]=[pe_DeployXML].[ReleaseID] JOIN [pe_Package] ON [pe_Package].[PackageID]=[pe_Release].[PackageID] WHERE [DeployID]=@p1)", Guid.Parse(original), Guid.Parse(deploy));
+            // the portal's catalogue files: releases of the last 90 days and the family index
+            string day = DateTime.Now.AddDays(-1).ToString("yyyy-MM-ddTHH:mm:ss");
+            File.WriteAllText(Path.Combine(map, "content", "newrelease90days.xml"),
+                "<releases><release><manufacturer>Acme</manufacturer><product>Tool</product><releasename>6.0</releasename><date>" + day + "</date><softwareid>" + tool + "</softwareid><type>packagestore</type></release>" +
+                "<release><manufacturer>Acme</manufacturer><product>Viewer</product><releasename>2.0</releasename><date>" + day + "</date><softwareid>" + viewer + "</softwareid><type>packagestore</type></release></releases>");
+            File.WriteAllText(Path.Combine(map, "content", "familyinfoslim.xml"), "<families><family><id>" + Id() + "</id><softwareid>" + tool + "</softwareid><selectmedia>file</selectmedia><wingeturl></wingeturl></family></families>");
+            DateTime from = DateTime.Now.AddDays(-7), to = DateTime.Now;
+            DataTable dt = clsWebElements.updateHubGetData(client, from, to, false, "english", Conn, App, map);
+            string html = clsWebElements.updateHubGetHTML(dt, from, to, client, false, "english", App, map);
+            Assert.Contains("<td>Acme Tool</td>" + Environment.NewLine + "<td style='text-align: right;'>5.1</td>" + Environment.NewLine + "<td style='text-align: right;'>6.0</td>", html);
+            Assert.DoesNotContain("Acme Viewer", html);
+        }
     }
 }
