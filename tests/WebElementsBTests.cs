@@ -315,5 +315,23 @@ namespace Tests
             Assert.Contains("<td>Acme Tool</td>" + Environment.NewLine + "<td style='text-align: right;'>5.1</td>" + Environment.NewLine + "<td style='text-align: right;'>6.0</td>", html);
             Assert.DoesNotContain("Acme Viewer", html);
         }
+
+        [Fact]
+        public void Guidelines_NamingSectionShowsOwnAndInheritedValues()
+        {
+            string map = MapPath(), client = Id(), parent = Id(), child = Id(), user = Id();
+            Insert("obk_Guideline", new { id = parent, clientid = client, title = "Company" });
+            Insert("obk_Guideline", new { id = child, clientid = client, title = "Department", parentid = parent });
+            Insert("obk_GuidelineMeta", new { id = Id(), guidelineid = child, name = "shopinternalpath", value = "Apps\\Acme" });
+            Insert("obk_GuidelineMeta", new { id = Id(), guidelineid = parent, name = "shopadditionalfolders", value = "C:\\Logs|C:\\Temp" });
+            DataTable dt = clsWebElements.guidelinesGetData(client, child, "naming", "english", Conn, App, map);
+            Assert.Equal("Apps\\Acme", dt.Select("id='shopinternalpath'")[0]["sValue"]);
+            Assert.Equal("C:\\Logs|C:\\Temp", dt.Select("id='shopadditionalfolders'")[0]["sParentValue"]);
+            DataTable orderMeta = new DataTable();
+            string html = clsWebElements.guidelinesGetHTML(dt, child, "naming", user, "Naming", "How packages are named", client, "english", Conn, App, map, ref orderMeta, false);
+            Assert.Contains("<h2>Naming</h2>", html);
+            Assert.Contains("Internal Path", html);
+            Assert.Contains("Apps\\Acme", html);
+        }
     }
 }

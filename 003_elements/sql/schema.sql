@@ -581,3 +581,4 @@ ALTER TABLE [sol_Family] ADD [LicenseUrl] nvarchar(max) NULL;
 ALTER TABLE [sol_Family] ADD [Description] nvarchar(max) NULL;
 ALTER TABLE [sol_Family] ADD [MainInstallFolderX64] nvarchar(max) NULL;
 ALTER TABLE [sol_Family] ADD [MainInstallExe] nvarchar(255) NULL;
+ALTER TABLE [obk_Guideline] ADD [parentid] uniqueidentifier NULL;
