@@ -35,7 +35,7 @@ namespace Tests
             Insert("pe_DeployXML", new { DeployID = deploy, ReleaseID = rel });
             // the shared code rows of that package type and architecture
             if (Db.Query("SELECT * FROM [pe_PackageType] WHERE [PackageTypeID]='97054A19-A3B6-4213-9A30-AD50D7270344'").Rows.Count == 0)
-                Insert("pe_PackageType", new { PackageTypeID = "97054A19-A3B6-4213-9A30-AD50D7270344", PackageTypeTitle = "MSI", Description = "MSI" });
+                Insert("pe_PackageType", new { PackageTypeID = "97054A19-A3B6-4213-9A30-AD50D7270344", PackageTypeTitle = "MSI", Description = "MSI", GroupType = 0 });
             if (Db.Query("SELECT * FROM [pe_Architecture] WHERE [ArchitectureID]='1A6BE3D8-2E1E-4A4D-9B8E-1B5C6A0C0001'").Rows.Count == 0)
                 Insert("pe_Architecture", new { ArchitectureID = "1A6BE3D8-2E1E-4A4D-9B8E-1B5C6A0C0001", Title = "x64" });
             return deploy;
@@ -332,6 +332,27 @@ namespace Tests
             Assert.Contains("<h2>Naming</h2>", html);
             Assert.Contains("Internal Path", html);
             Assert.Contains("Apps\\Acme", html);
+        }
+
+        [Fact]
+        public void RobotMsix_ListsTheClientMsixFilesWithPublishState()
+        {
+            string map = MapPath(), client = Id(), store = Id(), msixGroup = Id(), msixCollection = Id();
+            string deploy = AddRelease(client, "Acme", "Tool", "5", "5.1");
+            string software = Db.Query("SELECT [pe_Package].[SoftwareID] FROM [pe_DeployXML] JOIN [pe_Release] ON [pe_Release].[ReleaseID]=[pe_DeployXML].[ReleaseID] JOIN [pe_Package] ON [pe_Package].[PackageID]=[pe_Release].[PackageID] WHERE [DeployID]=@p0", Guid.Parse(deploy)).Rows[0][0].ToString().ToLower();
+            Insert("pe_Collection", new { CollectionID = store, ClientId = client, CollectionTypeId = "AF62C891-F5B4-46A4-A6C7-B8D73458CBC0", CollectionTitle = "(all)" });
+            Insert("pe_DeployXMLRelease", new { TableId = Id(), DeployId = deploy, CollectionId = store, StatusId = "e87d986b-7c9b-4a2e-8bb9-ba7e5ea33845" });
+            Insert("cus_trc_groups", new { group_id = msixGroup, client_id = client, sGroupTitle = "msix" });
+            Insert("pe_Collection", new { CollectionID = msixCollection, ClientId = client, CollectionTitle = msixGroup });
+            Insert("pe_DeployXMLRelease", new { TableId = Id(), DeployId = deploy, CollectionId = msixCollection, StatusId = "A236799E-30B4-4DE8-81A3-D0DCB50ECE24" });
+            string folder = Path.Combine(map, "FentatiaData", "clients", client, "msix");
+            Directory.CreateDirectory(folder);
+            File.WriteAllBytes(Path.Combine(folder, software + "-tool-x64-5.1.0.0.msix"), new byte[2048]);
+            DataTable dt = clsWebElements.robotMSIXGetDataItems(client, Conn, map);
+            Assert.Equal(deploy, dt.Rows[0]["deployid"].ToString().ToLower());
+            string html = clsWebElements.robotMSIXGetHTMLItems(dt, client, Id(), "english");
+            Assert.Contains("<td>Acme Tool 5 (x64) 5.1.0.0</td>", html);
+            Assert.Contains("value='A236799E-30B4-4DE8-81A3-D0DCB50ECE24' selected>True", html);
         }
     }
 }

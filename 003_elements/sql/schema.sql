@@ -582,3 +582,6 @@ ALTER TABLE [sol_Family] ADD [Description] nvarchar(max) NULL;
 ALTER TABLE [sol_Family] ADD [MainInstallFolderX64] nvarchar(max) NULL;
 ALTER TABLE [sol_Family] ADD [MainInstallExe] nvarchar(255) NULL;
 ALTER TABLE [obk_Guideline] ADD [parentid] uniqueidentifier NULL;
+-- robot MSIX list (clsReport.GetTracesProductiveSoftware)
+ALTER TABLE [pe_PackageType] ADD [GroupType] int NULL;
+CREATE TABLE [pe_ReleaseMeta] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ReleaseId] uniqueidentifier NULL, [Name] nvarchar(255) NULL, [Value] nvarchar(max) NULL);
