@@ -72,6 +72,10 @@ namespace elements
             return lsStringBuilder.ToString();
         }
 
+        // Base address of the shop server whose catalog the Datto list reads. The appSettings key
+        // ShopServerUrl (or this field) points it elsewhere, e.g. at a stand-in.
+        public static string csShopServerUrl = System.Configuration.ConfigurationManager.AppSettings["ShopServerUrl"] ?? "https://productive.shopserver.example/fragments2";
+
         public static DataTable dattoSoftwareGetDataCatalog(string lsClientId, string lsGuidelineId, string lsConnectionString, string lsMapPath, string lsApplicationPath)
         {
             DataTable loMenuTable = new DataTable();
@@ -249,7 +253,7 @@ namespace elements
 
             //get dbx data
 
-            string tcsShopServerUrl = "https://productive.shopserver.example/fragments2";
+            string tcsShopServerUrl = csShopServerUrl;
 
             string lsVictimShopClientId = "";
             string lsTransferClientId = "";
