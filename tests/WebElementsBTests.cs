@@ -354,5 +354,43 @@ namespace Tests
             Assert.Contains("<td>Acme Tool 5 (x64) 5.1.0.0</td>", html);
             Assert.Contains("value='A236799E-30B4-4DE8-81A3-D0DCB50ECE24' selected>True", html);
         }
+
+        /// <summary>
+        /// The Datto catalog reads the shop server's software catalog (stubs/ShopServer, started
+        /// here on a free port of 127.0.0.1 and set through clsWebElements.csShopServerUrl) and
+        /// compares it with the versions the client's computers report.
+        /// </summary>
+        [Fact]
+        public void Datto_CatalogOffersUpdateWhereComputersRunAnOlderVersion()
+        {
+            string map = MapPath(), client = Id(), computer = Id(), tool = Id(), viewer = Id();
+            var shop = new ShopServer.ShopServer();
+            shop.Add(new Newtonsoft.Json.Linq.JObject { ["softwareid"] = tool, ["deployid"] = Id(), ["softwarename"] = "Acme Tool", ["releasename"] = "6.0", ["manufacturer"] = "Acme", ["product"] = "Tool" });
+            shop.Add(new Newtonsoft.Json.Linq.JObject { ["softwareid"] = viewer, ["deployid"] = Id(), ["softwarename"] = "Acme Viewer", ["releasename"] = "2.0", ["manufacturer"] = "Acme", ["product"] = "Viewer" });
+            Insert("trc_Computer", new { Id = computer, ClientId = client, Name = "PC-DATTO" });
+            string key = "HKLM\\Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\AcmeTool";
+            Insert("trc_rawRegistry", new { Id = Id(), ComputerId = computer, KeyPath = key, Name = "softwareid", Value = tool });
+            Insert("trc_rawRegistry", new { Id = Id(), ComputerId = computer, KeyPath = key, Name = "displayversion", Value = "5.1" });
+            Insert("trc_rawRegistry", new { Id = Id(), ComputerId = computer, KeyPath = key, Name = "architecture", Value = "x64" });
+            string saved = clsWebElements.csShopServerUrl;
+            shop.Start();
+            try
+            {
+                clsWebElements.csShopServerUrl = shop.BaseUrl + "/fragments2";
+                DataTable dt = clsWebElements.dattoSoftwareGetDataCatalog(client, Id(), Conn, map, App);
+                string html = clsWebElements.dattoSoftwareGetHTMLCatalog(dt, client, Id(), "english", map, App);
+                Assert.Contains("Acme Viewer", html);
+                string row = html.Substring(html.IndexOf("Acme Tool"));
+                row = row.Substring(0, row.IndexOf("</tr>"));
+                Assert.Contains(">5.1.0.0</td>", row);
+                Assert.Contains(">6.0.0.0</td>", row);
+                Assert.Contains("Update now...", row);
+            }
+            finally
+            {
+                clsWebElements.csShopServerUrl = saved;
+                shop.Stop();
+            }
+        }
     }
 }

@@ -585,3 +585,5 @@ ALTER TABLE [obk_Guideline] ADD [parentid] uniqueidentifier NULL;
 -- robot MSIX list (clsReport.GetTracesProductiveSoftware)
 ALTER TABLE [pe_PackageType] ADD [GroupType] int NULL;
 CREATE TABLE [pe_ReleaseMeta] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ReleaseId] uniqueidentifier NULL, [Name] nvarchar(255) NULL, [Value] nvarchar(max) NULL);
+-- Datto catalog and software reports: registry rows by key
+ALTER TABLE [trc_rawRegistry] ADD [KeyPath] nvarchar(max) NULL;
