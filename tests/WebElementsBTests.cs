@@ -392,5 +392,41 @@ namespace Tests
                 shop.Stop();
             }
         }
+
+        /// <summary>
+        /// The software inventory report reads the package server's catalog in the background
+        /// (stubs/ShopServer; the client's cus_pe_General "PackageServer" setting points at it)
+        /// and marks installed software for which the catalog has a newer release.
+        /// </summary>
+        [Fact]
+        public void SoftwareReport_TopInstalledShowsTheCatalogUpdateOfDetectedSoftware()
+        {
+            string map = MapPath(), client = Id(), computer = Id(), tool = Id(), guideline = Id();
+            var shop = new ShopServer.ShopServer();
+            shop.Add(new Newtonsoft.Json.Linq.JObject { ["softwareid"] = tool, ["deployid"] = Id(), ["softwarename"] = "Acme Tool", ["releasename"] = "6.0.0.0", ["manufacturer"] = "Acme", ["product"] = "Tool" });
+            shop.Start();
+            try
+            {
+                Insert("cus_pe_General", new { table_id = Id(), client_id = client, sName = "PackageServer", sValue = shop.BaseUrl + "/fragments2" });
+                Insert("trc_Computer", new { Id = computer, ClientId = client, Name = "PC-INV" });
+                string key = "HKLM\\Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\{ACME-TOOL}";
+                Insert("trc_rawRegistry", new { Id = Id(), ComputerId = computer, KeyPath = key, Name = "DisplayName", Value = "Acme Tool" });
+                Insert("trc_rawRegistry", new { Id = Id(), ComputerId = computer, KeyPath = key, Name = "DisplayVersion", Value = "5.1" });
+                Insert("trc_rawRegistry", new { Id = Id(), ComputerId = computer, KeyPath = key, Name = "Publisher", Value = "Acme" });
+                // the portal's detection rules: the product code identifies the catalog software
+                File.WriteAllText(Path.Combine(map, "content", "detectsoftware.xml"),
+                    "<detection><rule><softwareid>" + tool + "</softwareid><type>productcode</type><parameter>{ACME-TOOL}</parameter><manufacturer>Acme</manufacturer><product>Tool</product></rule></detection>");
+                DataTable dt = clsWebElements.reportSoftwareGetDataTopInstalled(client, guideline, true, Conn, App, map);
+                DataRow row = dt.Select("shelper_originaldisplayname='Acme Tool'").Single();
+                Assert.Equal("update", row["update"]);
+                string html = clsWebElements.reportSoftwareGetHTMLTopInstalled(dt, 0, client, guideline, "english", App, map);
+                Assert.Contains("update='update'><img src='/fragments2/content/images/downloadfromcloud.svg'", html);
+                Assert.Contains(">6.0.0.0</td>", html);
+            }
+            finally
+            {
+                shop.Stop();
+            }
+        }
     }
 }
