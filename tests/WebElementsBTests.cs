@@ -428,5 +428,26 @@ namespace Tests
                 shop.Stop();
             }
         }
+
+        [Fact]
+        public void Shop_ImportTableListsReleasedPackagesForTheLicenceAndTheHeaderShowsThem()
+        {
+            string map = MapPath(), shopClient = Id(), shopGroup = Id(), shop = Id();
+            string released = AddRelease(shopClient, "Acme", "Tool", "5", "5.1");
+            string unreleased = AddRelease(shopClient, "Acme", "Draft", "1", "0.9");
+            Insert("cus_trc_groups", new { group_id = shopGroup, client_id = shopClient, sGroupTitle = "shop" });
+            Insert("pe_Collection", new { CollectionID = shop, ClientId = shopClient, CollectionTitle = shopGroup });
+            Insert("pe_DeployXMLRelease", new { TableId = Id(), DeployId = released, CollectionId = shop, StatusId = "e87d986b-7c9b-4a2e-8bb9-ba7e5ea33845" });
+            foreach (string deploy in new[] { released, unreleased })
+                Insert("pe_ProductivePackage", new { Id = Db.Query("SELECT [ReleaseID] FROM [pe_DeployXML] WHERE [DeployID]=@p0", Guid.Parse(deploy)).Rows[0][0].ToString(), ClientId = shopClient, Size = 1024L, CreationTime = DateTime.Now.AddDays(-3) });
+            // the "standard" shop licence: released packages are available, not to buy
+            DataTable dt = clsWebElements.publicShopGetImportTable(shopClient, "", false, "", "a5a2fa51-dcc6-4114-88af-48d83c050b84", "english", Conn, "low", App, map);
+            DataRow row = dt.Select("shelper_softwarename='Acme Tool 5'").Single();
+            Assert.Empty(dt.Select("shelper_softwarename='Acme Draft 1'"));
+            Assert.Equal("true", row["shelper_available"]);
+            Assert.Equal("legacy", row["shelper_format"]);
+            string html = clsWebElements.shopGetHTMLSoftwareHeader(row["manufacturertitle"].ToString(), row["product"].ToString(), row["version"].ToString(), row["releasename"].ToString(), "/img/tool.png", "english", App, map);
+            Assert.Contains("<td>5 (5.1)</td>", html);
+        }
     }
 }
