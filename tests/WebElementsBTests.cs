@@ -449,5 +449,25 @@ namespace Tests
             string html = clsWebElements.shopGetHTMLSoftwareHeader(row["manufacturertitle"].ToString(), row["product"].ToString(), row["version"].ToString(), row["releasename"].ToString(), "/img/tool.png", "english", App, map);
             Assert.Contains("<td>5 (5.1)</td>", html);
         }
+
+        [Fact]
+        public void EnvScan_ListShowsScannedSoftwareAndItsCatalogMatch()
+        {
+            string map = MapPath(), client = Id(), guideline = Id(), tool = Id();
+            // the shop catalog as the package server answers it
+            var answer = Newtonsoft.Json.Linq.JObject.Parse("{\"data\":{\"packages\":[{\"softwareid\":\"" + tool + "\",\"softwarename\":\"Acme Tool (catalog)\",\"releasename\":\"6.0\",\"image\":\"/img/acme\",\"tags\":\"\"}]}}");
+            DataTable catalog = clsWebElements.appLibraryImportGetDataFromExternal(answer, "", "", client, "", "", map);
+            string folder = Path.Combine(map, "cluebizdata", "clients", client, "envscan");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, guideline + ".xml"),
+                "<envscan><packages><product>Acme Tool</product><softwareid>" + tool + "</softwareid><localversion>5.1</localversion><maininstallfile>C:\\Apps\\Acme\\setup.exe</maininstallfile><assignments>12</assignments></packages>" +
+                "<packages><product>Foo App</product><softwareid></softwareid><localversion>1.0</localversion><maininstallfile>C:\\Apps\\Foo\\setup.exe</maininstallfile><assignments>3</assignments></packages></envscan>");
+            DataTable dt = clsWebElements.envScanCompactGetData(client, guideline, "", "", Conn, catalog, "english", map);
+            Assert.Equal("Acme Tool (catalog)", dt.Select("softwarename='Acme Tool'")[0]["shelper_remotesoftwarename"]);
+            string html = clsWebElements.envScanListGetHTML(dt, client, false, "english", map);
+            Assert.Contains("Acme Tool", html);
+            Assert.Contains("Foo App", html);
+            Assert.Contains("downloadfromcloud.svg", html);
+        }
     }
 }
