@@ -587,3 +587,12 @@ ALTER TABLE [pe_PackageType] ADD [GroupType] int NULL;
 CREATE TABLE [pe_ReleaseMeta] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ReleaseId] uniqueidentifier NULL, [Name] nvarchar(255) NULL, [Value] nvarchar(max) NULL);
 -- Datto catalog and software reports: registry rows by key
 ALTER TABLE [trc_rawRegistry] ADD [KeyPath] nvarchar(max) NULL;
+-- further tables the staging list and the agent tray icon read
+CREATE TABLE [pe_BuildingComputerRelation] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [building_id] uniqueidentifier NULL, [computer_id] uniqueidentifier NULL);
+ALTER TABLE [pe_TaskInstallUninstallRepair] ADD [ErrorCount] int NULL;
+CREATE TABLE [trc_rawLDAPUser] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [LDAPSearchID] uniqueidentifier NULL, [ObjectGuid] nvarchar(255) NULL);
+CREATE TABLE [trc_rawLDAPUserMeta] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [UserId] uniqueidentifier NULL, [Name] nvarchar(255) NULL, [Value] nvarchar(max) NULL);
+CREATE TABLE [cus_trc_CustomFieldContentComputer] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [host_id] uniqueidentifier NULL, [customfield_id] uniqueidentifier NULL, [sValue] nvarchar(max) NULL);
+CREATE TABLE [pin_MessageMeta] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [message_id] uniqueidentifier NULL, [name] nvarchar(255) NULL, [value] nvarchar(max) NULL);
+CREATE TABLE [pin_MessageFeedback] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [message_id] uniqueidentifier NULL, [ObjectType] nvarchar(50) NULL, [Object_Id] uniqueidentifier NULL);
+ALTER TABLE [pe_SoftwareGroupContent] ADD [sObjectType] nvarchar(50) NULL;
