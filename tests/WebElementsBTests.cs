@@ -240,19 +240,30 @@ namespace Tests
         }
 
         [Fact]
-        public void Documentation_HistoryShowsTheOrderLogWithAuthors()
+        public void Documentation_FormHubShowsTheIntegrationStepAndHistoryTheOrderLog()
         {
-            string map = MapPath(), client = Id(), order = Id(), user = Id();
+            string map = MapPath(), client = Id(), order = Id(), deploy = Id(), ticket = Id(), user = Id();
             Insert("aspnet_Users", new { UserId = user, UserName = "paul.packager" });
-            Insert("obk_SyncOrders", new { order_id = order, client_id = client, sManufacturer = "Acme", sProductName = "Tool", sVersion = "5" });
+            // an order in integration with its integration ticket, started on 4 March
+            Insert("obk_SyncOrders", new { order_id = order, client_id = client, deploy_id = deploy, orderstatus_id = "a3b79d50-0aa5-4c23-8f8d-b879d569c8a7", sManufacturer = "Acme", sProductName = "Tool", sVersion = "5" });
+            Insert("tic_ticket", new { id = ticket, clientid = client, ticketnumber = 77, categorytype = "integration", targettype = "shop", targetvalue = deploy, status = 20, priority = 2, description = "integrate" });
+            Insert("tic_Log", new { id = Id(), ticketid = ticket, dDateTime = new DateTime(2025, 3, 4, 8, 0, 0), sType = "statuschange", sValue = "10|20" });
             Insert("obk_Log", new { log_id = Id(), order_id = order, user_id = user, dDate = new DateTime(2025, 2, 3, 9, 15, 0), sText = "Source files received" });
             Insert("obk_Log", new { log_id = Id(), order_id = Id(), user_id = user, dDate = new DateTime(2025, 2, 3, 9, 15, 0), sText = "Another order" });
-            DataTable dt = clsWebElements.documentationGetDataHistory(order, client, true, "english", Conn, App, map);
+
+            DataTable hub = clsWebElements.documentationGetDataFormHubTemplate(client, Conn, "english", App, map);
+            DataTable steps = clsWebElements.documentationGetDataFormHub(order, hub, Conn, "english", App, map);
+            Assert.Equal(ticket, steps.Select("title='Integration'")[0]["ticketid"].ToString());
+            string hubHtml = clsWebElements.documentationGetHTMLFormHub(steps, client, order, user, "english", App, map);
+            int integration = hubHtml.IndexOf("<td>Integration</td>"), started = hubHtml.IndexOf("<td>04.03.2025</td>"), sat = hubHtml.IndexOf("<td>System Acceptance Test</td>");
+            Assert.True(integration >= 0 && integration < started && started < sat);
+
+            DataTable log = clsWebElements.documentationGetDataHistory(order, client, true, "english", Conn, App, map);
             DataTable meta = Db.Query("SELECT * FROM [obk_Clients_Meta] WHERE [client_id]=@p0", Guid.Parse(client));
-            string html = clsWebElements.documentationGetHTMLHistory(dt, meta, client, order, user, "english", false, 0, false, App, map);
-            Assert.Contains("paul.packager", html);
-            Assert.Contains("Source files received", html);
-            Assert.DoesNotContain("Another order", html);
+            string logHtml = clsWebElements.documentationGetHTMLHistory(log, meta, client, order, user, "english", false, 0, false, App, map);
+            Assert.Contains("paul.packager", logHtml);
+            Assert.Contains("Source files received", logHtml);
+            Assert.DoesNotContain("Another order", logHtml);
         }
 
         [Fact]

@@ -596,3 +596,6 @@ CREATE TABLE [cus_trc_CustomFieldContentComputer] ([id] uniqueidentifier NOT NUL
 CREATE TABLE [pin_MessageMeta] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [message_id] uniqueidentifier NULL, [name] nvarchar(255) NULL, [value] nvarchar(max) NULL);
 CREATE TABLE [pin_MessageFeedback] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [message_id] uniqueidentifier NULL, [ObjectType] nvarchar(50) NULL, [Object_Id] uniqueidentifier NULL);
 ALTER TABLE [pe_SoftwareGroupContent] ADD [sObjectType] nvarchar(50) NULL;
+-- order form hub: robot tests and their custom field answers
+CREATE TABLE [pe_RobotTest] ([test_id] uniqueidentifier NOT NULL PRIMARY KEY, [deploy_id] uniqueidentifier NULL, [computer_id] uniqueidentifier NULL, [profile_id] uniqueidentifier NULL, [dStartDate] datetime NULL, [dEndDate] datetime NULL, [sTemplate] nvarchar(255) NULL, [sVerdict] nvarchar(255) NULL);
+CREATE TABLE [pe_RobotTestCustomFieldContent] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [test_id] uniqueidentifier NULL, [customfield_id] uniqueidentifier NULL, [sValue] nvarchar(max) NULL);
