@@ -293,7 +293,7 @@ namespace Tests
         }
 
         [Fact]
-        public void PackageInfo_HeaderShowsSoftwareReleaseArchitectureAndSize()
+        public void PackageInfo_HeaderShowsSoftwareReleaseArchitectureAndCreationDate()
         {
             string map = MapPath(), client = Id();
             string deploy = AddRelease(client, "Acme", "Tool", "5", "5.1");
