@@ -295,7 +295,7 @@ namespace SqlServerStandIn
                 {
                     raw.sqlite3_table_column_metadata(db, raw.sqlite3_column_database_name(st, i).utf8_to_string(), table, origin, out _, out _, out int nn, out int pk, out int ai);
                     c.Nullable = nn == 0 && pk == 0; c.Key = pk != 0; c.Identity = ai != 0; c.BaseColumn = origin;
-                    // the outer side of an outer join: SQL Server reports its columns as nullable
+                    // a column holding NULLs (the outer side of an outer join) is nullable, as SQL Server reports it
                     if (rows.Any(r => r[i] == null)) c.Nullable = true;
                     int at = tableNames.FindIndex(x => x.Equals(table, StringComparison.OrdinalIgnoreCase));
                     if (at < 0) { tableNames.Add(table); at = tableNames.Count - 1; }
