@@ -534,7 +534,9 @@ CREATE TABLE [pe_RobotTest] (
     [profile_id] uniqueidentifier NULL,
     [sTemplate] nvarchar(255) NULL,
     [sVerdict] nvarchar(255) NULL,
-    [dStartDate] datetime NULL
+    [dStartDate] datetime NULL,
+    [computer_id] uniqueidentifier NULL,
+    [dEndDate] datetime NULL
 );
 CREATE TABLE [pe_profilegroup] (
     [profilegroup_id] uniqueidentifier NOT NULL PRIMARY KEY,
@@ -574,7 +576,8 @@ CREATE TABLE [trc_wu_Update] (
     [Type] nvarchar(50) NULL,
     [MsrcSeverity] nvarchar(50) NULL,
     [MaxDownloadSize] bigint NULL,
-    [LastDeploymentChangeTime] datetime NULL
+    [LastDeploymentChangeTime] datetime NULL,
+    [InstallationBehaviorCanRequestUserInput] bit NULL
 );
 CREATE TABLE [trc_wu_KBArticle] (
     [Id] uniqueidentifier NOT NULL PRIMARY KEY,
@@ -705,7 +708,8 @@ CREATE TABLE [pe_license_key_relation] (
 );
 CREATE TABLE [pe_PackageType] (
     [packagetypeid] uniqueidentifier NOT NULL PRIMARY KEY,
-    [Description] nvarchar(255) NULL
+    [Description] nvarchar(255) NULL,
+    [PackageTypeTitle] nvarchar(255) NULL
 );
 ALTER TABLE [trc_rawRegistry] ADD [KeyPath] nvarchar(max) NULL;
 -- PE set-up (staging) of a computer: its schedule, languages and staging steps
@@ -730,6 +734,62 @@ CREATE TABLE [pe_DeployXMLRelease] (
 );
 CREATE TABLE [pe_Collection] (
     [CollectionID] uniqueidentifier NOT NULL PRIMARY KEY,
-    [CollectionTitle] nvarchar(255) NULL
+    [CollectionTitle] nvarchar(255) NULL,
+    [ClientId] uniqueidentifier NULL,
+    [CollectionTypeId] uniqueidentifier NULL
 );
 ALTER TABLE [pe_osfamily] ADD [osbase_id] uniqueidentifier NULL;
+-- webelements-b
+-- portal screens, second half: blocked installs, patching, rollout
+CREATE TABLE [trc_wu_UpdatePatchGroup] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ClientId] uniqueidentifier NULL, [Title] nvarchar(255) NULL, [Color] nvarchar(50) NULL);
+CREATE TABLE [trc_wu_UpdatePatchGroupMembers] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [PatchGroupId] uniqueidentifier NULL, [MemberId] uniqueidentifier NULL);
+CREATE TABLE [trc_wu_UpdatePatchGroupContent] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [PatchGroupId] uniqueidentifier NULL, [UpdateId] uniqueidentifier NULL, [Action] int NULL);
+CREATE TABLE [cus_trc_groups] ([group_id] uniqueidentifier NOT NULL PRIMARY KEY, [client_id] uniqueidentifier NULL, [sGroupTitle] nvarchar(255) NULL, [sColor] nvarchar(50) NULL);
+CREATE TABLE [cus_trc_groupsRelation] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [group_id] uniqueidentifier NULL, [computer_id] uniqueidentifier NULL);
+ALTER TABLE [trc_wu_ComputerUpdates] ADD [InstallAllow] bit NULL;
+ALTER TABLE [trc_rawTerminalSession] ADD [WorkstationName] nvarchar(255) NULL;
+ALTER TABLE [trc_rawTerminalSession] ADD [Domain] nvarchar(255) NULL;
+-- hardware report (disks), order report, computer info
+ALTER TABLE [trc_rawHarddisk] ADD [Letter] nvarchar(10) NULL;
+CREATE TABLE [mp_SecurityCenter] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ComputerId] uniqueidentifier NULL, [DisplayName] nvarchar(255) NULL, [ProductState] nvarchar(50) NULL);
+CREATE TABLE [trc_rawMDMSearch] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [Title] nvarchar(255) NULL);
+ALTER TABLE [cus_trc_WMIConfig] ADD [Title0] nvarchar(255) NULL;
+-- staging list, tickets, settings, users, agent tray icon
+CREATE TABLE [pe_task] ([task_id] uniqueidentifier NOT NULL PRIMARY KEY, [taskname] nvarchar(255) NULL);
+ALTER TABLE [pe_schedule] ADD [iWipeD] int NULL;
+CREATE TABLE [cus_trc_Job] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [Name] nvarchar(255) NULL, [DefaultEnabled] nvarchar(10) NULL, [DefaultTimeSpan] nvarchar(50) NULL);
+CREATE TABLE [ele_CodeRole] ([role_id] uniqueidentifier NOT NULL PRIMARY KEY, [sRoleTitle] nvarchar(255) NULL);
+CREATE TABLE [aspnet_Membership] ([UserId] uniqueidentifier NOT NULL PRIMARY KEY, [Email] nvarchar(255) NULL, [IsLockedOut] bit NULL);
+-- package store, order documentation history
+CREATE TABLE [pe_SoftwareType] ([SoftwareTypeID] uniqueidentifier NOT NULL PRIMARY KEY, [SoftwareTypeTitle] nvarchar(255) NULL);
+ALTER TABLE [pe_ProductivePackage] ADD [Size] bigint NULL;
+CREATE TABLE [pe_RobotHistory] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ReleaseId] uniqueidentifier NULL, [user_id] uniqueidentifier NULL, [dDateTime] datetime NULL, [sCompatibleTitle] nvarchar(255) NULL, [sCompatibleMessage] nvarchar(max) NULL);
+-- solutions (software families) and their public versions
+CREATE TABLE [sol_Family] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [clientid] uniqueidentifier NULL, [Manufacturer] nvarchar(255) NULL, [Product] nvarchar(255) NULL, [LocalSoftwareId] uniqueidentifier NULL, [SelectMedia] nvarchar(50) NULL, [FlexeraSoftware] nvarchar(255) NULL, [CVESoftware] nvarchar(255) NULL);
+CREATE TABLE [sol_Family_Meta] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [familyid] uniqueidentifier NULL, [name] nvarchar(255) NULL, [value] nvarchar(max) NULL);
+CREATE TABLE [sol_FamilyDownload] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [solutionid] uniqueidentifier NULL);
+CREATE TABLE [sol_PublicVersion] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [familyid] uniqueidentifier NULL, [source] nvarchar(50) NULL, [build] nvarchar(100) NULL);
+CREATE TABLE [sol_PublicVersionHistory] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [familyid] uniqueidentifier NULL, [source] nvarchar(50) NULL, [build] nvarchar(100) NULL, [newdate] datetime NULL);
+CREATE TABLE [sol_PublicVersionStatus] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [familyid] uniqueidentifier NULL, [build] nvarchar(100) NULL, [status] int NULL);
+CREATE TABLE [sol_PreReqRelation] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [familyid] uniqueidentifier NULL, [prereqfamilyid] uniqueidentifier NULL);
+-- package information
+ALTER TABLE [pe_ProductivePackage] ADD [UnzippedSize] bigint NULL;
+ALTER TABLE [sol_Family] ADD [WebUrl] nvarchar(max) NULL;
+ALTER TABLE [sol_Family] ADD [LicenseUrl] nvarchar(max) NULL;
+ALTER TABLE [sol_Family] ADD [Description] nvarchar(max) NULL;
+ALTER TABLE [sol_Family] ADD [MainInstallFolderX64] nvarchar(max) NULL;
+ALTER TABLE [sol_Family] ADD [MainInstallExe] nvarchar(255) NULL;
+ALTER TABLE [obk_Guideline] ADD [parentid] uniqueidentifier NULL;
+-- robot MSIX list (clsReport.GetTracesProductiveSoftware)
+ALTER TABLE [pe_PackageType] ADD [GroupType] int NULL;
+CREATE TABLE [pe_ReleaseMeta] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ReleaseId] uniqueidentifier NULL, [Name] nvarchar(255) NULL, [Value] nvarchar(max) NULL);
+-- Datto catalog and software reports: registry rows by key
+-- further tables the staging list and the agent tray icon read
+ALTER TABLE [pe_TaskInstallUninstallRepair] ADD [ErrorCount] int NULL;
+CREATE TABLE [trc_rawLDAPUser] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [LDAPSearchID] uniqueidentifier NULL, [ObjectGuid] nvarchar(255) NULL);
+CREATE TABLE [trc_rawLDAPUserMeta] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [UserId] uniqueidentifier NULL, [Name] nvarchar(255) NULL, [Value] nvarchar(max) NULL);
+CREATE TABLE [cus_trc_CustomFieldContentComputer] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [host_id] uniqueidentifier NULL, [customfield_id] uniqueidentifier NULL, [sValue] nvarchar(max) NULL);
+CREATE TABLE [pin_MessageMeta] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [message_id] uniqueidentifier NULL, [name] nvarchar(255) NULL, [value] nvarchar(max) NULL);
+CREATE TABLE [pin_MessageFeedback] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [message_id] uniqueidentifier NULL, [ObjectType] nvarchar(50) NULL, [Object_Id] uniqueidentifier NULL);
+-- order form hub: robot tests and their custom field answers
+CREATE TABLE [pe_RobotTestCustomFieldContent] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [test_id] uniqueidentifier NULL, [customfield_id] uniqueidentifier NULL, [sValue] nvarchar(max) NULL);
