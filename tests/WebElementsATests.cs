@@ -5,6 +5,7 @@ using System.IO.Compression;
 using System.Linq;
 using elements;
 using Xunit;
+using static Tests.WebElementsTests;
 
 namespace Tests
 {
@@ -20,37 +21,6 @@ namespace Tests
         static string Id() => Guid.NewGuid().ToString();
 
         const string App = "/fragments2";
-
-        /// <summary>Inserts one row; the anonymous object's properties are the columns, GUID
-        /// strings go in as uniqueidentifier.</summary>
-        static void Insert(string table, object row)
-        {
-            var values = new System.Collections.Generic.List<object>();
-            foreach (var p in row.GetType().GetProperties())
-            {
-                object v = p.GetValue(row);
-                if (v is string s && s.Length == 36 && Guid.TryParse(s, out Guid g)) v = g;
-                values.Add(p.Name);
-                values.Add(v);
-            }
-            Db.Insert(table, values.ToArray());
-        }
-
-        /// <summary>A unique map path (site root) holding a copy of the shipped content folder.</summary>
-        static string MapPath()
-        {
-            string dir = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(dir, "003_elements", "content"))) dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
-            string source = Path.Combine(dir, "003_elements", "content");
-            string map = Path.Combine(Path.GetTempPath(), "webelementsa_" + Guid.NewGuid().ToString("N"));
-            foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
-            {
-                string target = Path.Combine(map, "content", file.Substring(source.Length + 1));
-                Directory.CreateDirectory(Path.GetDirectoryName(target));
-                File.Copy(file, target);
-            }
-            return map;
-        }
 
         /// <summary>Creates (map)/(root)/clients/(client)/(sub) and returns it.</summary>
         static string ClientFolder(string map, string root, string client, string sub)
