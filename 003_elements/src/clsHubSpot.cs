@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Net;
 using System.Text;
 
@@ -8,11 +9,14 @@ namespace elements
 {
     public class clsHubSpot
     {
+        // Base address of HubSpot's API. The appSettings key HubSpotBaseUrl (or a caller setting
+        // this field) points it elsewhere; every api.hubapi.com call builds its URL from it.
+        public static string csHubSpotBaseUrl = ConfigurationManager.AppSettings["HubSpotBaseUrl"] ?? "https://api.hubapi.com";
 
         public static List<object> ContactsLoadAll()
         {
             var results = new List<object>();
-            var url = @"https://api.hubapi.com/crm/v3/objects/contacts?properties=firstname,lastname,email,auth_id,auth_email,auth_origin&limit=100&after=";
+            var url = csHubSpotBaseUrl + @"/crm/v3/objects/contacts?properties=firstname,lastname,email,auth_id,auth_email,auth_origin&limit=100&after=";
             // The first request sends after=0; each following page uses the cursor from
             // paging.next.after in the previous response, and the loop stops once a response
             // carries no paging block.
@@ -25,9 +29,7 @@ namespace elements
                 results.AddRange(res.results);
                 if (res.paging != null)
                 {
-                    // The cursor is read from res.paging.after.next; if either level is absent in
-                    // the response, this throws instead of ending the loop.
-                    after = (string)res.paging.after.next;
+                    after = (string)res.paging.next.after;
                 }
                 else
                 {
@@ -43,7 +45,7 @@ namespace elements
         public static List<object> ContactsSearch(string query)
         {
             var results = new List<object>();
-            var url = @"https://api.hubapi.com/crm/v3/objects/contacts/search";
+            var url = csHubSpotBaseUrl + @"/crm/v3/objects/contacts/search";
             var data = JsonConvert.SerializeObject(new
             {
                 query = query,
@@ -73,7 +75,7 @@ namespace elements
         {
 
             var results = new List<object>();
-            var url = @"https://api.hubapi.com/crm/v3/objects/contacts/search";
+            var url = csHubSpotBaseUrl + @"/crm/v3/objects/contacts/search";
             var data = JsonConvert.SerializeObject(new
             {
                 filterGroups = new[]{
@@ -108,7 +110,7 @@ namespace elements
         /// </summary>
         public static bool ContactSetProperty(string contactId, string propertyName, string propertyValue)
         {
-            var url = @"https://api.hubapi.com/crm/v3/objects/contacts/" + contactId;
+            var url = csHubSpotBaseUrl + @"/crm/v3/objects/contacts/" + contactId;
             var data = JsonConvert.SerializeObject(new
             {
                 properties = new Dictionary<string, string>()
@@ -127,7 +129,7 @@ namespace elements
         /// </summary>
         public static string ContactCreate(string email, string firstName, string lastName)
         {
-            var url = @"https://api.hubapi.com/crm/v3/objects/contacts";
+            var url = csHubSpotBaseUrl + @"/crm/v3/objects/contacts";
             var data = JsonConvert.SerializeObject(new
             {
                 properties = new Dictionary<string, string>()
@@ -146,7 +148,7 @@ namespace elements
         {
             // Associates using the "contact_to_company" association type label in the path; the
             // request body is empty.
-            var url = @"https://api.hubapi.com/crm/v3/objects/contacts/" + contactId + "/associations/companies/" + companyId + "/contact_to_company";
+            var url = csHubSpotBaseUrl + @"/crm/v3/objects/contacts/" + contactId + "/associations/companies/" + companyId + "/contact_to_company";
             Console.WriteLine(url);
             var res = ApiRequest(url, "PUT", "");
             Console.WriteLine("response: " + (res != null ? res.ToString() : ""));
@@ -167,7 +169,7 @@ namespace elements
         public static List<object> CompanySearch(string query)
         {
             var results = new List<object>();
-            var url = @"https://api.hubapi.com/crm/v3/objects/companies/search";
+            var url = csHubSpotBaseUrl + @"/crm/v3/objects/companies/search";
             var data = JsonConvert.SerializeObject(new
             {
                 query = query,
@@ -195,7 +197,7 @@ namespace elements
         public static List<object> CompanyLoadAll()
         {
             var results = new List<object>();
-            var url = @"https://api.hubapi.com/crm/v3/objects/companies?properties=name,domain,auth_clientid,auth_origin&limit=100&after=";
+            var url = csHubSpotBaseUrl + @"/crm/v3/objects/companies?properties=name,domain,auth_clientid,auth_origin&limit=100&after=";
             string after = "0";
             while (after != null)
             {
@@ -203,7 +205,7 @@ namespace elements
                 results.AddRange(res.results);
                 if (res.paging != null)
                 {
-                    after = (string)res.paging.after.next;
+                    after = (string)res.paging.next.after;
                 }
                 else
                 {
@@ -220,7 +222,7 @@ namespace elements
         {
 
             var results = new List<object>();
-            var url = @"https://api.hubapi.com/crm/v3/objects/companies/search";
+            var url = csHubSpotBaseUrl + @"/crm/v3/objects/companies/search";
             var data = JsonConvert.SerializeObject(new
             {
                 filterGroups = new[]{
@@ -254,7 +256,7 @@ namespace elements
         /// </summary>
         public static string CompanyCreate(string companyName, string clientid)
         {
-            var url = @"https://api.hubapi.com/crm/v3/objects/companies";
+            var url = csHubSpotBaseUrl + @"/crm/v3/objects/companies";
             var data = JsonConvert.SerializeObject(new
             {
                 properties = new Dictionary<string, string>()
@@ -270,7 +272,7 @@ namespace elements
 
         public static bool CompanySetProperty(string companyId, string propertyName, string propertyValue)
         {
-            var url = @"https://api.hubapi.com/crm/v3/objects/companies/" + companyId;
+            var url = csHubSpotBaseUrl + @"/crm/v3/objects/companies/" + companyId;
             var data = JsonConvert.SerializeObject(new
             {
                 properties = new Dictionary<string, string>()
@@ -288,7 +290,7 @@ namespace elements
         /// </summary>
         public static bool TicketCreate(string subject, string content, string hsUserId = "")
         {
-            var url = @"https://api.hubapi.com/crm/v3/objects/tickets";
+            var url = csHubSpotBaseUrl + @"/crm/v3/objects/tickets";
             dynamic data = new System.Dynamic.ExpandoObject();
             data.properties = new
             {
@@ -328,7 +330,7 @@ namespace elements
         public static List<object> FormsLoadAll()
         {
             var results = new List<object>();
-            var res = ApiRequest(@"https://api.hubapi.com/marketing/v3/forms");
+            var res = ApiRequest(csHubSpotBaseUrl + @"/marketing/v3/forms");
             results.AddRange(res.results);
             return results;
         }
@@ -339,14 +341,14 @@ namespace elements
         /// </summary>
         public static string FormLoad(string formid)
         {
-            var res = ApiRequest(@"https://api.hubapi.com/marketing/v3/forms/" + formid);
+            var res = ApiRequest(csHubSpotBaseUrl + @"/marketing/v3/forms/" + formid);
             return res;
         }
         public static List<object> FormLoadSubmissions(string formid)
         {
             var results = new List<object>();
             // Only the first page of submissions is read; throws if the request fails.
-            var res = ApiRequest(@"https://api.hubapi.com/form-integrations/v1/submissions/forms/" + formid);
+            var res = ApiRequest(csHubSpotBaseUrl + @"/form-integrations/v1/submissions/forms/" + formid);
             results.AddRange(res.results);
             return results;
         }
