@@ -291,7 +291,6 @@ namespace elements
             string lsDomain, string lsSite, string lsLimitCollection, string lsReleaseId, string lsApplicationRootPath, string lsCollectionRootPath, string lsCollectionUninstallRootPath, string lsCollectionInstallName, string lsCollectionUninstallName, string lsSiteServer, string lsSecurityGroupLdap, string lsSecurityServer, string lsSecurityName, string lsInternalPackageId, string lsShopArt, string lsLanguages, string lsPackageTypeId,
             string lsInternalId, string lsVersionDetect, DataTable loParameterTable, string lsTargetPath)
         {
-            Func<string, string> q = s => "'" + (s ?? "").Replace("'", "''") + "'";
             string lsApplicationName = lsDownloadName;
             foreach (DataRow dr in loParameterTable.Select("name='shopsccmapplicationname'"))
             {
@@ -309,12 +308,12 @@ namespace elements
             loScript.AppendLine("# " + Path.GetFileName(lsTargetPath));
             loScript.AppendLine("# " + lsManufacturer + " " + lsProduct + " " + lsVersion + " " + lsReleaseName + " (" + lsArchitectures + ", " + lsLanguages + ")");
             loScript.AppendLine("# release " + lsReleaseId + ", internal id " + lsInternalId + ", internal package id " + lsInternalPackageId + ", deployment " + lsShopArt);
-            loScript.AppendLine("$SiteCode = " + q(lsSite));
-            loScript.AppendLine("$SiteServer = " + q(lsSiteServer));
-            loScript.AppendLine("$Domain = " + q(lsDomain));
-            loScript.AppendLine("$ApplicationName = " + q(lsApplicationName));
-            loScript.AppendLine("$ContentLocation = " + q(lsShare.TrimEnd('\\') + "\\" + lsDownloadName));
-            loScript.AppendLine("$LimitingCollection = " + q(lsLimitCollection));
+            loScript.AppendLine("$SiteCode = '" + (lsSite ?? "").Replace("'", "''") + "'");
+            loScript.AppendLine("$SiteServer = '" + (lsSiteServer ?? "").Replace("'", "''") + "'");
+            loScript.AppendLine("$Domain = '" + (lsDomain ?? "").Replace("'", "''") + "'");
+            loScript.AppendLine("$ApplicationName = '" + (lsApplicationName ?? "").Replace("'", "''") + "'");
+            loScript.AppendLine("$ContentLocation = '" + (lsShare.TrimEnd('\\') + "\\" + lsDownloadName).Replace("'", "''") + "'");
+            loScript.AppendLine("$LimitingCollection = '" + (lsLimitCollection ?? "").Replace("'", "''") + "'");
             loScript.AppendLine("Try {");
             loScript.AppendLine("Import-Module ($Env:SMS_ADMIN_UI_PATH.Substring(0, $Env:SMS_ADMIN_UI_PATH.Length - 5) + '\\ConfigurationManager.psd1')");
             loScript.AppendLine("}");
@@ -323,23 +322,23 @@ namespace elements
             loScript.AppendLine("");
             loScript.AppendLine("$app = Get-CMApplication -Name $ApplicationName");
             loScript.AppendLine("if ($app -eq $null) {");
-            loScript.AppendLine("$app = New-CMApplication -Name $ApplicationName -Publisher " + q(lsManufacturer) + " -SoftwareVersion " + q(lsVersion) + " -Description " + q(lsReleaseComment));
+            loScript.AppendLine("$app = New-CMApplication -Name $ApplicationName -Publisher '" + (lsManufacturer ?? "").Replace("'", "''") + "' -SoftwareVersion '" + (lsVersion ?? "").Replace("'", "''") + "' -Description '" + (lsReleaseComment ?? "").Replace("'", "''") + "'");
             loScript.AppendLine("}");
             if ((lsPackageTypeId ?? "").ToUpper() == "97054A19-A3B6-4213-9A30-AD50D7270344") //msi
             {
-                loScript.AppendLine("$Detection = New-CMDetectionClauseWindowsInstaller -ProductCode " + q(lsUninstallKey) + " -Existence");
+                loScript.AppendLine("$Detection = New-CMDetectionClauseWindowsInstaller -ProductCode '" + (lsUninstallKey ?? "").Replace("'", "''") + "' -Existence");
             }
             else if ((lsVersionDetect ?? "") != "")
             {
-                loScript.AppendLine("$Detection = New-CMDetectionClauseRegistryKeyValue -Hive LocalMachine -KeyName " + q(lsUninstallPath) + " -ValueName 'DisplayVersion' -PropertyType String -ExpressionOperator IsEquals -ExpectedValue " + q(lsVersion) + " -Value" + lsIs64Bit);
+                loScript.AppendLine("$Detection = New-CMDetectionClauseRegistryKeyValue -Hive LocalMachine -KeyName '" + lsUninstallPath.Replace("'", "''") + "' -ValueName 'DisplayVersion' -PropertyType String -ExpressionOperator IsEquals -ExpectedValue '" + (lsVersion ?? "").Replace("'", "''") + "' -Value" + lsIs64Bit);
             }
             else
             {
-                loScript.AppendLine("$Detection = New-CMDetectionClauseRegistryKey -Hive LocalMachine -KeyName " + q(lsUninstallPath) + " -Existence" + lsIs64Bit);
+                loScript.AppendLine("$Detection = New-CMDetectionClauseRegistryKey -Hive LocalMachine -KeyName '" + lsUninstallPath.Replace("'", "''") + "' -Existence" + lsIs64Bit);
             }
             loScript.AppendLine("Add-CMScriptDeploymentType -ApplicationName $ApplicationName -DeploymentTypeName $ApplicationName -ContentLocation $ContentLocation -InstallCommand 'deliveries_setup.exe type=i' -UninstallCommand 'deliveries_setup.exe type=x' -AddDetectionClause $Detection -InstallationBehaviorType InstallForSystem -LogonRequirementType WhetherOrNotUserLoggedOn");
             if ((lsApplicationRootPath ?? "") != "")
-                loScript.AppendLine("Move-CMObject -FolderPath ($SiteCode + ':\\Application\\' + " + q(lsApplicationRootPath) + ") -InputObject $app");
+                loScript.AppendLine("Move-CMObject -FolderPath ($SiteCode + ':\\Application\\' + '" + lsApplicationRootPath.Replace("'", "''") + "') -InputObject $app");
             loScript.AppendLine("if ($SiteServer -ne '') {");
             loScript.AppendLine("Start-CMContentDistribution -ApplicationName $ApplicationName -DistributionPointName $SiteServer");
             loScript.AppendLine("}");
@@ -351,29 +350,45 @@ namespace elements
                 loScript.AppendLine("Catch { }");
             }
 
-            // One block per collection: install first, then uninstall.
-            string[,] laCollections = { { lsCollectionInstallName, lsCollectionRootPath, "Install" }, { lsCollectionUninstallName, lsCollectionUninstallRootPath, "Uninstall" } };
-            for (int i = 0; i < 2; i++)
+            // install collection
+            loScript.AppendLine("");
+            loScript.AppendLine("$CollectionName = '" + lsCollectionInstallName.Replace("'", "''") + "'");
+            loScript.AppendLine("$coll = Get-CMDeviceCollection -Name $CollectionName");
+            loScript.AppendLine("if ($coll -eq $null) {");
+            loScript.AppendLine("$coll = New-CMDeviceCollection -Name $CollectionName -LimitingCollectionName $LimitingCollection -RefreshType Continuous");
+            loScript.AppendLine("}");
+            if ((lsCollectionRootPath ?? "") != "")
+                loScript.AppendLine("Move-CMObject -FolderPath ($SiteCode + ':\\DeviceCollection\\' + '" + lsCollectionRootPath.Replace("'", "''") + "') -InputObject $coll");
+            if ((lsSecurityGroupLdap ?? "") != "")
             {
-                loScript.AppendLine("");
-                loScript.AppendLine("$CollectionName = " + q(laCollections[i, 0]));
-                loScript.AppendLine("$coll = Get-CMDeviceCollection -Name $CollectionName");
-                loScript.AppendLine("if ($coll -eq $null) {");
-                loScript.AppendLine("$coll = New-CMDeviceCollection -Name $CollectionName -LimitingCollectionName $LimitingCollection -RefreshType Continuous");
+                loScript.AppendLine("$GroupName = '" + (lsSecurityName + lsCollectionInstallName).Replace("'", "''") + "'");
+                loScript.AppendLine("Try {");
+                loScript.AppendLine("New-ADGroup -Name $GroupName -Path '" + lsSecurityGroupLdap.Replace("'", "''") + "' -Server '" + (lsSecurityServer ?? "").Replace("'", "''") + "' -GroupScope Global -GroupCategory Security");
                 loScript.AppendLine("}");
-                if ((laCollections[i, 1] ?? "") != "")
-                    loScript.AppendLine("Move-CMObject -FolderPath ($SiteCode + ':\\DeviceCollection\\' + " + q(laCollections[i, 1]) + ") -InputObject $coll");
-                if ((lsSecurityGroupLdap ?? "") != "")
-                {
-                    loScript.AppendLine("$GroupName = " + q(lsSecurityName + laCollections[i, 0]));
-                    loScript.AppendLine("Try {");
-                    loScript.AppendLine("New-ADGroup -Name $GroupName -Path " + q(lsSecurityGroupLdap) + " -Server " + q(lsSecurityServer) + " -GroupScope Global -GroupCategory Security");
-                    loScript.AppendLine("}");
-                    loScript.AppendLine("Catch { }");
-                    loScript.AppendLine("Add-CMDeviceCollectionQueryMembershipRule -CollectionName $CollectionName -RuleName $GroupName -QueryExpression (\"select SMS_R_System.ResourceId from SMS_R_System where SMS_R_System.SystemGroupName = '\" + $Domain + '\\\\' + $GroupName + \"'\")");
-                }
-                loScript.AppendLine("New-CMApplicationDeployment -Name $ApplicationName -CollectionName $CollectionName -DeployAction " + laCollections[i, 2] + " -DeployPurpose Required");
+                loScript.AppendLine("Catch { }");
+                loScript.AppendLine("Add-CMDeviceCollectionQueryMembershipRule -CollectionName $CollectionName -RuleName $GroupName -QueryExpression (\"select SMS_R_System.ResourceId from SMS_R_System where SMS_R_System.SystemGroupName = '\" + $Domain + '\\\\' + $GroupName + \"'\")");
             }
+            loScript.AppendLine("New-CMApplicationDeployment -Name $ApplicationName -CollectionName $CollectionName -DeployAction Install -DeployPurpose Required");
+
+            // uninstall collection
+            loScript.AppendLine("");
+            loScript.AppendLine("$CollectionName = '" + lsCollectionUninstallName.Replace("'", "''") + "'");
+            loScript.AppendLine("$coll = Get-CMDeviceCollection -Name $CollectionName");
+            loScript.AppendLine("if ($coll -eq $null) {");
+            loScript.AppendLine("$coll = New-CMDeviceCollection -Name $CollectionName -LimitingCollectionName $LimitingCollection -RefreshType Continuous");
+            loScript.AppendLine("}");
+            if ((lsCollectionUninstallRootPath ?? "") != "")
+                loScript.AppendLine("Move-CMObject -FolderPath ($SiteCode + ':\\DeviceCollection\\' + '" + lsCollectionUninstallRootPath.Replace("'", "''") + "') -InputObject $coll");
+            if ((lsSecurityGroupLdap ?? "") != "")
+            {
+                loScript.AppendLine("$GroupName = '" + (lsSecurityName + lsCollectionUninstallName).Replace("'", "''") + "'");
+                loScript.AppendLine("Try {");
+                loScript.AppendLine("New-ADGroup -Name $GroupName -Path '" + lsSecurityGroupLdap.Replace("'", "''") + "' -Server '" + (lsSecurityServer ?? "").Replace("'", "''") + "' -GroupScope Global -GroupCategory Security");
+                loScript.AppendLine("}");
+                loScript.AppendLine("Catch { }");
+                loScript.AppendLine("Add-CMDeviceCollectionQueryMembershipRule -CollectionName $CollectionName -RuleName $GroupName -QueryExpression (\"select SMS_R_System.ResourceId from SMS_R_System where SMS_R_System.SystemGroupName = '\" + $Domain + '\\\\' + $GroupName + \"'\")");
+            }
+            loScript.AppendLine("New-CMApplicationDeployment -Name $ApplicationName -CollectionName $CollectionName -DeployAction Uninstall -DeployPurpose Required");
             return loScript.ToString();
         }
 
