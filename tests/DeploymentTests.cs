@@ -101,13 +101,13 @@ namespace Tests
         public void SccmWritesTheIntegrationScriptForTheSite()
         {
             Package loPackage = new Package("shopdeployment", "sccm", "shopsccmsite", "PS1", "shopsccmshare", "srv/packages",
-                "shopsccmlimitcollection", "All Systems", "shopsccmcollectionrootpath", "Installs", "shopdownloadname", "manufacturerproductversion", "rebootmessage", "yes");
+                "shopsccmlimitcollection", "All Systems", "shopsccmcollectionrootpath", "Installs", "shopdownloadname", "manufacturerproductversion", "rebootmessage", "yes", "versiondetect", "1");
             loPackage.Export<clsNextDeploymentSCCM>();
 
             string lsScript = loPackage.Deployed("integrate_in_sccm.ps1");
             Assert.Contains("$SiteCode = 'PS1'", lsScript);
             Assert.Contains("$ContentLocation = 'srv\\packages\\Acme_Tool_2.1'", lsScript);
-            Assert.Contains("New-CMDetectionClauseRegistryKey -Hive LocalMachine -KeyName 'SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + UninstallKey + "' -Existence -Is64Bit", lsScript);
+            Assert.Contains("New-CMDetectionClauseRegistryKeyValue -Hive LocalMachine -KeyName 'SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + UninstallKey + "' -ValueName 'DisplayVersion' -PropertyType String -ExpressionOperator IsEquals -ExpectedValue '2.1.0.0' -Value -Is64Bit", lsScript);
             Assert.Contains("Move-CMObject -FolderPath ($SiteCode + ':\\DeviceCollection\\' + 'Installs') -InputObject $coll", lsScript);
             Assert.Contains("-DeployAction Uninstall", lsScript);
             Assert.Contains("vbcrlf", loPackage.Deployed("rebootmessage.vbs"));

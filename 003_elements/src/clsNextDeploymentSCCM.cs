@@ -330,7 +330,7 @@ namespace elements
             }
             else if ((lsVersionDetect ?? "") != "")
             {
-                loScript.AppendLine("$Detection = New-CMDetectionClauseRegistryKeyValue -Hive LocalMachine -KeyName '" + lsUninstallPath.Replace("'", "''") + "' -ValueName 'DisplayVersion' -PropertyType String -ExpressionOperator IsEquals -ExpectedValue '" + (lsVersion ?? "").Replace("'", "''") + "' -Value" + lsIs64Bit);
+                loScript.AppendLine("$Detection = New-CMDetectionClauseRegistryKeyValue -Hive LocalMachine -KeyName '" + lsUninstallPath.Replace("'", "''") + "' -ValueName 'DisplayVersion' -PropertyType String -ExpressionOperator IsEquals -ExpectedValue '" + (lsReleaseName ?? "").Replace("'", "''") + "' -Value" + lsIs64Bit);
             }
             else
             {
