@@ -128,10 +128,12 @@ namespace Tests
         public void OpsiWritesControlAndScripts()
         {
             Package loPackage = new Package("shopdeployment", "opsi");
+            loPackage.NextFastPackage.MainInstallFolderx86 = @"%ProgramFiles(x86)%\Acme Tool";
             loPackage.Export<clsNextDeploymentOPSI>();
 
             Assert.Contains("id: Acme-Tool-2.1.0.0", loPackage.Deployed("opsi/control"));
             Assert.Contains("Set $ProductId$ = \"Acme-Tool-2.1.0.0\"", loPackage.Deployed("CLIENT_DATA/install.ins"));
+            Assert.Contains("Set $InstallDir$ = \"%ProgramFiles32Dir%\\Acme Tool\"", loPackage.Deployed("CLIENT_DATA/install.ins"));
             Assert.True(File.Exists(loPackage.Root + "/deploy/CLIENT_DATA/uninstall.ins"));
         }
 

@@ -156,11 +156,11 @@ namespace elements
                         // other spellings of the prefix stay unchanged.
                         if (lsMainInstallFolderx64.ToLower().Contains("(x86)"))
                         {
-                            lsMainInstallFolder = lsMainInstallFolderx64.Replace("%ProgramFiles(x86)%", "ProgramFiles32Dir");
+                            lsMainInstallFolder = lsMainInstallFolderx64.Replace("%ProgramFiles(x86)%", "%ProgramFiles32Dir%");
                         }
                         else
                         {
-                            lsMainInstallFolder = lsMainInstallFolderx64.Replace("%ProgramFiles%", "ProgramFiles64Dir");
+                            lsMainInstallFolder = lsMainInstallFolderx64.Replace("%ProgramFiles%", "%ProgramFiles64Dir%");
                         }
                     }
                     sb.AppendLine("Set $InstallDir$ = \"" + lsMainInstallFolder + "\"");
