@@ -244,7 +244,7 @@ namespace Tests
             Assert.Contains(@"HKEY_LOCAL_MACHINE\Software\Microsoft\Windows\CurrentVersion\Uninstall\" + UninstallKey, lsRules);
             Assert.Contains(@"HKEY_LOCAL_MACHINE\Software\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall\" + UninstallKey, lsRules);
             Assert.Contains("S-1-1-0", File.ReadAllText(loPackage.Root + "/deploy/Acme_Tool_2.1.fxa", System.Text.Encoding.Unicode));
-            Assert.Contains(@"<removefile path=""%ProgramFiles%\FSLogix\Apps\Rules\Acme_Tool_2.1.fxr"" />", loPackage.NextFastPackage.DeployAsString);
+            Assert.Contains(@"<removefile path=""%ProgramFiles%\FSLogix\Apps\Rules\Acme_Tool_2.1.fxr"" />", loPackage.Deployed("deploy.xml"));
             Assert.Equal("setup", loPackage.Deployed("deliveries_setup.exe"));
         }
 

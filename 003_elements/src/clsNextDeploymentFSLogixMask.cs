@@ -719,6 +719,7 @@ namespace elements
 
             // Replaces the in-memory descriptor, so later steps see the generated deploy.xml.
             NextFastPackage.Deploy.LoadXml(loSB.ToString());
+            NextFastPackage.Deploy.Save(NextFastPackage.DeployPath + "\\deploy.xml");
 
 
 
