@@ -75,16 +75,23 @@ namespace Tests
         }
 
         [Fact]
-        public void PowershellWritesInstallAndRemoveScriptsBesideTheRunner()
+        public void PowershellWritesScriptsBesideTheRunnerItsConfigAndTheTemplateFiles()
         {
             Package loPackage = new Package("shopdeployment", "powershell");
-            loPackage.Export<clsNextDeploymentPowershell>();
+            using (Ionic.Zip.ZipFile loZip = new Ionic.Zip.ZipFile())
+            {
+                loZip.AddEntry("template.txt", "from template");
+                loZip.Save(loPackage.Root + "/templates/powershell.zip");
+            }
+            loPackage.Export<clsNextDeploymentPowershell>().ApplyGuidelineParametersToDeliveries(loPackage.Parameters);
 
             Assert.Contains("/i setup.msi /qn", loPackage.Deployed("softwareinstall.ps1"));
             Assert.Contains("/x " + UninstallKey, loPackage.Deployed("softwareremove.ps1"));
             Assert.Equal("setup", loPackage.Deployed("deliveries_setup.exe"));
             Assert.Equal("msi", loPackage.Deployed("setup.msi"));
             Assert.Contains("<msiexec>", loPackage.Deployed("deploy.xml"));
+            Assert.Equal("from template", loPackage.Deployed("template.txt"));
+            Assert.Contains("ClientSettingsSection, System, Version=4.0.0.0,", loPackage.Deployed("Deliveries_Setup.exe.config"));
         }
 
         [Fact]

@@ -102,8 +102,8 @@ namespace elements
                 laStringBuilder.AppendLine("<?xml version=\"1.0\"?>");
                 laStringBuilder.AppendLine("<configuration>");
                 laStringBuilder.AppendLine("<configSections>");
-                laStringBuilder.AppendLine("    <sectionGroup name=\"applicationSettings\" type=\"System.Configuration.ApplicationSettingsGroup, System, NextFastPackage.Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089\" >");
-                laStringBuilder.AppendLine("        <section name=\"SetupExe.Properties.Settings\" type=\"System.Configuration.ClientSettingsSection, System, NextFastPackage.Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089\" requirePermission=\"false\" />");
+                laStringBuilder.AppendLine("    <sectionGroup name=\"applicationSettings\" type=\"System.Configuration.ApplicationSettingsGroup, System, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089\" >");
+                laStringBuilder.AppendLine("        <section name=\"SetupExe.Properties.Settings\" type=\"System.Configuration.ClientSettingsSection, System, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089\" requirePermission=\"false\" />");
                 laStringBuilder.AppendLine("    </sectionGroup>");
                 laStringBuilder.AppendLine("</configSections>");
                 laStringBuilder.AppendLine("<startup><supportedRuntime version=\"v4.0\" /></startup><applicationSettings>");

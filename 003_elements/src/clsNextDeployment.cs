@@ -731,11 +731,11 @@ namespace elements
         private static bool IsPathInsideFolder(string lsBasePath, string lsPath)
         {
             string lsBase = System.IO.Path.GetFullPath(lsBasePath);
-            // The trailing backslash stops a sibling folder such as "C:\deploy2" from counting as
+            // The trailing separator stops a sibling folder such as "C:\deploy2" from counting as
             // inside "C:\deploy".
-            if (!lsBase.EndsWith("\\"))
+            if (!lsBase.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
             {
-                lsBase = lsBase + "\\";
+                lsBase = lsBase + System.IO.Path.DirectorySeparatorChar;
             }
             string lsFull = System.IO.Path.GetFullPath(lsPath);
             return lsFull.StartsWith(lsBase, StringComparison.OrdinalIgnoreCase);
