@@ -75,16 +75,23 @@ namespace Tests
         }
 
         [Fact]
-        public void PowershellWritesInstallAndRemoveScriptsBesideTheRunner()
+        public void PowershellWritesScriptsBesideTheRunnerItsConfigAndTheTemplateFiles()
         {
             Package loPackage = new Package("shopdeployment", "powershell");
-            loPackage.Export<clsNextDeploymentPowershell>();
+            using (Ionic.Zip.ZipFile loZip = new Ionic.Zip.ZipFile())
+            {
+                loZip.AddEntry("template.txt", "from template");
+                loZip.Save(loPackage.Root + "/templates/powershell.zip");
+            }
+            loPackage.Export<clsNextDeploymentPowershell>().ApplyGuidelineParametersToDeliveries(loPackage.Parameters);
 
             Assert.Contains("/i setup.msi /qn", loPackage.Deployed("softwareinstall.ps1"));
             Assert.Contains("/x " + UninstallKey, loPackage.Deployed("softwareremove.ps1"));
             Assert.Equal("setup", loPackage.Deployed("deliveries_setup.exe"));
             Assert.Equal("msi", loPackage.Deployed("setup.msi"));
             Assert.Contains("<msiexec>", loPackage.Deployed("deploy.xml"));
+            Assert.Equal("from template", loPackage.Deployed("template.txt"));
+            Assert.Contains("ClientSettingsSection, System, Version=4.0.0.0,", loPackage.Deployed("Deliveries_Setup.exe.config"));
         }
 
         [Fact]
@@ -101,13 +108,13 @@ namespace Tests
         public void SccmWritesTheIntegrationScriptForTheSite()
         {
             Package loPackage = new Package("shopdeployment", "sccm", "shopsccmsite", "PS1", "shopsccmshare", "srv/packages",
-                "shopsccmlimitcollection", "All Systems", "shopsccmcollectionrootpath", "Installs", "shopdownloadname", "manufacturerproductversion", "rebootmessage", "yes");
+                "shopsccmlimitcollection", "All Systems", "shopsccmcollectionrootpath", "Installs", "shopdownloadname", "manufacturerproductversion", "rebootmessage", "yes", "versiondetect", "1");
             loPackage.Export<clsNextDeploymentSCCM>();
 
             string lsScript = loPackage.Deployed("integrate_in_sccm.ps1");
             Assert.Contains("$SiteCode = 'PS1'", lsScript);
             Assert.Contains("$ContentLocation = 'srv\\packages\\Acme_Tool_2.1'", lsScript);
-            Assert.Contains("New-CMDetectionClauseRegistryKey -Hive LocalMachine -KeyName 'SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + UninstallKey + "' -Existence -Is64Bit", lsScript);
+            Assert.Contains("New-CMDetectionClauseRegistryKeyValue -Hive LocalMachine -KeyName 'SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + UninstallKey + "' -ValueName 'DisplayVersion' -PropertyType String -ExpressionOperator IsEquals -ExpectedValue '2.1.0.0' -Value -Is64Bit", lsScript);
             Assert.Contains("Move-CMObject -FolderPath ($SiteCode + ':\\DeviceCollection\\' + 'Installs') -InputObject $coll", lsScript);
             Assert.Contains("-DeployAction Uninstall", lsScript);
             Assert.Contains("vbcrlf", loPackage.Deployed("rebootmessage.vbs"));
@@ -128,10 +135,12 @@ namespace Tests
         public void OpsiWritesControlAndScripts()
         {
             Package loPackage = new Package("shopdeployment", "opsi");
+            loPackage.NextFastPackage.MainInstallFolderx86 = @"%ProgramFiles(x86)%\Acme Tool";
             loPackage.Export<clsNextDeploymentOPSI>();
 
             Assert.Contains("id: Acme-Tool-2.1.0.0", loPackage.Deployed("opsi/control"));
             Assert.Contains("Set $ProductId$ = \"Acme-Tool-2.1.0.0\"", loPackage.Deployed("CLIENT_DATA/install.ins"));
+            Assert.Contains("Set $InstallDir$ = \"%ProgramFiles32Dir%\\Acme Tool\"", loPackage.Deployed("CLIENT_DATA/install.ins"));
             Assert.True(File.Exists(loPackage.Root + "/deploy/CLIENT_DATA/uninstall.ins"));
         }
 
@@ -242,7 +251,7 @@ namespace Tests
             Assert.Contains(@"HKEY_LOCAL_MACHINE\Software\Microsoft\Windows\CurrentVersion\Uninstall\" + UninstallKey, lsRules);
             Assert.Contains(@"HKEY_LOCAL_MACHINE\Software\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall\" + UninstallKey, lsRules);
             Assert.Contains("S-1-1-0", File.ReadAllText(loPackage.Root + "/deploy/Acme_Tool_2.1.fxa", System.Text.Encoding.Unicode));
-            Assert.Contains(@"<removefile path=""%ProgramFiles%\FSLogix\Apps\Rules\Acme_Tool_2.1.fxr"" />", loPackage.NextFastPackage.DeployAsString);
+            Assert.Contains(@"<removefile path=""%ProgramFiles%\FSLogix\Apps\Rules\Acme_Tool_2.1.fxr"" />", loPackage.Deployed("deploy.xml"));
             Assert.Equal("setup", loPackage.Deployed("deliveries_setup.exe"));
         }
 
