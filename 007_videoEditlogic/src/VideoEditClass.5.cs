@@ -4,6 +4,7 @@ namespace videoEdit.logic
 
     using System;
     using System.Collections.Specialized;
+    using System.Diagnostics;
     using System.Drawing;
     using System.Drawing.Imaging;
     using System.IO;
@@ -18,6 +19,8 @@ namespace videoEdit.logic
 
         public string makePdf(string outputFile = "", string lsAbsolutePath = "")
         {
+            if (outputFile == "")
+                outputFile = videoFile.Replace(".mp4", ".pdf");
 
             writeToLogFile("starting makepdf");
             var cmdImages = imageDir + "/cmdImages/";
@@ -48,6 +51,11 @@ namespace videoEdit.logic
             writeToLogFile("docufile is: " + docuFile);
 
             var backgroundcolor = "#ffffff";
+            // One table row per step. The page lives in instructionFolder and finds the cropped
+            // images in ../pdfImages/, or below lsAbsolutePath (imageDir's address, e.g. its URL)
+            // when that is given.
+            var tableRows = string.Empty;
+            var imagesPath = lsAbsolutePath != "" ? lsAbsolutePath : "..";
 
             var encoderParams = new EncoderParameters(1);
 
@@ -146,6 +154,9 @@ namespace videoEdit.logic
                         backgroundcolor = "#ffffff";
                     else
                         backgroundcolor = "#eeeeee";
+
+                    tableRows += "<tr style='background-color: " + backgroundcolor + ";'><td style='width: 60%;'><img src='" + imagesPath + "/pdfImages/" + cmdId + ".jpg' style='width: 100%;' /></td>"
+                        + "<td style='width: 40%; vertical-align: top;'>" + time + " s<br><b>" + typeTitle + "</b>" + typeTableData + "<br>" + comment + "</td></tr>";
                 }
                 catch
                 {
@@ -156,8 +167,19 @@ namespace videoEdit.logic
 
             var htmlPath = instructionFolder + "recording.html";
             writeToLogFile("instructionfolder is " + instructionFolder);
+            File.WriteAllText(htmlPath, "<html><head><meta charset='utf-8'></head><body><table style='width: 100%; border-collapse: collapse;'>" + tableRows + "</table></body></html>");
 
-            return string.Empty;
+            // wkhtmltopdf from toolsDir, as ffmpeg is; 0.12.6 loads the local images only with
+            // --enable-local-file-access.
+            var pdfProc = new Process();
+            pdfProc.StartInfo.FileName = toolsDir + @"wkhtmltopdf.exe";
+            pdfProc.StartInfo.Arguments = "--enable-local-file-access \"" + htmlPath + "\" \"" + outputFile + "\"";
+            pdfProc.StartInfo.UseShellExecute = false;
+            pdfProc.StartInfo.CreateNoWindow = true;
+            pdfProc.Start();
+            pdfProc.WaitForExit();
+
+            return outputFile;
         }
 
         #endregion
