@@ -31,11 +31,16 @@ namespace elements
 
         /// <summary>
         /// Sends one request to Graph with the current access token and returns the JSON answer
-        /// (an empty dictionary for an empty answer). GET answers are kept in the cache folder
-        /// unless the type is direct; with cached, a failed GET returns the kept answer instead.
+        /// (an empty dictionary for an empty answer or an empty address, such as a missing next
+        /// page). GET answers are kept in the cache folder unless the type is direct; with cached,
+        /// a failed GET returns the kept answer instead.
         /// </summary>
         public static Dictionary<string, dynamic> msgraph_request(string url, string verb, string body, FetchDataType fetchdatatype = FetchDataType.cached)
         {
+            if (url == "")
+            {
+                return new Dictionary<string, dynamic>();
+            }
             if (url.StartsWith("https://graph.microsoft.com"))
             {
                 url = csGraphBaseUrl + url.Substring("https://graph.microsoft.com".Length);
@@ -57,6 +62,8 @@ namespace elements
                 client.Encoding = Encoding.UTF8;
                 client.Headers["Authorization"] = "Bearer " + gl_AccessTokenLibrary;
                 client.Headers["Content-type"] = "application/json";
+                // Graph answers $search on users and groups only with this header.
+                client.Headers["ConsistencyLevel"] = "eventual";
                 lsResponse = verb == "GET" ? client.DownloadString(url) : client.UploadString(url, verb, body);
                 if (lsCacheFile != "")
                 {

@@ -199,6 +199,8 @@ namespace elements
                                 try { dr[key.Replace("@", "")] = value; } catch { }
                                 try { writeToLogFile("d: " + key.Replace("@", "") + " = " + value); } catch { }
                             }
+                            try { dtWork.Columns.Add("shelper_appid", typeof(System.String)); } catch { }
+                            dr["shelper_appid"] = drWork["id"].ToString();
                             try { dtWork.Rows.Add(dr); } catch { }
                         }
 
@@ -224,8 +226,8 @@ namespace elements
                 {
                     DataRow dr = dtAssignments.NewRow();
 
-                    // appId is taken from the first selected app for every row.
-                    dr["appId"] = dtApplications.Rows[0]["id"].ToString();
+                    // appId is the app whose assignments gave this row.
+                    dr["appId"] = drWork["shelper_appid"].ToString();
 
                     if (drWork["target"].ToString() != "")
                     {

@@ -209,7 +209,7 @@ namespace elements
                 {
                     ""@odata.type"": ""#microsoft.graph.mobileAppDependency"",
                     ""targetId"": """ + lsRelatedAppId + @""",
-                    ""supersedenceType"": """ + lsType + @"""
+                    ""dependencyType"": """ + lsType + @"""
                 }
             ] 
             }";
