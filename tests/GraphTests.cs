@@ -86,6 +86,89 @@ namespace Tests
         }
 
         [Fact]
+        public void ListsAssignmentsOfADeploymentPerApp()
+        {
+            string groupId = (string)server.Add(Tenant, "groups", new JObject { ["displayName"] = "Ring 1" })["id"];
+            string[] appIds = new[] { "x64", "arm64" }.Select(n => (string)server.Add(Tenant, "deviceAppManagement/mobileApps", new JObject { ["displayName"] = "Tool " + n, ["notes"] = "release-9" })["id"]).ToArray();
+            foreach (string appId in appIds) graph.createGroupAssignment(appId, groupId, "required");
+
+            Assert.Equal(appIds, graph.getAssignedListAsTable("release-9", "").Rows.Cast<DataRow>().Select(r => (string)r["appId"]));
+        }
+
+        [Fact]
+        public void AddsListsAndRemovesGroupMembers()
+        {
+            string userId = (string)server.Add(Tenant, "users", new JObject { ["displayName"] = "Anna Berg", ["userPrincipalName"] = "anna@contoso.example" })["id"];
+            string groupId = (string)server.Add(Tenant, "groups", new JObject { ["displayName"] = "Ring 1" })["id"];
+
+            graph.addMember(groupId, userId);
+            Assert.Equal(userId, graph.getMembers(groupId).Rows.Cast<DataRow>().Single()["id"]);
+            Assert.True(graph.userIsInGroupName("anna@contoso.example", "Ring 1"));
+
+            graph.removeMember(groupId, userId);
+            Assert.False(graph.userIsInGroupId(userId, groupId));
+        }
+
+        [Fact]
+        public void FindsGroupAndUserByName()
+        {
+            server.Add(Tenant, "groups", new JObject { ["displayName"] = "Ring 1" });
+            string groupId = (string)server.Add(Tenant, "groups", new JObject { ["displayName"] = "Ring 2" })["id"];
+            string userId = (string)server.Add(Tenant, "users", new JObject { ["userPrincipalName"] = "anna@contoso.example", ["mail"] = "anna.berg@contoso.example" })["id"];
+
+            Assert.Equal(groupId, graph.groupGetByName("Ring 2").Rows.Cast<DataRow>().Single()["id"]);
+            Assert.Equal(userId, graph.userGetId("anna@contoso.example"));
+            Assert.Equal(userId, graph.getUsers("", "anna", false).Rows.Cast<DataRow>().Single()["id"]);
+        }
+
+        [Fact]
+        public void CreatesDependencyAndReadsItBack()
+        {
+            string appId = (string)server.Add(Tenant, "deviceAppManagement/mobileApps", new JObject { ["displayName"] = "Tool 2.0" })["id"];
+            string runtimeId = (string)server.Add(Tenant, "deviceAppManagement/mobileApps", new JObject { ["displayName"] = "Runtime 8" })["id"];
+
+            graph.createDependency(appId, runtimeId, "autoInstall");
+
+            DataRow relation = graph.getMobileAppRelationsships(appId).Rows.Cast<DataRow>().Single();
+            Assert.Equal(runtimeId, relation["targetId"]);
+            Assert.Equal("autoInstall", relation["dependencyType"]);
+        }
+
+        [Fact]
+        public void ReadsAppInstallStatusPerDevice()
+        {
+            string appId = (string)server.Add(Tenant, "deviceAppManagement/mobileApps", new JObject { ["displayName"] = "Tool 2.0" })["id"];
+            string deviceId = (string)server.Add(Tenant, "deviceManagement/managedDevices", new JObject { ["deviceName"] = "PC-0815", ["operatingSystem"] = "Windows" })["id"];
+            server.Add(Tenant, "deviceAppManagement/mobileApps/" + appId + "/deviceStatuses", new JObject { ["deviceId"] = deviceId, ["deviceName"] = "PC-0815", ["installState"] = "installed" });
+            DataTable devices = graph.getManagedDevices(true);
+
+            DataRow row = graph.getMobileAppsInstallStatus(appId, ref devices, false, true).Rows.Cast<DataRow>().Single();
+            Assert.Equal(deviceId, row["DeviceId"]);
+            Assert.Equal("installed", row["AppInstallState"]);
+        }
+
+        [Fact]
+        public void AddsAndRemovesAppCategories()
+        {
+            string appId = (string)server.Add(Tenant, "deviceAppManagement/mobileApps", new JObject { ["displayName"] = "Tool 2.0" })["id"];
+            string categoryId = (string)server.Add(Tenant, "deviceAppManagement/mobileAppCategories", new JObject { ["displayName"] = "Business" })["id"];
+            server.Add(Tenant, "deviceAppManagement/mobileAppCategories", new JObject { ["displayName"] = "Utilities" });
+
+            graph.addCategories(appId, categoryId);
+            Assert.Contains("Business", (string)graph.getMobileAppList(true).Select("id='" + appId + "'").Single()["categories"]);
+
+            graph.removeCategories(appId);
+            Assert.DoesNotContain("Business", (string)graph.getMobileAppList(true).Select("id='" + appId + "'").Single()["categories"]);
+        }
+
+        [Fact]
+        public void ListsEntraDevices()
+        {
+            server.Add(Tenant, "devices", new JObject { ["displayName"] = "PC-0815", ["operatingSystem"] = "Windows" });
+            Assert.Equal("Windows", graph.getDevices().Select("displayName='PC-0815'").Single()["operatingSystem"]);
+        }
+
+        [Fact]
         public void UploadsPkgAndCommitsItsContent()
         {
             string pkg = Path.Combine(dir, "tool.pkg");
