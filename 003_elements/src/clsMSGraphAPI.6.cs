@@ -249,8 +249,8 @@ namespace elements
                 {
                     try
                     {
-                        // When a page has no nextLink the previous value is kept, so the loop ends
-                        // only once a request for that link throws into the outer catch.
+                        // When a page has no nextLink the previous value is kept: an empty one
+                        // gives an empty result and ends the loop, a real one is requested again.
                         lsNextLink = result["@odata.nextLink"].ToString();
                     }
                     catch { }

@@ -93,7 +93,7 @@ namespace GraphServer
                     HttpListenerContext ctx;
                     try { ctx = listener.GetContext(); } catch { return; }
                     try { Handle(ctx); }
-                    catch (Exception ex) { Reply(ctx, 500, Error("InternalServerError", ex.Message)); }
+                    catch (Exception ex) { Reply(ctx, ex is ArgumentException ? 400 : 500, Error(ex is ArgumentException ? "BadRequest" : "InternalServerError", ex.Message)); }
                 }
             }) { IsBackground = true }.Start();
         }
@@ -197,7 +197,7 @@ namespace GraphServer
                 : owner.StartsWith("deviceappmanagement/mobileapps/") && nav == "categories" ? new[] { "deviceappmanagement/mobileappcategories" } : null;
             List<JObject> items = Items(tenant + "|" + collection);
             JObject item = isItem ? Find(tenant, collection, segs[segs.Count - 1]) : null;
-            if (refTargets != null || nav == "memberof" || nav == "relationships")
+            if (refTargets != null || (owner != null && (nav == "memberof" || nav == "relationships")))
             {
                 // Navigations computed from the store: references (group members, app
                 // categories), the groups an object is a direct member of, an app's relationships.
@@ -287,14 +287,14 @@ namespace GraphServer
 
         // The $filter forms "prop eq 'v'" and "startswith(prop,'v')", joined by "and"/"or" ("and"
         // binds first), in parentheses or not; strings compare ignoring case. And $search
-        // "prop:word" (quoted): a word of the property starts with word. Unreadable: an exception
-        // (answered 500, Graph answers 400).
+        // "prop:word" (quoted): a word of the property starts with word. Unreadable: 400.
         static Func<JObject, bool> Filter(Dictionary<string, string> query)
         {
             Func<JObject, string, string> value = (o, p) => ((string)o.GetValue(p, StringComparison.OrdinalIgnoreCase) ?? "").ToLowerInvariant();
             if (query.ContainsKey("search"))
             {
                 string[] search = query["search"].Trim('"').Split(new[] { ':' }, 2);
+                if (search.Length < 2) throw new ArgumentException("Invalid $search: " + query["search"]);
                 return o => value(o, search[0]).Split(' ', '.', '@', '_', '-').Any(w => w.StartsWith(search[1].Trim().ToLowerInvariant()));
             }
             if (!query.ContainsKey("filter") || query["filter"] == "") return o => true;
