@@ -1,5 +1,7 @@
 // The back end's example: calls public methods of the back end (namespace elements) from the
-// command line and prints what they return.
+// command line and prints what they return; a full type name (Deliveries.FastWrapper.Logic.clsConvertEngine.CreatePSScripts)
+// reaches the parts the back end references. An instance method runs on an instance built through
+// the class's own constructor, its parameters given their defaults or empty values.
 //   Example.exe Class.Method arg1 arg2 ... [-- Class.Method arg1 ...]
 // Arguments are converted to the parameter types (ref parameters take the given value and are
 // printed after the call). A clsDB parameter gets a connected clsDB built from the connection
@@ -50,19 +52,39 @@ namespace Example
         static object Run(string name, string[] args, DataTable previous)
         {
             int dot = name.LastIndexOf('.');
-            Type type = typeof(clsDB).Assembly.GetType("elements." + name.Substring(0, dot), true, true);
+            Type type = typeof(clsDB).Assembly.GetType("elements." + name.Substring(0, dot), false, true) ?? FullType(name.Substring(0, dot));
             foreach (MethodInfo method in type.GetMethods(BindingFlags.Public | BindingFlags.Static | BindingFlags.Instance))
             {
                 if (!method.Name.Equals(name.Substring(dot + 1), StringComparison.OrdinalIgnoreCase)) continue;
                 object[] values = Bind(method.GetParameters(), args, previous);
                 if (values == null) continue;
-                object target = method.IsStatic ? null : Activator.CreateInstance(type);
+                object target = method.IsStatic ? null : New(type);
                 object result = method.Invoke(target, values);
                 foreach (ParameterInfo p in method.GetParameters().Where(p => p.ParameterType.IsByRef))
                     Console.WriteLine(p.Name + " = " + values[p.Position]);
                 return result;
             }
             throw new ArgumentException("no public method " + name + " takes " + args.Length + " arguments");
+        }
+
+        // A type of the back end or of a part it references, by its full name.
+        static Type FullType(string name)
+        {
+            foreach (AssemblyName part in typeof(clsDB).Assembly.GetReferencedAssemblies())
+            {
+                Type type = Assembly.Load(part).GetType(name, false, true);
+                if (type != null) return type;
+            }
+            throw new TypeLoadException("no type elements." + name + " or " + name);
+        }
+
+        // An instance built through the class's own constructor, its parameters given their
+        // defaults or empty values (as new clsReport("") in the front end).
+        static object New(Type type)
+        {
+            ConstructorInfo ctor = type.GetConstructors().OrderBy(c => c.GetParameters().Length).First();
+            return ctor.Invoke(ctor.GetParameters().Select(p => p.IsOptional ? p.DefaultValue
+                : p.ParameterType == typeof(string) ? "" : p.ParameterType.IsValueType ? Activator.CreateInstance(p.ParameterType) : null).ToArray());
         }
 
         // The parameter values for the given arguments, or null when the count does not fit.
