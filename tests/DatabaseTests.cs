@@ -30,7 +30,7 @@ namespace Tests
         }
 
         [Fact]
-        public void FileActionQueueHandsACreatedJobOutOnce()
+        public void FileActionQueueHandsACreatedJobOutOnceAndResetsItWhenStuck()
         {
             Guid package = Guid.NewGuid();
             Db.Insert("ele_SyncElements", "sIdentifier", package, "sType", "msi");
@@ -44,6 +44,10 @@ namespace Tests
             Assert.True(second == null || second.PackageId != package);
             DataTable rows = Db.Query("SELECT [sStatus] FROM [ele_SyncElements_Action] WHERE [package_id]=@p0", package);
             Assert.Equal("running", Assert.Single(rows.Rows.Cast<DataRow>())["sStatus"]);
+            // a job claimed over 300 minutes ago goes back to todo
+            Db.Run("UPDATE [ele_SyncElements_Action] SET [dStart]=DATEADD(mi,-301,[dStart]) WHERE [package_id]=@p0", package);
+            clsFileAction.RescheduleStupidTasks(Db.ConnectionString);
+            Assert.Equal("todo", Db.Query("SELECT [sStatus] FROM [ele_SyncElements_Action] WHERE [package_id]=@p0", package).Rows[0]["sStatus"]);
         }
 
         [Fact]

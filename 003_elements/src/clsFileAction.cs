@@ -410,7 +410,7 @@ namespace elements
                                                 CommandText =
                                                 "UPDATE [ele_SyncElements_Action]\r\n" +
                                                "       SET [sStatus] = @sStatus\r\n" +
-                                               "          ,[dLastModifiedDate] = GETDATE(), [sComputerName]=@sComputerName \r\n" +
+                                               "          ,[dLastModifiedDate] = GETDATE(), [dStart] = GETDATE(), [sComputerName]=@sComputerName \r\n" +
                                                "     WHERE [table_id] = @table_id"
                                             };
 
