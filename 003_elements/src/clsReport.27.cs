@@ -42,6 +42,7 @@ namespace elements
             // is 2.
             int lnNoNumber = 1;
             int lnLastNumber = 1;
+            bool lbNoNumberFound = false;
             
             //make shure Pattern has ii numeric characters, iterate trough all clients and return the first PC name which not exists
             if (lsDigits!="")
@@ -150,10 +151,9 @@ namespace elements
                                     // the stored names are cased.
                                     if (loPCTable.Select("name='" + lsParts.Replace("0", "") + i.ToString(lcDigits1) + "'").Length == 0)
                                     {
-                                        // This is overwritten each time a free number is found, so
-                                        // after the loop it holds the highest free number seen,
-                                        // not the lowest.
-                                        lnNoNumber = i;
+                                        // The first free number is kept.
+                                        if (!lbNoNumberFound) lnNoNumber = i;
+                                        lbNoNumberFound = true;
                                     }
                                     else if (i > lnLastNumber)
                                     {
@@ -168,7 +168,8 @@ namespace elements
                                 // built from the other patterns may repeat the same number.
                                 if (loPCTable.Select("name='" + lsPattern.Replace("0", "") + i.ToString(lsDigits) + "'").Length == 0)
                                 {
-                                    lnNoNumber = i;
+                                    if (!lbNoNumberFound) lnNoNumber = i;
+                                    lbNoNumberFound = true;
                                 }
                                 else if (i > lnLastNumber)
                                 {
