@@ -111,20 +111,24 @@ namespace Tests
         }
 
         [Fact]
-        public void OrderReport_ChartCountsTheClientOrdersPerStatus()
+        public void OrderReport_ChartCountsTheClientOrdersPerStatusAndTheListTagsThem()
         {
             string map = MapPath(), client = Id(), other = Id(), building = Id(), testing = Id();
             Insert("obk_CodeOrderStatus", new { orderstatus_id = building, iOrder = 9101, sTitle = "Packaging running", iUserVisible = 1 });
             Insert("obk_CodeOrderStatus", new { orderstatus_id = testing, iOrder = 9102, sTitle = "Customer testing", iUserVisible = 1 });
             Insert("obk_SyncOrders", new { order_id = Id(), client_id = client, orderstatus_id = building, sManufacturer = "Acme", sProductName = "Tool" });
             Insert("obk_SyncOrders", new { order_id = Id(), client_id = client, orderstatus_id = building, sManufacturer = "Acme", sProductName = "Viewer" });
-            Insert("obk_SyncOrders", new { order_id = Id(), client_id = client, orderstatus_id = testing, sManufacturer = "Acme", sProductName = "Editor" });
+            Insert("obk_SyncOrders", new { order_id = Id(), client_id = client, orderstatus_id = testing, sManufacturer = "A&B", sProductName = "Editor" });
             Insert("obk_SyncOrders", new { order_id = Id(), client_id = client, orderstatus_id = testing, sManufacturer = "Acme", sProductName = "Printer Driver" });
             Insert("obk_SyncOrders", new { order_id = Id(), client_id = other, orderstatus_id = testing, sManufacturer = "Acme", sProductName = "Other" });
             DataTable dt = clsWebElements.reportOrdersGetDataOverviewChart(client, "orders", "status", "", "", false, "90", Conn, "english", App, map);
             string html = clsWebElements.reportOrdersGetHTMLOverviewChart(dt, "english", map);
             Assert.Contains("<td>2</td>" + Environment.NewLine + "<td>Packaging running</td>", html);
             Assert.Contains("<td>1</td>" + Environment.NewLine + "<td>Customer testing</td>", html);
+            // the list's hidden search tag stays markup, its values encoded
+            dt = clsWebElements.reportOrdersGetDataOverviewList(client, "orders", "status", "Customer testing", "", Conn, "english", App, map);
+            html = clsWebElements.reportOrdersGetHTMLOverviewList(dt, "english", map);
+            Assert.Contains("A&amp;B Editor<div style=\"display: none\" class=\"searchlisttag\">{ \"MainContent_txtSearchList\":\"A&amp;B Editor \" }</div>", html);
         }
 
         [Fact]

@@ -192,7 +192,7 @@ namespace elements
                 sbtemp.AppendLine("<td style='width: 36px;'><img src='" + WebUtility.HtmlEncode(loDataRow["shelper_online"].ToString().Replace("~/", "/fragments2/")) + "' /></td>");
 
                 //Reference Product
-                sbtemp.AppendLine("<td>" + WebUtility.HtmlEncode(loDataRow["shelper_manufacturer"].ToString()) + " " + WebUtility.HtmlEncode(loDataRow["shelper_product"].ToString()) + WebUtility.HtmlEncode(loDataRow["shelper_searchtag"].ToString()) + "</td>");
+                sbtemp.AppendLine("<td>" + WebUtility.HtmlEncode(loDataRow["shelper_manufacturer"].ToString()) + " " + WebUtility.HtmlEncode(loDataRow["shelper_product"].ToString()) + loDataRow["shelper_searchtag"].ToString() + "</td>");
 
 
                 //Owner

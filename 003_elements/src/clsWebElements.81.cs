@@ -544,7 +544,7 @@ namespace elements
                         }
                     }
 
-                    loRow["shelper_searchtag"] = "<div style=\"display: none\" class=\"searchlisttag\">{ \"MainContent_txtSearchList\":\"" + loRow["shelper_manufacturer"].ToString() + " " + loRow["shelper_product"].ToString() + " \" }</div>";
+                    loRow["shelper_searchtag"] = "<div style=\"display: none\" class=\"searchlisttag\">{ \"MainContent_txtSearchList\":\"" + HttpUtility.HtmlEncode(loRow["shelper_manufacturer"].ToString() + " " + loRow["shelper_product"].ToString()) + " \" }</div>";
                 }
             }
             catch
