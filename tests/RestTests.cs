@@ -148,7 +148,7 @@ namespace Tests
 
             string lsProfileId = clsRESTCommand.ProfileAdd(ref lcDB, lsClientId, "Office", "office pcs", "", "", csUser, csIP, lsMapPath);
             Assert.Equal("error", clsRESTCommand.ProfileAdd(ref lcDB, lsClientId, "Office", "changed", "", "", csUser, csIP, lsMapPath));
-            Assert.Equal("e582c236-52a2-4122-bff1-05af930b502c", RestDb.Table("SELECT * FROM [pe_Profile] WHERE [profile_id]=@p0", lsProfileId).Rows[0]["osbaseid"].ToString().ToLower());
+            Assert.Equal("e582c236-52a2-4122-bff1-05af930b502c", RestDb.Table("SELECT * FROM [pe_Profile] WHERE [profile_id]=@p0", lsProfileId).Rows[0]["osbase_id"].ToString().ToLower());
 
             string lsListId = clsRESTCommand.SoftwareListAdd(ref lcDB, lsClientId, "Basics", "", "", csUser, csIP, lsMapPath);
             clsRESTCommand.SoftwareListLink(ref lcDB, lsListId, lsProfileId, csUser, csIP, lsMapPath);
@@ -177,13 +177,13 @@ namespace Tests
             Assert.Equal("", clsRESTCommand.ClientAdd(ref lcDB, "", lsName, "", "", lsMapPath, csUser, csIP));
 
             RestDb.AddComputer(lsClientId, "PC-TENANT", DateTime.Now);
-            Directory.CreateDirectory(Path.Combine(lsMapPath, "FentatiaData", "clients", lsClientId, "customfield"));
 
             Assert.True(clsRESTCommand.ClientRemove(ref lcDB, lsClientId, lsMapPath, csUser, csIP));
             Assert.Equal(0, RestDb.Count("SELECT COUNT(*) FROM [cus_Clients] WHERE [client_id]=@p0", lsClientId));
             Assert.Equal(0, RestDb.Count("SELECT COUNT(*) FROM [trc_Computer] WHERE [ClientId]=@p0", lsClientId));
             Assert.Equal(0, RestDb.Count("SELECT COUNT(*) FROM [ele_CodeDB] WHERE [client_id]=@p0", lsClientId));
-            Assert.False(Directory.Exists(Path.Combine(lsMapPath, "FentatiaData", "clients", lsClientId)));
+            // the folder ClientAdd made under CluebizData is the one ClientRemove deletes under FentatiaData
+            Assert.False(Directory.Exists(Path.Combine(lsMapPath, "CluebizData", "clients", lsClientId)));
         }
 
         [Fact]

@@ -237,11 +237,11 @@ namespace elements
 
             // The base OS is first set to this fixed id and then replaced when the caller supplies
             // one.
-            lcDB.ExecuteCommand("UPDATE [pe_Profile] SET [osbaseid]='E582C236-52A2-4122-BFF1-05AF930B502C' WHERE [profile_id]='" + lsProfileId + "'");
+            lcDB.ExecuteCommand("UPDATE [pe_Profile] SET [osbase_id]='E582C236-52A2-4122-BFF1-05AF930B502C' WHERE [profile_id]='" + lsProfileId + "'");
 
             if (lsOSBaseId != "")
             {
-                lcDB.ExecuteCommand("UPDATE [pe_Profile] SET [osbaseid]='" + EscapeSqlLiteral(lsOSBaseId) + "' WHERE [profile_id]='" + lsProfileId + "'");
+                lcDB.ExecuteCommand("UPDATE [pe_Profile] SET [osbase_id]='" + EscapeSqlLiteral(lsOSBaseId) + "' WHERE [profile_id]='" + lsProfileId + "'");
             }
 
             // Log action
