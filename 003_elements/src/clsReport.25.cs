@@ -517,6 +517,7 @@ namespace elements
 
             // new data table to hold the result
             ldtSoftware.Columns.Add("Manufacturer", typeof(string));
+            ldtSoftware.Columns.Add("ManufacturerTitle", typeof(string));
             ldtSoftware.Columns.Add("Count", typeof(long));             
             ldtSoftware.Columns.Add("Type", typeof(string));
             ldtSoftware.Columns.Add("ImageUrl", typeof(string));
@@ -535,6 +536,7 @@ namespace elements
                     // set the manual install image url
                     item["imageurl"] = "~/Content/images/packagetype074f1e15-eb41-4994-8f78-70e7e0578a2b.svg";
                     item["Manufacturer"] = ldrManustring["ManufacturerTitle"].ToString();
+                    item["ManufacturerTitle"] = ldrManustring["ManufacturerTitle"].ToString();
                     item["Type"] = "Manual";
 
 
