@@ -56,6 +56,43 @@ namespace Tests
         }
 
         [Fact]
+        public void ExportTracesNGSoftwareListsInstalledManualSoftware()
+        {
+            string lsClientId = RestDb.AddClient("ng export " + Guid.NewGuid());
+            string lsComputerId = RestDb.AddComputer(lsClientId, "PC-NG", DateTime.Now);
+            string lsManufacturer = "Maker " + Guid.NewGuid().ToString("N");
+            clsDB lcDB = RestDb.Open();
+            string lsDeployId = clsRESTCommand.CreateManualSoftware(ref lcDB, lsClientId, lsManufacturer, "Tool", "1.0", "", "", "", "127.0.0.1", RestDb.MapPath());
+            lcDB.Connected = false;
+            string lsArchitectureId = "cb0cdbc3-c691-4374-b221-729c90461821";
+            if (RestDb.Count("SELECT COUNT(*) FROM [pe_Architecture] WHERE [ArchitectureID]=@p0", lsArchitectureId) == 0)
+                RestDb.Exec("INSERT INTO [pe_Architecture] ([ArchitectureID], [Title]) VALUES (@p0, 'x64')", lsArchitectureId);
+            RestDb.Exec("INSERT INTO [trc_cached_InstalledSoftware] ([table_id], [ComputerId], [ClientId], [DeployId]) VALUES (@p0, @p1, @p2, @p3)", Guid.NewGuid().ToString(), lsComputerId, lsClientId, lsDeployId);
+
+            byte[] loBytes = new clsReport("").ExportTracesNGSoftware(RestDb.ConnectionString, lsClientId);
+
+            using (ExcelPackage loPackage = new ExcelPackage(new MemoryStream(loBytes)))
+            {
+                ExcelWorksheet loSheet = loPackage.Workbook.Worksheets["Content"];
+                Assert.Equal(2, loSheet.Dimension.End.Row);
+                Assert.Equal("Managed", loSheet.Cells[2, 1].Text);
+                Assert.Equal(lsManufacturer, loSheet.Cells[2, 2].Text);
+                Assert.Equal("Tool", loSheet.Cells[2, 3].Text);
+                Assert.Equal("1", loSheet.Cells[2, 5].Text);
+            }
+        }
+
+        [Fact]
+        public void GetNextFreePCNameFillsTheFirstGap()
+        {
+            string lsClientId = RestDb.AddClient("pc names " + Guid.NewGuid());
+            foreach (string lsName in new[] { "BETA-001", "BETA-002", "BETA-004" })
+                RestDb.AddComputer(lsClientId, lsName, DateTime.Now);
+
+            Assert.Equal("BETA-003", new clsReport("").GetNextFreePCName(RestDb.ConnectionString, lsClientId, "BETA-000", "BETA-000", true, false));
+        }
+
+        [Fact]
         public void GetFeaturesRendersTheFeatureTreeAsHtml()
         {
             string lsPackageId = Guid.NewGuid().ToString();
