@@ -33,8 +33,12 @@ namespace Tests
             ClueLog.config(maxfilesize: 0, maxfilecount: 3);
             try
             {
+                // another file's lines between (as db.log's between a job's) reopen the writer
                 for (int i = 1; i <= 4; i++)
+                {
                     ClueLog.log("line " + i, ClueLogLevel._2_INFO, file);
+                    ClueLog.log("between", ClueLogLevel._2_INFO, Path.Combine(dir, "db.log"));
+                }
             }
             finally { ClueLog.config(maxfilesize: 10, maxfilecount: 20); }
             ClueLog.log("flush", ClueLogLevel._2_INFO, Path.Combine(Path.GetTempPath(), "other.log"));

@@ -118,10 +118,10 @@ namespace WelraNex
                         myStreamWriter = openStreamWriter(logfile);
                     }
 
-                    // Rotation is checked against the writer's position before this line is
+                    // Rotation is checked against the file's length before this line is
                     // written, so a file can exceed the limit by one line. maxfilesize is in
                     // megabytes, e.g. 10 gives 10485760 bytes.
-                    if(myStreamWriter.BaseStream.Position > mySettings.maxfilesize * 1024*1024) {
+                    if(myStreamWriter.BaseStream.Length > mySettings.maxfilesize * 1024*1024) {
                         makeNewlogFile(logfile);
                     }
 
