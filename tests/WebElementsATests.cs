@@ -326,6 +326,7 @@ namespace Tests
             Assert.Contains("01.03.2025", html);
             // the hidden sort tag orders the list by the last change
             Assert.Contains("'lastchange':'2025-03-01T09:30:00'", html);
+            Assert.Contains("In progress", html);
         }
 
         [Fact]
