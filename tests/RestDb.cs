@@ -60,7 +60,15 @@ namespace Tests
         {
             string lsMapPath = Path.Combine(Path.GetTempPath(), "resttest_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(lsMapPath);
+            LinkDataRoots(lsMapPath);
             return lsMapPath;
+        }
+
+        // The site serves FentatiaData and CluebizData from one folder: CluebizData links to FentatiaData.
+        public static void LinkDataRoots(string lsMapPath)
+        {
+            Directory.CreateDirectory(Path.Combine(lsMapPath, "FentatiaData"));
+            System.Diagnostics.Process.Start("ln", "-s FentatiaData \"" + Path.Combine(lsMapPath, "CluebizData") + "\"").WaitForExit();
         }
     }
 }

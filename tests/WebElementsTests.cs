@@ -46,6 +46,7 @@ namespace Tests
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
                 File.Copy(file, target);
             }
+            RestDb.LinkDataRoots(map);
             return map;
         }
 
