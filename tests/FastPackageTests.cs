@@ -111,12 +111,14 @@ namespace Tests
 
             Assert.NotNull(loDeploy.SelectSingleNode("/deploy/install/tasks/execute[@path='powershell']/parameters/parameter[.='-File \".\\installppkg.ps1\"']"));
             Assert.True(File.Exists(loWork.FinalZip("settings.ppkg")));
+            Assert.Contains("Add-ProvisioningPackage", File.ReadAllText(loWork.FinalZip("installppkg.ps1")));
+            Assert.Contains("Remove-ProvisioningPackage", File.ReadAllText(loWork.FinalZip("uninstallppkg.ps1")));
         }
 
         [Fact]
         public void PortableZipIsExpandedIntoTheInstallFolder()
         {
-            WorkFolder loWork = new WorkFolder("portable", "MainInstallExe", "tool.exe", "MainInstallFolderx64", @"%ProgramFiles%\Acme Tool");
+            WorkFolder loWork = new WorkFolder("portable", "MainInstallFolderx64", @"%ProgramFiles%\Acme Tool");
             using (MemoryStream loStream = new MemoryStream())
             {
                 using (Ionic.Zip.ZipFile loZip = new Ionic.Zip.ZipFile())
@@ -128,7 +130,7 @@ namespace Tests
             }
             XmlDocument loDeploy = loWork.Generate();
 
-            Assert.Equal(@"%ProgramFiles%\Acme Tool", Attr(loDeploy, "/deploy/install/tasks/expandfolder", "destination"));
+            Assert.Equal(@"%ProgramFiles%\Acme Tool\", Attr(loDeploy, "/deploy/install/tasks/expandfolder", "destination"));
             Assert.True(File.Exists(loWork.FinalZip("tool.zip")));
         }
 
@@ -181,6 +183,7 @@ namespace Tests
 
             Assert.NotNull(loDeploy.SelectSingleNode("/deploy/install/tasks/execute[@path='powershell']/parameters/parameter[.='-File \".\\installmsix.ps1\"']"));
             Assert.True(File.Exists(loWork.FinalZip("app.msix")));
+            Assert.Contains("Add-AppProvisionedPackage", File.ReadAllText(loWork.FinalZip("installmsix.ps1")));
         }
 
         [Fact]
@@ -245,6 +248,79 @@ namespace Tests
             Assert.Equal("Tool", Text(loDeploy, "/deploy/metadata/productname"));
             Assert.Contains("OfficeClientEdition", File.ReadAllText(loWork.FinalZip("configuration.xml")));
             Assert.True(File.Exists(loWork.FinalZip("setup.exe")));
+        }
+
+        [Fact]
+        public void WlanProfileIsAddedFromTheUploadedFile()
+        {
+            WorkFolder loWork = new WorkFolder("wlan", "UploadParameter0", "Office");
+            loWork.Upload("office-wifi.xml", "<WLANProfile><name>Office</name></WLANProfile>");
+            XmlDocument loDeploy = loWork.Generate();
+
+            Assert.Equal("wlan add profile \"office-wifi.xml\" user=all", Text(loDeploy, "/deploy/install/tasks/execute[@path='netsh.exe']/parameters/parameter"));
+            Assert.Equal("wlan delete profile name=\"Office\"", Text(loDeploy, "/deploy/uninstall/tasks/execute[@path='netsh.exe']/parameters/parameter"));
+            Assert.True(File.Exists(loWork.FinalZip("office-wifi.xml")));
+        }
+
+        [Fact]
+        public void VsixIsStagedAndInstalledPerUser()
+        {
+            WorkFolder loWork = new WorkFolder("vsix", "UploadParameter0", "acme.tool");
+            loWork.Upload("acme-tool-2.1.0.vsix", "vsix");
+            XmlDocument loDeploy = loWork.Generate();
+
+            Assert.Equal(@"%ProgramData%\vsix\acme.tool\extension.vsix", Attr(loDeploy, "/deploy/install/tasks/copyfile[@source='extension.vsix']", "destination"));
+            Assert.Equal("--install-extension", Text(loDeploy, "/deploy/userinstall/tasks/execute/parameters/parameter[1]"));
+            Assert.Equal("vsix", File.ReadAllText(loWork.FinalZip("extension.vsix")));
+        }
+
+        [Fact]
+        public void UninstallSoftwareRemovesTheGivenProducts()
+        {
+            WorkFolder loWork = new WorkFolder("uninstallsoftware", "UploadParameter0", "Acme Tool", "UploadParameter2", "{11111111-2222-3333-4444-555555555555}");
+            XmlDocument loDeploy = loWork.Generate();
+
+            Assert.Equal("Acme Tool", Attr(loDeploy, "/deploy/install/tasks/removeexistingsoftware[@uninstalltype='displayname']", "value"));
+            Assert.Equal("{11111111-2222-3333-4444-555555555555}", Attr(loDeploy, "/deploy/install/tasks/removeexistingsoftware[@uninstalltype='productcode']", "value"));
+            Assert.True(File.Exists(loWork.FinalZip("deliveries_setup.exe")));
+        }
+
+        [Fact]
+        public void AiPromptPackageTakesTheTasksTheServiceWrites()
+        {
+            WorkFolder loWork = new WorkFolder("aiprompt", "UploadParameter0", @"copy the manual: <deploy><install><tasks><copyfile source=""manual.pdf"" destination=""%ProgramFiles%\Acme\manual.pdf"" /></tasks></install><uninstall><tasks><removefolder path=""%ProgramFiles%\Acme"" /></tasks></uninstall></deploy>");
+            loWork.Upload("manual.pdf", "pdf");
+            XmlDocument loDeploy = loWork.Generate();
+
+            Assert.Equal("Tool", Text(loDeploy, "/deploy/metadata/productname"));
+            Assert.Equal(@"%ProgramFiles%\Acme\manual.pdf", Attr(loDeploy, "/deploy/install/tasks/copyfile", "destination"));
+            Assert.NotNull(loDeploy.SelectSingleNode("/deploy/uninstall/tasks/removefolder"));
+            Assert.True(File.Exists(loWork.FinalZip("manual.pdf")));
+        }
+
+        [Fact]
+        public void MacPackageComesWithItsBuildKit()
+        {
+            WorkFolder loWork = new WorkFolder("macos", "UninstallKey", "com.acme.tool");
+            File.WriteAllText(loWork.MapPath + "/content/files/deliveries_setup_core.zip", "core");
+            loWork.Upload("Tool.pkg", "pkg");
+            XmlDocument loDeploy = loWork.Generate();
+
+            Assert.Equal("-pkg \"Tool.pkg\" -target / -verbose", Text(loDeploy, "/deploy/install/tasks/execute[@path='installer']/parameters/parameter"));
+            Assert.Contains("pkgbuild --install-location", File.ReadAllText(loWork.FinalZip("create")));
+            Assert.Contains("com.acme.tool", File.ReadAllText(loWork.FinalZip("dist.xml")));
+            Assert.True(File.Exists(loWork.FinalZip("package/Tool.pkg")));
+        }
+
+        [Fact]
+        public void MacPortableAppIsUnpackedIntoApplications()
+        {
+            WorkFolder loWork = new WorkFolder("macosportable");
+            loWork.Upload("Tool.app.zip", "zip");
+            XmlDocument loDeploy = loWork.Generate();
+
+            Assert.Equal("-xf \"Tool.app.zip\" -C \"/Applications\"", Text(loDeploy, "/deploy/install/tasks/execute[@path='tar']/parameters/parameter"));
+            Assert.True(File.Exists(loWork.FinalZip("Tool.app.zip")));
         }
 
         [Fact]

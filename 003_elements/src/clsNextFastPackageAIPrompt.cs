@@ -353,12 +353,12 @@ namespace elements
                 string lsuserinstallsection = lofunc.FindBetween(this.DeployAsString, "<userinstall>", "</userinstall>");
 
                 // Takes the key name between the Uninstall path and the closing quote of the
-                // attribute, for example abc from Uninstall\abc" name=. Every occurrence in the
-                // install and uninstall sections is then renamed to UninstallKey.
+                // attribute, for example abc from Uninstall\abc" name=. When one is found, every
+                // occurrence in the install and uninstall sections is renamed to UninstallKey.
                 string lsoldkey = lofunc.FindBetween(lsinstallsection, @"\Windows\CurrentVersion\Uninstall\", "\" ");
 
-                lsinstallsection = lsinstallsection.Replace(lsoldkey, EscapeXml(this.UninstallKey));
-                lsuninstallsection = lsuninstallsection.Replace(lsoldkey, EscapeXml(this.UninstallKey));
+                if (lsoldkey != "") lsinstallsection = lsinstallsection.Replace(lsoldkey, EscapeXml(this.UninstallKey));
+                if (lsoldkey != "") lsuninstallsection = lsuninstallsection.Replace(lsoldkey, EscapeXml(this.UninstallKey));
                 // Emitted delregkey tasks are renamed to removeregkey, the element this schema
                 // uses for deleting keys.
                 lsinstallsection = lsinstallsection.Replace("<delregkey", "<removeregkey");

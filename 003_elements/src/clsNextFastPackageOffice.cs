@@ -586,12 +586,12 @@ namespace elements
                         if (file.Name.ToLower() == sMainExe.ToLower())
                         {
                             writeToLogFile("found target file " + file.Name.ToLower());
-                            // Substring(FinalZipPath.Length - 1) keeps one character before the
-                            // cut so the relative part starts at the path's last character; the
-                            // result is joined with a backslash, and doubled separators are
-                            // collapsed later where the path is reused.
-                            sFolderX86 = this.MainInstallFolderx64 + "\\" + ZlpPathHelper.GetDirectory(file.FullName).Substring(FinalZipPath.Length - 1);
-                            sFolderX64_ = this.MainInstallFolderx64 + "\\" + ZlpPathHelper.GetDirectory(file.FullName).Substring(FinalZipPath.Length - 1);
+                            // Substring(FinalZipPath.Length) keeps the folder's part below
+                            // FinalZipPath (empty for a file at the top); the result is joined
+                            // with a backslash, and doubled separators are collapsed later where
+                            // the path is reused.
+                            sFolderX86 = this.MainInstallFolderx64 + "\\" + ZlpPathHelper.GetDirectory(file.FullName).Substring(FinalZipPath.Length);
+                            sFolderX64_ = this.MainInstallFolderx64 + "\\" + ZlpPathHelper.GetDirectory(file.FullName).Substring(FinalZipPath.Length);
                         }
                     }
                 }

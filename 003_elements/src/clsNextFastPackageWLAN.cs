@@ -83,9 +83,9 @@ namespace elements
             // for text.
             sbXML.AppendLine("<!-- " + XmlComment(this.UploadParameter0) + " -->");
 
-            // The install step reads the file name wlanprofile.xml, not the uploaded file name, so
-            // the package must carry the profile under that name.
-            string lsInsertCommand =  "wlan add profile wlanprofile.xml user=all";
+            // The install step reads the uploaded profile, which the package carries under its
+            // uploaded file name.
+            string lsInsertCommand =  "wlan add profile \"" + XmlText(System.IO.Path.GetFileName(this.UploadedMainFile)) + "\" user=all";
             sbXML.AppendLine("        <execute path=\"netsh.exe\">");
             sbXML.AppendLine("         <parameters>");
             sbXML.AppendLine("           <parameter>" + lsInsertCommand + "</parameter>");

@@ -120,6 +120,33 @@ namespace elements
                     lcRestCommandPackage = new clsNextFastPackageOffice();
 
                     break;
+                case clsNextFastPackage.SelectedSubTypeEnum.wlan:
+                    lcRestCommandPackage = new clsNextFastPackageWLAN();
+                    break;
+                case clsNextFastPackage.SelectedSubTypeEnum.vsix:
+                    lcRestCommandPackage = new clsNextFastPackageVSIX();
+                    break;
+                case clsNextFastPackage.SelectedSubTypeEnum.uninstallsoftware:
+                    lcRestCommandPackage = new clsNextFastPackageUninstallSoftware();
+                    break;
+                case clsNextFastPackage.SelectedSubTypeEnum.aiprompt:
+                    lcRestCommandPackage = new clsNextFastPackageAIPrompt();
+                    break;
+                case clsNextFastPackage.SelectedSubTypeEnum.applocker:
+                    lcRestCommandPackage = new clsNextFastPackageAppLocker();
+                    break;
+                case clsNextFastPackage.SelectedSubTypeEnum.appmasking:
+                    lcRestCommandPackage = new clsNextFastPackageAppMasking();
+                    break;
+                case clsNextFastPackage.SelectedSubTypeEnum.macos:
+                    lcRestCommandPackage = new clsNextFastPackageMacOS();
+                    break;
+                case clsNextFastPackage.SelectedSubTypeEnum.macosportable:
+                    lcRestCommandPackage = new clsNextFastPackageMacOSPortable();
+                    break;
+                case clsNextFastPackage.SelectedSubTypeEnum.msstorexp:
+                    lcRestCommandPackage = new clsNextFastPackageMSStoreXP();
+                    break;
             }
 
             // The tool and template paths all sit under content\bin or content\files of the map
@@ -733,6 +760,17 @@ namespace elements
 
             writeToLogFile("saving1 to " + lsOutputFileName);
 
+            try
+            {
+                // The scripts that the deploy.xml runs (installppkg.ps1, installmsix.ps1, ...) are
+                // written next to it; a failure is only logged, as for SaveToFile.
+                lcRestCommandPackage.GetAdditionalScripts(lcRestCommandPackage.FinalZipPath);
+            }
+            catch (Exception ex)
+            {
+                writeToLogFile("error while getting additional scripts " + ex.Message);
+            }
+
 
             writeToLogFile("creating xml " + lcRestCommandPackage.ReleaseName);
 
@@ -925,10 +963,10 @@ namespace elements
 
         private static bool IsPathWithinFolder(string lsPath, string lsFolder)
         {
-            // Both paths are made absolute, and the folder gets exactly one trailing backslash, so
-            // ".." segments are resolved first. A sibling such as "solution2" does not match the
-            // folder "solution". The check ignores case.
-            string lsFullFolder = System.IO.Path.GetFullPath(lsFolder).TrimEnd('\\', '/') + "\\";
+            // Both paths are made absolute, and the folder gets exactly one trailing separator of
+            // the platform, so ".." segments are resolved first. A sibling such as "solution2" does
+            // not match the folder "solution". The check ignores case.
+            string lsFullFolder = System.IO.Path.GetFullPath(lsFolder).TrimEnd('\\', '/') + System.IO.Path.DirectorySeparatorChar;
             string lsFullPath = System.IO.Path.GetFullPath(lsPath);
             return lsFullPath.StartsWith(lsFullFolder, StringComparison.OrdinalIgnoreCase);
         }
