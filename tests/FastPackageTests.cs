@@ -324,6 +324,43 @@ namespace Tests
         }
 
         [Fact]
+        public void StoreCatalogPortableIsCopiedWithAShortcut()
+        {
+            WorkFolder loWork = new WorkFolder("msstorexp", "Manufacturer", "Acme", "UploadParameter1", "Acme.Tool");
+            File.WriteAllText(loWork.MapPath + "/content/winget.xml", "<winget><manifest><packageidentifier>Acme.Tool</packageidentifier><installertypex64>portable</installertypex64></manifest></winget>");
+            loWork.Upload("tool.exe", "MZ");
+            XmlDocument loDeploy = loWork.Generate();
+
+            Assert.Equal(@"%ProgramFiles%\Acme\Tool\tool.exe", Attr(loDeploy, "/deploy/install/tasks/copyfile[@source='tool.exe']", "destination"));
+            Assert.Equal(@"%ProgramFiles%\Acme\Tool\tool.exe", Attr(loDeploy, "/deploy/install/tasks/addshortcut", "destination"));
+            Assert.True(File.Exists(loWork.FinalZip("tool.exe")));
+        }
+
+        [Fact]
+        public void AppLockerPackageIsDetectedByItsUninstallKey()
+        {
+            WorkFolder loWork = new WorkFolder("applocker", "UninstallKey", "{11111111-2222-3333-4444-555555555555}");
+            XmlDocument loDeploy = loWork.Generate();
+
+            Assert.Equal("applocker", Text(loDeploy, "/deploy/metadata/type"));
+            Assert.Equal("Acme Tool", Attr(loDeploy, @"/deploy/install/tasks/addregkey[@path='HKLM\Software\Microsoft\Windows\CurrentVersion\Uninstall\{11111111-2222-3333-4444-555555555555}'][@name='DisplayName']", "value"));
+        }
+
+        [Fact]
+        public void PublicSolutionGivesTheSectionsAndFiles()
+        {
+            WorkFolder loWork = new WorkFolder("appmasking", "PublicFamilyId", "acme-tool");
+            Directory.CreateDirectory(loWork.Root + "/publicsolution");
+            string lsEmpty = "<uninstallsection /><repairsection /><initializesection /><userinstallsection /><useruninstallsection /><userrepairsection /><userinitializesection /><maininstallfolderx86 /><maininstallfolderx64 /><maininstallexe />";
+            File.WriteAllText(loWork.Root + "/publicsolution/acme-tool.rootsolution", "<solution><family><installsection>&lt;addfolder path=\"%ProgramFiles%\\Acme\" /&gt;</installsection>" + lsEmpty
+                + "</family><familymeta><name>a</name></familymeta><msisteps><order>1</order></msisteps><files><name>readme.txt</name><id>1</id><filesource>text</filesource><data>hello</data></files></solution>");
+            XmlDocument loDeploy = loWork.Generate();
+
+            Assert.Equal(@"%ProgramFiles%\Acme", Attr(loDeploy, "/deploy/install/tasks/addfolder", "path"));
+            Assert.Equal("hello", File.ReadAllText(loWork.FinalZip("readme.txt")));
+        }
+
+        [Fact]
         public void CustomDownloadNameResolvesTheNamingVariables()
         {
             clsNextFastPackage loPackage = new clsNextFastPackage();
