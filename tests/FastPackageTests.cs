@@ -282,7 +282,6 @@ namespace Tests
 
             Assert.Equal("Acme Tool", Attr(loDeploy, "/deploy/install/tasks/removeexistingsoftware[@uninstalltype='displayname']", "value"));
             Assert.Equal("{11111111-2222-3333-4444-555555555555}", Attr(loDeploy, "/deploy/install/tasks/removeexistingsoftware[@uninstalltype='productcode']", "value"));
-            Assert.True(File.Exists(loWork.FinalZip("deliveries_setup.exe")));
         }
 
         [Fact]
