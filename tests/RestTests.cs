@@ -260,6 +260,10 @@ namespace Tests
                 RestDb.SetMeta("obk_Clients_Meta", lsClientId, "SMTPGeneralEMail", "orders@example.com");
                 string lsOrderId = Guid.NewGuid().ToString();
                 string lsStatusId = Guid.NewGuid().ToString();
+                // a workflow event on the new status, for an order whose events are not mailed here
+                RestDb.SetMeta("obk_Clients_Meta", lsClientId, "meta1", "team@example.com");
+                RestDb.SetMeta("obk_Clients_Meta", lsClientId, "metv1", lsStatusId);
+                RestDb.Exec("INSERT INTO [obk_CustomFieldContent] ([table_id], [order_id], [customfield_id], [sValue]) VALUES (@p0, @p1, '88888888-0000-0000-0000-000000009510', 'customer')", Guid.NewGuid().ToString(), lsOrderId);
                 RestDb.Exec("INSERT INTO [obk_SyncOrders] ([order_id], [client_id], [sManufacturer], [sProductName], [sVersion], [iDeleted]) VALUES (@p0, @p1, 'Mojang', 'Minecraft', '3.7', 0)", lsOrderId, lsClientId);
                 string lsMapPath = RestDb.MapPath();
                 Directory.CreateDirectory(Path.Combine(lsMapPath, "content"));

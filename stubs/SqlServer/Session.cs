@@ -154,7 +154,9 @@ namespace SqlServerStandIn
                     Console.Error.WriteLine("error " + se.Number + ": " + se.Message + "\n  in: " + TSql.Emit(stmts[i]));
                     errors++;
                     w.Message(true, se.Number, 16, se.Message);
-                    if (!keepGoing) { w.Done(tok, TdsWriter.DoneError | (rpc ? TdsWriter.DoneMore : 0), 0); break; }
+                    // the batch ends here; SQL Server runs none of a batch that fails to compile, so
+                    // the SET FMTONLY/NO_BROWSETABLE ON before the failed statement do not outlast it
+                    if (!keepGoing) { fmtOnly = browse = false; w.Done(tok, TdsWriter.DoneError | (rpc ? TdsWriter.DoneMore : 0), 0); break; }
                 }
             }
             if (rpc) { w.B(0x79); w.U32(errors > 0 ? 1 : 0); w.Done(0xFE, errors > 0 ? TdsWriter.DoneError : 0, 0); }
