@@ -194,6 +194,7 @@ namespace SqlServerStandIn
                 if (Trace) Console.Error.WriteLine("  -> " + tr.Sql[i]);
                 long n = Query(tr.Sql[i], prms, out var cols, out var rows, tr.SelectItems);
                 if (tr.Compound && cols != null) foreach (var c in cols) c.Key = false;
+                if (browse && cols != null) HiddenKeys(tr.Tables, cols);
                 if (tr.OuterTables != null && cols != null)
                     foreach (var c in cols) if (c.TableNo > 0 && (tr.OuterTables.Contains("*") || tr.OuterTables.Contains(tableNames[c.TableNo - 1]))) c.Nullable = true;
                 if (cols != null)
@@ -212,6 +213,22 @@ namespace SqlServerStandIn
         }
 
         List<string> tableNames = new List<string>();
+
+        /// <summary>In browse mode SQL Server adds the key columns of each table in FROM that the select
+        /// list lacks as hidden columns, and FillSchema then sets no key when such a column is of the table
+        /// of the first key column or when the key columns shown come from more than one table.</summary>
+        void HiddenKeys(List<string> tables, List<Column> cols)
+        {
+            var names = tableNames;
+            var shown = cols.Where(c => c.Key).Select(c => names[c.TableNo - 1]).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            foreach (var table in shown.Count == 0 ? new List<string>() : tables)
+            {
+                Query("SELECT name FROM pragma_table_info(@t) WHERE pk > 0", new Dictionary<string, object> { ["@t"] = table }, out _, out var keys);
+                bool hidden = keys.Any(k => !cols.Any(c => c.Key && names[c.TableNo - 1].Equals(table, StringComparison.OrdinalIgnoreCase) && c.BaseColumn.Equals((string)k[0], StringComparison.OrdinalIgnoreCase)));
+                if (hidden && (shown.Count > 1 || shown[0].Equals(table, StringComparison.OrdinalIgnoreCase))) foreach (var c in cols) c.Key = false;
+            }
+            tableNames = names;
+        }
 
         void Exec(string sql) => Query(sql, null, out _, out _);
 

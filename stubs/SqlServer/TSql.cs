@@ -274,6 +274,7 @@ namespace SqlServerStandIn
             public List<List<Tok>> SelectItems; // the select list of the outer SELECT, for result typing
             public bool Compound;      // UNION/EXCEPT/INTERSECT
             public HashSet<string> OuterTables; // tables on the NULL side of an outer join ("*": all), whose columns are nullable
+            public List<string> Tables = new List<string>(); // the base tables named in the outer FROM clause
         }
 
         /// <summary>Translates one T-SQL statement (already split) into SQLite statements.</summary>
@@ -313,6 +314,13 @@ namespace SqlServerStandIn
                     var side = t[j - 1].Is("OUTER") ? t[j - 2] : t[j - 1];
                     if (side.Is("LEFT")) (r.OuterTables = r.OuterTables ?? new HashSet<string>(StringComparer.OrdinalIgnoreCase)).Add(t[j + 1].T);
                     else if (side.Is("RIGHT") || side.Is("FULL")) (r.OuterTables = r.OuterTables ?? new HashSet<string>(StringComparer.OrdinalIgnoreCase)).Add("*");
+                }
+                for (int j = 1, dj = 0, from = 0; j + 1 < t.Count; j++)
+                {
+                    if (t[j].Is("(")) dj++; else if (t[j].Is(")")) dj--;
+                    if (dj != 0) continue;
+                    if (t[j].Is("FROM")) from = 1; else if (t[j].Is("WHERE") || t[j].Is("GROUP") || t[j].Is("ORDER") || t[j].Is("UNION") || t[j].Is("LIMIT")) from = 0;
+                    if (from > 0 && (t[j].Is("FROM") || t[j].Is("JOIN") || t[j].Is(",")) && (t[j + 1].K == TK.Word || t[j + 1].K == TK.QName)) r.Tables.Add(t[j + 1].T);
                 }
             }
             else if (delTop)
