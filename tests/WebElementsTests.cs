@@ -155,6 +155,13 @@ namespace Tests
             string html = clsWebElements.printerGetHTMLComputerChilds(dt, client, "english", App, map);
             Assert.Contains("Floor 2 color", html);
             Assert.Contains("tick-button-green.svg", dt.Rows[0]["shelper_default"].ToString());
+            // the computer list beside them: computers not deleted, each with its printer count
+            Insert("trc_Computer", new { Id = computer, ClientId = client, Name = "PC-PRINT", Deleted = false });
+            Insert("trc_Computer", new { Id = Id(), ClientId = client, Name = "PC-GONE", Deleted = true });
+            html = clsWebElements.printerGetHTMLComputers(clsWebElements.printerGetDataComputers(client, "english", Conn, App, map), computer, client, "english", App, map);
+            Assert.Contains("PC-PRINT", html);
+            Assert.Contains("<td style='width: 36px;'>1</td>", html);
+            Assert.DoesNotContain("PC-GONE", html);
         }
 
         [Fact]

@@ -82,7 +82,7 @@ CREATE TABLE [trc_Computer] (
     [LastPingDate] datetime NULL,
     [IPAddress] nvarchar(100) NULL,
     [Online] int NULL,
-    [Deleted] int NULL,
+    [Deleted] bit NULL,
     [OperatingSystem] nvarchar(255) NULL,
     [ExactOS] nvarchar(255) NULL,
     [Architecture] nvarchar(50) NULL,
@@ -598,7 +598,7 @@ CREATE TABLE [trc_wu_UpdateCategory] (
     [CategoryID] uniqueidentifier NULL
 );
 ALTER TABLE [trc_wu_ComputerUpdates] ADD [UpdateID] uniqueidentifier NULL;
-ALTER TABLE [trc_wu_ComputerUpdates] ADD [IsInstalled] int NULL;
+ALTER TABLE [trc_wu_ComputerUpdates] ADD [IsInstalled] bit NULL;
 ALTER TABLE [trc_wu_ComputerUpdates] ADD [Timestamp] datetime NULL;
 ALTER TABLE [trc_wu_CustomerUpdates] ADD [UpdateId] uniqueidentifier NULL;
 ALTER TABLE [trc_Computer] ADD [OsLanguage] nvarchar(50) NULL;

@@ -206,6 +206,16 @@ namespace SqlServerStandIn
             for (int i = 0; i < t.Count; i++)
                 if (t[i].K == TK.Str && DateLit.IsMatch(t[i].T) && ((i > 0 && Rel(t[i - 1])) || (i + 1 < t.Count && Rel(t[i + 1]))) && TryDate(t[i].T, out var dl))
                     t[i] = new Tok(TK.Str, DateStr(dl));
+            // 'true'/'false' compared with a column: SQL Server converts it to the bit 1/0 for a bit
+            // column and compares text with text; t_bit does so by the value the column holds
+            for (int i = 2; i < t.Count; i++)
+                if (t[i].K == TK.Str && (t[i].T.Equals("true", StringComparison.OrdinalIgnoreCase) || t[i].T.Equals("false", StringComparison.OrdinalIgnoreCase))
+                    && (t[i - 1].Is("=") || t[i - 1].Is("<>") || t[i - 1].Is("!=")) && (t[i - 2].K == TK.QName || t[i - 2].K == TK.Word))
+                {
+                    int st = OperandStart(t, i - 2);
+                    var rep = new List<Tok> { W("t_bit"), O("(") }; rep.AddRange(t.GetRange(st, i - 1 - st)); rep.Add(O(",")); rep.Add(t[i]); rep.Add(O(")"));
+                    t.RemoveAt(i); t.InsertRange(i, rep); i += rep.Count - 1;
+                }
             // '+' on strings becomes '||', along the whole chain of operands joined by '+'
             for (int i = 1; i + 1 < t.Count; i++)
             {
@@ -608,6 +618,7 @@ namespace SqlServerStandIn
             c.CreateFunction("t_datepart", (string u, object v) => v == null ? (object)null : Part(u, Date(v)), true);
             c.CreateFunction("t_datename", (string u, object v) => v == null ? null : u.StartsWith("m") && u != "mi" ? Date(v).ToString("MMMM", CultureInfo.InvariantCulture) : u.StartsWith("w") || u == "dw" ? Date(v).DayOfWeek.ToString() : Part(u, Date(v)).ToString(), true);
             c.CreateFunction("t_convert", (string ty, object v) => Convert(ty, v), true);
+            c.CreateFunction("t_bit", (object v, string lit) => v is long || v is double ? (object)(lit.Equals("true", StringComparison.OrdinalIgnoreCase) ? 1L : 0L) : lit, true);
         }
     }
 }
