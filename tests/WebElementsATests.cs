@@ -395,6 +395,24 @@ namespace Tests
             Assert.DoesNotContain("Guideline", html);
         }
 
+        /// <summary>
+        /// Detection issues: an assigned deployment that the agent reports as not detected; the
+        /// agent names it by the deployment id in lower case, SQL Server compares text without case.
+        /// </summary>
+        [Fact]
+        public void DetectionIssues_ListAssignedDeploymentsReportedAsNotDetected()
+        {
+            string map = MapPath(), client = Id(), computer = Id(), deploy = Id(), release = Id();
+            AddSoftware(client, deploy, release, Id());
+            Db.Run("UPDATE [pe_Release] SET [UninstallKey]='{ACME-TOOL}' WHERE [ReleaseID]=@p0", Guid.Parse(release));
+            Insert("trc_Computer", new { Id = computer, ClientId = client, Name = "PC-DETECT" });
+            Insert("pe_Assignment", new { Id = Id(), ComputerId = computer, DeployId = deploy });
+            Insert("trc_ComputerMeta", new { Id = Id(), ComputerId = computer, Name = "detect" + deploy, Value = "false" });
+            string html = clsWebElements.reportDetectionGetHTMLIssues(clsWebElements.reportDetectionGetDataIssues(client, "", Conn, App, map), client, "english", App, map);
+            Assert.Contains("<td>PC-DETECT</td>", html);
+            Assert.Contains("<td>{ACME-TOOL}</td>", html);
+        }
+
         [Fact]
         public void P2P_OverviewListsGatewaysWithRuleDescriptionAndDevices()
         {

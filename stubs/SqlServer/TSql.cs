@@ -227,6 +227,21 @@ namespace SqlServerStandIn
             Top(t);
         }
 
+        static readonly HashSet<string> ExprStart = new HashSet<string> { "SELECT", "DISTINCT", "WHERE", "AND", "OR", "NOT", "ON", "LIKE", "ESCAPE", "IN", "IS", "BETWEEN", "CASE", "WHEN", "THEN", "ELSE", "SET", "VALUES", "HAVING", "BY", "EXISTS", "RETURN" };
+
+        /// <summary>SQL Server compares text without case (its default collation). Text columns are
+        /// NOCASE already; a string literal or string function in an expression gets COLLATE NOCASE,
+        /// which SQLite applies to the comparison, ORDER BY, GROUP BY or DISTINCT the expression is in.</summary>
+        static void NoCase(List<Tok> t)
+        {
+            for (int i = 1; i < t.Count; i++)
+            {
+                bool lit = t[i].K == TK.Str && ((t[i - 1].K == TK.Op && !t[i - 1].Is(")")) || (t[i - 1].K == TK.Word && ExprStart.Contains(t[i - 1].U)));
+                if ((lit || (t[i].Is(")") && StrCall(t, MatchBack(t, i) - 1))) && !(i + 1 < t.Count && t[i + 1].Is("COLLATE")))
+                { t.InsertRange(i + 1, new[] { W("COLLATE"), W("NOCASE") }); i += 2; }
+            }
+        }
+
         static readonly System.Text.RegularExpressions.Regex DateLit = new System.Text.RegularExpressions.Regex(@"^(\d{4}-\d\d-\d\d([ T]\d\d:\d\d(:\d\d(\.\d+)?)?)?|\d{1,2}/\d{1,2}/\d{4}( \d{1,2}:\d\d(:\d\d)?( ?[AP]M)?)?)$");
         static bool Rel(Tok k) => k.Is("<") || k.Is(">") || k.Is("<=") || k.Is(">=");
 
@@ -298,6 +313,7 @@ namespace SqlServerStandIn
             if (kw == "CREATE" && t.Count > 2 && t[1].Is("TABLE")) { CreateTable(t, r); return r; }
             bool delTop = kw == "DELETE" && t.Count > 1 && t[1].Is("TOP");
             Common(t);
+            if (kw == "SELECT" || kw == "INSERT" || kw == "UPDATE" || kw == "DELETE") NoCase(t);
             if (kw == "SELECT")
             {
                 int into = -1, d = 0;
