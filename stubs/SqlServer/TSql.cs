@@ -206,6 +206,16 @@ namespace SqlServerStandIn
             for (int i = 0; i < t.Count; i++)
                 if (t[i].K == TK.Str && DateLit.IsMatch(t[i].T) && ((i > 0 && Rel(t[i - 1])) || (i + 1 < t.Count && Rel(t[i + 1]))) && TryDate(t[i].T, out var dl))
                     t[i] = new Tok(TK.Str, DateStr(dl));
+            // 'true'/'false' compared with a column: SQL Server converts it to the bit 1/0 for a bit
+            // column and compares text with text; t_bit does so by the value the column holds
+            for (int i = 2; i < t.Count; i++)
+                if (t[i].K == TK.Str && (t[i].T.Equals("true", StringComparison.OrdinalIgnoreCase) || t[i].T.Equals("false", StringComparison.OrdinalIgnoreCase))
+                    && (t[i - 1].Is("=") || t[i - 1].Is("<>") || t[i - 1].Is("!=")) && (t[i - 2].K == TK.QName || t[i - 2].K == TK.Word))
+                {
+                    int st = OperandStart(t, i - 2);
+                    var rep = new List<Tok> { W("t_bit"), O("(") }; rep.AddRange(t.GetRange(st, i - 1 - st)); rep.Add(O(",")); rep.Add(t[i]); rep.Add(O(")"));
+                    t.RemoveAt(i); t.InsertRange(i, rep); i += rep.Count - 1;
+                }
             // '+' on strings becomes '||', along the whole chain of operands joined by '+'
             for (int i = 1; i + 1 < t.Count; i++)
             {
@@ -215,6 +225,21 @@ namespace SqlServerStandIn
                 for (int j = OperandEnd(t, i + 1) + 1; j < t.Count - 1 && t[j].Is("+"); j = OperandEnd(t, j + 1) + 1) t[j] = O("||");
             }
             Top(t);
+        }
+
+        static readonly HashSet<string> ExprStart = new HashSet<string> { "SELECT", "DISTINCT", "WHERE", "AND", "OR", "NOT", "ON", "LIKE", "ESCAPE", "IN", "IS", "BETWEEN", "CASE", "WHEN", "THEN", "ELSE", "SET", "VALUES", "HAVING", "BY", "EXISTS", "RETURN" };
+
+        /// <summary>SQL Server compares text without case (its default collation). Text columns are
+        /// NOCASE already; a string literal or string function in an expression gets COLLATE NOCASE,
+        /// which SQLite applies to the comparison, ORDER BY, GROUP BY or DISTINCT the expression is in.</summary>
+        static void NoCase(List<Tok> t)
+        {
+            for (int i = 1; i < t.Count; i++)
+            {
+                bool lit = t[i].K == TK.Str && ((t[i - 1].K == TK.Op && !t[i - 1].Is(")")) || (t[i - 1].K == TK.Word && ExprStart.Contains(t[i - 1].U)));
+                if ((lit || (t[i].Is(")") && StrCall(t, MatchBack(t, i) - 1))) && !(i + 1 < t.Count && t[i + 1].Is("COLLATE")))
+                { t.InsertRange(i + 1, new[] { W("COLLATE"), W("NOCASE") }); i += 2; }
+            }
         }
 
         static readonly System.Text.RegularExpressions.Regex DateLit = new System.Text.RegularExpressions.Regex(@"^(\d{4}-\d\d-\d\d([ T]\d\d:\d\d(:\d\d(\.\d+)?)?)?|\d{1,2}/\d{1,2}/\d{4}( \d{1,2}:\d\d(:\d\d)?( ?[AP]M)?)?)$");
@@ -274,6 +299,7 @@ namespace SqlServerStandIn
             public List<List<Tok>> SelectItems; // the select list of the outer SELECT, for result typing
             public bool Compound;      // UNION/EXCEPT/INTERSECT
             public HashSet<string> OuterTables; // tables on the NULL side of an outer join ("*": all), whose columns are nullable
+            public List<string> Tables = new List<string>(); // the base tables named in the outer FROM clause
         }
 
         /// <summary>Translates one T-SQL statement (already split) into SQLite statements.</summary>
@@ -287,6 +313,7 @@ namespace SqlServerStandIn
             if (kw == "CREATE" && t.Count > 2 && t[1].Is("TABLE")) { CreateTable(t, r); return r; }
             bool delTop = kw == "DELETE" && t.Count > 1 && t[1].Is("TOP");
             Common(t);
+            if (kw == "SELECT" || kw == "INSERT" || kw == "UPDATE" || kw == "DELETE") NoCase(t);
             if (kw == "SELECT")
             {
                 int into = -1, d = 0;
@@ -313,6 +340,13 @@ namespace SqlServerStandIn
                     var side = t[j - 1].Is("OUTER") ? t[j - 2] : t[j - 1];
                     if (side.Is("LEFT")) (r.OuterTables = r.OuterTables ?? new HashSet<string>(StringComparer.OrdinalIgnoreCase)).Add(t[j + 1].T);
                     else if (side.Is("RIGHT") || side.Is("FULL")) (r.OuterTables = r.OuterTables ?? new HashSet<string>(StringComparer.OrdinalIgnoreCase)).Add("*");
+                }
+                for (int j = 1, dj = 0, from = 0; j + 1 < t.Count; j++)
+                {
+                    if (t[j].Is("(")) dj++; else if (t[j].Is(")")) dj--;
+                    if (dj != 0) continue;
+                    if (t[j].Is("FROM")) from = 1; else if (t[j].Is("WHERE") || t[j].Is("GROUP") || t[j].Is("ORDER") || t[j].Is("UNION") || t[j].Is("LIMIT")) from = 0;
+                    if (from > 0 && (t[j].Is("FROM") || t[j].Is("JOIN") || t[j].Is(",")) && (t[j + 1].K == TK.Word || t[j + 1].K == TK.QName)) r.Tables.Add(t[j + 1].T);
                 }
             }
             else if (delTop)
@@ -600,6 +634,7 @@ namespace SqlServerStandIn
             c.CreateFunction("t_datepart", (string u, object v) => v == null ? (object)null : Part(u, Date(v)), true);
             c.CreateFunction("t_datename", (string u, object v) => v == null ? null : u.StartsWith("m") && u != "mi" ? Date(v).ToString("MMMM", CultureInfo.InvariantCulture) : u.StartsWith("w") || u == "dw" ? Date(v).DayOfWeek.ToString() : Part(u, Date(v)).ToString(), true);
             c.CreateFunction("t_convert", (string ty, object v) => Convert(ty, v), true);
+            c.CreateFunction("t_bit", (object v, string lit) => v is long || v is double ? (object)(lit.Equals("true", StringComparison.OrdinalIgnoreCase) ? 1L : 0L) : lit, true);
         }
     }
 }
