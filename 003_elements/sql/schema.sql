@@ -16,6 +16,7 @@ CREATE TABLE [cus_ClientsRelation] (
 CREATE TABLE [cus_ClientsRelationAD] (
     [id] uniqueidentifier NOT NULL PRIMARY KEY,
     [user_id] uniqueidentifier NULL,
+    [sLogin] nvarchar(255) NULL,
     [client_id] uniqueidentifier NULL,
     [role_id] uniqueidentifier NULL,
     [shoprole_id] uniqueidentifier NULL,
@@ -214,7 +215,7 @@ CREATE TABLE [pe_schedule] ([schedule_id] uniqueidentifier NOT NULL PRIMARY KEY,
 CREATE TABLE [pe_serveraction] ([serveraction_id] uniqueidentifier NOT NULL PRIMARY KEY, [client_id] uniqueidentifier NULL, [sAction] nvarchar(255) NULL, [sParameter] nvarchar(max) NULL, [dDateTime] datetime NULL);
 CREATE TABLE [pe_staging] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ComputerId] uniqueidentifier NULL);
 CREATE TABLE [pe_ComputerPackagePart] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ComputerId] uniqueidentifier NULL, [OtherComputerId] uniqueidentifier NULL, [PackagePartId] uniqueidentifier NULL);
-CREATE TABLE [pe_internalbackup] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [sShare] nvarchar(255) NULL);
+CREATE TABLE [pe_internalbackup] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [sShare] nvarchar(255) NULL, [sFileName] nvarchar(255) NULL, [iFileSize] bigint NULL, [dLastModified] datetime NULL);
 CREATE TABLE [pe_Assignment] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ComputerId] uniqueidentifier NULL, [DeployId] uniqueidentifier NULL);
 CREATE TABLE [pe_log] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [host_id] uniqueidentifier NULL);
 CREATE TABLE [pe_meta] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [host_id] uniqueidentifier NULL);
@@ -282,6 +283,81 @@ CREATE TABLE [pe_os] ([os_id] uniqueidentifier NOT NULL PRIMARY KEY, [osfamily_i
 CREATE TABLE [ele_SyncElements_Wrapper] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [package_id] uniqueidentifier NULL, [child_id] uniqueidentifier NULL);
 CREATE TABLE [ele_MSIProperty] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [sIdentifier] uniqueidentifier NULL, [Property] nvarchar(255) NULL, [Value] nvarchar(max) NULL);
 CREATE TABLE [ele_MSIFeature] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [sIdentifier] uniqueidentifier NULL, [Feature] nvarchar(255) NULL, [Feature_Parent] nvarchar(255) NULL, [Title] nvarchar(255) NULL, [Description] nvarchar(max) NULL, [Display] int NULL, [Level] int NULL, [Attributes] int NULL);
+-- package analysis (clsReport, clsReports): packages, their crawl and MSI tables, checks, collisions, shims, complexity
+CREATE TABLE [ele_SyncElements_CrawlerHelper] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [package_id] uniqueidentifier NULL, [share_id] uniqueidentifier NULL, [sFullFileName] nvarchar(max) NULL);
+CREATE TABLE [ele_SyncElements_Meta] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [package_id] uniqueidentifier NULL, [sName] nvarchar(255) NULL, [sValue] nvarchar(max) NULL);
+CREATE TABLE [ele_SyncElements_Language] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [package_id] uniqueidentifier NULL, [language_id] uniqueidentifier NULL);
+CREATE TABLE [ele_SyncShares_ScanFile] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [FullName] nvarchar(400) NULL, [sCompressedPath] nvarchar(400) NULL, [Deleted] bit NULL);
+CREATE TABLE [ele_CodeLanguage] ([language_id] uniqueidentifier NOT NULL PRIMARY KEY, [sLanguage] nvarchar(255) NULL);
+CREATE TABLE [ele_CodePackageType] ([sType] nvarchar(50) NOT NULL PRIMARY KEY, [sTypeDescription] nvarchar(255) NULL, [iPackage] int NULL, [iOS] int NULL, [iMSI] int NULL);
+CREATE TABLE [ele_CodeArchitecture] ([architecture_id] uniqueidentifier NOT NULL PRIMARY KEY, [sArchitectureTitle] nvarchar(255) NULL);
+CREATE TABLE [ele_CodeWorkflow] ([workflow_id] uniqueidentifier NOT NULL PRIMARY KEY, [iOrder] int NULL, [sStatusTitle] nvarchar(255) NULL, [sImage] nvarchar(255) NULL);
+CREATE TABLE [cus_CodeWorkflow] ([customworkflow_id] uniqueidentifier NOT NULL PRIMARY KEY, [sStatusTitle] nvarchar(255) NULL, [sImage] nvarchar(255) NULL);
+CREATE TABLE [cus_Origin] ([origin_id] uniqueidentifier NOT NULL PRIMARY KEY, [client_id] uniqueidentifier NULL, [sOriginTitle] nvarchar(255) NULL, [sDescription] nvarchar(max) NULL, [sImage] nvarchar(255) NULL);
+CREATE TABLE [cus_Groups] ([group_id] uniqueidentifier NOT NULL PRIMARY KEY, [client_id] uniqueidentifier NULL, [sGroupTitle] nvarchar(255) NULL, [sColor] nvarchar(50) NULL, [iCollisionLevel] int NULL);
+CREATE TABLE [cus_GroupsRelation] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [group_id] uniqueidentifier NULL, [package_id] uniqueidentifier NULL);
+CREATE TABLE [cus_CustomFieldContent] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [package_id] uniqueidentifier NULL, [customfield_id] uniqueidentifier NULL, [sValue] nvarchar(max) NULL);
+CREATE TABLE [cus_CustomComplexity] ([customcomplexity_id] uniqueidentifier NOT NULL PRIMARY KEY, [client_id] uniqueidentifier NULL, [iOrder] int NULL, [sComplexityTitle] nvarchar(255) NULL, [iQuantity] int NULL, [sEasyTitle] nvarchar(255) NULL, [sMediumTitle] nvarchar(255) NULL, [sHighTitle] nvarchar(255) NULL);
+CREATE TABLE [cus_CustomComplexityContent] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [customcomplexity_id] uniqueidentifier NULL, [package_id] uniqueidentifier NULL, [iSeverity] int NULL);
+CREATE TABLE [cus_Attachement] ([attachement_id] uniqueidentifier NOT NULL PRIMARY KEY, [attachementtype_id] uniqueidentifier NULL, [package_id] uniqueidentifier NULL, [sFileName] nvarchar(255) NULL);
+CREATE TABLE [cus_Comment] ([comment_id] uniqueidentifier NOT NULL PRIMARY KEY, [commenttype_id] uniqueidentifier NULL, [package_id] uniqueidentifier NULL, [user_id] uniqueidentifier NULL, [iIsPublic] int NULL, [dDateTime] datetime NULL);
+CREATE TABLE [ele_CodeError] ([error_id] uniqueidentifier NOT NULL PRIMARY KEY, [sTitle] nvarchar(400) NULL, [iPriority] int NULL, [sDescription] nvarchar(2048) NULL, [iIsRepairable] int NULL);
+CREATE TABLE [cus_Error] ([error_id] uniqueidentifier NOT NULL PRIMARY KEY, [sTitle] nvarchar(400) NULL, [iPriority] int NULL);
+CREATE TABLE [ele_AnalyzeLog] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [package_id] uniqueidentifier NULL, [error_id] uniqueidentifier NULL, [sForeignTable] nvarchar(255) NULL, [sRowTitle] nvarchar(255) NULL, [sOldValue] nvarchar(max) NULL);
+CREATE TABLE [cus_OriginErrorRelation] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [client_id] uniqueidentifier NULL, [origin_id] uniqueidentifier NULL, [error_id] uniqueidentifier NULL, [iDisabled] int NULL);
+CREATE TABLE [ele_CodeExclusionList] ([exclusion_id] uniqueidentifier NOT NULL PRIMARY KEY, [client_id] uniqueidentifier NULL, [package_id] uniqueidentifier NULL, [sResource] nvarchar(50) NULL, [iIsForbidden] int NULL, [sPatternRoot] nvarchar(255) NULL, [sPatternPath] nvarchar(max) NULL, [sPatternName] nvarchar(255) NULL);
+CREATE TABLE [ele_CodeExclusionListRelation] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [client_id] uniqueidentifier NULL, [exclusion_id] uniqueidentifier NULL, [origin_id] uniqueidentifier NULL, [iDisabled] int NULL);
+CREATE TABLE [ele_CodeResolvePath] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [os_id] uniqueidentifier NULL, [sRoot] nvarchar(255) NULL, [sRealPath] nvarchar(max) NULL, [iIsAlternate] int NULL);
+CREATE TABLE [ele_CodeSystemProperty] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [sProperty] nvarchar(255) NULL);
+CREATE TABLE [ele_CodeDependencyType] ([dependencytype_id] uniqueidentifier NOT NULL PRIMARY KEY, [sDependencyTypeTitle] nvarchar(255) NULL, [sDependencyTypeReverseTitle] nvarchar(255) NULL);
+CREATE TABLE [ele_CodeOSTemplates] ([os_id] uniqueidentifier NOT NULL PRIMARY KEY, [sTitle] nvarchar(255) NULL);
+CREATE TABLE [cus_ShimRelation] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [client_id] uniqueidentifier NULL, [os_id] uniqueidentifier NULL, [iOrder] int NULL);
+CREATE TABLE [ele_SyncShimRelation] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [client_id] uniqueidentifier NULL, [os_id] uniqueidentifier NULL, [sIdentifier] uniqueidentifier NULL);
+CREATE TABLE [ele_ShimExe] ([exe_id] uniqueidentifier NOT NULL PRIMARY KEY, [package_id] uniqueidentifier NULL, [sVendor] nvarchar(255) NULL, [sAppName] nvarchar(255) NULL, [sHTMLHelpID] nvarchar(50) NULL, [iProblemSeverity] int NULL);
+CREATE TABLE [ele_ShimMSIPackage] ([exe_id] uniqueidentifier NOT NULL PRIMARY KEY, [package_id] uniqueidentifier NULL, [sVendor] nvarchar(255) NULL, [sAppName] nvarchar(255) NULL, [sHTMLHelpID] nvarchar(50) NULL, [iProblemSeverity] int NULL);
+CREATE TABLE [ele_ShimAppHelp] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [htmlhelp_id] nvarchar(50) NULL, [sAppHelpDetails] nvarchar(max) NULL);
+CREATE TABLE [ele_CodeCompatibility] ([compatibilitytype_id] uniqueidentifier NOT NULL PRIMARY KEY, [sTitle] nvarchar(255) NULL, [iSeverity] int NULL);
+CREATE TABLE [ele_CompatibilityLog] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [package_id] uniqueidentifier NULL, [os_id] uniqueidentifier NULL, [compatibilitytype_id] uniqueidentifier NULL, [sOldValue] nvarchar(max) NULL);
+CREATE TABLE [ele_MSISummary] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [sIdentifier] uniqueidentifier NULL, [Summary] nvarchar(255) NULL, [Value] nvarchar(max) NULL);
+CREATE TABLE [ele_MSIComponent] ([sIDGuid] uniqueidentifier NOT NULL PRIMARY KEY, [sIdentifier] uniqueidentifier NULL, [ComponentId] nvarchar(50) NULL, [KeyPath] nvarchar(255) NULL);
+CREATE TABLE [ele_MSIFile] ([sIDGuid] uniqueidentifier NOT NULL PRIMARY KEY, [sIdentifier] uniqueidentifier NULL, [File] nvarchar(255) NULL, [Component_] nvarchar(255) NULL);
+CREATE TABLE [ele_MSIRegistry] ([sIDGuid] uniqueidentifier NOT NULL PRIMARY KEY, [sIdentifier] uniqueidentifier NULL, [Registry] nvarchar(255) NULL, [Component_] nvarchar(255) NULL);
+CREATE TABLE [ele_MSIServiceControl] ([sIDGuid] uniqueidentifier NOT NULL PRIMARY KEY, [sIdentifier] uniqueidentifier NULL, [Component_] nvarchar(255) NULL);
+CREATE TABLE [ele_MSICustomAction] ([sIDGuid] uniqueidentifier NOT NULL PRIMARY KEY, [sIdentifier] uniqueidentifier NULL, [Action] nvarchar(255) NULL, [Type] int NULL, [Source] nvarchar(max) NULL, [Target] nvarchar(max) NULL);
+CREATE TABLE [ele_MSIDirectory] ([sIDGuid] uniqueidentifier NOT NULL PRIMARY KEY, [sIdentifier] uniqueidentifier NULL, [Directory] nvarchar(255) NULL, [DefaultDir] nvarchar(255) NULL);
+CREATE TABLE [ele_vieDirectory] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [id] uniqueidentifier NULL, [package_id] uniqueidentifier NULL, [architecture_id] uniqueidentifier NULL, [sRoot] nvarchar(255) NULL, [sRootMD5] nvarchar(36) NULL, [sPath] nvarchar(max) NULL, [sPathMD5] nvarchar(36) NULL);
+CREATE TABLE [ele_vieFile] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [package_id] uniqueidentifier NULL, [sForeignTable] nvarchar(255) NULL, [sForeignKey] uniqueidentifier NULL, [sFileName] nvarchar(400) NULL, [sFileNameMD5] nvarchar(36) NULL, [sDirectory] uniqueidentifier NULL, [iFileSize] bigint NULL, [sVersion] nvarchar(255) NULL, [sLanguage] nvarchar(512) NULL, [sComponent] nvarchar(50) NULL, [iInstalled] int NULL, [iUninstalled] int NULL);
+CREATE TABLE [ele_vieRegistry] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [package_id] uniqueidentifier NULL, [sForeignTable] nvarchar(32) NULL, [sForeignKey] uniqueidentifier NULL, [sRoot] nvarchar(16) NULL, [sKey] nvarchar(max) NULL, [sKeyMD5] nvarchar(36) NULL, [sName] nvarchar(max) NULL, [sNameMD5] nvarchar(36) NULL, [sValue] nvarchar(max) NULL, [sValueMD5] nvarchar(36) NULL, [sRegistryType] nvarchar(16) NULL, [sComponent] nvarchar(50) NULL, [iInstalled] int NULL, [iUninstalled] int NULL);
+CREATE TABLE [ele_vieShortcut] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [package_id] uniqueidentifier NULL, [sDirectory] uniqueidentifier NULL, [sFileName] nvarchar(400) NULL, [sTargetFile] uniqueidentifier NULL, [sTargetText] nvarchar(max) NULL);
+CREATE TABLE [ele_vieCollisionCacheData] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [package_id] uniqueidentifier NULL, [otherpackage_id] uniqueidentifier NULL, [collisiontype] uniqueidentifier NULL);
+CREATE TABLE [ele_vieCollisionCacheDate] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [package_id] uniqueidentifier NULL, [sType] nvarchar(50) NULL, [dLastRefresh] datetime NULL);
+ALTER TABLE [ele_SyncElements] ADD [iComplexity] int NULL;
+-- IP scan devices and compliance monitor (clsReport GetTracesDevices, GetTracesIPScan, the monitor list)
+CREATE TABLE [trc_rawIPScan] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ComputerId] uniqueidentifier NULL, [Mac] nvarchar(50) NULL, [IPv4] nvarchar(50) NULL, [Name] nvarchar(255) NULL, [Manufacturer] nvarchar(255) NULL, [Description] nvarchar(255) NULL);
+CREATE TABLE [pe_DeviceType] ([devicetype_id] uniqueidentifier NOT NULL PRIMARY KEY, [sDeviceTypeTitle] nvarchar(255) NULL);
+CREATE TABLE [pe_Device] ([device_id] uniqueidentifier NOT NULL PRIMARY KEY, [client_id] uniqueidentifier NULL, [devicetype_id] uniqueidentifier NULL, [sMac] nvarchar(50) NULL, [sManufacturer] nvarchar(255) NULL, [sModel] nvarchar(255) NULL, [sDescription] nvarchar(255) NULL);
+CREATE TABLE [ele_CodeVendorMac] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [macrange] nvarchar(50) NULL, [Manufacturer] nvarchar(255) NULL);
+CREATE TABLE [mon_Profile] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [Title] nvarchar(255) NULL);
+CREATE TABLE [mon_Command] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [CommandTitle] nvarchar(255) NULL);
+CREATE TABLE [mon_ComplianceListContent] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ListId] uniqueidentifier NULL, [CheckGuid] uniqueidentifier NULL, [CommandId] uniqueidentifier NULL);
+CREATE TABLE [mon_ComplianceListRelation] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ListId] uniqueidentifier NULL, [ProfileId] uniqueidentifier NULL);
+CREATE TABLE [mon_Result] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ComputerId] uniqueidentifier NULL, [CheckGuid] uniqueidentifier NULL, [Result] nvarchar(max) NULL, [Valid] bit NULL, [SendDate] datetime NULL);
+CREATE TABLE [mon_WhiteList] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ComputerId] uniqueidentifier NULL);
+-- installed software with its first verdict (GetNGTracesSoftwareForPC), drivers, Linux updates, MDM devices, LDAP groups, remote apps
+CREATE TABLE [pe_Inquiry_Initial] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [SoftwareId] uniqueidentifier NULL, [verdict] nvarchar(255) NULL);
+CREATE TABLE [trc_CodeDriverClass] ([class_id] uniqueidentifier NOT NULL PRIMARY KEY, [sClassTitle] nvarchar(255) NULL, [sClassImage] nvarchar(255) NULL);
+CREATE TABLE [trc_rawAppGet] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [computerid] uniqueidentifier NULL, [applicationname] nvarchar(255) NULL, [localversion] nvarchar(100) NULL, [remoteversion] nvarchar(100) NULL);
+CREATE TABLE [trc_rawAppGetMeta] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [appgetid] uniqueidentifier NULL, [name] nvarchar(255) NULL, [value] nvarchar(max) NULL);
+CREATE TABLE [trc_rawMDMDevices] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [WiFiMac] nvarchar(50) NULL, [ProductName] nvarchar(255) NULL);
+CREATE TABLE [trc_rawLDAPComputer] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ObjectGuid] nvarchar(255) NULL, [Name] nvarchar(255) NULL);
+CREATE TABLE [trc_rawLDAPGroup] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ObjectGuid] nvarchar(255) NULL);
+CREATE TABLE [trc_rawLDAPGroupComputerRelation] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [GroupGuid] nvarchar(255) NULL, [ComputerGuid] nvarchar(255) NULL);
+CREATE TABLE [trc_rawLDAPGroupUserRelation] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [GroupGuid] nvarchar(255) NULL, [UserGuid] nvarchar(255) NULL);
+CREATE TABLE [pe_RemoteAppRelation] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ComputerId] uniqueidentifier NULL, [ReleaseId] uniqueidentifier NULL);
+ALTER TABLE [trc_rawTerminalSession] ADD [IPAddress] nvarchar(100) NULL;
+ALTER TABLE [trc_rawTerminalSession] ADD [ResolutionWidth] int NULL;
+ALTER TABLE [trc_rawTerminalSession] ADD [ResolutionHeight] int NULL;
+ALTER TABLE [trc_rawTerminalSession] ADD [ColourDepth] int NULL;
 
 -- webelements
 -- portal screens: software library (SCCM/Intune rows)
@@ -317,6 +393,57 @@ CREATE TABLE [pe_RobotCheck] (
     [ItemParameter1] nvarchar(255) NULL,
     [TestRule] nvarchar(255) NULL
 );
+-- robot tasks, shares, timeline and computers: snapshots, actions, schedules, reservations, remote apps
+CREATE TABLE [pe_RobotSnapshot] (
+    [snapshot_id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [test_id] uniqueidentifier NULL,
+    [sObjectType] nvarchar(50) NULL,
+    [sParameter] nvarchar(max) NULL,
+    [dUploadDate] datetime NULL
+);
+CREATE TABLE [pe_RobotAction] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [test_id] uniqueidentifier NULL,
+    [computer_id] uniqueidentifier NULL,
+    [sAction] nvarchar(255) NULL,
+    [sParameter] nvarchar(max) NULL,
+    [dCreateDate] datetime NULL,
+    [dStartDate] datetime NULL,
+    [dEndDate] datetime NULL
+);
+CREATE TABLE [pe_RobotSchedule] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [deploy_id] uniqueidentifier NULL,
+    [sTargetOS] nvarchar(255) NULL
+);
+CREATE TABLE [pe_RobotReservation] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [computerid] uniqueidentifier NULL,
+    [DateFrom] datetime NULL,
+    [DateTo] datetime NULL
+);
+CREATE TABLE [pe_RobotTestTemplate] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [testtype] nvarchar(50) NULL,
+    [iOrder] int NULL
+);
+CREATE TABLE [ele_SyncShares] (
+    [share_id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [client_id] uniqueidentifier NULL,
+    [sShare] nvarchar(max) NULL,
+    [sShareType] nvarchar(50) NULL,
+    [iGroupName] int NULL
+);
+CREATE TABLE [ele_SyncShares_Incoming] (
+    [incoming_id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [share_id] uniqueidentifier NULL,
+    [sName] nvarchar(255) NULL,
+    [sSourceType] nvarchar(50) NULL,
+    [sManufacturer] nvarchar(255) NULL,
+    [sProductName] nvarchar(255) NULL,
+    [sProductVersion] nvarchar(100) NULL,
+    [sAction] nvarchar(255) NULL
+);
 -- tickets: transfer permissions and the users/logins they name
 CREATE TABLE [tic_TransferPermission] (
     [id] uniqueidentifier NOT NULL PRIMARY KEY,
@@ -324,6 +451,11 @@ CREATE TABLE [tic_TransferPermission] (
     [UserId] uniqueidentifier NULL,
     [LoginId] uniqueidentifier NULL,
     [PermissionType] nvarchar(255) NULL
+);
+CREATE TABLE [tic_ExternalUsers] (
+    [ExternalUserId] uniqueidentifier NOT NULL PRIMARY KEY,
+    [ClientId] uniqueidentifier NULL,
+    [EMail] nvarchar(255) NULL
 );
 -- syslog rules and targets
 -- backup and package-store task lists
@@ -340,7 +472,42 @@ CREATE TABLE [pe_TaskScript] (
     [FinishedDate] datetime NULL,
     [ErrorMessage] nvarchar(max) NULL
 );
+CREATE TABLE [pe_InternalBackupShares] (
+    [table_id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [client_id] uniqueidentifier NULL,
+    [sShare] nvarchar(255) NULL,
+    [sTitle] nvarchar(255) NULL
+);
+CREATE TABLE [pe_BrokerTask] (
+    [Id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [sCommand] nvarchar(255) NULL,
+    [sParameter] nvarchar(max) NULL
+);
 -- software library: manufacturer, software, package, release, deployment
+CREATE TABLE [pe_SoftwareParameter] (
+    [parameterid] uniqueidentifier NOT NULL PRIMARY KEY,
+    [SoftwareId] uniqueidentifier NULL,
+    [FieldName] nvarchar(255) NULL,
+    [FieldType] nvarchar(50) NULL,
+    [Pattern] nvarchar(max) NULL,
+    [DefaultValue] nvarchar(max) NULL,
+    [Description] nvarchar(max) NULL
+);
+CREATE TABLE [pe_Status] (
+    [StatusID] uniqueidentifier NOT NULL PRIMARY KEY,
+    [StatusTitle] nvarchar(255) NULL
+);
+CREATE TABLE [pe_DeployDependency] (
+    [deploydependency_id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [deployxml_id] uniqueidentifier NULL,
+    [deployxmlchild_id] uniqueidentifier NULL
+);
+CREATE TABLE [pe_Dependency] (
+    [dependency_id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [package_id] uniqueidentifier NULL,
+    [packagechild_id] uniqueidentifier NULL,
+    [dependencytype_id] uniqueidentifier NULL
+);
 -- printers of a computer
 CREATE TABLE [pe_PrinterRelationComputer] (
     [id] uniqueidentifier NOT NULL PRIMARY KEY,
@@ -399,6 +566,12 @@ CREATE TABLE [mp_DetectionResource] (
     [FilePath] nvarchar(max) NULL,
     [FileType] nvarchar(255) NULL
 );
+CREATE TABLE [mp_Preference] (
+    [Id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [ComputerId] uniqueidentifier NULL,
+    [preference] nvarchar(255) NULL,
+    [value] nvarchar(max) NULL
+);
 -- grabber: LDAP searches and broker computers
 CREATE TABLE [trc_rawLDAPSearch] (
     [Id] uniqueidentifier NOT NULL PRIMARY KEY,
@@ -416,6 +589,11 @@ CREATE TABLE [pe_BrokerComputerLDAP] (
     [id] uniqueidentifier NOT NULL PRIMARY KEY,
     [LDAPSearchId] uniqueidentifier NULL,
     [BrokerComputer_id] uniqueidentifier NULL
+);
+CREATE TABLE [cus_trc_RegistryConfig] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [clientid] uniqueidentifier NULL,
+    [keypath] nvarchar(max) NULL
 );
 -- installed software per computer (quality check), as clsReport builds it
 CREATE TABLE [trc_cached_InstalledSoftware] (
@@ -459,6 +637,18 @@ CREATE TABLE [pe_building] (
     [description] nvarchar(255) NULL
 );
 -- scheduled tasks
+CREATE TABLE [pe_ScheduledTaskLog] (
+    [Id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [ScheduledTaskId] uniqueidentifier NULL,
+    [ComputerId] uniqueidentifier NULL,
+    [TargetTaskId] uniqueidentifier NULL,
+    [ExecutionDate] datetime NULL
+);
+CREATE TABLE [pe_ScheduledTaskForce] (
+    [Id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [ScheduledTaskId] uniqueidentifier NULL,
+    [ComputerId] uniqueidentifier NULL
+);
 -- staging settings: licence codes, profile configuration, user settings
 CREATE TABLE [pe_Configuration] (
     [table_id] uniqueidentifier NOT NULL PRIMARY KEY,
@@ -471,6 +661,21 @@ CREATE TABLE [cus_UserGeneral] (
     [user_id] uniqueidentifier NULL,
     [sName] nvarchar(255) NULL,
     [sValue] nvarchar(max) NULL
+);
+CREATE TABLE [pe_CodeNation] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [sNation] nvarchar(255) NULL,
+    [sDescription] nvarchar(255) NULL
+);
+CREATE TABLE [pe_CodeTimeZone] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [sDisplayName] nvarchar(255) NULL,
+    [sStandardName] nvarchar(255) NULL
+);
+CREATE TABLE [tic_Project] (
+    [ProjectId] uniqueidentifier NOT NULL PRIMARY KEY,
+    [clientid] uniqueidentifier NULL,
+    [ProjectName] nvarchar(255) NULL
 );
 -- columns the portal screens read in tables of the blocks above
 ALTER TABLE [pe_login] ADD [client_id] uniqueidentifier NULL;
@@ -504,9 +709,11 @@ ALTER TABLE [pe_NetworkInterfaceIPAddress] ADD [IsV6] int NULL;
 ALTER TABLE [ud_ReleaseClient] ADD [table_id] uniqueidentifier NULL;
 -- tickets: journal and targets
 CREATE TABLE [tic_Journal] (
-    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [journal_id] uniqueidentifier NOT NULL PRIMARY KEY,
     [client_id] uniqueidentifier NULL,
     [ticket_id] uniqueidentifier NULL,
+    [user_id] uniqueidentifier NULL,
+    [project_id] uniqueidentifier NULL,
     [dStartDate] datetime NULL,
     [dEndDate] datetime NULL,
     [dBreak] datetime NULL,
@@ -523,6 +730,19 @@ CREATE TABLE [tic_TargetSub] (
     [targetsubid] uniqueidentifier NOT NULL PRIMARY KEY,
     [targetid] uniqueidentifier NULL,
     [targetsubname] nvarchar(255) NULL
+);
+-- latest orders: mails not yet tagged to an order; order overview
+CREATE TABLE [obk_Mail] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [clientid] uniqueidentifier NULL,
+    [TaggedId] uniqueidentifier NULL,
+    [dDateTime] datetime NULL,
+    [sSubject] nvarchar(max) NULL,
+    [sFrom] nvarchar(255) NULL
+);
+CREATE TABLE [ele_SyncOrders] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [client_id] uniqueidentifier NULL
 );
 
 -- webelements-a
@@ -569,6 +789,10 @@ ALTER TABLE [cus_CustomField] ADD [sPattern] nvarchar(max) NULL;
 ALTER TABLE [cus_CustomField] ADD [iRequired] int NULL;
 ALTER TABLE [cus_CustomField] ADD [iVisibility] int NULL;
 ALTER TABLE [cus_CustomField] ADD [sParameterType] nvarchar(255) NULL;
+ALTER TABLE [cus_CustomFieldGroup] ADD [sType] nvarchar(50) NULL;
+ALTER TABLE [cus_CustomFieldGroup] ADD [sVisibility] nvarchar(50) NULL;
+ALTER TABLE [cus_CustomField] ADD [sFieldDescription] nvarchar(max) NULL;
+ALTER TABLE [cus_CustomField] ADD [sDefaultValue] nvarchar(max) NULL;
 -- patching: Windows updates per customer and computer
 CREATE TABLE [trc_wu_Update] (
     [Id] uniqueidentifier NOT NULL PRIMARY KEY,
@@ -663,6 +887,25 @@ CREATE TABLE [inv_ManagedRawMeta] (
     [Value] nvarchar(max) NULL
 );
 ALTER TABLE [inv_ManagedRaw] ADD [HashMD5] nvarchar(255) NULL;
+CREATE TABLE [inv_KnownSoftwareRelation] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [KnownSoftwareId] uniqueidentifier NULL,
+    [RelationHashMD5] nvarchar(255) NULL
+);
+CREATE TABLE [inv_Journal] (
+    [id] uniqueidentifier NOT NULL PRIMARY KEY,
+    [GuidelineId] uniqueidentifier NULL,
+    [action] nvarchar(50) NULL,
+    [HashReference] nvarchar(255) NULL,
+    [Parameter0] nvarchar(255) NULL
+);
+CREATE TABLE [inv_Refresh] (
+    [id] uniqueidentifier NULL,
+    [action] nvarchar(50) NULL,
+    [object] nvarchar(255) NULL,
+    [refreshdate] datetime NULL,
+    [guidelineid] uniqueidentifier NULL
+);
 -- buildings: address rows and computer assignments
 ALTER TABLE [pe_building] ADD [abbreviation] nvarchar(50) NULL;
 CREATE TABLE [pe_buildingmeta] (
@@ -744,6 +987,7 @@ ALTER TABLE [pe_osfamily] ADD [osbase_id] uniqueidentifier NULL;
 CREATE TABLE [trc_wu_UpdatePatchGroup] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ClientId] uniqueidentifier NULL, [Title] nvarchar(255) NULL, [Color] nvarchar(50) NULL);
 CREATE TABLE [trc_wu_UpdatePatchGroupMembers] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [PatchGroupId] uniqueidentifier NULL, [MemberId] uniqueidentifier NULL);
 CREATE TABLE [trc_wu_UpdatePatchGroupContent] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [PatchGroupId] uniqueidentifier NULL, [UpdateId] uniqueidentifier NULL, [Action] int NULL);
+CREATE TABLE [trc_wu_UpdatePatchGroupAutoRelease] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [PatchGroupId] uniqueidentifier NULL, [rule] nvarchar(max) NULL, [action] nvarchar(50) NULL, [DelayInDays] int NULL);
 CREATE TABLE [cus_trc_groups] ([group_id] uniqueidentifier NOT NULL PRIMARY KEY, [client_id] uniqueidentifier NULL, [sGroupTitle] nvarchar(255) NULL, [sColor] nvarchar(50) NULL);
 CREATE TABLE [cus_trc_groupsRelation] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [group_id] uniqueidentifier NULL, [computer_id] uniqueidentifier NULL);
 ALTER TABLE [trc_wu_ComputerUpdates] ADD [InstallAllow] bit NULL;
@@ -764,6 +1008,8 @@ CREATE TABLE [aspnet_Membership] ([UserId] uniqueidentifier NOT NULL PRIMARY KEY
 CREATE TABLE [pe_SoftwareType] ([SoftwareTypeID] uniqueidentifier NOT NULL PRIMARY KEY, [SoftwareTypeTitle] nvarchar(255) NULL);
 ALTER TABLE [pe_ProductivePackage] ADD [Size] bigint NULL;
 CREATE TABLE [pe_RobotHistory] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [ReleaseId] uniqueidentifier NULL, [user_id] uniqueidentifier NULL, [dDateTime] datetime NULL, [sCompatibleTitle] nvarchar(255) NULL, [sCompatibleMessage] nvarchar(max) NULL);
+ALTER TABLE [pe_RobotHistory] ADD [profile_id] uniqueidentifier NULL;
+ALTER TABLE [pe_RobotHistory] ADD [sCompatibleValue] nvarchar(255) NULL;
 -- solutions (software families) and their public versions
 CREATE TABLE [sol_Family] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [clientid] uniqueidentifier NULL, [Manufacturer] nvarchar(255) NULL, [Product] nvarchar(255) NULL, [LocalSoftwareId] uniqueidentifier NULL, [SelectMedia] nvarchar(50) NULL, [FlexeraSoftware] nvarchar(255) NULL, [CVESoftware] nvarchar(255) NULL);
 CREATE TABLE [sol_Family_Meta] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [familyid] uniqueidentifier NULL, [name] nvarchar(255) NULL, [value] nvarchar(max) NULL);
@@ -771,7 +1017,30 @@ CREATE TABLE [sol_FamilyDownload] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [
 CREATE TABLE [sol_PublicVersion] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [familyid] uniqueidentifier NULL, [source] nvarchar(50) NULL, [build] nvarchar(100) NULL);
 CREATE TABLE [sol_PublicVersionHistory] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [familyid] uniqueidentifier NULL, [source] nvarchar(50) NULL, [build] nvarchar(100) NULL, [newdate] datetime NULL);
 CREATE TABLE [sol_PublicVersionStatus] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [familyid] uniqueidentifier NULL, [build] nvarchar(100) NULL, [status] int NULL);
-CREATE TABLE [sol_PreReqRelation] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [familyid] uniqueidentifier NULL, [prereqfamilyid] uniqueidentifier NULL);
+CREATE TABLE [sol_PreReqRelation] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [familyid] uniqueidentifier NULL, [PrereqId] uniqueidentifier NULL);
+ALTER TABLE [sol_Family] ADD [type] nvarchar(50) NULL;
+ALTER TABLE [sol_Family] ADD [ProductFamily] nvarchar(255) NULL;
+ALTER TABLE [sol_Family] ADD [ProductCode] nvarchar(255) NULL;
+ALTER TABLE [sol_Family] ADD [MainInstallFolderX86] nvarchar(max) NULL;
+ALTER TABLE [sol_Family] ADD [installsection] nvarchar(max) NULL;
+ALTER TABLE [sol_Family] ADD [uninstallsection] nvarchar(max) NULL;
+ALTER TABLE [sol_Family] ADD [repairsection] nvarchar(max) NULL;
+ALTER TABLE [sol_Family] ADD [initializesection] nvarchar(max) NULL;
+ALTER TABLE [sol_Family] ADD [userinstallsection] nvarchar(max) NULL;
+ALTER TABLE [sol_Family] ADD [useruninstallsection] nvarchar(max) NULL;
+ALTER TABLE [sol_Family] ADD [userrepairsection] nvarchar(max) NULL;
+ALTER TABLE [sol_Family] ADD [userinitializesection] nvarchar(max) NULL;
+ALTER TABLE [sol_Family] ADD [macosinstallsection] nvarchar(max) NULL;
+ALTER TABLE [sol_Family] ADD [macosuninstallsection] nvarchar(max) NULL;
+ALTER TABLE [sol_Family] ADD [macosrepairsection] nvarchar(max) NULL;
+CREATE TABLE [sol_MSISteps] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [FamilyId] uniqueidentifier NULL, [CommandLine] nvarchar(max) NULL, [Order] int NULL);
+CREATE TABLE [sol_Files] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [familyid] uniqueidentifier NULL, [name] nvarchar(255) NULL, [path] nvarchar(max) NULL, [filetype] nvarchar(50) NULL, [filesource] nvarchar(50) NULL, [filetarget] nvarchar(50) NULL, [data] nvarchar(max) NULL, [binarydata] varbinary(max) NULL);
+CREATE TABLE [sol_RequiredFiles] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [familyid] uniqueidentifier NULL, [filename] nvarchar(255) NULL);
+CREATE TABLE [sol_PreReq] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [clientid] uniqueidentifier NULL, [prereq] nvarchar(255) NULL);
+CREATE TABLE [sol_UEVApplication] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [familyid] uniqueidentifier NULL, [process] nvarchar(255) NULL);
+CREATE TABLE [sol_UEVFile] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [applicationid] uniqueidentifier NULL, [rootenvironmentvariable] nvarchar(255) NULL, [path] nvarchar(max) NULL, [options] nvarchar(255) NULL);
+CREATE TABLE [sol_UEVRegistry] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [applicationid] uniqueidentifier NULL, [rootenvironmentvariable] nvarchar(255) NULL, [path] nvarchar(max) NULL, [options] nvarchar(255) NULL);
+CREATE TABLE [pe_SnapshotExclusion] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [FamilyId] uniqueidentifier NULL, [exclusiontype] nvarchar(50) NULL, [ExclusionRoot] nvarchar(255) NULL, [ExclusionValue] nvarchar(max) NULL);
 -- package information
 ALTER TABLE [pe_ProductivePackage] ADD [UnzippedSize] bigint NULL;
 ALTER TABLE [sol_Family] ADD [WebUrl] nvarchar(max) NULL;
@@ -788,8 +1057,12 @@ CREATE TABLE [pe_ReleaseMeta] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [Rele
 ALTER TABLE [pe_TaskInstallUninstallRepair] ADD [ErrorCount] int NULL;
 CREATE TABLE [trc_rawLDAPUser] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [LDAPSearchID] uniqueidentifier NULL, [ObjectGuid] nvarchar(255) NULL);
 CREATE TABLE [trc_rawLDAPUserMeta] ([Id] uniqueidentifier NOT NULL PRIMARY KEY, [UserId] uniqueidentifier NULL, [Name] nvarchar(255) NULL, [Value] nvarchar(max) NULL);
+CREATE TABLE [cus_trc_CustomField] ([customfield_id] uniqueidentifier NOT NULL PRIMARY KEY, [client_id] uniqueidentifier NULL, [target_id] uniqueidentifier NULL, [sName] nvarchar(255) NULL, [sType] nvarchar(50) NULL, [sPattern] nvarchar(max) NULL, [iOrder] int NULL, [iRequired] int NULL, [iVisibility] int NULL);
+CREATE TABLE [cus_trc_CustomFieldContentLogin] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [login_id] uniqueidentifier NULL, [customfield_id] uniqueidentifier NULL, [sValue] nvarchar(max) NULL);
+CREATE TABLE [cus_trc_CustomFieldContentSoftware] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [software_id] uniqueidentifier NULL, [customfield_id] uniqueidentifier NULL, [sValue] nvarchar(max) NULL);
 CREATE TABLE [cus_trc_CustomFieldContentComputer] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [host_id] uniqueidentifier NULL, [customfield_id] uniqueidentifier NULL, [sValue] nvarchar(max) NULL);
 CREATE TABLE [pin_MessageMeta] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [message_id] uniqueidentifier NULL, [name] nvarchar(255) NULL, [value] nvarchar(max) NULL);
 CREATE TABLE [pin_MessageFeedback] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [message_id] uniqueidentifier NULL, [ObjectType] nvarchar(50) NULL, [Object_Id] uniqueidentifier NULL);
 -- order form hub: robot tests and their custom field answers
 CREATE TABLE [pe_RobotTestCustomFieldContent] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [test_id] uniqueidentifier NULL, [customfield_id] uniqueidentifier NULL, [sValue] nvarchar(max) NULL);
+CREATE TABLE [obk_TemplateRelation] ([id] uniqueidentifier NOT NULL PRIMARY KEY, [template_id] uniqueidentifier NULL, [customfield_id] uniqueidentifier NULL, [iVisibility] int NULL);
