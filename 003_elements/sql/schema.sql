@@ -283,6 +283,7 @@ CREATE TABLE [pe_os] ([os_id] uniqueidentifier NOT NULL PRIMARY KEY, [osfamily_i
 CREATE TABLE [ele_SyncElements_Wrapper] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [package_id] uniqueidentifier NULL, [child_id] uniqueidentifier NULL);
 CREATE TABLE [ele_MSIProperty] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [sIdentifier] uniqueidentifier NULL, [Property] nvarchar(255) NULL, [Value] nvarchar(max) NULL);
 CREATE TABLE [ele_MSIFeature] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [sIdentifier] uniqueidentifier NULL, [Feature] nvarchar(255) NULL, [Feature_Parent] nvarchar(255) NULL, [Title] nvarchar(255) NULL, [Description] nvarchar(max) NULL, [Display] int NULL, [Level] int NULL, [Attributes] int NULL);
+ALTER TABLE [ele_MSIProperty] ADD [sIDGuid] uniqueidentifier NULL;
 -- package analysis (clsReport, clsReports): packages, their crawl and MSI tables, checks, collisions, shims, complexity
 CREATE TABLE [ele_SyncElements_CrawlerHelper] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [package_id] uniqueidentifier NULL, [share_id] uniqueidentifier NULL, [sFullFileName] nvarchar(max) NULL);
 CREATE TABLE [ele_SyncElements_Meta] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [package_id] uniqueidentifier NULL, [sName] nvarchar(255) NULL, [sValue] nvarchar(max) NULL);
@@ -325,7 +326,7 @@ CREATE TABLE [ele_MSIRegistry] ([sIDGuid] uniqueidentifier NOT NULL PRIMARY KEY,
 CREATE TABLE [ele_MSIServiceControl] ([sIDGuid] uniqueidentifier NOT NULL PRIMARY KEY, [sIdentifier] uniqueidentifier NULL, [Component_] nvarchar(255) NULL);
 CREATE TABLE [ele_MSICustomAction] ([sIDGuid] uniqueidentifier NOT NULL PRIMARY KEY, [sIdentifier] uniqueidentifier NULL, [Action] nvarchar(255) NULL, [Type] int NULL, [Source] nvarchar(max) NULL, [Target] nvarchar(max) NULL);
 CREATE TABLE [ele_MSIDirectory] ([sIDGuid] uniqueidentifier NOT NULL PRIMARY KEY, [sIdentifier] uniqueidentifier NULL, [Directory] nvarchar(255) NULL, [DefaultDir] nvarchar(255) NULL);
-CREATE TABLE [ele_vieDirectory] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [id] uniqueidentifier NULL, [package_id] uniqueidentifier NULL, [architecture_id] uniqueidentifier NULL, [sRoot] nvarchar(255) NULL, [sRootMD5] nvarchar(36) NULL, [sPath] nvarchar(max) NULL, [sPathMD5] nvarchar(36) NULL);
+CREATE TABLE [ele_vieDirectory] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [id] uniqueidentifier NULL, [package_id] uniqueidentifier NULL, [sForeignKey] uniqueidentifier NULL, [architecture_id] uniqueidentifier NULL, [sRoot] nvarchar(255) NULL, [sRootMD5] nvarchar(36) NULL, [sPath] nvarchar(max) NULL, [sPathMD5] nvarchar(36) NULL);
 CREATE TABLE [ele_vieFile] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [package_id] uniqueidentifier NULL, [sForeignTable] nvarchar(255) NULL, [sForeignKey] uniqueidentifier NULL, [sFileName] nvarchar(400) NULL, [sFileNameMD5] nvarchar(36) NULL, [sDirectory] uniqueidentifier NULL, [iFileSize] bigint NULL, [sVersion] nvarchar(255) NULL, [sLanguage] nvarchar(512) NULL, [sComponent] nvarchar(50) NULL, [iInstalled] int NULL, [iUninstalled] int NULL);
 CREATE TABLE [ele_vieRegistry] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [package_id] uniqueidentifier NULL, [sForeignTable] nvarchar(32) NULL, [sForeignKey] uniqueidentifier NULL, [sRoot] nvarchar(16) NULL, [sKey] nvarchar(max) NULL, [sKeyMD5] nvarchar(36) NULL, [sName] nvarchar(max) NULL, [sNameMD5] nvarchar(36) NULL, [sValue] nvarchar(max) NULL, [sValueMD5] nvarchar(36) NULL, [sRegistryType] nvarchar(16) NULL, [sComponent] nvarchar(50) NULL, [iInstalled] int NULL, [iUninstalled] int NULL);
 CREATE TABLE [ele_vieShortcut] ([table_id] uniqueidentifier NOT NULL PRIMARY KEY, [package_id] uniqueidentifier NULL, [sDirectory] uniqueidentifier NULL, [sFileName] nvarchar(400) NULL, [sTargetFile] uniqueidentifier NULL, [sTargetText] nvarchar(max) NULL);
@@ -694,6 +695,9 @@ ALTER TABLE [pe_staging] ADD [FinishedDate] datetime NULL;
 ALTER TABLE [pe_staging] ADD [ErrorMessage] nvarchar(max) NULL;
 ALTER TABLE [pe_TaskReboot] ADD [ErrorMessage] nvarchar(max) NULL;
 ALTER TABLE [pe_TaskPatch] ADD [ErrorMessage] nvarchar(max) NULL;
+ALTER TABLE [pe_TaskDefender] ADD [ErrorMessage] nvarchar(max) NULL;
+ALTER TABLE [trc_JobHistory] ADD [JobId] uniqueidentifier NULL;
+ALTER TABLE [trc_JobHistory] ADD [StartDate] datetime NULL;
 ALTER TABLE [pe_Software] ADD [Deleted] int NULL;
 ALTER TABLE [pe_printer] ADD [client_id] uniqueidentifier NULL;
 ALTER TABLE [pe_printer] ADD [sFriendlyName] nvarchar(255) NULL;
@@ -887,6 +891,14 @@ CREATE TABLE [inv_ManagedRawMeta] (
     [Value] nvarchar(max) NULL
 );
 ALTER TABLE [inv_ManagedRaw] ADD [HashMD5] nvarchar(255) NULL;
+ALTER TABLE [inv_KnownSoftwareReleaseRelation] ADD [RelationType] nvarchar(50) NULL;
+ALTER TABLE [inv_SoftwareRaw] ADD [rawid] nvarchar(255) NULL;
+ALTER TABLE [inv_SoftwareRaw] ADD [guidelineid] uniqueidentifier NULL;
+ALTER TABLE [inv_SoftwareRawRelation] ADD [InstallDate] datetime NULL;
+ALTER TABLE [inv_ManagedRawRelation] ADD [ComputerId] uniqueidentifier NULL;
+ALTER TABLE [inv_ManagedRawRelation] ADD [InstallDate] datetime NULL;
+ALTER TABLE [inv_ManagedRawRelation] ADD [Status] nvarchar(255) NULL;
+ALTER TABLE [inv_ManagedRawRelation] ADD [StatusDetail] nvarchar(max) NULL;
 CREATE TABLE [inv_KnownSoftwareRelation] (
     [id] uniqueidentifier NOT NULL PRIMARY KEY,
     [KnownSoftwareId] uniqueidentifier NULL,
@@ -967,7 +979,8 @@ CREATE TABLE [pe_PackageLanguages] (
 );
 CREATE TABLE [pe_language] (
     [language_id] uniqueidentifier NOT NULL PRIMARY KEY,
-    [abbreviation] nvarchar(10) NULL
+    [abbreviation] nvarchar(10) NULL,
+    [CountryCode] nvarchar(10) NULL
 );
 CREATE TABLE [pe_DeployXMLRelease] (
     [TableID] uniqueidentifier NOT NULL PRIMARY KEY,
