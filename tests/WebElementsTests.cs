@@ -212,6 +212,18 @@ namespace Tests
         }
 
         [Fact]
+        public void Defender_ComputersShowTheProductFromTheirPreferences()
+        {
+            string map = MapPath(), client = Id(), computer = Id();
+            Insert("trc_Computer", new { Id = computer, ClientId = client, Name = "PC-AV", LastPingDate = DateTime.Now });
+            Insert("mp_Preference", new { Id = Id(), ComputerId = computer, preference = "antivirusenabled", value = "True" });
+            DataTable dt = clsWebElements.defenderGetDataComputers(client, false, Conn, App);
+            string html = clsWebElements.defenderGetHTMLComputers(dt, "", "", "english", Conn, true, App, "localhost", map);
+            Assert.Contains("PC-AV", html);
+            Assert.Contains("Windows Defender", html);
+        }
+
+        [Fact]
         public void Grabber_LdapSearchesShowTheBrokerComputer()
         {
             string map = MapPath(), client = Id(), search = Id(), broker = Id();

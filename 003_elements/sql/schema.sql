@@ -698,6 +698,13 @@ ALTER TABLE [pe_TaskPatch] ADD [ErrorMessage] nvarchar(max) NULL;
 ALTER TABLE [pe_TaskDefender] ADD [ErrorMessage] nvarchar(max) NULL;
 ALTER TABLE [trc_JobHistory] ADD [JobId] uniqueidentifier NULL;
 ALTER TABLE [trc_JobHistory] ADD [StartDate] datetime NULL;
+ALTER TABLE [pe_History] ADD [ComputerId] uniqueidentifier NULL;
+ALTER TABLE [pe_History] ADD [ReceivedInformationTime] datetime NULL;
+ALTER TABLE [pe_HistoryFinish] ADD [FinishedTime] datetime NULL;
+ALTER TABLE [pe_ProductivePackage] ADD [Name] nvarchar(255) NULL;
+ALTER TABLE [trc_rawDriver] ADD [Name] nvarchar(255) NULL;
+ALTER TABLE [trc_rawRunningProgram] ADD [RunningProgramOrServiceId] uniqueidentifier NULL;
+ALTER TABLE [pe_BrokerComputer] ADD [client_id] uniqueidentifier NULL;
 ALTER TABLE [pe_Software] ADD [Deleted] int NULL;
 ALTER TABLE [pe_printer] ADD [client_id] uniqueidentifier NULL;
 ALTER TABLE [pe_printer] ADD [sFriendlyName] nvarchar(255) NULL;
@@ -980,7 +987,8 @@ CREATE TABLE [pe_PackageLanguages] (
 CREATE TABLE [pe_language] (
     [language_id] uniqueidentifier NOT NULL PRIMARY KEY,
     [abbreviation] nvarchar(10) NULL,
-    [CountryCode] nvarchar(10) NULL
+    [CountryCode] nvarchar(10) NULL,
+    [Description] nvarchar(255) NULL
 );
 CREATE TABLE [pe_DeployXMLRelease] (
     [TableID] uniqueidentifier NOT NULL PRIMARY KEY,
