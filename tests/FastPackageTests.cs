@@ -59,12 +59,12 @@ namespace Tests
 
             public void Upload(string lsName, string lsContent) => Upload(lsName, System.Text.Encoding.UTF8.GetBytes(lsContent));
 
-            public XmlDocument Generate()
+            public XmlDocument Generate(clsDB loDB = null)
             {
                 DataSet loSet = new DataSet();
                 loSet.Tables.Add(coCache);
                 loSet.WriteXml(Root + "/temp/restcache.xml");
-                clsDB loDB = new clsDB();
+                loDB = loDB ?? new clsDB();
                 clsRESTCommand.GeneratePackage(ref loDB, ClientId, FastWrapperId, false, MapPath);
                 XmlDocument loDeploy = new XmlDocument();
                 loDeploy.Load(Root + "/finalzip/deploy.xml");
@@ -89,6 +89,17 @@ namespace Tests
             Assert.Equal("x64", Text(loDeploy, "/deploy/metadata/architecture"));
             Assert.Equal("EN", Text(loDeploy, "/deploy/metadata/languages"));
             Assert.True(File.Exists(loWork.FinalZip("deliveries_setup.exe")));
+        }
+
+        [Fact]
+        public void SolutionFamilyInstallSectionComesFromTheDatabase()
+        {
+            string lsFamilyId = Guid.NewGuid().ToString();
+            WorkFolder loWork = new WorkFolder("emptylegacy", "FamilyId", lsFamilyId);
+            RestDb.Exec("INSERT INTO [sol_Family] ([id], [clientid], [Manufacturer], [Product], [type], [installsection]) VALUES (@p0, @p1, 'Acme', 'Tool', 'exe', '<execute path=\"acme.exe\" />')", lsFamilyId, loWork.ClientId);
+            XmlDocument loDeploy = loWork.Generate(RestDb.Open());
+
+            Assert.NotNull(loDeploy.SelectSingleNode("/deploy/install/tasks/execute[@path='acme.exe']"));
         }
 
         [Fact]

@@ -703,6 +703,7 @@ ALTER TABLE [pe_History] ADD [ReceivedInformationTime] datetime NULL;
 ALTER TABLE [pe_HistoryFinish] ADD [FinishedTime] datetime NULL;
 ALTER TABLE [pe_ProductivePackage] ADD [Name] nvarchar(255) NULL;
 ALTER TABLE [trc_rawDriver] ADD [Name] nvarchar(255) NULL;
+ALTER TABLE [trc_rawDriver] ADD [Status] nvarchar(50) NULL;
 ALTER TABLE [trc_rawRunningProgram] ADD [RunningProgramOrServiceId] uniqueidentifier NULL;
 ALTER TABLE [pe_BrokerComputer] ADD [client_id] uniqueidentifier NULL;
 ALTER TABLE [pe_Software] ADD [Deleted] int NULL;
