@@ -394,7 +394,7 @@ CREATE TABLE [pe_RobotCheck] (
     [ItemParameter1] nvarchar(255) NULL,
     [TestRule] nvarchar(255) NULL
 );
--- robot tasks, shares, timeline and computers: snapshots, actions, schedules, reservations, remote apps
+-- robot tasks, shares, timeline and computers: snapshots, actions, schedules, reservations, incoming shares
 CREATE TABLE [pe_RobotSnapshot] (
     [snapshot_id] uniqueidentifier NOT NULL PRIMARY KEY,
     [test_id] uniqueidentifier NULL,
