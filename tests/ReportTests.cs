@@ -126,5 +126,22 @@ namespace Tests
             Assert.Equal("6.1.7600.0", loRow["version"].ToString());
             Assert.Equal("10.0.16299.19", loTable.Select("ostitle='Windows 10 Professional x86 (1709)'").Single()["version"].ToString());
         }
+
+        [Fact]
+        public void GetExclusionListListsTheFilesAForbiddenRuleMatches()
+        {
+            string lsClientId = RestDb.AddClient("exclusion " + Guid.NewGuid());
+            string lsPackageId = Guid.NewGuid().ToString(), lsDirectoryId = Guid.NewGuid().ToString();
+            RestDb.Exec("INSERT INTO [ele_SyncElements] ([sIdentifier], [client_id], [sType]) VALUES (@p0, @p1, 'msi')", lsPackageId, lsClientId);
+            RestDb.Exec("INSERT INTO [ele_vieDirectory] ([table_id], [package_id], [sRoot], [sPath]) VALUES (@p0, @p1, 'ProgramFilesFolder', 'Tool\\')", lsDirectoryId, lsPackageId);
+            foreach (string lsName in new[] { "setup.log", "tool.exe" })
+                RestDb.Exec("INSERT INTO [ele_vieFile] ([table_id], [package_id], [sFileName], [sDirectory], [iFileSize], [iInstalled], [iUninstalled]) VALUES (@p0, @p1, @p2, @p3, 10, 1, 0)", Guid.NewGuid().ToString(), lsPackageId, lsName, lsDirectoryId);
+            RestDb.Exec("INSERT INTO [ele_CodeExclusionList] ([exclusion_id], [client_id], [sResource], [iIsForbidden], [sPatternRoot], [sPatternPath], [sPatternName]) VALUES (@p0, @p1, 'file', 1, '', '', '%.log')", Guid.NewGuid().ToString(), lsClientId);
+
+            DataTable loTable = new clsReport("").GetExclusionList(lsPackageId, lsClientId, RestDb.Open(), "file", "/img/", false, 0);
+
+            DataRow loRow = Assert.Single(loTable.Rows.Cast<DataRow>());
+            Assert.Equal("[ProgramFilesFolder]\\Tool\\setup.log", loRow["shelper_text"].ToString());
+        }
     }
 }

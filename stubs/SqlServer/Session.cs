@@ -316,8 +316,6 @@ namespace SqlServerStandIn
                 {
                     raw.sqlite3_table_column_metadata(db, raw.sqlite3_column_database_name(st, i).utf8_to_string(), table, origin, out _, out _, out int nn, out int pk, out int ai);
                     c.Nullable = nn == 0 && pk == 0; c.Key = pk != 0; c.Identity = ai != 0; c.BaseColumn = origin;
-                    // a column holding NULLs (the outer side of an outer join) is nullable, as SQL Server reports it
-                    if (rows.Any(r => r[i] == null)) c.Nullable = true;
                     int at = tableNames.FindIndex(x => x.Equals(table, StringComparison.OrdinalIgnoreCase));
                     if (at < 0) { tableNames.Add(table); at = tableNames.Count - 1; }
                     c.TableNo = at + 1;
@@ -326,6 +324,8 @@ namespace SqlServerStandIn
                 bool strItem = items != null && i < items.Count && (star < 0 || i < star)
                     && items[i].Select((x, j) => x.Is("||") || (x.T == "t_convert" && j + 2 < items[i].Count && TSql.IsCharType(items[i][j + 2].T))).Any(b => b);
                 Type(c, decl, rows, i, strItem);
+                // a column holding NULLs (the outer side of an outer join, a value that did not convert) is nullable, as SQL Server reports it
+                if (rows.Any(r => r[i] == null)) c.Nullable = true;
                 cols.Add(c);
             }
             return cols;

@@ -111,6 +111,8 @@ namespace SqlServerStandIn
             {
                 U32(0);
                 U16((c.Nullable ? 1 : 0) | (c.Identity ? 0x10 : 0) | 0x08); // updatable: unknown (SqlClient: not read-only)
+                // a NOT NULL number, bit or date goes as its fixed-length type, which SqlClient then reads without a length
+                if (!c.Nullable && Fixed(c.Type) != 0) B(Fixed(c.Type)); else
                 switch (c.Type)
                 {
                     case CT.Guid: B(0x24); B(16); break;
@@ -151,28 +153,34 @@ namespace SqlServerStandIn
 
         static readonly DateTime Epoch = new DateTime(1900, 1, 1);
 
+        /// <summary>The fixed-length TDS type of a column type (INT1..INT8, BIT, FLT4/8, DATETIME), 0 if it has none.</summary>
+        static int Fixed(CT t) => t == CT.Int1 ? 0x30 : t == CT.Int2 ? 0x34 : t == CT.Int4 ? 0x38 : t == CT.Int8 ? 0x7F : t == CT.Bit ? 0x32
+            : t == CT.Float4 ? 0x3B : t == CT.Float8 ? 0x3E : t == CT.DateTime ? 0x3D : 0;
+
         public void Row(IList<Column> cols, object[] v)
         {
             B(0xD1);
             for (int i = 0; i < cols.Count; i++)
             {
                 object x = v[i];
+                bool fixedLen = !cols[i].Nullable && Fixed(cols[i].Type) != 0;
+                void Len(int n) { if (!fixedLen) B(n); }
                 switch (cols[i].Type)
                 {
                     case CT.Guid: if (x == null) B(0); else { B(16); Bytes(((Guid)x).ToByteArray()); } break;
-                    case CT.Int1: if (x == null) B(0); else { B(1); B((int)(long)x); } break;
-                    case CT.Int2: if (x == null) B(0); else { B(2); U16((int)(long)x); } break;
-                    case CT.Int4: if (x == null) B(0); else { B(4); U32((long)x); } break;
-                    case CT.Int8: if (x == null) B(0); else { B(8); U64((long)x); } break;
-                    case CT.Bit: if (x == null) B(0); else { B(1); B((long)x != 0 ? 1 : 0); } break;
-                    case CT.Float4: if (x == null) B(0); else { B(4); Bytes(BitConverter.GetBytes((float)(double)x)); } break;
-                    case CT.Float8: if (x == null) B(0); else { B(8); Bytes(BitConverter.GetBytes((double)x)); } break;
+                    case CT.Int1: if (x == null) B(0); else { Len(1); B((int)(long)x); } break;
+                    case CT.Int2: if (x == null) B(0); else { Len(2); U16((int)(long)x); } break;
+                    case CT.Int4: if (x == null) B(0); else { Len(4); U32((long)x); } break;
+                    case CT.Int8: if (x == null) B(0); else { Len(8); U64((long)x); } break;
+                    case CT.Bit: if (x == null) B(0); else { Len(1); B((long)x != 0 ? 1 : 0); } break;
+                    case CT.Float4: if (x == null) B(0); else { Len(4); Bytes(BitConverter.GetBytes((float)(double)x)); } break;
+                    case CT.Float8: if (x == null) B(0); else { Len(8); Bytes(BitConverter.GetBytes((double)x)); } break;
                     case CT.DateTime:
                         if (x == null) B(0);
                         else
                         {
                             var d = (DateTime)x; var days = (d.Date - Epoch).Days;
-                            B(8); U32((uint)days); U32((long)Math.Round((d - d.Date).TotalMilliseconds * 0.3));
+                            Len(8); U32((uint)days); U32((long)Math.Round((d - d.Date).TotalMilliseconds * 0.3));
                         }
                         break;
                     case CT.NVarChar: if (x == null) U16(0xFFFF); else { var b = Encoding.Unicode.GetBytes((string)x); U16(b.Length); Bytes(b); } break;
