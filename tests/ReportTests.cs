@@ -143,5 +143,18 @@ namespace Tests
             DataRow loRow = Assert.Single(loTable.Rows.Cast<DataRow>());
             Assert.Equal("[ProgramFilesFolder]\\Tool\\setup.log", loRow["shelper_text"].ToString());
         }
+
+        [Fact]
+        public void GetCompatibilityShimTableListsTheShimsOfBothSources()
+        {
+            string lsOSId = Guid.NewGuid().ToString(), lsClientId = Guid.NewGuid().ToString(), lsPackageId = Guid.NewGuid().ToString();
+            RestDb.Exec("INSERT INTO [ele_SyncShimRelation] ([table_id], [client_id], [os_id], [sIdentifier]) VALUES (@p0, @p1, @p2, @p3)", Guid.NewGuid().ToString(), lsClientId, lsOSId, lsPackageId);
+            RestDb.Exec("INSERT INTO [ele_ShimExe] ([exe_id], [package_id], [sVendor], [sAppName], [iProblemSeverity]) VALUES (@p0, @p1, 'Contoso', 'Editor', 2)", Guid.NewGuid().ToString(), lsPackageId);
+            RestDb.Exec("INSERT INTO [ele_ShimMSIPackage] ([exe_id], [package_id], [sVendor], [sAppName], [iProblemSeverity]) VALUES (@p0, @p1, 'Contoso', 'Editor Setup', 1)", Guid.NewGuid().ToString(), lsPackageId);
+
+            DataTable loTable = new clsReport("").GetCompatibilityShimTable(RestDb.Open(), "Contoso", "Editor", lsOSId, lsClientId, "");
+
+            Assert.Equal(new[] { "Contoso Editor|shimexe", "Contoso Editor Setup|shimmsipackage" }, loTable.Rows.Cast<DataRow>().Select(r => r["sValue"] + "|" + r["sSourceTable"]));
+        }
     }
 }

@@ -269,7 +269,11 @@ namespace SqlServerStandIn
             return j;
         }
 
-        /// <summary>SELECT TOP (n) / TOP n / INSERT TOP (n): the count moves to a LIMIT at the end of that query.</summary>
+        static bool SetOp(Tok k) => k.Is("UNION") || k.Is("EXCEPT") || k.Is("INTERSECT");
+
+        /// <summary>SELECT TOP (n) / TOP n / INSERT TOP (n): the count moves to a LIMIT at the end of that query.
+        /// A SELECT of a UNION/EXCEPT/INTERSECT keeps its own TOP, as in SQL Server: SQLite takes no LIMIT
+        /// inside a compound, so that SELECT becomes SELECT * FROM (... LIMIT n); the ORDER BY after the last stays the compound's.</summary>
         static void Top(List<Tok> t)
         {
             for (int i = t.Count - 1; i > 0; i--)
@@ -280,15 +284,19 @@ namespace SqlServerStandIn
                 int rem = cEnd - i + 1;
                 bool percent = cEnd + 1 < t.Count && t[cEnd + 1].Is("PERCENT");
                 if (percent) rem++;
+                int sel = t[i - 1].Is("DISTINCT") ? i - 2 : i - 1;
+                bool inSet = sel > 0 && t[sel].Is("SELECT") && (SetOp(t[sel - 1]) || (sel > 1 && t[sel - 1].Is("ALL") && SetOp(t[sel - 2])));
                 int end = t.Count, d = 0;
                 for (int j = i + rem; j < t.Count; j++)
                 {
                     if (t[j].Is("(")) d++;
                     else if (t[j].Is(")")) { if (d == 0) { end = j; break; } d--; }
-                    else if (d == 0 && (t[j].Is("UNION") || t[j].Is("EXCEPT") || t[j].Is("INTERSECT"))) { end = j; break; }
+                    else if (d == 0 && (SetOp(t[j]) || (inSet && t[j].Is("ORDER")))) { end = j; break; }
                 }
+                inSet |= sel >= 0 && t[sel].Is("SELECT") && end < t.Count && SetOp(t[end]);
                 if (!percent) { t.Insert(end, W("LIMIT")); t.InsertRange(end + 1, count); }
                 t.RemoveRange(i, rem);
+                if (inSet && !percent) { t.Insert(end + 1 + count.Count - rem, O(")")); t.InsertRange(sel, new[] { W("SELECT"), O("*"), W("FROM"), O("(") }); }
             }
         }
 
@@ -411,7 +419,9 @@ namespace SqlServerStandIn
         static List<List<Tok>> SelectList(List<Tok> t)
         {
             var items = new List<List<Tok>> { new List<Tok>() }; int d = 0;
-            for (int j = 1; j < t.Count; j++)
+            // SELECT * FROM (SELECT ...): the columns are those of the inner SELECT (a TOP in a UNION is so written)
+            int first = t.Count > 4 && t[1].Is("*") && t[2].Is("FROM") && t[3].Is("(") && t[4].Is("SELECT") ? 5 : 1;
+            for (int j = first; j < t.Count; j++)
             {
                 if (t[j].Is("(")) d++; else if (t[j].Is(")")) d--;
                 if (d == 0 && (t[j].Is("FROM") || t[j].Is("WHERE") || t[j].Is("ORDER") || t[j].Is("GROUP") || t[j].Is("UNION") || t[j].Is("LIMIT"))) break;
