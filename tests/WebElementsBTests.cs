@@ -411,7 +411,8 @@ namespace Tests
         /// <summary>
         /// The software inventory report reads the package server's catalog in the background
         /// (stubs/ShopServer; the client's cus_pe_General "PackageServer" setting points at it)
-        /// and marks installed software for which the catalog has a newer release.
+        /// and marks installed software for which the catalog has a newer release; each product
+        /// counts the PCs that have it.
         /// </summary>
         [Fact]
         public void SoftwareReport_TopInstalledShowsTheCatalogUpdateOfDetectedSoftware()
@@ -423,17 +424,25 @@ namespace Tests
             try
             {
                 Insert("cus_pe_General", new { table_id = Id(), client_id = client, sName = "PackageServer", sValue = shop.BaseUrl + "/fragments2" });
+                // Acme Tool on two PCs, Beta Viewer on the first one alone: each product counts its PCs
+                string second = Id();
                 Insert("trc_Computer", new { Id = computer, ClientId = client, Name = "PC-INV" });
-                string key = "HKLM\\Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\{ACME-TOOL}";
-                Insert("trc_rawRegistry", new { Id = Id(), ComputerId = computer, KeyPath = key, Name = "DisplayName", Value = "Acme Tool" });
-                Insert("trc_rawRegistry", new { Id = Id(), ComputerId = computer, KeyPath = key, Name = "DisplayVersion", Value = "5.1" });
-                Insert("trc_rawRegistry", new { Id = Id(), ComputerId = computer, KeyPath = key, Name = "Publisher", Value = "Acme" });
+                Insert("trc_Computer", new { Id = second, ClientId = client, Name = "PC-INV2" });
+                foreach (var (pc, code, name, version, publisher) in new[] { (computer, "{ACME-TOOL}", "Acme Tool", "5.1", "Acme"), (second, "{ACME-TOOL}", "Acme Tool", "5.1", "Acme"), (computer, "{BETA-VIEW}", "Beta Viewer", "2.0", "Beta") })
+                {
+                    string key = "HKLM\\Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + code;
+                    Insert("trc_rawRegistry", new { Id = Id(), ComputerId = pc, KeyPath = key, Name = "DisplayName", Value = name });
+                    Insert("trc_rawRegistry", new { Id = Id(), ComputerId = pc, KeyPath = key, Name = "DisplayVersion", Value = version });
+                    Insert("trc_rawRegistry", new { Id = Id(), ComputerId = pc, KeyPath = key, Name = "Publisher", Value = publisher });
+                }
                 // the portal's detection rules: the product code identifies the catalog software
                 File.WriteAllText(Path.Combine(map, "content", "detectsoftware.xml"),
                     "<detection><rule><softwareid>" + tool + "</softwareid><type>productcode</type><parameter>{ACME-TOOL}</parameter><manufacturer>Acme</manufacturer><product>Tool</product></rule></detection>");
                 DataTable dt = clsWebElements.reportSoftwareGetDataTopInstalled(client, guideline, true, Conn, App, map);
                 DataRow row = dt.Select("shelper_originaldisplayname='Acme Tool'").Single();
                 Assert.Equal("update", row["update"]);
+                Assert.Equal(2L, row["ihelper_realcount"]);
+                Assert.Equal(1L, dt.Select("shelper_originaldisplayname='Beta Viewer'").Single()["ihelper_realcount"]);
                 string html = clsWebElements.reportSoftwareGetHTMLTopInstalled(dt, 0, client, guideline, "english", App, map);
                 Assert.Contains("update='update'><img src='/fragments2/content/images/downloadfromcloud.svg'", html);
                 Assert.Contains(">6.0.0.0</td>", html);

@@ -452,7 +452,7 @@ namespace elements
 						if (!allDone) { if (e.Message.Contains("is busy") || e.Message.Contains("not prepared")) { Thread.Sleep(500); allDone = true; }}
 
 						// foreign key problems?
-						if (!allDone) { if (e.Message.Contains("ailed to enable constraints")) { lbOkToEnforce = false; allDone= true; } }
+						if (!allDone) { if (e.Message.Contains("ailed to enable constraints")) { lbOkToEnforce = false; allDone= true; loDataSet = new DataSet("dummy"); } }
 						// only with constraints will this occur
 						if (!allDone)
 						{
@@ -588,7 +588,7 @@ namespace elements
 						}
 
 						// foreign key problems?
-						if (!allDone) { if (e.Message.Contains("ailed to enable constraints")) { lbOkToEnforce = false; allDone = true; } }
+						if (!allDone) { if (e.Message.Contains("ailed to enable constraints")) { lbOkToEnforce = false; allDone = true; loDataSet = new DataSet("dummy"); } }
 						// only with constraints will this occur
 						if (!allDone)
 						{
